@@ -1,0 +1,780 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Threading;
+using System.Windows.Forms;
+using LibVLCSharp.Shared;
+using LibVLCSharp.WinForms;
+
+public sealed partial class MainForm : Form
+{
+    // --- UI ---
+    private void InitializeUi()
+    {
+        //
+        // UI
+        //
+        base.AutoScaleMode = AutoScaleMode.Dpi;
+        base.AutoScaleDimensions = new System.Drawing.SizeF(96f, 96f);
+        Text = sourceName;
+        FormBorderStyle = FormBorderStyle.None;
+        StartPosition = FormStartPosition.CenterScreen;
+        BackColor = Color.Black;
+        Size = new System.Drawing.Size(1130, 750);
+        DoubleBuffered = true;
+        SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint, value: true);
+        KeyPreview = true;
+        base.KeyDown += new KeyEventHandler(HandleKeyDown);
+        Resize += new EventHandler(OnLayoutTick);
+
+        // Top bar
+        bottomBarPanel = new Panel
+        {
+            Height = 40,
+            Dock = DockStyle.Top,
+            BackColor = Color.FromArgb(36, 36, 36)
+        };
+        bottomBarPanel.MouseDown += OnTitleMouseDown;
+        base.Controls.Add(bottomBarPanel);
+
+        // Title label (simple & cheap)
+        statusLabel = new Label
+        {
+            Text = sourceName,
+            Dock = DockStyle.Fill,
+            TextAlign = ContentAlignment.MiddleLeft,
+            Padding = new Padding(10, 0, 0, 0),
+            ForeColor = Color.White,
+            Font = new System.Drawing.Font(StringTable.Get(-1881673614), 9.5f),
+            BackColor = Color.Transparent
+        };
+        statusLabel.MouseDown += OnTitleMouseDown;
+        bottomBarPanel.Controls.Add(statusLabel);
+
+        // Minimize button
+        playButton = new IconButton(IconButton.ButtonIcon.Minimize)
+        {
+            Width = 36,
+            Height = 30,
+            Margin = new Padding(0)
+        };
+        playButton.Dock = DockStyle.Right;
+        playButton.Click += MinimizeWindow;
+        bottomBarPanel.Controls.Add(playButton);
+
+        // Close button
+        pauseButton = new IconButton(IconButton.ButtonIcon.Close)
+        {
+            Width = 36,
+            Height = 30,
+            Margin = new Padding(0)
+        };
+        pauseButton.Dock = DockStyle.Right;
+        pauseButton.Click += delegate
+        {
+            // While isDragging is set, this button leaves fullscreen instead of closing the form.
+            if (isDragging)
+            {
+                ExitFullscreen();
+            }
+            else
+            {
+                Close();
+            }
+        };
+        bottomBarPanel.Controls.Add(pauseButton);
+
+        // ========== VLC (LibVLCSharp) setup ==========
+        LibVLCSharp.Shared.Core.Initialize();
+
+        // Core.Initialize must run before the first LibVLC instance is created.
+        libVlc = new LibVLC(StringTable.Get(-1881716437),
+                         StringTable.Get(-1881716457),
+                         StringTable.Get(-1881716359),
+                         StringTable.Get(-1881716392)
+                         );
+
+        mediaPlayer = new MediaPlayer(libVlc);
+        {
+            VideoView view = new VideoView { MediaPlayer = mediaPlayer };
+            // With no docking or anchoring, the video view is placed only by LayoutVideo and the
+            // resize handlers.
+            view.Dock = DockStyle.None;
+            view.Anchor = AnchorStyles.None;
+            view.BackColor = Color.Black;
+
+            this.videoView = view;
+        }
+
+        // The single-click action waits one system double-click interval. If a double click
+        // arrives first it can reset mouseIdleTicks, and then play/pause is not toggled.
+        statusTimer = new System.Windows.Forms.Timer();
+        statusTimer.Interval = SystemInformation.DoubleClickTime;
+        statusTimer.Tick += (_, __) =>
+        {
+            statusTimer.Stop();
+            // Play/pause toggles only when exactly one click was counted, and never while
+            // isDragging is set.
+            if (mouseIdleTicks == 1)
+            {
+                mouseIdleTicks = 0;
+                if (!isDragging)
+                    TogglePlayPause();
+            }
+        };
+
+        Controls.Add(videoView);
+        // The view is brought to front before the overlay and strips are added, so those are
+        // stacked above it.
+        videoView.BringToFront();
+        //
+        //  Loading overlay
+        //
+        topBarPanel = new Panel
+        {
+            BackColor = Color.FromArgb(12, 12, 12),
+            Visible = false,
+            UseWaitCursor = true,
+            TabStop = false
+        };
+        titleLabel = new Label
+        {
+            Text = StringTable.Get(-1881716037),
+            ForeColor = Color.White,
+            BackColor = Color.Transparent,
+            TextAlign = ContentAlignment.MiddleCenter,
+            Font = new System.Drawing.Font(StringTable.Get(-1881673614), 11f),
+            RightToLeft = RightToLeft.Yes
+        };
+        bufferProgressBar = new ProgressBar
+        {
+            Style = ProgressBarStyle.Marquee,
+            MarqueeAnimationSpeed = 25,
+            TabStop = false
+        };
+        topBarPanel.Controls.Add(titleLabel);
+        topBarPanel.Controls.Add(bufferProgressBar);
+        // The loading overlay is a sibling above the video view. It is sized to the view's bounds
+        // in LayoutLoadingPanel.
+        base.Controls.Add(topBarPanel);
+        topBarPanel.BringToFront();
+
+        videoView.MouseMove += OnVideoMouseDown;
+        base.MouseMove += OnVideoMouseMove;
+        videoView.MouseUp += OnTitleMouseDown2;
+        videoView.DoubleClick += OnDoubleClickTimeout;
+
+        //
+        // LibVLC player events
+        //
+        mediaPlayer.Playing += (_, __) =>
+        {
+            // LibVLC raises this event off the UI thread. The trace is closed here directly, and
+            // every control change is marshalled through BeginInvoke.
+            EndPlaybackTrace(StringTable.Get(-1881713479));
+            // BeginInvoke needs a live window handle. The catch covers the handle being destroyed
+            // between this check and the call.
+            if (IsHandleCreated && !IsDisposed)
+            {
+                try
+                {
+                    base.BeginInvoke(new Action(() =>
+                    {
+                        SetPlayingState(true);
+                        HideLoading();
+                        RunLoadAsync();
+                    }));
+                }
+                catch
+                {
+                }
+            }
+        };
+        mediaPlayer.Paused += new EventHandler<EventArgs>(OnRefreshRequested);
+
+        mediaPlayer.Stopped += (_, __) =>
+        {
+            // Stopped closes the trace with its own reason, so it is logged as a warning unless
+            // Playing already closed it.
+            EndPlaybackTrace(StringTable.Get(-1881714583));
+            if (IsHandleCreated && !IsDisposed)
+            {
+                try
+                {
+                    base.BeginInvoke(new Action(() =>
+                    {
+                        SetPlayingState(false);
+                    }));
+                }
+                catch
+                {
+                }
+            }
+        };
+        mediaPlayer.EndReached += OnMediaLoaded;
+
+        mediaPlayer.EncounteredError += OnConnectionLost;
+
+        //
+        //  UI
+        //
+
+        // Info strip (top of controls)
+        headerPanel = new Panel
+        {
+            Height = 28,
+            Dock = DockStyle.Top,
+            BackColor = Color.FromArgb(20, 20, 20),
+            Visible = false,
+            Cursor = Cursors.SizeAll // drag window by title strip too
+        };
+        headerPanel.MouseDown += OnTitleMouseDown;
+        loadingLabel = new Label
+        {
+            Dock = DockStyle.Fill,
+            TextAlign = ContentAlignment.MiddleLeft,
+            Padding = new Padding(8, 0, 0, 0),
+            ForeColor = Color.Gainsboro,
+            Font = new System.Drawing.Font(StringTable.Get(-1881673614), 8.5f),
+            Text = sourceName,
+            BackColor = Color.Transparent
+        };
+        loadingLabel.MouseDown += OnTitleMouseDown;
+        headerPanel.Controls.Add(loadingLabel);
+        base.Controls.Add(headerPanel);
+        headerPanel.BringToFront();
+        // Bottom strip
+        leftPanel = new Panel
+        {
+            Height = 26,
+            Dock = DockStyle.Bottom,
+            BackColor = Color.FromArgb(32, 32, 32),
+            Visible = false,
+            Cursor = Cursors.SizeAll
+        };
+        leftPanel.MouseDown += OnTitleMouseDown;
+        Controls.Add(leftPanel);
+
+        settingsButton = new IconButton(IconButton.ButtonIcon.Settings)
+        {
+            Width = 26,
+            Height = 26,
+            Margin = new Padding(0)
+        };
+        settingsButton.SetTransparentBackground(false);
+
+        settingsButton.Visible = false;
+        settingsButton.Anchor = AnchorStyles.Top | AnchorStyles.Right;
+         
+        settingsButton.Click += HandleExitClick;
+
+        leftPanel.Controls.Add(settingsButton);
+        // The button is placed by hand against the strip's current width and anchored right so it
+        // follows later resizes.
+        settingsButton.Location = new System.Drawing.Point(leftPanel.ClientSize.Width - settingsButton.Width - 8, (leftPanel.Height - settingsButton.Height) / 2);
+        settingsButton.BringToFront();
+        // Controls strip
+        overlayPanel2 = new Panel
+        {
+            Height = 68,
+            Dock = DockStyle.Bottom,
+            BackColor = Color.FromArgb(30, 30, 30)
+        };
+        overlayPanel2.MouseMove += OnSeekMouseDown;
+        overlayPanel2.Paint += OnDividerPaint;
+        Controls.Add(overlayPanel2);
+        // Root layout: 3 columns
+        buttonLayout = new TableLayoutPanel
+        {
+            Dock = DockStyle.Fill,
+            ColumnCount = 3,
+            RowCount = 1,
+            BackColor = Color.Transparent,
+            Margin = new Padding(0),
+            Padding = new Padding(0)
+        };
+        buttonLayout.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));          // lewa kolumna
+        buttonLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));     // środkowa kolumna
+        buttonLayout.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));          // prawa kolumna
+        overlayPanel2.Controls.Add(buttonLayout);
+
+        // helper do pogrupowania guzików
+        leftButtonFlow = new FlowLayoutPanel
+        {
+            AutoSize = true,
+            Dock = DockStyle.Fill,
+            FlowDirection = FlowDirection.LeftToRight,
+            WrapContents = false,
+            Padding = new Padding(10, 12, 10, 8),
+            BackColor = Color.Transparent,
+            Margin = new Padding(0)
+        };
+        buttonLayout.Controls.Add(leftButtonFlow, 0, 0);
+
+        centerPanel = new Panel
+        {
+            Dock = DockStyle.Fill,
+            Padding = new Padding(0, 10, 0, 8),
+            BackColor = overlayPanel2.BackColor,
+            Margin = new Padding(0)
+        };
+        buttonLayout.Controls.Add(centerPanel, 1, 0);
+
+
+
+        // Right: buttons
+        rightButtonFlow = new FlowLayoutPanel
+        {
+            AutoSize = true,
+            Dock = DockStyle.Fill,
+            FlowDirection = FlowDirection.LeftToRight,
+            WrapContents = false,
+            Padding = new Padding(10, 12, 10, 8),
+            BackColor = Color.Transparent,
+            Margin = new Padding(0)
+        };
+        buttonLayout.Controls.Add(rightButtonFlow, 2, 0);
+        // Tooltips
+        tooltip = new System.Windows.Forms.ToolTip();
+        
+        
+
+        // Build buttons & row widgets
+        stopButton = new IconButton(IconButton.ButtonIcon.Play);
+        tooltip.SetToolTip(stopButton, StringTable.Get(-1881716004));
+        stopButton.Click += OnNextClick;
+        leftButtonFlow.Controls.Add(stopButton);
+
+        Label rtime = new Label
+        {
+            Text = StringTable.Get(-1881692366),
+            AutoSize = false,
+            TextAlign = ContentAlignment.MiddleCenter, // tekst wyśrodkowany
+            Font = new System.Drawing.Font(StringTable.Get(-1881673614), 12f, FontStyle.Bold),
+            ForeColor = Color.White,
+            BackColor = Color.Transparent,
+            Width = 104,
+            Height = 40,
+            Margin = new Padding(0, 0, 0, 0)
+        };
+        leftButtonFlow.Controls.Add(rtime);
+
+
+        elapsedLabel = new Label
+        {
+            Text = StringTable.Get(-1881716173),
+            ForeColor = Color.Gainsboro,
+            AutoSize = true,
+            Font = new System.Drawing.Font(StringTable.Get(-1881735109), 10f),
+            BackColor = Color.Transparent
+        };
+        elapsedLabel.Location = new System.Drawing.Point(0, 25);
+        centerPanel.Controls.Add(elapsedLabel);
+
+        // Seek slider
+        actionMenu = new FocuslessTrackBar
+        {
+            Minimum = 0,
+            Maximum = 1000,
+            TickStyle = TickStyle.None,
+            Height = 30,
+            BackColor = overlayPanel2.BackColor,
+            Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right,
+            TabStop = false
+        };
+        // The slider starts 10 px right of the elapsed label. LayoutControls repositions it when
+        // centerPanel resizes.
+        actionMenu.Location = new System.Drawing.Point(elapsedLabel.Right + 10, 24);
+        centerPanel.Controls.Add(actionMenu);
+        actionMenu.MouseDown += OnVolumeMouseDown;
+        actionMenu.MouseMove += OnVolumeMouseMove;
+        actionMenu.MouseUp += OnVolumeMouseUp;
+
+        remainingLabel = new Label
+        {
+            Text = StringTable.Get(-1881716173),
+            ForeColor = Color.Gainsboro,
+            AutoSize = true,
+            Font = new System.Drawing.Font(StringTable.Get(-1881735109), 10f),
+            BackColor = Color.Transparent,
+            Anchor = AnchorStyles.Top | AnchorStyles.Right
+        };
+        centerPanel.Controls.Add(remainingLabel);
+
+        centerPanel.Resize += LayoutControls;
+        
+        // Buttons
+        IconButton seekBackButton = new IconButton(IconButton.ButtonIcon.Rewind);
+        tooltip.SetToolTip(seekBackButton, StringTable.Get(-1881716177));
+        seekBackButton.Click += OnSeekBackClick;
+        rightButtonFlow.Controls.Add(seekBackButton);
+        IconButton seekForwardButton = new IconButton(IconButton.ButtonIcon.Forward);
+        tooltip.SetToolTip(seekForwardButton, StringTable.Get(-1881716222));
+        seekForwardButton.Click += OnSeekForwardClick;
+        rightButtonFlow.Controls.Add(seekForwardButton);
+        recordButton = new IconButton(IconButton.ButtonIcon.Volume);
+        tooltip.SetToolTip(recordButton, StringTable.Get(-1881716135));
+        recordButton.Click += delegate
+        {
+            ToggleVolumePanel();
+        };
+        rightButtonFlow.Controls.Add(recordButton);
+        seekBar = new RoundedMenuButton();
+        tooltip.SetToolTip(seekBar, StringTable.Get(-1881716140));
+        rightButtonFlow.Controls.Add(seekBar);
+        // The chosen speed is stored even if SetRate throws or no player exists yet.
+        seekBar.AddSpeedChangedHandler(new Action<double>(a =>
+        {
+            zoomFactor = a;
+
+            try
+            {
+                mediaPlayer?.SetRate((float)zoomFactor);
+            }
+            catch
+            {
+            }
+        }));
+        muteButton = new IconButton(IconButton.ButtonIcon.Fullscreen);
+        tooltip.SetToolTip(muteButton, StringTable.Get(-1881715779));
+        rightButtonFlow.Controls.Add(muteButton);
+        muteButton.Click += delegate
+        {
+            if (isDragging)
+            {
+                ExitFullscreen();
+            }
+            else
+            {
+                EnterFullscreen();
+            }
+        };
+        fullscreenButton = new IconButton(IconButton.ButtonIcon.Menu);
+        tooltip.SetToolTip(fullscreenButton, StringTable.Get(-1881715822));
+        rightButtonFlow.Controls.Add(fullscreenButton);
+        fullscreenButton.Click += OnPlayPauseClick;
+        liveButton = new IconButton(IconButton.ButtonIcon.Play);
+        tooltip.SetToolTip(liveButton, StringTable.Get(-1881715721));
+        liveButton.Click += OnStopClick;
+        liveButton.Visible = false;
+        leftButtonFlow.Controls.Add(liveButton);
+        nextButton = new IconButton(IconButton.ButtonIcon.Fullscreen);
+        tooltip.SetToolTip(nextButton, StringTable.Get(-1881715750));
+        nextButton.Click += OnFullscreenClick;
+        nextButton.Visible = false;
+        rightButtonFlow.Controls.Add(nextButton);
+        nextButton2 = new IconButton(IconButton.ButtonIcon.Close);
+        tooltip.SetToolTip(nextButton2, StringTable.Get(-1881715927));
+        nextButton2.Click += OnExitClick;
+        nextButton2.Visible = false;
+        rightButtonFlow.Controls.Add(nextButton2);
+
+
+        // Volume popup
+        overlayHost = new Panel
+        {
+            Size = new System.Drawing.Size(48, 160),
+            BackColor = Color.FromArgb(40, 40, 40),
+            Visible = false
+        };
+        base.Controls.Add(overlayHost);
+        volumeTrackBar = new TrackBar
+        {
+            Orientation = Orientation.Vertical,
+            Minimum = 0,
+            Maximum = 100,
+            Value = 100,
+            TickStyle = TickStyle.None,
+            Height = 130,
+            Width = 30,
+            Left = 9,
+            Top = 12,
+            BackColor = Color.FromArgb(40, 40, 40)
+        };
+        volumeTrackBar.Scroll += OnVolumeChanged;
+        overlayHost.Controls.Add(volumeTrackBar);
+        overlayHost.BringToFront();
+
+        // Auto-hide timer for bottom strip
+        healthCheckTimer = new System.Windows.Forms.Timer { Interval = 2500 };
+        
+        healthCheckTimer.Tick += OnHideOverlayTick;
+
+        // Watcher timer
+        cursorHideTimer = new System.Windows.Forms.Timer { Interval = 200 };
+        cursorHideTimer.Tick += OnProgressTick;
+
+        // A click on the form outside both the popup and the volume button hides the popup. A
+        // click on the button is left for its own handler, which toggles it.
+        this.MouseDown += delegate
+        {
+            if (!overlayHost.Visible)
+            {
+                return;
+            }
+            Point point = base.PointToClient(System.Windows.Forms.Cursor.Position);
+            if (!overlayHost.Bounds.Contains(point))
+            {
+                if (!recordButton.Bounds.Contains(point))
+                {
+                    overlayHost.Visible = false;
+                    if (healthCheckTimer != null)
+                    {
+                        healthCheckTimer.Stop();
+                    }
+                }
+            }
+        };
+
+        LayoutVideo();
+
+        // ==== LOAD FILE ====
+
+        if (!string.IsNullOrWhiteSpace(sourcePath))
+        {
+            // The overlay is shown only when a source path is set. It is hidden again by the
+            // Playing handler.
+            ShowLoading();
+        }
+    }
+
+    // --- Player logic ---
+    private void ShowLoading()
+    {
+        // ShowLoading and HideLoading can be called from any thread. Off the UI thread they
+        // re-post themselves and return, and the post is skipped once the form is disposed.
+        if (base.IsDisposed || base.Disposing)
+        {
+            return;
+        }
+        if (base.InvokeRequired)
+        {
+            try
+            {
+                base.BeginInvoke(new System.Action(ShowLoading));
+            }
+            catch
+            {
+            }
+            return;
+        }
+        if (topBarPanel == null || topBarPanel.IsDisposed)
+        {
+            return;
+        }
+        topBarPanel.Visible = true;
+        if (stopButton != null)
+        {
+            // The stop and live buttons stay disabled while loading. HideLoading enables them
+            // again.
+            stopButton.Enabled = false;
+        }
+        if (liveButton != null)
+        {
+            liveButton.Enabled = false;
+        }
+        LayoutLoadingPanel();
+    }
+    private void HideLoading()
+    {
+        if (base.IsDisposed || base.Disposing)
+        {
+            return;
+        }
+        if (base.InvokeRequired)
+        {
+            try
+            {
+                base.BeginInvoke(new System.Action(HideLoading));
+            }
+            catch
+            {
+            }
+            return;
+        }
+        if (topBarPanel != null && !topBarPanel.IsDisposed)
+        {
+            topBarPanel.Visible = false;
+        }
+        if (stopButton != null)
+        {
+            stopButton.Enabled = true;
+        }
+        if (liveButton != null)
+        {
+            liveButton.Enabled = true;
+        }
+    }
+    private void LayoutLoadingPanel()
+    {
+        if (topBarPanel == null || topBarPanel.IsDisposed || videoView == null || videoView.IsDisposed)
+        {
+            return;
+        }
+        topBarPanel.Bounds = videoView.Bounds;
+        int num = 360;
+        int num2 = 120;
+        int width = topBarPanel.ClientSize.Width;
+        // The content width is the overlay width minus 48, clamped to 120..360. For example, 800
+        // gives 360, 300 gives 252, and 100 gives 120.
+        int num3 = Math.Min(num, Math.Max(num2, width - 48));
+        int num4 = Math.Max(0, (topBarPanel.ClientSize.Width - num3) / 2);
+        // 78 is the label height (56), the gap (8) and the bar (8) plus spacing, so the pair is
+        // centred vertically. For example, a height of 500 gives top 211, with the bar at 275.
+        int num5 = Math.Max(0, (topBarPanel.ClientSize.Height - 78) / 2);
+        titleLabel.SetBounds(num4, num5, num3, 56);
+        bufferProgressBar.SetBounds(num4, num5 + 64, num3, 8);
+        // While visible, the overlay is raised and then the control strips are raised above it, so
+        // they stay clickable during loading.
+        if (topBarPanel.Visible)
+        {
+            topBarPanel.BringToFront();
+            overlayPanel2?.BringToFront();
+            bottomBarPanel?.BringToFront();
+            headerPanel?.BringToFront();
+            leftPanel?.BringToFront();
+        }
+    }
+
+    /// <summary>
+    /// Opens a new trace with a sequence number taken atomically from selectedChannelIndex and a
+    /// Stopwatch start timestamp kept in Size. Null inputs become empty strings, and only the file
+    /// name part of b is kept.
+    /// </summary>
+    private void BeginPlaybackTrace(string a, string b)
+    {
+        var info = new ItemRecord
+        {
+            Index = System.Threading.Interlocked.Increment(ref selectedChannelIndex),
+            Size = Stopwatch.GetTimestamp(),
+            Source = a ?? string.Empty,
+            Description = Path.GetFileName(b ?? string.Empty)
+        };
+
+        // This replaces any open trace without logging its end. That trace's Level stays 0, but it
+        // is no longer reachable from viewState.
+        System.Threading.Interlocked.Exchange(ref viewState, info);
+
+        try
+        {
+            Logger.LogInfo(StringTable.Get(-1881715952), new System.Collections.Generic.Dictionary<string, object>
+            {
+                [StringTable.Get(-1881715848)] = info.Index,
+                [StringTable.Get(-1881715850)] = info.Source,
+                [StringTable.Get(-1881680015)] = info.Description
+            }, null);
+        }
+        catch { }
+    }
+
+    /// <summary>
+    /// Closes the current playback trace at most once and logs its reason and its elapsed time in
+    /// milliseconds. Does nothing when no trace is open.
+    /// </summary>
+    private void EndPlaybackTrace(string reason)
+    {
+        var info = System.Threading.Volatile.Read(ref viewState);
+        if (info == null)
+        return;
+
+        // atomowo "wyzeruj" (tylko raz)
+        if (System.Threading.Interlocked.CompareExchange(ref info.Level, 1, 0) != 0)
+            return;
+
+        // The slot is cleared only if it still holds this record. A newer trace stored by
+        // BeginPlaybackTrace in the meantime is left in place.
+        System.Threading.Interlocked.CompareExchange(ref viewState, null, info);
+
+        long elapsedMs;
+        // If the timestamp cannot be turned into an elapsed time, -1 is logged so the end record
+        // is still written.
+        try { elapsedMs = (long)Stopwatch.GetElapsedTime(info.Size).TotalMilliseconds; }
+        catch { elapsedMs = -1; }
+
+        var p = new System.Collections.Generic.Dictionary<string, object>
+        {
+            [StringTable.Get(-1881715848)] = info.Index,
+            [StringTable.Get(-1881715850)] = info.Source,
+            [StringTable.Get(-1881680015)] = info.Description,
+            [StringTable.Get(-1881715880)] = reason ?? string.Empty,
+            [StringTable.Get(-1881715882)] = elapsedMs
+        };
+
+        try
+        {
+            // The Playing reason is logged at info level; any other reason, including null, is
+            // logged as a warning.
+            if (string.Equals(reason, StringTable.Get(-1881713479), StringComparison.Ordinal))
+                Logger.LogInfo(StringTable.Get(-1881713481), p, null);
+            else
+                Logger.LogWarning(StringTable.Get(-1881713481), null, p, null);
+        }
+        catch { }
+    }
+    /// <summary>
+    /// Dispose order: media and streams are released first, then the MediaPlayer, then LibVLC. Each
+    /// step sits in a finally, so a throw in one still nulls the field and reaches the next, and
+    /// base.Dispose always runs.
+    /// </summary>
+    protected override void Dispose(bool disposing)
+    {
+        try
+        {
+            if (disposing)
+            {
+                ReleaseMedia();
+                try
+                {
+                    mediaPlayer?.Dispose();
+                }
+                finally
+                {
+                    mediaPlayer = null;
+                    try
+                    {
+                        libVlc?.Dispose();
+                    }
+                    finally
+                    {
+                        libVlc = null;
+                    }
+                }
+            }
+        }
+        finally
+        { base.Dispose(disposing); }
+    }
+
+    private void ReleaseMedia()
+    {
+        // Each release step has its own try, so one failure does not skip the rest.
+        try
+        { mediaPlayer?.Stop(); }
+        catch { }
+        try
+        {
+            if (mediaPlayer != null)
+            {
+                // The media is detached from the player before it is disposed.
+                mediaPlayer.Media = null;
+            }
+        }
+        catch { }
+        // Each field is nulled before its object is disposed, so a second call never disposes the
+        // same object twice.
+        Media temp = currentMedia; currentMedia = null;
+        try
+        { temp?.Dispose(); }
+        catch { }
+        var temp2 = streamInput; streamInput = null;
+        try
+        { temp2?.Dispose(); }
+        catch { }
+        EncryptedFileStream temp3 = progressTracker; progressTracker = null;
+        try
+        { temp3?.Dispose(); }
+        catch { }
+    }
+}

@@ -1,0 +1,711 @@
+using LibVLCSharp.Shared;
+using LibVLCSharp.WinForms;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Timer = System.Windows.Forms.Timer;
+
+public sealed partial class MainForm : Form
+{
+	/// <summary>
+	/// -1 marks that no position has been recorded yet, since real ratios are never negative.
+	/// </summary>
+	private double lastPositionRatio = -1.0;
+
+	private string titleText;
+
+	private string subtitleText;
+
+	private DateTime lastActivityTime = DateTime.MinValue;
+
+	private bool isFullscreenPending = false;
+
+	private DateTime lastSeekTime = DateTime.MinValue;
+
+	private OverlayPanel overlayPanel;
+
+	private Timer hideControlsTimer;
+
+	private Timer reconnectTimer;
+
+	private bool isReconnecting;
+
+	private KeyboardHook screenCaptureGuard;
+
+	private ContentPanelHost contentPanelHost;
+
+	private Panel headerPanel;
+
+	private Label loadingLabel;
+
+	/// <summary>
+	/// Volatile because the stop flag may be read from threads other than the one that sets it.
+	/// </summary>
+	private volatile bool isStopping;
+
+	private double playbackRate;
+
+	private bool isSeeking;
+
+	private bool isBuffering;
+
+	private bool isControlsVisible;
+
+	private bool isMuted = false;
+
+	private bool isAutoPlay = false;
+
+	private bool isEnabled = true;
+
+	private bool isLive;
+
+	private bool isRecording;
+
+	private bool isPaused;
+
+	private readonly string sourcePath;
+
+	private string defaultTitle = StringTable.Get(-1881714859);
+
+	private string sourceName;
+
+	private LibVLCSharp.Shared.LibVLC libVlc;
+
+	private LibVLCSharp.Shared.MediaPlayer mediaPlayer;
+
+	private LibVLCSharp.Shared.Media currentMedia;
+
+	private LibVLCSharp.Shared.StreamMediaInput streamInput;
+
+	private LibVLCSharp.WinForms.VideoView videoView;
+
+	private Panel topBarPanel;
+
+	private Label titleLabel;
+
+	private ProgressBar bufferProgressBar;
+
+	private EncryptedFileStream progressTracker;
+
+	private Panel bottomBarPanel;
+
+	private Label statusLabel;
+
+	private IconButton playButton;
+
+	private IconButton pauseButton;
+
+	private Panel leftPanel;
+
+	private Panel overlayPanel2;
+
+	private TableLayoutPanel buttonLayout;
+
+	private FlowLayoutPanel leftButtonFlow;
+
+	private Panel centerPanel;
+
+	private FlowLayoutPanel rightButtonFlow;
+
+	private IconButton stopButton;
+
+	private IconButton recordButton;
+
+	private IconButton muteButton;
+
+	private IconButton fullscreenButton;
+
+	private IconButton settingsButton;
+
+	private IconButton liveButton;
+
+	private IconButton nextButton;
+
+	private IconButton nextButton2;
+
+	private RoundedMenuButton seekBar;
+
+	private Label elapsedLabel;
+
+	private Label remainingLabel;
+
+	private FocuslessTrackBar actionMenu;
+
+	private Panel overlayHost;
+
+	private TrackBar volumeTrackBar;
+
+	private Timer cursorHideTimer;
+
+	private Timer statusTimer;
+
+	private Point lastMousePosition;
+
+	private int mouseIdleTicks;
+
+	private ToolTip tooltip;
+
+	private Timer healthCheckTimer;
+
+	private Timer processCheckTimer;
+
+	private bool isWindowHidden;
+
+	private string licenseSuffix = StringTable.Get(-1881716557);
+
+	private bool isCaptureAlerted;
+
+	private int captureFailureCount;
+
+	private Timer viewTimer;
+
+	private int retryCount;
+
+	private bool isDragging;
+
+	private Rectangle normalBounds;
+
+	private bool wasMaximized;
+
+	private bool isResizing;
+
+	private bool controlBarVisible;
+
+	private Size normalSize;
+
+	private int controlBarHeight;
+
+	private DockStyle dockStyle;
+
+	private Rectangle savedBounds;
+
+	private bool isFading;
+
+	private Label messageLabel;
+
+	private bool isEmbedded;
+
+	private Timer messageTimer;
+
+	private int hideDelayMs = 2500;
+
+	/// <summary>
+	/// -1000 marks that no drag start point has been taken.
+	/// </summary>
+	private float dragStartX = -1000f;
+
+	private float dragStartY = -1000f;
+
+	private Timer fadeTimer;
+
+	private Rectangle restoreBounds;
+
+	/// <summary>
+	/// int.MinValue marks that no drag is in progress.
+	/// </summary>
+	private Point dragOrigin = new Point(int.MinValue, int.MinValue);
+
+	private FormWindowState windowState;
+
+	private List<FileItem> channelItems;
+
+	private string channelName;
+
+	private int activeChannelIndex = -1;
+
+	private double zoomFactor = 1.0;
+
+	private int selectedChannelIndex;
+
+	private ItemRecord viewState;
+
+	private double? lastSeekSeconds;
+
+	private DateTime lastClickTime = DateTime.MinValue;
+
+	private int reconnectAttempts;
+
+	private DateTime lastKeyTime = DateTime.MinValue;
+
+	private string errorText;
+
+	private string folderName;
+
+	private Action stateChanged;
+
+	private Action playbackEnded;
+
+	private readonly Random jitterRandom = new Random();
+
+	private string marqueeText;
+
+	private string startPath;
+
+	private Timer hideTimer;
+
+	private static readonly Random randomSource = new Random();
+
+	private static readonly TimeSpan fadeDuration = TimeSpan.FromMilliseconds(300.0);
+
+	[DllImport("user32.dll")]
+	private static extern bool ReleaseCapture();
+
+	[DllImport("user32.dll")]
+	private static extern IntPtr SendMessage(IntPtr hWnd, int msg, int wParam, int lParam);
+
+	[DllImport("user32.dll", SetLastError = true)]
+	private static extern bool SetWindowDisplayAffinity(IntPtr hWnd, uint affinity);
+
+	[DllImport("user32.dll", SetLastError = true)]
+	private static extern bool GetWindowDisplayAffinity(IntPtr hWnd, out uint affinity);
+
+	[DllImport("dwmapi.dll")]
+	private static extern int DwmSetWindowAttribute(IntPtr hwnd, DwmWindowAttribute attribute, ref int value, int size);
+
+	protected override CreateParams CreateParams
+	{
+		get
+		{
+			CreateParams cp = base.CreateParams;
+			cp.Style |= 33816576;
+			return cp;
+		}
+	}
+
+	public MainForm(string filePath, string sourceName, Action onStateChanged, Action onPlaybackEnded)
+	{
+		sourcePath = filePath;
+		this.sourceName = sourceName;
+		if (onStateChanged != null)
+		{
+			AddStateChangedHandler(onStateChanged);
+		}
+		if (onPlaybackEnded != null)
+		{
+			AddPlaybackEndedHandler(onPlaybackEnded);
+		}
+		InitializeVLC();
+		overlayPanel = new OverlayPanel
+		{
+			Visible = false,
+			Dock = DockStyle.Fill
+		};
+		Controls.Add(overlayPanel);
+		// Index 0 puts the overlay on top of the other controls; the two bars are then brought
+		// above it so they remain reachable.
+		Controls.SetChildIndex(overlayPanel, 0);
+		overlayPanel2.BringToFront();
+		bottomBarPanel.BringToFront();
+		try
+		{
+			Logger.LogInfo(StringTable.Get(-1881716564), new Dictionary<string, object>
+			{
+				[StringTable.Get(-1881680015)] = Path.GetFileName(sourcePath)
+			}, null);
+		}
+		catch
+		{
+		}
+		base.FormClosing += OnFormClosing;
+		base.Shown += OnFormLoad;
+		try
+		{
+			// Removing before adding keeps the listener registered exactly once, even if this
+			// form's handler was already attached.
+			ProcessGuard.RemoveLogListener(ShowPlaybackError);
+			ProcessGuard.AddLogListener(ShowPlaybackError);
+		}
+		catch
+		{
+		}
+		try
+		{
+			// The timer is only built once; repeated runs of this block just start the existing
+			// one.
+			if (reconnectTimer == null)
+			{
+				reconnectTimer = new Timer
+				{
+					Interval = 2000
+				};
+				reconnectTimer.Tick += OnTextRequested;
+			}
+			reconnectTimer.Start();
+		}
+		catch
+		{
+		}
+		// Yielding and waiting 80 ms lets the form finish loading and painting before media
+		// loading starts.
+		Load += async delegate
+		{
+			await Task.Yield();
+			await Task.Delay(80);
+			await LoadMediaAsync();
+		};
+		processCheckTimer = new Timer
+		{
+			Interval = 3000
+		};
+		processCheckTimer.Tick += OnResized;
+		processCheckTimer.Start();
+		viewTimer = new Timer
+		{
+			Interval = 5000
+		};
+		viewTimer.Tick += OnHeartbeat;
+		viewTimer.Start();
+	}
+
+	public string GetTitleText()
+	{
+		return titleText;
+	}
+
+	public void SetTitleText(string value)
+	{
+		titleText = value;
+	}
+
+	public string GetSubtitleText()
+	{
+		return subtitleText;
+	}
+
+	public void SetSubtitleText(string value)
+	{
+		subtitleText = value;
+	}
+
+	internal bool IsFullscreenPending()
+	{
+		return isFullscreenPending;
+	}
+
+	internal void SetFullscreenPending(bool value)
+	{
+		isFullscreenPending = value;
+	}
+
+	public bool IsMuted()
+	{
+		return isMuted;
+	}
+
+	public void SetMuted(bool value)
+	{
+		isMuted = value;
+	}
+
+	public bool IsAutoPlay()
+	{
+		return isAutoPlay;
+	}
+
+	public void SetAutoPlay(bool value)
+	{
+		isAutoPlay = value;
+	}
+
+	public bool IsEnabled()
+	{
+		return isEnabled;
+	}
+
+	public void SetEnabled(bool value)
+	{
+		isEnabled = value;
+	}
+
+	public bool IsLive()
+	{
+		return isLive;
+	}
+
+	public void SetLive(bool value)
+	{
+		isLive = value;
+	}
+
+	public bool IsRecording()
+	{
+		return isRecording;
+	}
+
+	public void SetRecording(bool value)
+	{
+		isRecording = value;
+	}
+
+	public bool IsPaused()
+	{
+		return isPaused;
+	}
+
+	public void SetPaused(bool value)
+	{
+		isPaused = value;
+	}
+
+	/// <summary>
+	/// Each release step has its own catch so a failure in the first one does not prevent the
+	/// second from running.
+	/// </summary>
+	public void ReleaseResources()
+	{
+		try
+		{
+			screenCaptureGuard?.Uninstall();
+		}
+		catch
+		{
+		}
+		try
+		{
+			ProcessGuard.Stop();
+		}
+		catch
+		{
+		}
+	}
+
+	private void VerifyProcessIdentity()
+	{
+		try
+		{
+			// Any mismatch between the queried path and the app directory, compared
+			// case-insensitively, ends the process at once; if the check itself throws, the
+			// process is killed rather than left running.
+			if (!string.Equals(TrustVerifier.QueryText(), Program2.GetAppDirectory(), StringComparison.OrdinalIgnoreCase))
+			{
+				string text = StringTable.Get(-1881716487);
+				Environment.FailFast(text);
+			}
+		}
+		catch
+		{
+			Process.GetCurrentProcess().Kill();
+		}
+	}
+
+	private bool CheckCaptureProtection()
+	{
+		// Touching Handle on a disposed form or one without a handle would fail or create a new
+		// handle, so the check reports failure instead.
+		if (base.IsDisposed || base.Disposing || !IsHandleCreated)
+		{
+			return false;
+		}
+		try
+		{
+			// Affinity 17 asks Windows to leave the window out of captures entirely; when the
+			// system rejects that value with error 87 (invalid parameter), the code falls back to
+			// affinity 1, which shows the window as black in captures instead.
+			bool value = SetWindowDisplayAffinity(base.Handle, 17u);
+			int num = value ? 0 : Marshal.GetLastWin32Error();
+			if (!value && num == 87)
+			{
+				value = SetWindowDisplayAffinity(base.Handle, 1u);
+				num = value ? 0 : Marshal.GetLastWin32Error();
+			}
+			// The affinity is read back rather than trusting the set call, so protection only
+			// counts as active when both calls succeed and the stored value is one of the two
+			// requested ones.
+			bool value2 = GetWindowDisplayAffinity(base.Handle, out uint val);
+			int id = value2 ? 0 : Marshal.GetLastWin32Error();
+			if (value && value2 && (val == 17 || val == 1))
+			{
+				// A success resets the failure streak and re-arms the alert, so a later loss of
+				// protection is reported again.
+				isWindowHidden = true;
+				captureFailureCount = 0;
+				isCaptureAlerted = false;
+				return true;
+			}
+			captureFailureCount++;
+			// Only the first failure in a streak is logged, so a repeating check does not flood
+			// the log while protection stays down.
+			if (captureFailureCount == 1)
+			{
+				Logger.LogWarning(StringTable.Get(-1881716536), StringTable.Get(-1881716689), new Dictionary<string, object>
+				{
+					[StringTable.Get(-1881716617)] = value,
+					[StringTable.Get(-1881716638)] = value2,
+					[StringTable.Get(-1881716656)] = val,
+					[StringTable.Get(-1881716671)] = num,
+					[StringTable.Get(-1881716303)] = id
+				}, null);
+			}
+			// The user is alerted once per streak, and only after protection had worked at least
+			// once and has then failed twice in a row; a window that was never protected is logged
+			// but never raises the alert.
+			if (isWindowHidden && captureFailureCount >= 2 && !isCaptureAlerted)
+			{
+				isCaptureAlerted = true;
+				ShowPlaybackError(StringTable.Get(-1881716320));
+			}
+			return false;
+		}
+		catch (Exception ex)
+		{
+			try
+			{
+				Logger.LogWarning(StringTable.Get(-1881716345), StringTable.Get(-1881716259), new ErrorPair<string, int>(ex.GetType().Name, ex.HResult), null);
+			}
+			catch
+			{
+			}
+			return false;
+		}
+	}
+
+	private void ApplyDwmAttributes()
+	{
+		int value = 1;
+		nint handle = base.Handle;
+		try
+		{
+			// Each attribute is set to 1 through the same value, and return codes are ignored, so
+			// one attribute the system rejects does not stop the others from being applied.
+			DwmSetWindowAttribute(handle, DwmWindowAttribute.DisallowPeek, ref value, 4);
+			DwmSetWindowAttribute(handle, DwmWindowAttribute.ExcludedFromPeek, ref value, 4);
+			DwmSetWindowAttribute(handle, DwmWindowAttribute.ForceIconicRepresentation, ref value, 4);
+			DwmSetWindowAttribute(handle, DwmWindowAttribute.HasIconicBitmap, ref value, 4);
+		}
+		catch
+		{
+		}
+	}
+
+	public void SetChannelCode(string code)
+	{
+		if (string.IsNullOrWhiteSpace(code))
+		{
+			return;
+		}
+		// Only letters and digits of the upper-cased code are kept, and the last four become the
+		// suffix; for "ab-12 cd" the kept text is "AB12CD" and the suffix "12CD". With fewer than
+		// four such characters the previous suffix stays.
+		string text = new string(code.ToUpperInvariant().ToCharArray());
+		string text2 = string.Empty;
+		string text3 = text;
+		foreach (char c in text3)
+		{
+			if (char.IsLetterOrDigit(c))
+			{
+				text2 += c;
+			}
+		}
+		if (text2.Length >= 4)
+		{
+			licenseSuffix = text2.Substring(text2.Length - 4);
+		}
+	}
+
+	private static string GenerateRandomToken(int length)
+	{
+		char[] array = new char[length];
+		for (int num = 0; num < length; num++)
+		{
+			// Each character is drawn from the first 32 entries of the table, so that string must
+			// hold at least 32 characters.
+			array[num] = StringTable.Get(-1881734623)[randomSource.Next(32)];
+		}
+		return new string(array);
+	}
+
+	/// <summary>
+	/// Lock-free add: the combined delegate is only stored if no other thread replaced the field in
+	/// between, otherwise the loop retries against the newer value, so concurrent adds are not
+	/// lost.
+	/// </summary>
+	public void AddStateChangedHandler(Action handler)
+	{
+		Action action = stateChanged;
+		while (true)
+		{
+			Action action2 = action;
+			Action value = (Action)Delegate.Combine(action2, handler);
+			Action action3 = Interlocked.CompareExchange(ref stateChanged, value, action2);
+			if (action3 == action2)
+			{
+				break;
+			}
+			action = action3;
+		}
+	}
+
+	/// <summary>
+	/// Same retry loop as the add method; removing a handler that is not registered leaves the list
+	/// unchanged.
+	/// </summary>
+	public void RemoveStateChangedHandler(Action handler)
+	{
+		Action action = stateChanged;
+		while (true)
+		{
+			Action action2 = action;
+			Action value = (Action)Delegate.Remove(action2, handler);
+			Action action3 = Interlocked.CompareExchange(ref stateChanged, value, action2);
+			if (action3 == action2)
+			{
+				break;
+			}
+			action = action3;
+		}
+	}
+
+	public void AddPlaybackEndedHandler(Action handler)
+	{
+		Action action = playbackEnded;
+		while (true)
+		{
+			Action action2 = action;
+			Action value = (Action)Delegate.Combine(action2, handler);
+			Action action3 = Interlocked.CompareExchange(ref playbackEnded, value, action2);
+			if (action3 == action2)
+			{
+				break;
+			}
+			action = action3;
+		}
+	}
+
+	public void RemovePlaybackEndedHandler(Action handler)
+	{
+		Action action = playbackEnded;
+		while (true)
+		{
+			Action action2 = action;
+			Action value = (Action)Delegate.Remove(action2, handler);
+			Action action3 = Interlocked.CompareExchange(ref playbackEnded, value, action2);
+			if (action3 == action2)
+			{
+				break;
+			}
+			action = action3;
+		}
+	}
+
+	/// <summary>
+	/// Handlers are added, not replaced, so calling this twice with the same delegate makes it run
+	/// twice.
+	/// </summary>
+	public void SetHandlers(Action onStateChanged, Action onPlaybackEnded)
+	{
+		if (onStateChanged != null)
+		{
+			AddStateChangedHandler(onStateChanged);
+		}
+		if (onPlaybackEnded != null)
+		{
+			AddPlaybackEndedHandler(onPlaybackEnded);
+		}
+	}
+}

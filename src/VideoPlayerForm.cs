@@ -1,0 +1,881 @@
+using LibVLCSharp.Shared;
+using LibVLCSharp.WinForms;
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Security.Cryptography;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+
+/// <summary>
+/// Represents the main video player form for PririRel.
+/// </summary>
+public sealed partial class VideoPlayerForm : Form
+{
+    /// <summary>
+    /// Releases the current media, its stream input and the stream behind it.
+    /// </summary>
+    private void ReleaseMedia()
+    {
+        // Step 1: Stop the current media presentation to release the file.
+        try { mediaPlayer?.Stop(); } catch { }
+
+        // Step 2: Detach the media from the player so the file can be fully released.
+        try
+        {
+            if (mediaPlayer != null)
+            {
+                mediaPlayer.Media = null;
+            }
+        }
+        catch { }
+
+        // Step 3: Dispose of the existing media instance if one exists.
+        Media existingMedia = currentMedia;
+        currentMedia = null;
+
+        try
+        {
+            if (existingMedia != null)
+            {
+                existingMedia.Dispose();
+            }
+        }
+        catch { }
+
+        // Step 4: Dispose of the existing stream media input.
+        var existingInput = streamInput;
+        streamInput = null;
+
+        try { existingInput?.Dispose(); } catch { }
+
+        // Step 5: Close and dispose of the stream that feeds data to VLC.
+        Stream oldStream = timelineState;
+        timelineState = null;
+
+        try { oldStream?.Dispose(); } catch { }
+    }
+
+    /// <summary>
+    /// Starts playback of a file through a cached stream input.
+    /// </summary>
+    /// <param name="sourcePath">Full path of the media file.</param>
+    /// <param name="streamKey">Bytes passed, as a copy, to the stream that reads the file.</param>
+    /// <param name="displayTitle">Title shown in the title bar.</param>
+    /// <returns>True when playback was started successfully.</returns>
+    private bool StartStreamPlayback(string sourcePath, byte[] streamKey, string displayTitle)
+    {
+        // Pre-read buffer, cleared once the stream has been primed.
+        byte[] prefetchBuffer = null;
+        VerifyHostIdentity();
+        titleLabel.Text = displayTitle ?? ResourceStrings.GetString(-879823076);
+
+        try
+        {
+            PrepareForMediaChange();
+            ReleaseMedia();
+
+            timelineState = new MediaCacheStream(sourcePath, (byte[])streamKey.Clone());
+
+            // Pre-read the first portion of the stream, then rewind it.
+            try
+            {
+                byte[] initContent = new byte[262144];
+                prefetchBuffer = initContent;
+                timelineState.Read(prefetchBuffer, 0, prefetchBuffer.Length);
+                timelineState.Position = 0;
+            }
+            catch
+            {
+                try { timelineState.Position = 0; } catch { }
+            }
+            finally
+            {
+                if (prefetchBuffer != null)
+                {
+                    CryptographicOperations.ZeroMemory((Span<byte>)prefetchBuffer);
+                }
+            }
+
+            streamInput = new StreamMediaInput((Stream)timelineState);
+            currentMedia = new Media(libVlc, streamInput, Array.Empty<string>());
+            mediaPlayer.Media = currentMedia;
+
+            lastStatus = sourcePath;
+
+            // Step 8: Reset the playback timeline and statistics.
+            durationSeconds = -1.0;
+            lastClickTime = DateTime.MinValue;
+            lastPosition = 0.0;
+            lastSeekTime = DateTime.UtcNow;
+            pendingSeekPosition = ProgressStore.GetResumePosition(lastStatus);
+            isStopping = false;
+
+            // Step 9: Start playback.
+            TracePlayback(ResourceStrings.GetString(-879826145), sourcePath);
+            if (!mediaPlayer.Play()) { TracePlaybackFailure(ResourceStrings.GetString(-879826155)); throw new InvalidOperationException(ResourceStrings.GetString(-879826055)); }
+
+            // Step 9: Seek to a pending resume point if one was set before playback started.
+            if (pendingSeekPosition.HasValue)
+            {
+                double seekSeconds = pendingSeekPosition.Value;
+                pendingSeekPosition = null;
+                if (seekSeconds < 1.0) { seekSeconds = 0.0; }
+                SeekToAsync(seekSeconds);
+            }
+
+            // Step 10: Apply current volume.
+            try { mediaPlayer.Volume = volumeBar.Value; } catch { }
+
+            // Step 12: Reset and start the progress timer.
+            progressSlider.Value = 0;
+            elapsedLabel.Text = ResourceStrings.GetString(-879823439);
+            durationLabel.Text = ResourceStrings.GetString(-879823439);
+            controlsTimer.Start();
+
+            controlBar.BringToFront();
+            topBar.BringToFront();
+
+            // Step 13: Defer the refresh so it applies after window activation.
+            if (IsHandleCreated && !IsDisposed)
+            {
+                BeginInvoke(new Action(OnResizeRefresh));
+            }
+
+            RefreshLayout();
+
+            return true;
+        }
+        catch (Exception ex)
+        {
+            this.TracePlaybackFailure(ResourceStrings.GetString(-879826083));
+            try { controlsTimer?.Stop(); } catch { }
+            this.ReleaseMedia();
+            lastStatus = null;
+            pendingSeekPosition = null;
+            isStopping = false;
+            try { this.UpdatePlayPauseButtons(false); } catch { }
+            this.ShowIdleState();
+
+            Diagnostics2.LogError(ResourceStrings.GetString(-879826107), ex, null, new Dictionary<string, object>
+            {
+                [ResourceStrings.GetString(-879859469)] = Path.GetFileName(sourcePath ?? "")
+            });
+
+            MessageBox.Show(ResourceStrings.GetString(-879826013) + ex.Message, ResourceStrings.GetString(-879825922), MessageBoxButtons.OK, MessageBoxIcon.Error);
+
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// Opens a media file from its path and starts playback.
+    /// </summary>
+    /// <param name="path">Full path of the media file.</param>
+    /// <param name="displayTitle">Title shown in the title bar.</param>
+    private void OpenLocalFile(string path, string displayTitle)
+    {
+        VerifyHostIdentity();
+        try
+        {
+            if (string.IsNullOrWhiteSpace(path)) { return; }
+
+            titleLabel.Text = displayTitle ?? ResourceStrings.GetString(-879823076);
+
+            this.PrepareForMediaChange();
+            this.ReleaseMedia();
+
+            currentMedia = new Media(libVlc, path, FromType.FromPath, Array.Empty<string>());
+            mediaPlayer.Media = currentMedia;
+
+            lastStatus = path;
+
+            // Step 8: Reset the playback timeline and statistics.
+            durationSeconds = -1.0;
+            lastClickTime = DateTime.MinValue;
+            lastPosition = 0.0;
+            lastSeekTime = DateTime.UtcNow;
+            pendingSeekPosition = ProgressStore.GetResumePosition(lastStatus);
+            isStopping = false;
+
+            // Trace before starting playback.
+            TracePlayback(ResourceStrings.GetString(-879859469), path);
+
+            // Step 9: Start playback.
+            if (!mediaPlayer.Play()) { TracePlaybackFailure(ResourceStrings.GetString(-879826155)); throw new InvalidOperationException(ResourceStrings.GetString(-879826055)); }
+
+            // Step 9: Seek to a pending resume point if one exists.
+            if (pendingSeekPosition.HasValue)
+            {
+                double seekSeconds = pendingSeekPosition.Value;
+                pendingSeekPosition = null;
+                if (seekSeconds < 1.0) { seekSeconds = 0.0; }
+                SeekToAsync(seekSeconds);
+            }
+
+            // Apply current volume.
+            try { mediaPlayer.Volume = volumeBar.Value; } catch { }
+
+            // Step 12: Reset the progress bar and start the timer.
+            progressSlider.Value = 0;
+            elapsedLabel.Text = ResourceStrings.GetString(-879823439);
+            durationLabel.Text = ResourceStrings.GetString(-879823439);
+            controlsTimer.Start();
+
+            // Step 13: Show the playing state.
+            UpdatePlayPauseButtons(true);
+
+            if (IsHandleCreated && !IsDisposed)
+            {
+                BeginInvoke(new Action(OnSizeChangedRefresh));
+            }
+
+            RefreshLayout();
+        }
+        catch (Exception ex)
+        {
+            this.TracePlaybackFailure(ResourceStrings.GetString(-879826083));
+            this.ShowIdleState();
+            MessageBox.Show(ResourceStrings.GetString(-879825932) + ex.Message);
+        }
+    }
+    private void UpdatePlayPauseButtons(bool isPlaying)
+    {
+        playButton.SetMode(isPlaying ? PlayPauseButton.PlayPauseMode.Playing : PlayPauseButton.PlayPauseMode.Paused);
+        playButton.Invalidate();
+
+        if (muteButton != null)
+        {
+            muteButton.SetMode(playButton.GetMode());
+            muteButton.Invalidate();
+        }
+    }
+    private double GetDurationSeconds()
+    {
+        try
+        {
+            long msRaw = mediaPlayer?.Length ?? 0;
+            long ms = msRaw;
+
+            if (ms <= 0) return 0.0;
+            return (ms / 1000.0);
+        }
+        catch
+        {
+            return 0.0;
+        }
+    }
+    private double GetCurrentSeconds()
+    {
+        try
+        {
+            long msRaw = mediaPlayer?.Time ?? 0;
+            long ms = msRaw;
+
+            if (ms <= 0) return 0.0;
+            return (ms / 1000.0);
+        }
+        catch
+        {
+            return 0.0;
+        }
+    }
+    private void SetPlaybackTime(double seconds)
+    {
+        try
+        {
+            if (mediaPlayer == null) return;
+
+            if (seconds < 0) seconds = 0;
+
+            mediaPlayer.Time = (long)(seconds * 1000.0);
+        }
+        catch { }
+    }
+    private void OnProgressTimerTick(object sender, EventArgs e)
+    {
+        try
+        {
+            double total = GetDurationSeconds();
+            double current = GetCurrentSeconds();
+
+            if (total <= 0) return;
+
+            elapsedLabel.Text = FormatTime(current);
+            durationLabel.Text = FormatTime(total);
+
+            try
+            {
+                DateTime now = DateTime.UtcNow;
+                if (mediaPlayer != null)
+                {
+                    if (mediaPlayer.IsPlaying && !isFocusPending && !isClosing)
+                    {
+                        if (lastClickTime != DateTime.MinValue && durationSeconds >= 0)
+                        {
+                            TimeSpan wallDelta = now - lastClickTime;
+                            double wallSeconds = wallDelta.TotalSeconds;
+                            double mediaDelta = current - durationSeconds;
+                            if (wallSeconds > 0 && wallSeconds < 5.0 && mediaDelta > 0 && mediaDelta < 5.0)
+                            {
+                                lastPosition += mediaDelta;
+                            }
+                        }
+                    }
+                    lastClickTime = now;
+                    durationSeconds = current;
+                }
+                else
+                {
+                    // Player invalid: reset so the next second does not count the gap as playback.
+                    lastClickTime = now;
+                    durationSeconds = current;
+                }
+            }
+            catch { }
+
+            // Save the playback progress every 5 seconds of playback.
+            try
+            {
+                if (mediaPlayer != null && mediaPlayer.IsPlaying)
+                {
+                    DateTime saveWall = DateTime.UtcNow;
+                    var sinceLast = saveWall - lastInteractionTime;
+                    if (sinceLast.TotalSeconds >= 5.0
+                        && !isFocusPending
+                        && current > 1.0)
+                    {
+                        try { ProgressStore.SaveProgress(lastStatus, current, total); }
+                        catch (Exception exHist) { Diagnostics2.LogError(ResourceStrings.GetString(-879825963), exHist, null, null); }
+                        lastInteractionTime = saveWall;
+                    }
+                }
+            }
+            catch { }
+
+            // Step 5: Update progress bar (when not dragging)
+            if (!isFocusPending)
+            {
+                int value = (int)Math.Round((current / total) * progressSlider.Maximum);
+                value = Math.Max(progressSlider.Minimum, Math.Min(progressSlider.Maximum, value));
+                progressSlider.Value = value;
+            }
+        }
+        catch { }
+    }
+    /// <summary>
+    /// Updates the progress slider value from a client X coordinate.
+    /// </summary>
+    /// <param name="clientX">Mouse X coordinate relative to the progress slider.</param>
+    private void SetSliderFromClientX(int clientX)
+    {
+        try
+        {
+            const int margin = 8;
+
+            int trackWidth = Math.Max(1, progressSlider.ClientSize.Width);
+            int inner = Math.Max(1, trackWidth - margin - margin);
+            int clamped = Math.Max(0, Math.Min(inner, clientX - margin));
+            double fraction = (double)clamped / (double)inner;
+
+            int value = progressSlider.Minimum + (int)Math.Round(fraction * (progressSlider.Maximum - progressSlider.Minimum));
+            value = Math.Max(progressSlider.Minimum, Math.Min(progressSlider.Maximum, value));
+            if (progressSlider.Value == value) return;
+            progressSlider.Value = value;
+        }
+        catch
+        {
+            // Ignore transient paint/range errors.
+        }
+    }
+    /// <summary>
+    /// Performs seek request when the selected progress value changes.
+    /// </summary>
+    private void SeekToSliderValue()
+    {
+        try
+        {
+            double total = GetDurationSeconds();
+            if (total <= 0) return;
+
+            double targetSeconds = ((double)progressSlider.Value / (double)progressSlider.Maximum) * total;
+            if (isStopping || (mediaPlayer is not null && !mediaPlayer.IsPlaying))
+            {
+                isStopping = false;
+
+                if ((mediaPlayer is not null)
+                    && (currentMedia is not null)
+                    && (!isClosing))
+                {
+                    mediaPlayer.Play();
+
+                    _ = Task.Run(() => SeekToAsync(targetSeconds));
+
+                    return;
+                }
+            }
+
+            SetPlaybackTime(targetSeconds);
+        }
+        catch { }
+    }
+    private void ShowSeekPreview()
+    {
+        try
+        {
+            if (!isFocusPending) return;
+
+            double total = GetDurationSeconds();
+            if (total <= 0) return;
+
+            double targetSeconds = ((double)progressSlider.Value / (double)progressSlider.Maximum) * total;
+
+            if (messageLabel == null)
+            {
+                messageLabel = new Label
+                {
+                    AutoSize = true,
+                    BackColor = Color.FromArgb(60, 60, 60),
+                    ForeColor = Color.White,
+                    Font = new Font(ResourceStrings.GetString(-879837255), 9F, FontStyle.Regular),
+                    Padding = new Padding(4, 2, 4, 2),
+                    Visible = false
+                };
+                contentPanel.Controls.Add(messageLabel);
+            }
+
+            messageLabel.Text = FormatTime(targetSeconds);
+            messageLabel.Visible = true;
+
+            int margin = 8;
+            int trackWidth = Math.Max(1, progressSlider.ClientSize.Width);
+            int innerWidth = Math.Max(1, trackWidth - margin - margin);
+            double frac = (double)(progressSlider.Value - progressSlider.Minimum) / (double)(progressSlider.Maximum - progressSlider.Minimum);
+            int knobContainerX = margin + (int)Math.Round(frac * innerWidth);
+
+            int labelX = progressSlider.Left + knobContainerX - messageLabel.Width / 2;
+            if (labelX < 0) labelX = 0;
+            if (labelX + messageLabel.Width > contentPanel.Width)
+                labelX = contentPanel.Width - messageLabel.Width;
+
+            int labelY = progressSlider.Top - messageLabel.Height - 4;
+            if (labelY < 0) labelY = 0;
+
+            messageLabel.Location = new Point(labelX, labelY);
+            messageLabel.BringToFront();
+        }
+        catch { }
+    }
+    private void HideSeekPreview()
+    {
+        try
+        {
+            if (messageLabel == null) return;
+
+            messageLabel.Visible = false;
+        }
+        catch { }
+    }
+    /// <summary>
+    /// Toggles playback between play and pause states.
+    /// </summary>
+    private void TogglePlayPause()
+    {
+        try
+        {
+            if (isClosing) return;
+
+            if (mediaPlayer == null) return;
+
+            if (mediaPlayer.IsPlaying)
+            {
+                mediaPlayer.Pause();
+                isMuted = true;
+                try
+                {
+                    Diagnostics2.LogInfo(ResourceStrings.GetString(-879826381), null, null);
+                }
+                catch { }
+                this.UpdatePlayPauseButtons(false);
+            }
+            else
+            {
+                // Step 1: Reopen the media source if it was released.
+                if ((currentMedia is null) && (!string.IsNullOrWhiteSpace(filePath)))
+                {
+                    if (Path.GetExtension(filePath).Equals(ResourceStrings.GetString(-879861363), StringComparison.OrdinalIgnoreCase))
+                    {
+                        BeginInvoke(new Action(async delegate {
+                            await OpenDeferredFileAsync(filePath!, fileName);
+                        }));
+
+                        return;
+                    }
+
+                    this.OpenLocalFile(filePath!, fileName);
+                }
+
+                // Step 2: Restart from the beginning when stopped or at the end.
+                try
+                {
+                    double total = GetDurationSeconds();
+                    double cur = GetCurrentSeconds();
+                    if (isStopping || (total > 0 && cur >= total - 1.0))
+                    {
+                        isStopping = false;
+                        SetPlaybackTime(0.0);
+                    }
+                }
+                catch { }
+
+                mediaPlayer.Play();
+                isMuted = false;
+                try
+                {
+                    Diagnostics2.LogInfo(ResourceStrings.GetString(-879826407), null, null);
+                }
+                catch { }
+                this.UpdatePlayPauseButtons(true);
+            }
+        }
+        catch { }
+    }
+    private void ShowControlBar(float x, float y)
+    {
+        // Step 1: Guard against disposed or empty control-bar references.
+        if ((controlBar is null)
+            || (controlBar.IsDisposed))
+        {
+            return;
+        }
+
+        // Step 2: Only show the bar in fullscreen.
+        if (!isHovering) return;
+
+        try
+        {
+            // Step 3: Ignore sub-pixel jitter when control bar is already visible.
+            if (!controlBar.Visible)
+            {
+                lastMouseX = x;
+                lastMouseY = y;
+            }
+            else if ((Math.Abs(x - lastMouseX) < 1f)
+                && (Math.Abs(y - lastMouseY) < 1f))
+            {
+                return;
+            }
+            else
+            {
+                lastMouseX = x;
+                lastMouseY = y;
+            }
+
+            // Step 4: Make the fullscreen control bar visible.
+            controlBar.Visible = true;
+            controlBar.BringToFront();
+            this.Cursor = Cursors.Default;
+
+            if (videoView is not null)
+            {
+                videoView.Cursor = Cursors.Default;
+            }
+
+            // Step 5: Arm the auto-hide timer.
+            if (fadeTimer2 is null)
+            {
+                fadeTimer2 = new System.Windows.Forms.Timer
+                {
+                    Interval = hideDelayMs
+                };
+
+                fadeTimer2.Tick += OnVolumeTimerTick;
+            }
+
+            fadeTimer2.Stop();
+            fadeTimer2.Interval = hideDelayMs;
+            fadeTimer2.Start();
+        }
+        catch
+        {
+        }
+    }
+    private void ShowControlBar()
+    {
+        // Step 1: Guard against disposed or empty control-bar references.
+        if ((controlBar is null)
+            || (controlBar.IsDisposed))
+        {
+            return;
+        }
+
+        // Step 2: Only show the bar in fullscreen.
+        if (!isHovering) return;
+
+        try
+        {
+            // Step 3: Make the fullscreen control bar visible.
+            controlBar.Visible = true;
+            controlBar.BringToFront();
+            this.Cursor = Cursors.Default;
+
+            if (videoView is not null)
+            {
+                videoView.Cursor = Cursors.Default;
+            }
+
+            // Step 4: Arm the auto-hide timer.
+            if (fadeTimer2 is null)
+            {
+                fadeTimer2 = new System.Windows.Forms.Timer
+                {
+                    Interval = hideDelayMs
+                };
+
+                fadeTimer2.Tick += delegate (object? sender, EventArgs e) {
+                    try
+                    {
+                        // Step 5: Ignore timer ticks after leaving fullscreen.
+                        if (!isHovering) return;
+
+                        // Step 6: Keep the control bar visible while the progress slider is in use.
+                        if (isFocusPending) return;
+
+                        // Step 7: Hide the control bar when inactivity remains.
+                        controlBar.Visible = false;
+                    }
+                    catch
+                    {
+                    }
+                };
+            }
+
+            fadeTimer2.Stop();
+            fadeTimer2.Interval = hideDelayMs;
+            fadeTimer2.Start();
+        }
+        catch
+        {
+        }
+    }
+    private void StartCursorPolling()
+    {
+        if (hideCursorTimer == null)
+        {
+            hideCursorTimer = new System.Windows.Forms.Timer
+            {
+                Interval = 50
+            };
+
+            hideCursorTimer.Tick += PollCursorPosition;
+        }
+        lastCursorPosition = new Point(int.MinValue, int.MinValue);
+        hideCursorTimer.Start();
+    }
+    private void StopCursorPolling()
+    {
+        try
+        {
+            if (hideCursorTimer != null)
+            {
+                hideCursorTimer.Stop();
+                return;
+            }
+        }
+        catch
+        {
+        }
+    }
+    private void ToggleFullscreen()
+    {
+        if (!isHovering)
+        {
+            normalBounds = base.Bounds;
+            previousWindowState = base.WindowState;
+            base.TopMost = true;
+            base.FormBorderStyle = FormBorderStyle.None;
+            base.WindowState = FormWindowState.Maximized;
+            isHovering = true;
+
+            StartCursorPolling();
+
+            controlBar.Visible = true;
+            controlBar.BringToFront();
+
+            // Show the control bar and arm its auto-hide timer.
+            ShowControlBar();
+        }
+        else
+        {
+            base.WindowState = previousWindowState;
+            base.FormBorderStyle = FormBorderStyle.None;
+            base.Bounds = normalBounds;
+            if (fadeTimer2 is not null)
+            {
+                try { fadeTimer2.Stop(); } catch { }
+            }
+
+            controlBar.Visible = true;
+            if (controlBar is not null
+                && (!controlBar.IsDisposed))
+            {
+                controlBar.Dock = DockStyle.Bottom;
+                controlBar.Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
+            }
+            base.TopMost = false;
+            isHovering = false;
+
+            StopCursorPolling();
+
+            // Keep the control bar docked at the bottom in windowed mode.
+            controlBar.Visible = true;
+            controlBar.Dock = DockStyle.Bottom;
+            controlBar.BringToFront();
+        }
+        controlBar.BringToFront();
+        popupPanel.BringToFront();
+        if (popupPanel.Visible)
+        {
+            TogglePopupPanel();
+        }
+        topBar.Visible = !isHovering;
+
+        TryApplyCaptureExclusion();
+        RefreshLayout();
+    }
+    /// <summary>
+    /// Pauses playback and shows the overlay when the player is sent to the background.
+    /// </summary>
+    private void EnterBackgroundMode(string reason)
+    {
+        DateTime now;
+        if ((base.IsDisposed)
+            || (base.Disposing))
+        {
+            return;
+        }
+
+        if (base.InvokeRequired)
+        {
+            try
+            {
+                base.BeginInvoke(new Action(() => EnterBackgroundMode(reason)));
+            }
+            catch
+            {
+            }
+
+            return;
+        }
+
+        try
+        {
+            now = DateTime.Now;
+            Diagnostics2.LogEvent(ResourceStrings.GetString(-879826432), null, new Dictionary<string, object>
+            {
+                [ResourceStrings.GetString(-879826334)] = reason ?? "",
+                [ResourceStrings.GetString(-879826339)] = mediaPlayer?.IsPlaying ?? false,
+                [ResourceStrings.GetString(-879866086)] = now.ToString(ResourceStrings.GetString(-879826355))
+            }, null);
+        }
+        catch
+        {
+        }
+
+        isClosing = true;
+        if (!isFullscreenPending)
+        {
+            try
+            {
+                if ((mediaPlayer is not null) && mediaPlayer.IsPlaying)
+                {
+                    mediaPlayer.SetPause(true);
+                    isFullscreenPending = true;
+                }
+            }
+            catch
+            {
+            }
+        }
+
+        try {
+            overlayPanel?.ShowOverlay(true, string.IsNullOrWhiteSpace(reason) ? ResourceStrings.GetString(-879826254) : reason);
+        } catch { }
+
+        if (fadeTimer is null)
+        {
+            fadeTimer = new System.Windows.Forms.Timer
+            {
+                Interval = 8000
+            };
+            fadeTimer.Tick += delegate (object? sender, EventArgs e) {
+                OnBackgroundTimerTick(reason);
+            };
+        }
+
+        try
+        {
+            fadeTimer?.Stop();
+        }
+        catch
+        {
+        }
+
+        try
+        {
+            fadeTimer?.Start();
+        }
+        catch
+        {
+        }
+    }
+    private static bool IsRemoteSession()
+    {
+        try
+        {
+            if (SystemInformation.TerminalServerSession)
+            {
+                return true;
+            }
+
+            string env = Environment.GetEnvironmentVariable(ResourceStrings.GetString(-879826276));
+            if (string.IsNullOrWhiteSpace(env)) env = "";
+            if (env.StartsWith(ResourceStrings.GetString(-879826302), StringComparison.OrdinalIgnoreCase))
+            {
+                return true;
+            }
+        }
+        catch
+        {
+        }
+        return false;
+    }
+    /// <summary>
+    /// Toggles the popup panel above the pause button.
+    /// </summary>
+    private void TogglePopupPanel()
+    {
+        bool next = !popupPanel.Visible;
+        popupPanel.Visible = next;
+        if (next)
+        {
+            Point btnScreen = pauseButton.PointToScreen(Point.Empty);
+            Point local = this.PointToClient(btnScreen);
+            popupPanel.Left = local.X + (pauseButton.Width - popupPanel.Width) / 2;
+            popupPanel.Top = controlBar.Top - popupPanel.Height - 4;
+            popupPanel.BringToFront();
+
+            if (autoHideTimer != null)
+            {
+                autoHideTimer.Stop();
+                autoHideTimer.Start();
+            }
+        }
+        else if (autoHideTimer != null)
+        {
+            autoHideTimer.Stop();
+        }
+    }
+}
