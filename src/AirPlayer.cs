@@ -422,7 +422,7 @@ public sealed class KeyboardHook
             // Low-level keyboard hooks see WM_KEYDOWN (256) and WM_SYSKEYDOWN (260); the second
             // arrives while Alt is held, so checking both catches Alt+PrintScreen too. A negative
             // nCode must go straight to CallNextHookEx.
-            if (nCode >= 0 && (wParam == 256 || wParam == 260))
+            if (nCode >= 0 && (wParam == (IntPtr)256 || wParam == (IntPtr)260))
             {
                 var hookStruct = Marshal.PtrToStructure<KeyboardHookStruct>(lParam);
                 var keyCode = hookStruct.VirtualKeyCode;

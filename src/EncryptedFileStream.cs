@@ -146,7 +146,7 @@ public sealed class EncryptedFileStream : Stream
         return Read(buffer.AsSpan(offset, count));
     }
 
-    public override int Read(Span<byte> buffer)
+    public int Read(Span<byte> buffer)
     {
         lock (syncRoot)
         {

@@ -411,7 +411,7 @@ public sealed partial class LessonForm : Form
         this.headerBar.BorderStyle = BorderStyle.None;
         this.headerBar.AutoSize = false;
         // Height scales from 96 DPI; at 144 DPI the bar is 51 px.
-        float scale = (float)base.DeviceDpi / 96f;
+        float scale = (float)DpiHelper.GetDeviceDpi(this) / 96f;
         this.headerBar.Height = (int)(34f * scale);
         GraphicsPath path = new GraphicsPath();
         try

@@ -165,7 +165,7 @@ public sealed partial class MainForm3 : Form
 		statsPanel.Top = logoPicture.Bottom + 32;
 		layout.Top = 46;
 		layout.Left = 0;
-		float dpi = DeviceDpi;
+		float dpi = DpiHelper.GetDeviceDpi(this);
 		// Marks the layout as high-DPI from 192 dpi upward, which is 200% scaling.
 		layout.IsActive = dpi >= 192f;
 		layout.Height = 60;

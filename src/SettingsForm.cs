@@ -671,7 +671,7 @@ public sealed class SettingsForm : Form
     /// </summary>
     private void ApplyDpiFontScale()
     {
-        float deviceDpi = base.DeviceDpi;
+        float deviceDpi = DpiHelper.GetDeviceDpi(this);
         ScaleInfo scale;
         scale.Factor = 1f;
         // High DPI shrinks fonts rather than enlarging them, on top of the Dpi auto-scaling set in

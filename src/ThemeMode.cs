@@ -1,0 +1,5 @@
+public enum ThemeMode
+{
+    Light,
+    Dark
+}
