@@ -87,6 +87,20 @@ public static class Net48Shims
     private static readonly ConditionalWeakTable<HttpClient, ClientVersion> clientVersions = new ConditionalWeakTable<HttpClient, ClientVersion>();
     private static readonly ConditionalWeakTable<HttpRequestMessage, ClientVersion> requestPolicies = new ConditionalWeakTable<HttpRequestMessage, ClientVersion>();
 
+    /// <summary>Stream.ValidateBufferArguments of newer .NET, in scope through a global using static.</summary>
+    public static void ValidateBufferArguments(byte[] buffer, int offset, int count)
+    {
+        if (buffer == null)
+        {
+            throw new ArgumentNullException(nameof(buffer));
+        }
+
+        if (offset < 0 || count < 0 || count > buffer.Length - offset)
+        {
+            throw new ArgumentOutOfRangeException(offset < 0 ? nameof(offset) : nameof(count));
+        }
+    }
+
     extension(HttpVersion)
     {
         public static Version Version20 => new Version(2, 0);
