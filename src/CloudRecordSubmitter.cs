@@ -75,7 +75,7 @@ public sealed class CloudRecordSubmitter
         try
         {
             using var primaryRequest = new HttpRequestMessage(HttpMethod.Post, primaryUrl);
-            primaryRequest.Content = new StringContent(requestJson, Encoding.UTF8, new MediaTypeHeaderValue(StringTable.czn(-1881696505)));
+            primaryRequest.Content = new StringContent(requestJson, Encoding.UTF8, new MediaTypeHeaderValue(StringTable.czn(-1881696505)).MediaType);
             primaryRequest.Headers.TryAddWithoutValidation(StringTable.czn(-1881696404), StringTable.czn(-1881696505));
             primaryRequest.Headers.TryAddWithoutValidation(StringTable.czn(-1881696421), StringTable.czn(-1881696438));
             // The signature covers the exact UTF-8 bytes of requestJson, so the body must not be

@@ -14,5 +14,13 @@ namespace PririRel.Properties
             get => (string)this[nameof(UserTheme)];
             set => this[nameof(UserTheme)] = value;
         }
+
+        [UserScopedSetting]
+        [DefaultSettingValue("")]
+        public string StoreRoot
+        {
+            get => (string)this[nameof(StoreRoot)];
+            set => this[nameof(StoreRoot)] = value;
+        }
     }
 }
