@@ -1,10 +1,11 @@
 using System.IO;
+using PririRel.Properties;
 using System.Security.Cryptography;
 
 public class CourseStoreTests : IDisposable
 {
     private readonly string root = Path.Combine(Path.GetTempPath(), "store-" + Guid.NewGuid().ToString("N"));
-    private readonly string previousRoot = CourseTokenStore.GetStoreRoot();
+    private readonly string previousRoot = Settings.Default.StoreRoot;
 
     public CourseStoreTests()
     {
@@ -13,7 +14,8 @@ public class CourseStoreTests : IDisposable
 
     public void Dispose()
     {
-        CourseTokenStore.SetStoreRoot(previousRoot);
+        Settings.Default.StoreRoot = previousRoot;
+        Settings.Default.Save();
         Directory.Delete(root, true);
     }
 
