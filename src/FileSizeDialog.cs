@@ -114,8 +114,15 @@ internal sealed class FileSizeDialog : Form
 
         // Round corners are clipped with a GDI region sized from the final button width and
         // height, so these lines must follow any size change.
-        okButton.Region = Region.FromHrgn(NativeMethods.CreateRoundRectRgn(0, 0, okButton.Width, okButton.Height, 12, 12));
-        cancelButton.Region = Region.FromHrgn(NativeMethods.CreateRoundRectRgn(0, 0, cancelButton.Width, cancelButton.Height, 12, 12));
+        // Where gdi32 is missing (Mono on Linux) the call fails and the buttons stay square.
+        try
+        {
+            okButton.Region = Region.FromHrgn(NativeMethods.CreateRoundRectRgn(0, 0, okButton.Width, okButton.Height, 12, 12));
+            cancelButton.Region = Region.FromHrgn(NativeMethods.CreateRoundRectRgn(0, 0, cancelButton.Width, cancelButton.Height, 12, 12));
+        }
+        catch (Exception ex) when (ex is DllNotFoundException || ex is EntryPointNotFoundException)
+        {
+        }
 
         // The theme is applied last, overriding the light colours set above during construction.
         ApplyTheme(ThemeManager.GetTheme());

@@ -16,6 +16,28 @@ internal static class Program2
         Application.EnableVisualStyles();
     }
 
+    /// <summary>
+    /// Starts the program anew the way this process was started (under Mono: the runtime with this
+    /// assembly), then ends this one.
+    /// </summary>
+    public static void RelaunchApplication()
+    {
+        string[] args = Environment.GetCommandLineArgs().Skip(1).Select(a => "\"" + a + "\"").ToArray();
+        System.Diagnostics.ProcessStartInfo start = new System.Diagnostics.ProcessStartInfo { UseShellExecute = false };
+        if (Type.GetType("Mono.Runtime") != null)
+        {
+            start.FileName = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
+            start.Arguments = "\"" + Application.ExecutablePath + "\" " + string.Join(" ", args);
+        }
+        else
+        {
+            start.FileName = Application.ExecutablePath;
+            start.Arguments = string.Join(" ", args);
+        }
+        System.Diagnostics.Process.Start(start);
+        Application.Exit();
+    }
+
     public static string GetAppDirectory()
     {
         return AppDomain.CurrentDomain.BaseDirectory;

@@ -1,0 +1,84 @@
+using System.ComponentModel;
+using System.Drawing;
+using System.Reflection;
+using System.Windows.Forms;
+using Microsoft.Win32;
+
+public class ScreensTests
+{
+    private static T Field<T>(object owner, string name)
+    {
+        return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+    }
+
+    [Fact]
+    public void EachScreenOpensWhenCreated()
+    {
+        Form[] forms =
+        {
+            new MainForm4(),
+            new MainForm5(),
+            new FileSizeDialog(3221225472L, 12),
+            new LinkChoiceForm("m", "t"),
+            new DateInputDialog(),
+            new InterstitialForm(null, new Bitmap(64, 36)),
+        };
+        foreach (Form form in forms)
+        {
+            using (form)
+            {
+                form.Show();
+                Application.DoEvents();
+                Assert.True(form.Visible, form.GetType().Name);
+            }
+        }
+
+        // Under Mono gdi32 is missing: the dialog still opens, its buttons square.
+        using FileSizeDialog dialog = new FileSizeDialog(0, 0);
+        Assert.Null(Field<Button>(dialog, "okButton").Region);
+
+        // The browser form's engine does not run here; its icon comes from its own resources.
+        using WebViewForm web = new WebViewForm("http://127.0.0.1:1/", "t");
+        Assert.IsType<Icon>(new ComponentResourceManager(typeof(WebViewForm)).GetObject("$this.Icon"));
+    }
+
+    [Fact]
+    public void DateInputDialog_StaysOpenWhenTheHiddenCheckRefuses()
+    {
+        using DateInputDialog dialog = new DateInputDialog();
+        dialog.Show();
+        Field<TextBox>(dialog, "valueTextBox").Text = "2030-01-01";
+        Field<Button>(dialog, "applyButton").PerformClick();
+        Assert.NotEqual(DialogResult.OK, dialog.DialogResult);
+        Assert.Equal(default(DateTime), dialog.GetSelectedDate());
+        Assert.True(Field<Label>(dialog, "errorLabel").Visible);
+    }
+
+    [Fact]
+    public void InterstitialForm_SkipClearsTheAdsStoredFlagsAndSavesNewOnes()
+    {
+        string id = "test-" + Guid.NewGuid().ToString("N");
+        string path = @"Software\PririRel\Ads\" + id;
+        using (RegistryKey stale = Registry.CurrentUser.CreateSubKey(path))
+        {
+            stale.SetValue("Stale", 1);
+        }
+        try
+        {
+            InterstitialAd ad = new InterstitialAd { DismissId = id, MaxDaily = 3 };
+            using InterstitialForm form = new InterstitialForm(ad, new Bitmap(64, 36));
+            form.Show();
+            Field<Button>(form, "skipButton").PerformClick();
+
+            Assert.Equal(DialogResult.OK, form.DialogResult);
+            using RegistryKey saved = Registry.CurrentUser.OpenSubKey(path);
+            Assert.Null(saved.GetValue("Stale"));
+            Assert.Equal(0, saved.GetValue("Dismissed"));
+            Assert.Equal(1, saved.GetValue("CountsDaily"));
+        }
+        finally
+        {
+            Registry.CurrentUser.DeleteSubKeyTree(path, false);
+        }
+    }
+}
