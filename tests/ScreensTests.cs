@@ -37,6 +37,9 @@ public class ScreensTests
         using FileSizeDialog dialog = new FileSizeDialog(0, 0);
         Assert.Null(Field<Button>(dialog, "okButton").Region);
 
+        // Each form finds its blank icon under the name it asks for (for MainForm5, a token).
+        Assert.IsType<Icon>(new ComponentResourceManager(typeof(MainForm5)).GetObject(StringTable.czn(-1881689679)));
+
         // The browser form's engine does not run here; its icon comes from its own resources.
         using WebViewForm web = new WebViewForm("http://127.0.0.1:1/", "t");
         Assert.IsType<Icon>(new ComponentResourceManager(typeof(WebViewForm)).GetObject("$this.Icon"));

@@ -1,5 +1,6 @@
 using PririRel.Properties;
 
+[Collection("User settings")]
 public class ThemeManagerTests
 {
     [Fact]
