@@ -2,7 +2,6 @@ using System.IO;
 using PririRel.Properties;
 using System.Security.Cryptography;
 
-[Collection("User settings")]
 public class CourseStoreTests : IDisposable
 {
     private readonly string root = Path.Combine(Path.GetTempPath(), "store-" + Guid.NewGuid().ToString("N"));

@@ -1,6 +1,5 @@
 using PririRel.Properties;
 
-[Collection("User settings")]
 public class ThemeManagerTests
 {
     [Fact]
