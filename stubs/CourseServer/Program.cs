@@ -18,6 +18,7 @@ public static class CourseServer
     private static readonly HashSet<string> CutFiles = new HashSet<string>();
     private static string dataFolder;
     private static bool cutOnce;
+    private const string PlanFileName = "plan.json";
 
     public static int Main(string[] args)
     {
@@ -90,6 +91,11 @@ public static class CourseServer
             context.Response.StatusCode = 405;
             return;
         }
+        if (parts.Length == 2 && parts[1] == PlanFileName && File.Exists(LessonTablePath(parts[0])))
+        {
+            ServePlan(context, parts[0]);
+            return;
+        }
         if (parts.Length == 1 && File.Exists(LessonTablePath(parts[0])))
         {
             ServeLessonList(context, parts[0]);
@@ -121,6 +127,18 @@ public static class CourseServer
     private static void RefuseActivation(HttpListenerContext context)
     {
         context.Response.StatusCode = 403;
+    }
+
+    /// <summary>The course's study plan that PlanForm loads, at /SLUG/plan.json: the file as it is.</summary>
+    private static void ServePlan(HttpListenerContext context, string slug)
+    {
+        string file = Path.Combine(dataFolder, slug, PlanFileName);
+        if (!File.Exists(file))
+        {
+            context.Response.StatusCode = 404;
+            return;
+        }
+        WriteBytes(context, File.ReadAllBytes(file), "application/json");
     }
 
     /// <summary>The lesson list that LessonForm's LessonLoader reads, at /SLUG.</summary>
@@ -315,6 +333,11 @@ public static class CourseServer
             "1 Day one\tLesson two\t2\tlesson2.mp4\t",
             "2 Day two\tLesson three\t2\tlesson3.mp4\t"
         });
+        File.WriteAllText(Path.Combine(course, PlanFileName),
+            "{\"course_id\":1,\"version\":1,\"updated_utc\":\"2026-01-01T00:00:00Z\",\"items\":["
+            + "{\"id\":\"a1\",\"session\":\"1\",\"learn_min\":30,\"notes_min\":10,\"practice_min\":20,\"teacher_note\":\"Watch lesson one\"},"
+            + "{\"id\":\"a2\",\"session\":\"2\",\"learn_min\":25,\"notes_min\":5,\"practice_min\":15,\"teacher_note\":\"\"},"
+            + "{\"id\":\"a3\",\"session\":\"10\",\"learn_min\":40,\"notes_min\":0,\"practice_min\":30,\"teacher_note\":\"Review\"}]}");
         Console.WriteLine(course);
     }
 
