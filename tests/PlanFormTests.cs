@@ -1,0 +1,123 @@
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+
+public class PlanFormTests : IDisposable
+{
+    private const string Plan = "{\"course_id\":1,\"version\":3,\"updated_utc\":\"x\",\"items\":["
+        + "{\"id\":\"a10\",\"session\":\"10\",\"learn_min\":40},"
+        + "{\"id\":\"a2\",\"session\":\"2\",\"learn_min\":25,\"practice_min\":5},"
+        + "{\"id\":\"a1\",\"session\":\"1\",\"learn_min\":30}]}";
+
+    private readonly string folder = Path.Combine(Path.GetTempPath(), "plan-" + Guid.NewGuid().ToString("N"));
+
+    public PlanFormTests()
+    {
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+    }
+
+    public void Dispose()
+    {
+        Directory.Delete(folder, true);
+    }
+
+    private static T Field<T>(object owner, string name)
+    {
+        return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+    }
+
+    /// <summary>Shows the form and pumps messages until its plan has loaded.</summary>
+    private static PlanForm Open(string url, string folder)
+    {
+        PlanForm form = new PlanForm(1, "t", url, folder);
+        form.Show();
+        Stopwatch clock = Stopwatch.StartNew();
+        while ((Field<DataGridView>(form, "dataGridView1").Rows.Count == 0 || Field<bool>(form, "isLoading")) && clock.ElapsedMilliseconds < 10000)
+        {
+            Application.DoEvents();
+            Thread.Sleep(20);
+        }
+        return form;
+    }
+
+    private static string[] Sessions(PlanForm form)
+    {
+        return Field<DataGridView>(form, "dataGridView1").Rows.Cast<DataGridViewRow>().Select(r => ((PlanForm.PlanRow)r.DataBoundItem).Session).ToArray();
+    }
+
+    private PlanForm OpenCached()
+    {
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "isatispace_plan.cache.json"), Plan);
+        return Open(string.Empty, folder);
+    }
+
+    [Fact]
+    public void LoadsThePlanFromItsAddressAndKeepsItForWhenTheServerIsGone()
+    {
+        HttpListener server = new HttpListener();
+        server.Prefixes.Add("http://127.0.0.1:18851/");
+        server.Start();
+        server.BeginGetContext(result =>
+        {
+            HttpListenerContext context = server.EndGetContext(result);
+            byte[] body = Encoding.UTF8.GetBytes(Plan);
+            context.Response.OutputStream.Write(body, 0, body.Length);
+            context.Response.Close();
+        }, null);
+        using (PlanForm form = Open("http://127.0.0.1:18851/c/plan.json", folder))
+        {
+            Assert.Equal(new[] { "1", "2", "10" }, Sessions(form));
+        }
+        server.Close();
+
+        using PlanForm offline = Open("http://127.0.0.1:18851/c/plan.json", folder);
+        Assert.Equal(new[] { "1", "2", "10" }, Sessions(offline));
+    }
+
+    [Fact]
+    public void MarkingAnItemDoneSavesTheProgress()
+    {
+        using (PlanForm form = OpenCached())
+        {
+            DataGridView grid = Field<DataGridView>(form, "dataGridView1");
+            grid.Rows[1].Cells["isatispace_done"].Value = true;
+            Assert.Contains("\"done\": true", File.ReadAllText(Path.Combine(folder, "isatispace_progress.json")));
+        }
+
+        using PlanForm again = Open(string.Empty, folder);
+        Assert.Equal(new[] { false, true, false }, Field<DataGridView>(again, "dataGridView1").Rows.Cast<DataGridViewRow>().Select(r => ((PlanForm.PlanRow)r.DataBoundItem).Done));
+    }
+
+    [Fact]
+    public void TheNoteButtonEditsTheNoteInTheDialogAndSavesIt()
+    {
+        using (PlanForm form = OpenCached())
+        {
+            DataGridView grid = Field<DataGridView>(form, "dataGridView1");
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += (s, e) =>
+            {
+                MessageDialog dialog = Application.OpenForms.OfType<MessageDialog>().FirstOrDefault();
+                if (dialog != null)
+                {
+                    timer.Stop();
+                    Field<TextBox>(dialog, "inputBox").Text = "my note";
+                    dialog.DialogResult = DialogResult.OK;
+                }
+            };
+            timer.Start();
+            typeof(DataGridView).GetMethod("OnCellContentClick", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(grid, new object[] { new DataGridViewCellEventArgs(grid.Columns["isatispace_note_action"].Index, 0) });
+            timer.Dispose();
+            Assert.Contains("my note", File.ReadAllText(Path.Combine(folder, "isatispace_progress.json")));
+        }
+
+        using PlanForm again = Open(string.Empty, folder);
+        Assert.Equal("my note", ((PlanForm.PlanRow)Field<DataGridView>(again, "dataGridView1").Rows[0].DataBoundItem).UserNote);
+    }
+}
