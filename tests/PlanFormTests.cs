@@ -57,26 +57,43 @@ public class PlanFormTests : IDisposable
     }
 
     [Fact]
-    public void LoadsThePlanFromItsAddressAndKeepsItForWhenTheServerIsGone()
+    public void LoadsThePlanFromItsAddressRefreshesItAndKeepsItForWhenTheServerIsGone()
     {
+        string newer = Plan.Replace("\"version\":3", "\"version\":4").Replace("]}", ",{\"id\":\"a3\",\"session\":\"3\"}]}");
+        Queue<string> answers = new Queue<string>(new[] { Plan, newer });
         HttpListener server = new HttpListener();
         server.Prefixes.Add("http://127.0.0.1:18851/");
         server.Start();
-        server.BeginGetContext(result =>
+        AsyncCallback answer = null;
+        answer = result =>
         {
             HttpListenerContext context = server.EndGetContext(result);
-            byte[] body = Encoding.UTF8.GetBytes(Plan);
+            byte[] body = Encoding.UTF8.GetBytes(answers.Dequeue());
             context.Response.OutputStream.Write(body, 0, body.Length);
             context.Response.Close();
-        }, null);
+            if (answers.Count > 0)
+            {
+                server.BeginGetContext(answer, null);
+            }
+        };
+        server.BeginGetContext(answer, null);
         using (PlanForm form = Open("http://127.0.0.1:18851/c/plan.json", folder))
         {
             Assert.Equal(new[] { "1", "2", "10" }, Sessions(form));
+
+            Field<Button>(form, "button1").PerformClick();
+            Stopwatch clock = Stopwatch.StartNew();
+            while (Sessions(form).Length != 4 && clock.ElapsedMilliseconds < 10000)
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+            Assert.Equal(new[] { "1", "2", "3", "10" }, Sessions(form));
         }
         server.Close();
 
         using PlanForm offline = Open("http://127.0.0.1:18851/c/plan.json", folder);
-        Assert.Equal(new[] { "1", "2", "10" }, Sessions(offline));
+        Assert.Equal(new[] { "1", "2", "3", "10" }, Sessions(offline));
     }
 
     [Fact]
@@ -119,5 +136,34 @@ public class PlanFormTests : IDisposable
 
         using PlanForm again = Open(string.Empty, folder);
         Assert.Equal("my note", ((PlanForm.PlanRow)Field<DataGridView>(again, "dataGridView1").Rows[0].DataBoundItem).UserNote);
+    }
+
+    [Fact]
+    public void ExportWritesTheRowsAsCsv()
+    {
+        string csv = Path.Combine(folder, "out.csv");
+        using PlanForm form = OpenCached();
+        Field<DataGridView>(form, "dataGridView1").Rows[1].Cells["isatispace_done"].Value = true;
+        System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (s, e) =>
+        {
+            // Mono's save dialog is a form: its file name box holds the proposed name.
+            Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "DialogForm");
+            if (dialog != null)
+            {
+                timer.Stop();
+                dialog.Controls.OfType<ComboBox>().First(c => c.Text == "isatispace_plan").Text = csv;
+                dialog.Controls.OfType<Button>().First(b => b.Text == "Save").PerformClick();
+            }
+        };
+        timer.Start();
+        Field<Button>(form, "button2").PerformClick();
+        timer.Dispose();
+
+        string[] lines = File.ReadAllLines(csv);
+        Assert.Equal(4, lines.Length);
+        Assert.StartsWith("NO,1,", lines[1]);
+        Assert.StartsWith("YES,2,", lines[2]);
+        Assert.StartsWith("NO,10,", lines[3]);
     }
 }
