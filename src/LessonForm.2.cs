@@ -492,10 +492,10 @@ public sealed partial class LessonForm : Form
                         {
                             // Auth headers are added only when a search session with a non-blank
                             // hht value exists; otherwise the request goes out without them.
-                            if (form.activeSearch != null && !string.IsNullOrWhiteSpace(form.activeSearch.hht))
+                            if (form.activeSearch != null && !string.IsNullOrWhiteSpace(form.activeSearch.Token))
                             {
-                                request.Headers.TryAddWithoutValidation(StringTable.czn(-1881681671), StringTable.czn(-1881681683) + form.activeSearch.hht);
-                                request.Headers.TryAddWithoutValidation(StringTable.czn(-1881681701), form.activeSearch.hht);
+                                request.Headers.TryAddWithoutValidation(StringTable.czn(-1881681671), StringTable.czn(-1881681683) + form.activeSearch.Token);
+                                request.Headers.TryAddWithoutValidation(StringTable.czn(-1881681701), form.activeSearch.Token);
                             }
 
                             // ResponseHeadersRead returns once headers arrive; the body is read

@@ -47,7 +47,7 @@ public sealed partial class LessonForm : Form
 
         // The access object is checked both for presence and for cja() before any dialog is shown,
         // so a refused lesson never flashes the wait window.
-        if (activeSearch == null || !activeSearch.cja())
+        if (activeSearch == null || !activeSearch.HasCourseKey())
         {
             ShowMessageBox(StringTable.czn(-1881680389), StringTable.czn(-1881680596), StringTable.czn(-1881680834));
             return;
@@ -123,7 +123,7 @@ public sealed partial class LessonForm : Form
             {
                 context.CurrentWindow.SetTitleText(title);
                 context.CurrentWindow.SetSubtitleText(token);
-                context.CurrentWindow.SetChannelCode(activeSearch?.hht);
+                context.CurrentWindow.SetChannelCode(activeSearch?.Token);
                 context.CurrentWindow.SetFullscreenPending(true);
                 context.CurrentWindow.StartPosition = FormStartPosition.CenterScreen;
                 context.CurrentWindow.ShowInTaskbar = true;
@@ -135,8 +135,8 @@ public sealed partial class LessonForm : Form
                 {
                     // The byte array is only requested when cja() is true; otherwise null is
                     // passed on to StoreKeyAsync.
-                    secret = activeSearch?.cja() ?? false ? activeSearch.cjd() : null;
-                    await context.CurrentWindow.StoreKeyAsync(filePath, secret, activeSearch?.hht);
+                    secret = activeSearch?.HasCourseKey() ?? false ? activeSearch.GetCourseKey() : null;
+                    await context.CurrentWindow.StoreKeyAsync(filePath, secret, activeSearch?.Token);
                 }
                 finally
                 {

@@ -184,7 +184,7 @@ public static class CourseServer
 
     /// <summary>
     /// Honours one "bytes=a-b", "bytes=a-" or "bytes=-n" range with 206 and Content-Range. With
-    /// --cut-once, the first full-length answer for each file stops halfway.
+    /// --cut-once, the first answer of more than a byte for each file stops halfway.
     /// </summary>
     private static void ServeFile(HttpListenerContext context, string path)
     {
@@ -225,7 +225,7 @@ public static class CourseServer
             return;
         }
         bool cut = false;
-        if (cutOnce && count > data.Length / 2)
+        if (cutOnce && count > 1)
         {
             lock (CutFiles)
             {
@@ -307,7 +307,7 @@ public static class CourseServer
             });
             ffmpeg.WaitForExit();
         }
-        File.WriteAllText(Path.Combine(course, "notes.txt"), "Notes for lesson 1\n");
+        File.WriteAllText(Path.Combine(course, "notes.txt"), string.Concat(Enumerable.Repeat("Notes for lesson one.\n", 100)));
         File.WriteAllText(Path.Combine(course, "key"), Convert.ToHexString(RandomNumberGenerator.GetBytes(32)));
         File.WriteAllLines(Path.Combine(course, "lessons.tsv"), new[]
         {
