@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 
 /// <summary>
 /// Runs the course server stand-in (stubs/CourseServer) on a free port over a data folder made
@@ -17,10 +18,40 @@ public sealed class CourseServerProcess : IDisposable
         Run("--make-demo \"" + DataFolder + "\"").WaitForExit();
         Port = new FreePort().Port;
         process = Run(Port + " \"" + DataFolder + "\" " + string.Join(" ", options));
-        string line = process.StandardOutput.ReadLine();
-        if (line == null || !line.StartsWith("listening"))
+        var started = new ManualResetEventSlim();
+        process.OutputDataReceived += (sender, e) =>
         {
-            throw new InvalidOperationException("course server did not start: " + line);
+            if (e.Data == null)
+            {
+                return;
+            }
+            lock (log)
+            {
+                log.Add(e.Data);
+            }
+            if (e.Data.StartsWith("listening"))
+            {
+                started.Set();
+            }
+        };
+        process.BeginOutputReadLine();
+        if (!started.Wait(20000))
+        {
+            throw new InvalidOperationException("course server did not start");
+        }
+    }
+
+    private readonly List<string> log = new List<string>();
+
+    /// <summary>The server's output so far: one line a request, and "cut NAME ..." for each cut.</summary>
+    public List<string> Log
+    {
+        get
+        {
+            lock (log)
+            {
+                return log.ToList();
+            }
         }
     }
 

@@ -35,12 +35,14 @@ public class FileDownloaderTests : IDisposable
             string segmented = Path.Combine(folder, "segmented");
             Download(server, segmented, 4);
             Assert.Equal(Served(server), File.ReadAllBytes(segmented));
+            Assert.Contains(server.Log, line => line.StartsWith("cut "));
         }
         using (var server = new CourseServerProcess("--cut-once"))
         {
             string single = Path.Combine(folder, "single");
             Download(server, single, 1);
             Assert.Equal(Served(server), File.ReadAllBytes(single));
+            Assert.Contains(server.Log, line => line.StartsWith("cut "));
         }
     }
 
