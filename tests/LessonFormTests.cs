@@ -65,6 +65,22 @@ public class LessonFormTests : IDisposable
         }
     }
 
+    /// <summary>Answers one request on PORT with BODY.</summary>
+    private static HttpListener ServeOnce(int port, string body)
+    {
+        var listener = new HttpListener();
+        listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+        listener.Start();
+        listener.BeginGetContext(result =>
+        {
+            HttpListenerContext context = listener.EndGetContext(result);
+            byte[] bytes = Encoding.UTF8.GetBytes(body);
+            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            context.Response.Close();
+        }, null);
+        return listener;
+    }
+
     private LessonForm OpenList(string url)
     {
         var form = new LessonForm(Slug, url);
@@ -136,6 +152,15 @@ public class LessonFormTests : IDisposable
                 Assert.Single(messages);
                 Assert.Empty(Field<List<DayGroup>>(form, "dayGroups"));
             }
+            int port = new CourseServerProcess.FreePort().Port;
+            HttpListener listener = ServeOnce(port, "{\"" + StringTable.czn(-1881678664) + "\": [{]");
+            using (LessonForm form = OpenList("http://127.0.0.1:" + port + "/list"))
+            {
+                PumpUntil(() => messages.Count > 1);
+                Assert.Equal(2, messages.Count);
+                Assert.Null(Field<List<Lesson>>(form, "lessons"));
+            }
+            listener.Close();
         }
         finally
         {
@@ -219,17 +244,8 @@ public class LessonFormTests : IDisposable
             "{" + S(-1881681022) + ":\" \"," + S(-1881680944) + ":\"v1\"," + S(-1881680950) + ":\"12\"," + S(-1881681119) + ":\"files/a.pdf\"}," +
             "{" + S(-1881681022) + ":\"Two\"," + S(-1881681119) + ":[{" + S(-1881680944) + ":\"\"},{" + S(-1881681133) + ":\"b\"," + S(-1881680944) + ":\"http://h/b.pdf\"}]}," +
             "{" + S(-1881681022) + ":\"Three\"," + S(-1881681119) + ":" + S(-1881683696) + "},]}";
-        var listener = new HttpListener();
         int port = new CourseServerProcess.FreePort().Port;
-        listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-        listener.Start();
-        listener.BeginGetContext(result =>
-        {
-            HttpListenerContext context = listener.EndGetContext(result);
-            byte[] bytes = Encoding.UTF8.GetBytes(body);
-            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            context.Response.Close();
-        }, null);
+        HttpListener listener = ServeOnce(port, body);
         try
         {
             using (LessonForm form = OpenList("http://127.0.0.1:" + port + "/list/course"))
