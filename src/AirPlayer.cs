@@ -179,7 +179,7 @@ public sealed partial class MainForm : Form
             this.form.isCaptureAlerted = false;
             try
             {
-                this.form.overlayPanel?.dee(false, null);
+                this.form.overlayPanel?.ShowMessage(false, null);
             }
             catch
             {

@@ -80,11 +80,11 @@ public sealed partial class MainForm : Form
             // started.
             lastSeekSeconds = UsageHistory.GetSavedValue(channelName);
             isStopping = false;
-            TraceValue(StringTable.Get(-1881713507), path);
+            BeginPlaybackTrace(StringTable.Get(-1881713507), path);
 
             if (!mediaPlayer.Play())
             {
-                TraceStep(StringTable.Get(-1881713513));
+                EndPlaybackTrace(StringTable.Get(-1881713513));
                 throw new InvalidOperationException(StringTable.Get(-1881713413));
             }
 
@@ -120,7 +120,7 @@ public sealed partial class MainForm : Form
         catch (Exception ex)
         {
             // Akış hatasında temizlik yapıp hata göster
-            TraceStep(StringTable.Get(-1881713441));
+            EndPlaybackTrace(StringTable.Get(-1881713441));
             // The cleanup steps are wrapped one by one, so a failure in one still lets the rest
             // run and the error is still shown.
             try { cursorHideTimer?.Stop(); }
@@ -169,11 +169,11 @@ public sealed partial class MainForm : Form
             lastSeekTime = DateTime.UtcNow;
             lastSeekSeconds = UsageHistory.GetSavedValue(channelName);
             isStopping = false;
-            TraceValue(StringTable.Get(-1881680015), path);
+            BeginPlaybackTrace(StringTable.Get(-1881680015), path);
 
             if (!mediaPlayer.Play())
             {
-                TraceStep(StringTable.Get(-1881713513));
+                EndPlaybackTrace(StringTable.Get(-1881713513));
                 throw new InvalidOperationException(StringTable.Get(-1881713413));
             }
 
@@ -196,14 +196,14 @@ public sealed partial class MainForm : Form
             // Unlike the stream path, this path sets the Pause icon itself right after Play
             // succeeds.
             SetPlayingState(true);
-            if (IsHandleCreated && !IsDisposed) BeginInvoke(new Action(ReloadLayoutLater));
+            if (IsHandleCreated && !IsDisposed) BeginInvoke(new Action(ReloadLayout));
 
             LayoutVideo();
         }
         catch (Exception ex)
         {
             // Hatada temizlik
-            TraceStep(StringTable.Get(-1881713441));
+            EndPlaybackTrace(StringTable.Get(-1881713441));
             ResetPlaybackUi();
             MessageBox.Show(StringTable.Get(-1881713546) + ex.Message);
         }
@@ -837,8 +837,16 @@ public sealed partial class MainForm : Form
             return;
         // Releasing mouse capture and sending WM_NCLBUTTONDOWN (0xA1) with HTCAPTION (0x2) lets
         // Windows drag the borderless window as if the title bar were pressed.
-        ReleaseCapture();
-        SendMessage(Handle, 0xA1, 0x2, 0);
+        try
+        {
+            ReleaseCapture();
+            SendMessage(Handle, 0xA1, 0x2, 0);
+        }
+        catch
+        {
+            // Without user32 (Mono on Linux) the window follows the mouse until the button is up.
+            FollowMouseUntilUp(sender as Control);
+        }
     }
 
     #endregion

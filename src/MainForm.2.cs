@@ -649,7 +649,7 @@ public sealed partial class MainForm : Form
         {
             Index = System.Threading.Interlocked.Increment(ref selectedChannelIndex),
             Size = Stopwatch.GetTimestamp(),
-            Source = a ?? string.Empty,
+            Name = a ?? string.Empty,
             Description = Path.GetFileName(b ?? string.Empty)
         };
 
@@ -662,7 +662,7 @@ public sealed partial class MainForm : Form
             Logger.LogInfo(StringTable.Get(-1881715952), new System.Collections.Generic.Dictionary<string, object>
             {
                 [StringTable.Get(-1881715848)] = info.Index,
-                [StringTable.Get(-1881715850)] = info.Source,
+                [StringTable.Get(-1881715850)] = info.Name,
                 [StringTable.Get(-1881680015)] = info.Description
             }, null);
         }
@@ -696,7 +696,7 @@ public sealed partial class MainForm : Form
         var p = new System.Collections.Generic.Dictionary<string, object>
         {
             [StringTable.Get(-1881715848)] = info.Index,
-            [StringTable.Get(-1881715850)] = info.Source,
+            [StringTable.Get(-1881715850)] = info.Name,
             [StringTable.Get(-1881680015)] = info.Description,
             [StringTable.Get(-1881715880)] = reason ?? string.Empty,
             [StringTable.Get(-1881715882)] = elapsedMs

@@ -290,7 +290,7 @@ public sealed partial class MainForm : Form
 		{
 			AddPlaybackEndedHandler(onPlaybackEnded);
 		}
-		InitializeVLC();
+		InitializeUi();
 		overlayPanel = new OverlayPanel
 		{
 			Visible = false,

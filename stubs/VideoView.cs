@@ -1,5 +1,10 @@
 // Stand-in for LibVLCSharp.WinForms.VideoView (not served for net48 here): a Control that hands
-// its window to the MediaPlayer once its handle exists, so LibVLC draws the video into it.
+// its window to the MediaPlayer once its handle exists, so LibVLC draws the video into it; off
+// Windows it takes LibVLC's decoded frames (video callbacks) and paints them itself, since LibVLC's
+// X11 outputs are not among the installed plugins.
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using LibVLCSharp.Shared;
 
@@ -9,9 +14,26 @@ namespace LibVLCSharp.WinForms
     {
         private MediaPlayer? mediaPlayer;
 
+        private readonly object frameLock = new object();
+
+        private IntPtr frameBuffer;
+
+        private Bitmap? frame;
+
+        private MediaPlayer.LibVLCVideoFormatCb? formatCallback;
+
+        private MediaPlayer.LibVLCVideoCleanupCb? cleanupCallback;
+
+        private MediaPlayer.LibVLCVideoLockCb? lockCallback;
+
+        private MediaPlayer.LibVLCVideoUnlockCb? unlockCallback;
+
+        private MediaPlayer.LibVLCVideoDisplayCb? displayCallback;
+
         public VideoView()
         {
             BackColor = System.Drawing.Color.Black;
+            SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint, true);
         }
 
         public MediaPlayer? MediaPlayer
@@ -26,6 +48,10 @@ namespace LibVLCSharp.WinForms
 
                 Detach();
                 mediaPlayer = value;
+                if (mediaPlayer != null && Environment.OSVersion.Platform != PlatformID.Win32NT)
+                {
+                    UseFrameCallbacks(mediaPlayer);
+                }
                 if (IsHandleCreated)
                 {
                     Attach();
@@ -56,10 +82,6 @@ namespace LibVLCSharp.WinForms
             {
                 mediaPlayer.Hwnd = Handle;
             }
-            else
-            {
-                mediaPlayer.XWindow = (uint)Handle.ToInt64();
-            }
         }
 
         private void Detach()
@@ -73,10 +95,95 @@ namespace LibVLCSharp.WinForms
             {
                 mediaPlayer.Hwnd = IntPtr.Zero;
             }
-            else
+        }
+
+        /// <summary>
+        /// LibVLC decodes into one 32-bit RGB buffer of the video's size; each shown frame is copied
+        /// into a bitmap that OnPaint scales into the control.
+        /// </summary>
+        private void UseFrameCallbacks(MediaPlayer player)
+        {
+            formatCallback = (ref IntPtr opaque, IntPtr chroma, ref uint width, ref uint height, ref uint pitches, ref uint lines) =>
             {
-                mediaPlayer.XWindow = 0;
+                Marshal.Copy(new[] { (byte)'R', (byte)'V', (byte)'3', (byte)'2' }, 0, chroma, 4);
+                pitches = width * 4;
+                lines = height;
+                lock (frameLock)
+                {
+                    FreeFrame();
+                    frameBuffer = Marshal.AllocHGlobal((int)(pitches * lines));
+                    frame = new Bitmap((int)width, (int)height, PixelFormat.Format32bppRgb);
+                }
+                return 1;
+            };
+            cleanupCallback = (ref IntPtr opaque) =>
+            {
+                lock (frameLock)
+                {
+                    FreeFrame();
+                }
+            };
+            lockCallback = (opaque, planes) =>
+            {
+                Marshal.WriteIntPtr(planes, frameBuffer);
+                return IntPtr.Zero;
+            };
+            unlockCallback = (opaque, picture, planes) => { };
+            displayCallback = (opaque, picture) =>
+            {
+                lock (frameLock)
+                {
+                    if (frame == null || frameBuffer == IntPtr.Zero)
+                    {
+                        return;
+                    }
+                    var rect = new Rectangle(0, 0, frame.Width, frame.Height);
+                    BitmapData data = frame.LockBits(rect, ImageLockMode.WriteOnly, PixelFormat.Format32bppRgb);
+                    byte[] row = new byte[frame.Width * 4];
+                    for (int y = 0; y < frame.Height; y++)
+                    {
+                        Marshal.Copy(frameBuffer + y * row.Length, row, 0, row.Length);
+                        Marshal.Copy(row, 0, data.Scan0 + y * data.Stride, row.Length);
+                    }
+                    frame.UnlockBits(data);
+                }
+                if (IsHandleCreated && !IsDisposed)
+                {
+                    try
+                    {
+                        BeginInvoke(new Action(Invalidate));
+                    }
+                    catch
+                    {
+                    }
+                }
+            };
+            player.SetVideoFormatCallbacks(formatCallback, cleanupCallback);
+            player.SetVideoCallbacks(lockCallback, unlockCallback, displayCallback);
+        }
+
+        private void FreeFrame()
+        {
+            if (frameBuffer != IntPtr.Zero)
+            {
+                Marshal.FreeHGlobal(frameBuffer);
+                frameBuffer = IntPtr.Zero;
             }
+            frame?.Dispose();
+            frame = null;
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            e.Graphics.Clear(BackColor);
+            lock (frameLock)
+            {
+                if (frame != null)
+                {
+                    e.Graphics.DrawImage(frame, ClientRectangle);
+                }
+            }
+            base.OnPaint(e);
         }
     }
 }
