@@ -226,6 +226,19 @@ public class LessonFormTests : IDisposable
             timer.Dispose();
             Assert.Single(messages);
             Assert.Empty(Application.OpenForms.OfType<MainForm>());
+
+            // Behind the checks, the player started on that playlist with the course key plays it.
+            CourseSession licence = CourseTokenStore.FindLicenseBySlug(Slug);
+            using (var player = new MainForm(playlist, 0))
+            {
+                player.SetChannelCode(licence.Token);
+                player.Show();
+                player.StoreKeyAsync(third, licence.GetCourseKey(), licence.Token).GetAwaiter().GetResult();
+                var media = (LibVLCSharp.Shared.MediaPlayer)typeof(MainForm).GetField("mediaPlayer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(player);
+                PumpUntil(() => media.IsPlaying && media.Length > 0);
+                Assert.InRange(media.Length, 1800L, 2200L);
+                player.Close();
+            }
             form.Close();
         }
     }
