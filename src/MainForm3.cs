@@ -143,7 +143,7 @@ public sealed partial class MainForm3 : Form
 	private void ApplyScaledLayout()
 	{
 		LayoutContext layout = default(LayoutContext);
-		layout.owner = this;
+		layout.Owner = this;
 		// layout is filled before this guard, but LayoutRow only uses it after the guard passes.
 		if (bodyPanel == null || statsPanel == null || logoPicture == null)
 		{
@@ -612,11 +612,6 @@ public sealed partial class MainForm3 : Form
 
 	private void SelectEntryAsync(Panel panel)
 	{
-		PageSelectionMachine stateMachine = default(PageSelectionMachine);
-		stateMachine.Builder = AsyncVoidMethodBuilder.Create();
-		stateMachine.Owner = this;
-		stateMachine.Host = panel;
-		stateMachine.State = -1;
-		stateMachine.Builder.Start(ref stateMachine);
+		SelectPanel(panel);
 	}
 }

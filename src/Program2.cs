@@ -14,6 +14,7 @@ internal static class Program2
 
         ThemeManager.LoadSavedTheme();
         Application.EnableVisualStyles();
+        Application.Run(new MainForm3());
     }
 
     public static string GetAppDirectory()
