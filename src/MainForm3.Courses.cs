@@ -212,33 +212,70 @@ public sealed partial class MainForm3 : Form
     }
 
     /// <summary>
-    /// The sizes of what the course's folder holds against what the server serves for it: the
-    /// progress ring shows the share already downloaded.
+    /// Loads the course's lesson list from its address: the lesson count, their total length, and
+    /// the share of the lesson files (by size on the server) that the course's folder already
+    /// holds, shown by the progress ring.
     /// </summary>
     private async void LoadItemDetailsAsync(BannerRecord entry)
     {
-        if (entry?.Page == null || string.IsNullOrWhiteSpace(entry.Title))
+        if (entry?.Page == null || string.IsNullOrWhiteSpace(entry.Url))
         {
             return;
         }
         try
         {
+            string token = entry.Page.Token;
+            List<Lesson> lessons = new List<Lesson>();
+            using (HttpClient client = HttpClientFactory.CreateClient(TimeSpan.FromSeconds(8)))
+            using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, entry.Url))
+            {
+                request.Headers.TryAddWithoutValidation(StringTable.czn(-1881681671), StringTable.czn(-1881681683) + token);
+                request.Headers.TryAddWithoutValidation(StringTable.czn(-1881681701), token);
+                HttpResponseMessage response = await client.SendAsync(request);
+                if (!response.IsSuccessStatusCode)
+                {
+                    return;
+                }
+                using (JsonDocument document = JsonDocument.Parse(await response.Content.ReadAsStringAsync()))
+                {
+                    if (document.RootElement.TryGetProperty(StringTable.czn(-1881678664), out JsonElement items) && items.ValueKind == JsonValueKind.Array)
+                    {
+                        foreach (JsonElement item in items.EnumerateArray())
+                        {
+                            Lesson lesson = new Lesson();
+                            lesson.VideoUrl = ReadString(item, StringTable.czn(-1881680928)) ?? ReadString(item, StringTable.czn(-1881680944));
+                            lesson.DurationSeconds = item.TryGetProperty(StringTable.czn(-1881680950), out JsonElement length) && length.TryGetInt32(out int value) ? value : (int?)null;
+                            lessons.Add(lesson);
+                        }
+                    }
+                }
+            }
+            LoadContext context = new LoadContext { Gate = new SemaphoreSlim(4), Source = new PageSource { Location = token } };
+            long[] sizes = await Task.WhenAll(lessons.Where(lesson => !string.IsNullOrWhiteSpace(lesson.VideoUrl))
+                .Select(lesson => new ExportJob { Query = lesson.VideoUrl, Context = context }.RunCountAsync()));
+            long total = sizes.Sum();
             string folder = Path.Combine(cacheRoot ?? CourseTokenStore.dsw(), entry.Title);
-            List<string> files = Directory.Exists(folder) ? Directory.GetFiles(folder).ToList() : new List<string>();
-            long local = files.Sum(file => new FileInfo(file).Length);
+            long local = Directory.Exists(folder) ? Directory.GetFiles(folder).Sum(file => new FileInfo(file).Length) : 0L;
+            // The user may have selected another course meanwhile.
             if (mainPanel?.Tag != entry)
             {
                 return;
             }
-            hintLabel.Text = files.Count.ToString();
-            captionLabel.Text = (local / 1048576).ToString();
-            progressPercent = entry.Count > 0 ? Math.Min(100, files.Count * 100 / entry.Count) : 0;
+            double seconds = lessons.Sum(DelegateCache.Instance.GetDurationSeconds);
+            firstValueLabel.Text = lessons.Count.ToString();
+            hintLabel.Text = ((int)(seconds / 60)).ToString();
+            captionLabel.Text = (local / 1048576) + " / " + (total / 1048576);
+            progressPercent = total > 0 ? (int)Math.Min(100, local * 100 / total) : 0;
             CenterOverlay();
             footerPanel.Invalidate();
         }
         catch
         {
         }
-        await Task.CompletedTask;
+    }
+
+    private static string ReadString(JsonElement item, string name)
+    {
+        return item.TryGetProperty(name, out JsonElement value) && value.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(value.GetString()) ? value.GetString() : null;
     }
 }

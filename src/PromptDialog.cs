@@ -58,9 +58,9 @@ internal sealed class PromptDialog : Form
     {
         try
         {
-            CloudRecordSubmitter submitter = new CloudRecordSubmitter(new StoreRepository(), new StoreLogger());
+            CloudRecordSubmitter submitter = new CloudRecordSubmitter(new CourseStoreRepository(), new LoggerSink(nameof(CloudRecordSubmitter)));
             OperationResult result = await submitter.SubmitAsync(AppConfig.primaryText, key, Environment.MachineName);
-            if (result.Success)
+            if (result.IsSuccess)
             {
                 return true;
             }

@@ -1,0 +1,138 @@
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using PririRel.Properties;
+
+public class MainWindowTests : IDisposable
+{
+    private readonly string root = Path.Combine(Path.GetTempPath(), "main-" + Guid.NewGuid().ToString("N"));
+    private readonly string previousRoot = Settings.Default.StoreRoot;
+    private readonly string previousServer = AppConfig.primaryText;
+
+    public MainWindowTests()
+    {
+        CourseTokenStore.SetStoreRoot(root);
+        // Nothing listens there: the course list keeps each licence's own slug.
+        AppConfig.primaryText = "http://127.0.0.1:18790/";
+    }
+
+    public void Dispose()
+    {
+        AppConfig.primaryText = previousServer;
+        Settings.Default.StoreRoot = previousRoot;
+        Settings.Default.Save();
+        Directory.Delete(root, true);
+    }
+
+    internal static T Field<T>(object owner, string name)
+    {
+        return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+    }
+
+    internal static void PumpUntil(Func<bool> done, int milliseconds = 15000)
+    {
+        Stopwatch watch = Stopwatch.StartNew();
+        while (!done() && watch.ElapsedMilliseconds < milliseconds)
+        {
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+    }
+
+    internal static void Store(int licenseId, int courseId, string slug)
+    {
+        CourseTokenStore.SaveLicense(new CourseSession { LicenseId = licenseId, CourseId = courseId, CourseSlug = slug, Token = "token-" + slug, ActivatedUtc = DateTime.UtcNow }, null);
+    }
+
+    private static string[] CardTexts(MainForm3 form)
+    {
+        return Field<FlowLayoutPanel>(form, "entryListPanel").Controls.Cast<Control>()
+            .Select(card => card.Controls.OfType<Label>().Single().Text).ToArray();
+    }
+
+    [Fact]
+    public void TheSidebarListsTheStoredLicencesSortedByName()
+    {
+        Store(1, 20, "zeta-course");
+        Store(2, 10, "alpha-course");
+        using MainForm3 form = new MainForm3();
+        form.Show();
+        PumpUntil(() => CardTexts(form).Length == 2);
+
+        Assert.Equal(new[] { "alpha-course", "zeta-course" }, CardTexts(form));
+
+        Store(3, 30, "mid-course");
+        Task refresh = form.RefreshAsync();
+        PumpUntil(() => refresh.IsCompleted);
+        Assert.Equal(new[] { "alpha-course", "mid-course", "zeta-course" }, CardTexts(form));
+    }
+
+    [Fact]
+    public void AnEmptyStoreOpensAnEmptyList()
+    {
+        using MainForm3 form = new MainForm3();
+        form.Show();
+        Task refresh = form.RefreshAsync();
+        PumpUntil(() => refresh.IsCompleted);
+
+        Assert.True(form.Visible);
+        Assert.Empty(CardTexts(form));
+    }
+
+    /// <summary>Clicks the primary button, types the key into its dialog, presses OK and reads what the dialog shows.</summary>
+    private static string ActivateThroughThePrimaryButton(MainForm3 form, string key)
+    {
+        string shown = null;
+        bool typed = false;
+        using System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (sender, e) =>
+        {
+            PromptDialog dialog = Application.OpenForms.OfType<PromptDialog>().FirstOrDefault();
+            if (dialog == null)
+            {
+                return;
+            }
+            Button ok = Field<Button>(dialog, "okButton");
+            if (!typed)
+            {
+                typed = true;
+                Field<TextBox>(dialog, "keyBox").Text = key;
+                ok.PerformClick();
+            }
+            else if (ok.Enabled && Field<Label>(dialog, "messageLabel").Text.Length > 0)
+            {
+                timer.Stop();
+                shown = Field<Label>(dialog, "messageLabel").Text;
+                dialog.Close();
+            }
+        };
+        timer.Start();
+        Field<Button>(form, "accentButtonTwo").PerformClick();
+        return shown;
+    }
+
+    [Fact]
+    public void ThePrimaryButtonsDialogShowsTheRefusalAndStoresNothing()
+    {
+        using MainForm3 form = new MainForm3();
+        form.Show();
+        string shown = ActivateThroughThePrimaryButton(form, "SOME-LICENCE-KEY");
+
+        Assert.False(string.IsNullOrEmpty(shown));
+        Assert.Empty(CourseTokenStore.EnumerateLicenses());
+        Assert.False(form.IsDisposed);
+    }
+
+    [Fact]
+    public void AnEmptyKeyShowsTheRejectionWithoutACrash()
+    {
+        using MainForm3 form = new MainForm3();
+        form.Show();
+        string shown = ActivateThroughThePrimaryButton(form, "  ");
+
+        Assert.Contains(StringTable.czn(-1881687034), shown);
+        Assert.True(form.Visible);
+    }
+}
