@@ -105,7 +105,39 @@ public static class CourseServer
             ServeAttachment(context, parts[0], parts[2]);
             return;
         }
+        if (ServeCourseEntry(context, path))
+        {
+            return;
+        }
         context.Response.StatusCode = 404;
+    }
+
+    /// <summary>
+    /// The main window's course entry (MainForm3.ResolveVideoAsync): the route token, then the
+    /// course slug. It answers the address of the course's lesson list, its lesson count, its
+    /// attachment count and its day groups. The caller glues the token to its base address, so the
+    /// path is matched by the token inside it. False when the path is not this route.
+    /// </summary>
+    private static bool ServeCourseEntry(HttpListenerContext context, string path)
+    {
+        string token = StringTable.czn(-1881727057).Trim('/');
+        int at = path.IndexOf(token, StringComparison.Ordinal);
+        if (at < 0 || !File.Exists(LessonTablePath(path.Substring(at + token.Length))))
+        {
+            return false;
+        }
+        string slug = path.Substring(at + token.Length);
+        List<LessonRow> rows = ReadLessons(slug);
+        var root = new JsonObject
+        {
+            [StringTable.czn(-1881697874)] = true,
+            [StringTable.czn(-1881727098)] = "http://" + context.Request.Url.Authority + "/" + Uri.EscapeDataString(slug),
+            [StringTable.czn(-1881726993)] = rows.Count,
+            [StringTable.czn(-1881727017)] = rows.Count(r => !string.IsNullOrEmpty(r.Attachment)),
+            [StringTable.czn(-1881727179)] = string.Join(", ", rows.Select(r => r.Group).Distinct())
+        };
+        WriteBytes(context, Encoding.UTF8.GetBytes(root.ToJsonString()), "application/json");
+        return true;
     }
 
     /// <summary>
