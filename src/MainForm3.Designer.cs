@@ -118,6 +118,13 @@ public sealed partial class MainForm3 : Form
         accentButtonThree.FlatStyle = FlatStyle.Flat;
         accentButtonThree.FlatAppearance.BorderSize = 0;
         accentButtonThree.Text = "\u2699";
+        accentButtonThree.Click += (sender, e) =>
+        {
+            using (SettingsForm settings = new SettingsForm())
+            {
+                settings.ShowDialog(this);
+            }
+        };
 
         entryListPanel.FlowDirection = FlowDirection.TopDown;
         entryListPanel.WrapContents = false;
