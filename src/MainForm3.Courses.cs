@@ -254,8 +254,11 @@ public sealed partial class MainForm3 : Form
             long[] sizes = await Task.WhenAll(lessons.Where(lesson => !string.IsNullOrWhiteSpace(lesson.VideoUrl))
                 .Select(lesson => new ExportJob { Query = lesson.VideoUrl, Context = context }.RunCountAsync()));
             long total = sizes.Sum();
+            // A downloaded lesson is kept in the course's folder under the name its address ends with.
             string folder = Path.Combine(cacheRoot ?? CourseTokenStore.dsw(), entry.Title);
-            long local = Directory.Exists(folder) ? Directory.GetFiles(folder).Sum(file => new FileInfo(file).Length) : 0L;
+            long local = lessons.Where(lesson => !string.IsNullOrWhiteSpace(lesson.VideoUrl))
+                .Select(lesson => new FileInfo(Path.Combine(folder, Path.GetFileName(new Uri(lesson.VideoUrl).LocalPath))))
+                .Where(file => file.Exists).Sum(file => file.Length);
             // The user may have selected another course meanwhile.
             if (mainPanel?.Tag != entry)
             {
