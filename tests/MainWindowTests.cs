@@ -81,6 +81,44 @@ public class MainWindowTests : IDisposable
         Assert.Empty(CardTexts(form));
     }
 
+    private static void Click(Control control)
+    {
+        typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { EventArgs.Empty });
+    }
+
+    [Fact]
+    public void SelectingACourseShowsItsDetailsAndLessonsAndAnotherReplacesThem()
+    {
+        using CourseServerProcess server = new CourseServerProcess();
+        string second = Path.Combine(server.DataFolder, "basics-course");
+        Directory.CreateDirectory(second);
+        foreach (string file in Directory.GetFiles(Path.Combine(server.DataFolder, "demo-course")))
+        {
+            File.Copy(file, Path.Combine(second, Path.GetFileName(file)));
+        }
+        AppConfig.primaryText = server.BaseUrl + "c/";
+        CourseTokenStore.SaveLicense(new CourseSession { LicenseId = 1, CourseId = 1, CourseSlug = "demo-course", Token = "t1", ActivatedUtc = DateTime.UtcNow }, server.CourseKey("demo-course"));
+        CourseTokenStore.SaveLicense(new CourseSession { LicenseId = 2, CourseId = 2, CourseSlug = "basics-course", Token = "t2", ActivatedUtc = DateTime.UtcNow }, server.CourseKey("basics-course"));
+        using MainForm3 form = new MainForm3();
+        form.Show();
+        FlowLayoutPanel list = Field<FlowLayoutPanel>(form, "entryListPanel");
+        Panel backdrop = Field<Panel>(form, "backdropPanel");
+        PumpUntil(() => list.Controls.Count == 2);
+
+        Click(list.Controls[0]);
+        PumpUntil(() => backdrop.Controls.OfType<LessonForm>().Any());
+        LessonForm first = backdrop.Controls.OfType<LessonForm>().Single();
+        Assert.Equal("basics-course", first.Text);
+        Assert.Equal("basics-course", Field<Label>(form, "titleLabel").Text);
+        Assert.Equal("3", Field<Label>(form, "firstValueLabel").Text);
+        Assert.Equal("1", Field<Label>(form, "fileCountLabel").Text);
+
+        Click(list.Controls[1]);
+        PumpUntil(() => first.IsDisposed && backdrop.Controls.OfType<LessonForm>().Any());
+        Assert.Equal("demo-course", backdrop.Controls.OfType<LessonForm>().Single().Text);
+        Assert.Equal("demo-course", Field<Label>(form, "titleLabel").Text);
+    }
+
     /// <summary>Clicks the primary button, types the key into its dialog, presses OK and reads what the dialog shows.</summary>
     private static string ActivateThroughThePrimaryButton(MainForm3 form, string key)
     {
