@@ -55,6 +55,7 @@ public sealed partial class MainForm3 : Form
         InitializeComponent();
         defaultForeColor = ForeColor;
         ApplyTheme(ThemeManager.GetTheme());
+        ThemeManager.AddThemeChanged(ApplyTheme);
         RenderFooterImage();
         UpdateLogo();
         LayoutAll();
@@ -63,9 +64,10 @@ public sealed partial class MainForm3 : Form
 
     protected override void Dispose(bool disposing)
     {
-        if (disposing && components != null)
+        if (disposing)
         {
-            components.Dispose();
+            ThemeManager.RemoveThemeChanged(ApplyTheme);
+            components?.Dispose();
         }
         base.Dispose(disposing);
     }

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Reflection;
 using System.Threading;
@@ -117,6 +118,25 @@ public class MainWindowTests : IDisposable
         PumpUntil(() => first.IsDisposed && backdrop.Controls.OfType<LessonForm>().Any());
         Assert.Equal("demo-course", backdrop.Controls.OfType<LessonForm>().Single().Text);
         Assert.Equal("demo-course", Field<Label>(form, "titleLabel").Text);
+    }
+
+    [Fact]
+    public void SwitchingTheThemeRecoloursTheOpenWindow()
+    {
+        ThemeMode previous = ThemeManager.GetTheme();
+        using MainForm3 form = new MainForm3();
+        try
+        {
+            ThemeManager.ApplyTheme(ThemeMode.Light);
+            ThemeManager.ApplyTheme(ThemeMode.Dark);
+            Assert.Equal(Color.FromArgb(15, 23, 42).ToArgb(), Field<Panel>(form, "sidebarPanel").BackColor.ToArgb());
+            ThemeManager.ApplyTheme(ThemeMode.Light);
+            Assert.Equal(Color.FromArgb(250, 249, 254).ToArgb(), Field<Panel>(form, "sidebarPanel").BackColor.ToArgb());
+        }
+        finally
+        {
+            ThemeManager.ApplyTheme(previous);
+        }
     }
 
     /// <summary>Clicks the primary button, types the key into its dialog, presses OK and reads what the dialog shows.</summary>
