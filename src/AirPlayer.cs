@@ -282,7 +282,7 @@ public sealed partial class MainForm : Form
         }
     }
 
-    private sealed class ItemRecord
+    internal sealed class ItemRecord
     {
         public int Index;
         public long Size;

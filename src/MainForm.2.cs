@@ -87,14 +87,7 @@ public sealed partial class MainForm : Form
         bottomBarPanel.Controls.Add(pauseButton);
 
         // ========== VLC (LibVLCSharp) setup ==========
-        LibVLCSharp.Shared.Core.Initialize();
-
-        // Core.Initialize must run before the first LibVLC instance is created.
-        libVlc = new LibVLC(StringTable.Get(-1881716437),
-                         StringTable.Get(-1881716457),
-                         StringTable.Get(-1881716359),
-                         StringTable.Get(-1881716392)
-                         );
+        libVlc = CreateLibVlc();
 
         mediaPlayer = new MediaPlayer(libVlc);
         {
@@ -540,6 +533,21 @@ public sealed partial class MainForm : Form
         }
     }
 
+    /// <summary>
+    /// LibVLC with the player's options; VideoPlayerForm is set up with it too.
+    /// </summary>
+    internal static LibVLC CreateLibVlc()
+    {
+        LibVLCSharp.Shared.Core.Initialize();
+
+        // Core.Initialize must run before the first LibVLC instance is created.
+        return new LibVLC(StringTable.Get(-1881716437),
+                         StringTable.Get(-1881716457),
+                         StringTable.Get(-1881716359),
+                         StringTable.Get(-1881716392)
+                         );
+    }
+
     // --- Player logic ---
     private void ShowLoading()
     {
@@ -645,6 +653,15 @@ public sealed partial class MainForm : Form
     /// </summary>
     private void BeginPlaybackTrace(string a, string b)
     {
+        BeginPlaybackTrace(ref viewState, ref selectedChannelIndex, a, b);
+    }
+
+    /// <summary>
+    /// The trace itself, on the slot and counter of the player that keeps them (VideoPlayerForm
+    /// traces through it too).
+    /// </summary>
+    internal static void BeginPlaybackTrace(ref ItemRecord viewState, ref int selectedChannelIndex, string a, string b)
+    {
         var info = new ItemRecord
         {
             Index = System.Threading.Interlocked.Increment(ref selectedChannelIndex),
@@ -674,6 +691,11 @@ public sealed partial class MainForm : Form
     /// milliseconds. Does nothing when no trace is open.
     /// </summary>
     private void EndPlaybackTrace(string reason)
+    {
+        EndPlaybackTrace(ref viewState, reason);
+    }
+
+    internal static void EndPlaybackTrace(ref ItemRecord viewState, string reason)
     {
         var info = System.Threading.Volatile.Read(ref viewState);
         if (info == null)

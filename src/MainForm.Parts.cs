@@ -175,21 +175,33 @@ public sealed partial class MainForm
 
         public async Task StartPlaybackAsync()
         {
-            for (int i = 0; i < 100; i++)
+            if (await WhenPlayingAsync(Owner, () => Owner.mediaPlayer))
             {
-                LibVLCSharp.Shared.MediaPlayer player = Owner.mediaPlayer;
-                if (player == null || Owner.IsDisposed)
-                {
-                    return;
-                }
-                if (player.IsPlaying && player.Length > 0)
-                {
-                    Owner.SeekTo(Position);
-                    return;
-                }
-                await Task.Delay(50).ConfigureAwait(false);
+                Owner.SeekTo(Position);
             }
         }
+    }
+
+    /// <summary>
+    /// Waits (at most five seconds) until a player plays a media of known length; false when the
+    /// form or its player went away first. VideoPlayerForm seeks through it too.
+    /// </summary>
+    internal static async Task<bool> WhenPlayingAsync(Control owner, Func<LibVLCSharp.Shared.MediaPlayer> player)
+    {
+        for (int i = 0; i < 100; i++)
+        {
+            LibVLCSharp.Shared.MediaPlayer current = player();
+            if (current == null || owner.IsDisposed)
+            {
+                return false;
+            }
+            if (current.IsPlaying && current.Length > 0)
+            {
+                return true;
+            }
+            await Task.Delay(50).ConfigureAwait(false);
+        }
+        return false;
     }
 
     /// <summary>
@@ -427,12 +439,12 @@ public sealed partial class MainForm
 
     private void OnRefreshRequested(object sender, EventArgs e)
     {
-        PostToUi(() => SetPlayingState(false));
+        PostToUi(this, () => SetPlayingState(false));
     }
 
     private void OnMediaLoaded(object sender, EventArgs e)
     {
-        PostToUi(() =>
+        PostToUi(this, () =>
         {
             isStopping = true;
             SetPlayingState(false);
@@ -444,17 +456,20 @@ public sealed partial class MainForm
     {
         EndPlaybackTrace(StringTable.Get(-1881713441));
         HideLoading();
-        PostToUi(() => SetPlayingState(false));
+        PostToUi(this, () => SetPlayingState(false));
         ShowPlaybackError(null);
     }
 
-    private void PostToUi(Action action)
+    /// <summary>
+    /// Runs an action on the UI thread of a form whose window still exists (also VideoPlayerForm's).
+    /// </summary>
+    internal static void PostToUi(Control owner, Action action)
     {
-        if (IsHandleCreated && !IsDisposed)
+        if (owner.IsHandleCreated && !owner.IsDisposed)
         {
             try
             {
-                BeginInvoke(action);
+                owner.BeginInvoke(action);
             }
             catch
             {

@@ -343,7 +343,7 @@ public sealed partial class MainForm : Form
     /// Rounds to whole seconds. NaN, infinity and negative input give 00:00. For example, 3725
     /// gives "1:02:05" and 65 gives "01:05".
     /// </summary>
-    private string FormatTime(double a)
+    internal static string FormatTime(double a)
     {
         if (double.IsNaN(a) || double.IsInfinity(a))
             return "00:00";

@@ -260,7 +260,7 @@ public sealed partial class MainForm : Form
 	private static extern IntPtr SendMessage(IntPtr hWnd, int msg, int wParam, int lParam);
 
 	[DllImport("user32.dll", SetLastError = true)]
-	private static extern bool SetWindowDisplayAffinity(IntPtr hWnd, uint affinity);
+	internal static extern bool SetWindowDisplayAffinity(IntPtr hWnd, uint affinity);
 
 	[DllImport("user32.dll", SetLastError = true)]
 	private static extern bool GetWindowDisplayAffinity(IntPtr hWnd, out uint affinity);
@@ -475,7 +475,7 @@ public sealed partial class MainForm : Form
 		}
 	}
 
-	private void VerifyProcessIdentity()
+	internal static void VerifyProcessIdentity()
 	{
 		try
 		{

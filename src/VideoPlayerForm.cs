@@ -69,15 +69,15 @@ public sealed partial class VideoPlayerForm : Form
     {
         // Pre-read buffer, cleared once the stream has been primed.
         byte[] prefetchBuffer = null;
-        VerifyHostIdentity();
-        titleLabel.Text = displayTitle ?? ResourceStrings.GetString(-879823076);
+        MainForm.VerifyProcessIdentity();
+        titleLabel.Text = displayTitle ?? StringTable.Get(-879823076);
 
         try
         {
             PrepareForMediaChange();
             ReleaseMedia();
 
-            timelineState = new MediaCacheStream(sourcePath, (byte[])streamKey.Clone());
+            timelineState = new EncryptedFileStream(sourcePath, (byte[])streamKey.Clone());
 
             // Pre-read the first portion of the stream, then rewind it.
             try
@@ -110,12 +110,12 @@ public sealed partial class VideoPlayerForm : Form
             lastClickTime = DateTime.MinValue;
             lastPosition = 0.0;
             lastSeekTime = DateTime.UtcNow;
-            pendingSeekPosition = ProgressStore.GetResumePosition(lastStatus);
+            pendingSeekPosition = UsageHistory.GetSavedValue(lastStatus);
             isStopping = false;
 
             // Step 9: Start playback.
-            TracePlayback(ResourceStrings.GetString(-879826145), sourcePath);
-            if (!mediaPlayer.Play()) { TracePlaybackFailure(ResourceStrings.GetString(-879826155)); throw new InvalidOperationException(ResourceStrings.GetString(-879826055)); }
+            TracePlayback(StringTable.Get(-879826145), sourcePath);
+            if (!mediaPlayer.Play()) { TracePlaybackFailure(StringTable.Get(-879826155)); throw new InvalidOperationException(StringTable.Get(-879826055)); }
 
             // Step 9: Seek to a pending resume point if one was set before playback started.
             if (pendingSeekPosition.HasValue)
@@ -131,8 +131,8 @@ public sealed partial class VideoPlayerForm : Form
 
             // Step 12: Reset and start the progress timer.
             progressSlider.Value = 0;
-            elapsedLabel.Text = ResourceStrings.GetString(-879823439);
-            durationLabel.Text = ResourceStrings.GetString(-879823439);
+            elapsedLabel.Text = StringTable.Get(-879823439);
+            durationLabel.Text = StringTable.Get(-879823439);
             controlsTimer.Start();
 
             controlBar.BringToFront();
@@ -150,7 +150,7 @@ public sealed partial class VideoPlayerForm : Form
         }
         catch (Exception ex)
         {
-            this.TracePlaybackFailure(ResourceStrings.GetString(-879826083));
+            this.TracePlaybackFailure(StringTable.Get(-879826083));
             try { controlsTimer?.Stop(); } catch { }
             this.ReleaseMedia();
             lastStatus = null;
@@ -159,12 +159,12 @@ public sealed partial class VideoPlayerForm : Form
             try { this.UpdatePlayPauseButtons(false); } catch { }
             this.ShowIdleState();
 
-            Diagnostics2.LogError(ResourceStrings.GetString(-879826107), ex, null, new Dictionary<string, object>
+            Logger.LogError(StringTable.Get(-879826107), ex, null, new Dictionary<string, object>
             {
-                [ResourceStrings.GetString(-879859469)] = Path.GetFileName(sourcePath ?? "")
+                [StringTable.Get(-879859469)] = Path.GetFileName(sourcePath ?? "")
             });
 
-            MessageBox.Show(ResourceStrings.GetString(-879826013) + ex.Message, ResourceStrings.GetString(-879825922), MessageBoxButtons.OK, MessageBoxIcon.Error);
+            MessageBox.Show(StringTable.Get(-879826013) + ex.Message, StringTable.Get(-879825922), MessageBoxButtons.OK, MessageBoxIcon.Error);
 
             return false;
         }
@@ -177,12 +177,12 @@ public sealed partial class VideoPlayerForm : Form
     /// <param name="displayTitle">Title shown in the title bar.</param>
     private void OpenLocalFile(string path, string displayTitle)
     {
-        VerifyHostIdentity();
+        MainForm.VerifyProcessIdentity();
         try
         {
             if (string.IsNullOrWhiteSpace(path)) { return; }
 
-            titleLabel.Text = displayTitle ?? ResourceStrings.GetString(-879823076);
+            titleLabel.Text = displayTitle ?? StringTable.Get(-879823076);
 
             this.PrepareForMediaChange();
             this.ReleaseMedia();
@@ -197,14 +197,14 @@ public sealed partial class VideoPlayerForm : Form
             lastClickTime = DateTime.MinValue;
             lastPosition = 0.0;
             lastSeekTime = DateTime.UtcNow;
-            pendingSeekPosition = ProgressStore.GetResumePosition(lastStatus);
+            pendingSeekPosition = UsageHistory.GetSavedValue(lastStatus);
             isStopping = false;
 
             // Trace before starting playback.
-            TracePlayback(ResourceStrings.GetString(-879859469), path);
+            TracePlayback(StringTable.Get(-879859469), path);
 
             // Step 9: Start playback.
-            if (!mediaPlayer.Play()) { TracePlaybackFailure(ResourceStrings.GetString(-879826155)); throw new InvalidOperationException(ResourceStrings.GetString(-879826055)); }
+            if (!mediaPlayer.Play()) { TracePlaybackFailure(StringTable.Get(-879826155)); throw new InvalidOperationException(StringTable.Get(-879826055)); }
 
             // Step 9: Seek to a pending resume point if one exists.
             if (pendingSeekPosition.HasValue)
@@ -220,8 +220,8 @@ public sealed partial class VideoPlayerForm : Form
 
             // Step 12: Reset the progress bar and start the timer.
             progressSlider.Value = 0;
-            elapsedLabel.Text = ResourceStrings.GetString(-879823439);
-            durationLabel.Text = ResourceStrings.GetString(-879823439);
+            elapsedLabel.Text = StringTable.Get(-879823439);
+            durationLabel.Text = StringTable.Get(-879823439);
             controlsTimer.Start();
 
             // Step 13: Show the playing state.
@@ -236,19 +236,19 @@ public sealed partial class VideoPlayerForm : Form
         }
         catch (Exception ex)
         {
-            this.TracePlaybackFailure(ResourceStrings.GetString(-879826083));
+            this.TracePlaybackFailure(StringTable.Get(-879826083));
             this.ShowIdleState();
-            MessageBox.Show(ResourceStrings.GetString(-879825932) + ex.Message);
+            MessageBox.Show(StringTable.Get(-879825932) + ex.Message);
         }
     }
     private void UpdatePlayPauseButtons(bool isPlaying)
     {
-        playButton.SetMode(isPlaying ? PlayPauseButton.PlayPauseMode.Playing : PlayPauseButton.PlayPauseMode.Paused);
+        playButton.SetTheme(isPlaying ? IconButton.ButtonIcon.Pause : IconButton.ButtonIcon.Play);
         playButton.Invalidate();
 
         if (muteButton != null)
         {
-            muteButton.SetMode(playButton.GetMode());
+            muteButton.SetTheme(playButton.GetTheme());
             muteButton.Invalidate();
         }
     }
@@ -303,8 +303,8 @@ public sealed partial class VideoPlayerForm : Form
 
             if (total <= 0) return;
 
-            elapsedLabel.Text = FormatTime(current);
-            durationLabel.Text = FormatTime(total);
+            elapsedLabel.Text = MainForm.FormatTime(current);
+            durationLabel.Text = MainForm.FormatTime(total);
 
             try
             {
@@ -347,8 +347,8 @@ public sealed partial class VideoPlayerForm : Form
                         && !isFocusPending
                         && current > 1.0)
                     {
-                        try { ProgressStore.SaveProgress(lastStatus, current, total); }
-                        catch (Exception exHist) { Diagnostics2.LogError(ResourceStrings.GetString(-879825963), exHist, null, null); }
+                        try { UsageHistory.SaveValue(lastStatus, current, total); }
+                        catch (Exception exHist) { Logger.LogError(StringTable.Get(-879825963), exHist, null, null); }
                         lastInteractionTime = saveWall;
                     }
                 }
@@ -439,14 +439,14 @@ public sealed partial class VideoPlayerForm : Form
                     AutoSize = true,
                     BackColor = Color.FromArgb(60, 60, 60),
                     ForeColor = Color.White,
-                    Font = new Font(ResourceStrings.GetString(-879837255), 9F, FontStyle.Regular),
+                    Font = new Font(StringTable.Get(-879837255), 9F, FontStyle.Regular),
                     Padding = new Padding(4, 2, 4, 2),
                     Visible = false
                 };
                 contentPanel.Controls.Add(messageLabel);
             }
 
-            messageLabel.Text = FormatTime(targetSeconds);
+            messageLabel.Text = MainForm.FormatTime(targetSeconds);
             messageLabel.Visible = true;
 
             int margin = 8;
@@ -495,7 +495,7 @@ public sealed partial class VideoPlayerForm : Form
                 isMuted = true;
                 try
                 {
-                    Diagnostics2.LogInfo(ResourceStrings.GetString(-879826381), null, null);
+                    Logger.LogInfo(StringTable.Get(-879826381), null, null);
                 }
                 catch { }
                 this.UpdatePlayPauseButtons(false);
@@ -505,7 +505,7 @@ public sealed partial class VideoPlayerForm : Form
                 // Step 1: Reopen the media source if it was released.
                 if ((currentMedia is null) && (!string.IsNullOrWhiteSpace(filePath)))
                 {
-                    if (Path.GetExtension(filePath).Equals(ResourceStrings.GetString(-879861363), StringComparison.OrdinalIgnoreCase))
+                    if (Path.GetExtension(filePath).Equals(StringTable.Get(-879861363), StringComparison.OrdinalIgnoreCase))
                     {
                         BeginInvoke(new Action(async delegate {
                             await OpenDeferredFileAsync(filePath!, fileName);
@@ -534,7 +534,7 @@ public sealed partial class VideoPlayerForm : Form
                 isMuted = false;
                 try
                 {
-                    Diagnostics2.LogInfo(ResourceStrings.GetString(-879826407), null, null);
+                    Logger.LogInfo(StringTable.Get(-879826407), null, null);
                 }
                 catch { }
                 this.UpdatePlayPauseButtons(true);
@@ -773,11 +773,11 @@ public sealed partial class VideoPlayerForm : Form
         try
         {
             now = DateTime.Now;
-            Diagnostics2.LogEvent(ResourceStrings.GetString(-879826432), null, new Dictionary<string, object>
+            Logger.LogWarning(StringTable.Get(-879826432), null, new Dictionary<string, object>
             {
-                [ResourceStrings.GetString(-879826334)] = reason ?? "",
-                [ResourceStrings.GetString(-879826339)] = mediaPlayer?.IsPlaying ?? false,
-                [ResourceStrings.GetString(-879866086)] = now.ToString(ResourceStrings.GetString(-879826355))
+                [StringTable.Get(-879826334)] = reason ?? "",
+                [StringTable.Get(-879826339)] = mediaPlayer?.IsPlaying ?? false,
+                [StringTable.Get(-879866086)] = now.ToString(StringTable.Get(-879826355))
             }, null);
         }
         catch
@@ -801,7 +801,7 @@ public sealed partial class VideoPlayerForm : Form
         }
 
         try {
-            overlayPanel?.ShowOverlay(true, string.IsNullOrWhiteSpace(reason) ? ResourceStrings.GetString(-879826254) : reason);
+            overlayPanel?.ShowMessage(true, string.IsNullOrWhiteSpace(reason) ? StringTable.Get(-879826254) : reason);
         } catch { }
 
         if (fadeTimer is null)
@@ -840,9 +840,9 @@ public sealed partial class VideoPlayerForm : Form
                 return true;
             }
 
-            string env = Environment.GetEnvironmentVariable(ResourceStrings.GetString(-879826276));
+            string env = Environment.GetEnvironmentVariable(StringTable.Get(-879826276));
             if (string.IsNullOrWhiteSpace(env)) env = "";
-            if (env.StartsWith(ResourceStrings.GetString(-879826302), StringComparison.OrdinalIgnoreCase))
+            if (env.StartsWith(StringTable.Get(-879826302), StringComparison.OrdinalIgnoreCase))
             {
                 return true;
             }

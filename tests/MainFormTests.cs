@@ -76,7 +76,7 @@ public class MainFormTests : IDisposable
         return form;
     }
 
-    private static bool PumpUntil(Func<bool> condition, int timeoutMs = 8000)
+    internal static bool PumpUntil(Func<bool> condition, int timeoutMs = 8000)
     {
         var watch = Stopwatch.StartNew();
         while (watch.ElapsedMilliseconds < timeoutMs)
@@ -91,7 +91,7 @@ public class MainFormTests : IDisposable
         return false;
     }
 
-    private static T Get<T>(object owner, string name)
+    internal static T Get<T>(object owner, string name)
     {
         return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
     }

@@ -1,0 +1,95 @@
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Windows.Forms;
+using LibVLCSharp.Shared;
+using PririRel.Properties;
+
+/// <summary>
+/// The second player screen, created directly (nothing in the program opens it), playing a lesson
+/// file of the lesson-file writer with its key.
+/// </summary>
+public class VideoPlayerFormTests : IDisposable
+{
+    private readonly string root = Path.Combine(Path.GetTempPath(), "player2-" + Guid.NewGuid().ToString("N"));
+
+    private readonly string previousRoot = Settings.Default.StoreRoot;
+
+    public VideoPlayerFormTests()
+    {
+        Settings.Default.StoreRoot = root;
+    }
+
+    public void Dispose()
+    {
+        Settings.Default.StoreRoot = previousRoot;
+        Directory.Delete(root, true);
+    }
+
+    private static void Raise(Control control, string handler, EventArgs args)
+    {
+        typeof(Control).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { args });
+    }
+
+    [Fact]
+    public void PlaysALessonWithItsKey_PlayPauseSeekVolumeAndClose()
+    {
+        byte[] key = new byte[32];
+        using (var random = RandomNumberGenerator.Create())
+        {
+            random.GetBytes(key);
+        }
+        string folder = Path.Combine(root, "course-slug");
+        Directory.CreateDirectory(folder);
+        string plain = Path.Combine(folder, "01.src.mp4");
+        var start = new ProcessStartInfo("ffmpeg", $"-v error -y -f lavfi -i testsrc=size=160x96:rate=10 -t 12 -pix_fmt yuv420p \"{plain}\"") { UseShellExecute = false };
+        Process.Start(start).WaitForExit();
+        string lesson = Path.Combine(folder, "01.mp4");
+        LessonFileWriter.Encrypt(plain, lesson, key);
+
+        var form = new VideoPlayerForm(lesson, "one");
+        try
+        {
+            form.Show();
+            object started = typeof(VideoPlayerForm).GetMethod("StartStreamPlayback", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(form, new object[] { lesson, key, "one" });
+            Assert.True((bool)started);
+            MediaPlayer player = MainFormTests.Get<MediaPlayer>(form, "mediaPlayer");
+            var playButton = MainFormTests.Get<IconButton>(form, "playButton");
+            Assert.True(MainFormTests.PumpUntil(() => player.IsPlaying && player.Length > 0 && playButton.GetTheme() == IconButton.ButtonIcon.Pause));
+            Assert.InRange(player.Length, 11500L, 12500L);
+
+            Raise(playButton, "OnClick", EventArgs.Empty);
+            Assert.True(MainFormTests.PumpUntil(() => player.State == VLCState.Paused && playButton.GetTheme() == IconButton.ButtonIcon.Play));
+            Raise(playButton, "OnClick", EventArgs.Empty);
+            Assert.True(MainFormTests.PumpUntil(() => player.IsPlaying && playButton.GetTheme() == IconButton.ButtonIcon.Pause));
+
+            var slider = MainFormTests.Get<TrackBar>(form, "progressSlider");
+            int x = 8 + (int)(0.6 * (slider.ClientSize.Width - 16));
+            Raise(slider, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, x, 5, 0));
+            Raise(slider, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, x, 5, 0));
+            Assert.True(MainFormTests.PumpUntil(() => player.Time >= 6500));
+
+            var volumeButton = MainFormTests.Get<IconButton>(form, "pauseButton");
+            var popup = MainFormTests.Get<Control>(form, "popupPanel");
+            var volume = MainFormTests.Get<TrackBar>(form, "volumeBar");
+            Raise(volumeButton, "OnClick", EventArgs.Empty);
+            Assert.True(popup.Visible);
+            volume.Value = 0;
+            typeof(TrackBar).GetMethod("OnScroll", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(volume, new object[] { EventArgs.Empty });
+            Assert.Equal(IconButton.ButtonIcon.Muted, volumeButton.GetTheme());
+            Assert.True(MainFormTests.PumpUntil(() => !popup.Visible, 4000));
+
+            IconButton close = MainFormTests.Get<Control>(form, "topBar").Controls.OfType<IconButton>().Single();
+            Raise(close, "OnClick", EventArgs.Empty);
+            Assert.True(MainFormTests.PumpUntil(() => form.IsDisposed));
+            Assert.Null(MainFormTests.Get<MediaPlayer>(form, "mediaPlayer"));
+        }
+        finally
+        {
+            form.Dispose();
+        }
+    }
+}
