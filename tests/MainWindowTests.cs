@@ -16,7 +16,7 @@ public class MainWindowTests : IDisposable
     {
         CourseTokenStore.SetStoreRoot(root);
         // Nothing listens there: the course list keeps each licence's own slug.
-        AppConfig.primaryText = "http://127.0.0.1:18790/";
+        AppConfig.primaryText = "http://127.0.0.1:" + new CourseServerProcess.FreePort().Port + "/c/";
     }
 
     public void Dispose()
