@@ -37,6 +37,9 @@ internal static class Program2
         }
         System.Diagnostics.Process.Start(start);
         Application.Exit();
+        // Called from a modal dialog, Mono's Application.Exit ends only the dialog's loop and this
+        // process would stay beside the new one.
+        Environment.Exit(0);
     }
 
     public static string GetAppDirectory()
