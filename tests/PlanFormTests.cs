@@ -61,8 +61,12 @@ public class PlanFormTests : IDisposable
     {
         string newer = Plan.Replace("\"version\":3", "\"version\":4").Replace("]}", ",{\"id\":\"a3\",\"session\":\"3\"}]}");
         Queue<string> answers = new Queue<string>(new[] { Plan, newer });
+        System.Net.Sockets.TcpListener probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        string url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+        probe.Stop();
         HttpListener server = new HttpListener();
-        server.Prefixes.Add("http://127.0.0.1:18851/");
+        server.Prefixes.Add(url);
         server.Start();
         AsyncCallback answer = null;
         answer = result =>
@@ -77,7 +81,7 @@ public class PlanFormTests : IDisposable
             }
         };
         server.BeginGetContext(answer, null);
-        using (PlanForm form = Open("http://127.0.0.1:18851/c/plan.json", folder))
+        using (PlanForm form = Open(url + "c/plan.json", folder))
         {
             Assert.Equal(new[] { "1", "2", "10" }, Sessions(form));
 
@@ -92,7 +96,7 @@ public class PlanFormTests : IDisposable
         }
         server.Close();
 
-        using PlanForm offline = Open("http://127.0.0.1:18851/c/plan.json", folder);
+        using PlanForm offline = Open(url + "c/plan.json", folder);
         Assert.Equal(new[] { "1", "2", "3", "10" }, Sessions(offline));
     }
 
