@@ -9,7 +9,7 @@ public class CourseStoreTests : IDisposable
 
     public CourseStoreTests()
     {
-        CourseTokenStore.SetStoreRoot(root);
+        Settings.Default.StoreRoot = root;
     }
 
     public void Dispose()

@@ -14,7 +14,7 @@ public class MainWindowTests : IDisposable
 
     public MainWindowTests()
     {
-        CourseTokenStore.SetStoreRoot(root);
+        Settings.Default.StoreRoot = root;
         // Nothing listens there: the course list keeps each licence's own slug.
         AppConfig.primaryText = "http://127.0.0.1:" + new CourseServerProcess.FreePort().Port + "/c/";
     }
@@ -24,7 +24,10 @@ public class MainWindowTests : IDisposable
         AppConfig.primaryText = previousServer;
         Settings.Default.StoreRoot = previousRoot;
         Settings.Default.Save();
-        Directory.Delete(root, true);
+        if (Directory.Exists(root))
+        {
+            Directory.Delete(root, true);
+        }
     }
 
     internal static T Field<T>(object owner, string name)

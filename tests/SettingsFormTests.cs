@@ -7,25 +7,31 @@ using PririRel.Properties;
 public class SettingsFormTests : IDisposable
 {
     private readonly string previousRoot = Settings.Default.StoreRoot;
-    private readonly string previousStore = CourseTokenStore.GetStoreRoot();
     private readonly string previousTheme = Settings.Default.UserTheme;
     private readonly ThemeMode previousMode = ThemeManager.GetTheme();
     private readonly bool previousStartup = AppPathRegistry.IsEnabled();
     private readonly string root = Path.Combine(Path.GetTempPath(), "settings-" + Guid.NewGuid().ToString("N"));
-    private readonly SettingsForm form = new SettingsForm();
+    private readonly SettingsForm form;
+
+    public SettingsFormTests()
+    {
+        // The store the form starts from is a temporary one, so moving it never touches the user's.
+        Settings.Default.StoreRoot = root + "-before";
+        form = new SettingsForm();
+    }
 
     public void Dispose()
     {
         form.Dispose();
         ThemeManager.ApplyTheme(previousMode);
         AppPathRegistry.SetEnabled(previousStartup);
-        if (CourseTokenStore.GetStoreRoot() != previousStore)
-        {
-            CourseTokenStore.SetStoreRoot(previousStore);
-        }
         Settings.Default.StoreRoot = previousRoot;
         Settings.Default.UserTheme = previousTheme;
         Settings.Default.Save();
+        if (Directory.Exists(root + "-before"))
+        {
+            Directory.Delete(root + "-before", true);
+        }
         if (Directory.Exists(root))
         {
             Directory.Delete(root, true);
