@@ -446,6 +446,8 @@ public sealed partial class MainForm
     {
         PostToUi(this, () =>
         {
+            // An ended player ignores Play; stopped, it plays its media again from the start.
+            mediaPlayer?.Stop();
             isStopping = true;
             SetPlayingState(false);
             playbackEnded?.Invoke();

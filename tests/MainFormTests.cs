@@ -161,19 +161,27 @@ public class MainFormTests : IDisposable
     [Fact]
     public void SeekBarDrag_SeeksAndTheEndStopsSoPlayStartsOver()
     {
+        // LibVLC's time on a lesson of a few seconds read from memory hardly moves, so this test
+        // plays a longer one.
+        playlist.Insert(0, new MainForm.FileItem(MakeLesson(Path.Combine(root, "course-slug"), "00", 20), "long"));
         MainForm form = Open();
         MediaPlayer player = Player(form);
-        Assert.True(PumpUntil(() => player.IsPlaying && player.Length > 0));
+        Assert.True(PumpUntil(() => player.IsPlaying && player.Length > 0, 15000));
 
         DragSeekBar(form, 0.5);
-        Assert.True(PumpUntil(() => player.Time >= 1400));
+        Assert.True(PumpUntil(() => player.Time >= 9000, 15000));
         Press(form, Keys.Left);
-        Assert.True(PumpUntil(() => player.Time < 1000));
+        Assert.True(PumpUntil(() => player.Time < 2000, 15000));
 
         Press(form, Keys.Right);
-        Assert.True(PumpUntil(() => player.State == VLCState.Ended && PlayIcon(form) == IconButton.ButtonIcon.Play));
+        Assert.True(PumpUntil(() => player.Time >= 9000, 15000));
+        Press(form, Keys.Right);
+        Assert.True(PumpUntil(() => !player.IsPlaying && PlayIcon(form) == IconButton.ButtonIcon.Play, 15000));
         Click(Get<Control>(form, "stopButton"));
-        Assert.True(PumpUntil(() => PlayIcon(form) == IconButton.ButtonIcon.Pause && player.Time < 1000));
+        Assert.True(PumpUntil(() => player.IsPlaying && player.Time > 0 && player.Time < 2000, 15000));
+        long restartedAt = player.Time;
+        Assert.True(PumpUntil(() => player.Time >= restartedAt + 1000, 15000));
+        Assert.Equal(IconButton.ButtonIcon.Pause, PlayIcon(form));
     }
 
     [Fact]
