@@ -491,7 +491,7 @@ public sealed partial class LessonForm : Form
                         if (currentState != 0)
                         {
                             // Auth headers are added only when a search session with a non-blank
-                            // hht value exists; otherwise the request goes out without them.
+                            // Token value exists; otherwise the request goes out without them.
                             if (form.activeSearch != null && !string.IsNullOrWhiteSpace(form.activeSearch.Token))
                             {
                                 request.Headers.TryAddWithoutValidation(StringTable.czn(-1881681671), StringTable.czn(-1881681683) + form.activeSearch.Token);

@@ -45,7 +45,7 @@ public sealed partial class LessonForm : Form
             return;
         }
 
-        // The access object is checked both for presence and for cja() before any dialog is shown,
+        // The access object is checked both for presence and for HasCourseKey() before any dialog is shown,
         // so a refused lesson never flashes the wait window.
         if (activeSearch == null || !activeSearch.HasCourseKey())
         {
@@ -133,7 +133,7 @@ public sealed partial class LessonForm : Form
                 byte[] secret = null;
                 try
                 {
-                    // The byte array is only requested when cja() is true; otherwise null is
+                    // The byte array is only requested when HasCourseKey() is true; otherwise null is
                     // passed on to StoreKeyAsync.
                     secret = activeSearch?.HasCourseKey() ?? false ? activeSearch.GetCourseKey() : null;
                     await context.CurrentWindow.StoreKeyAsync(filePath, secret, activeSearch?.Token);

@@ -290,6 +290,7 @@ public sealed partial class LessonForm : Form
             {
                 ratio = Math.Max(ratio, metrics.Weight / metrics.Span);
             }
+            group.BorderPanel.Tag = Math.Min(1d, ratio);
             group.BorderPanel.Width = (int)(group.SelectionPanel.ClientSize.Width * Math.Min(1d, ratio));
         }
     }

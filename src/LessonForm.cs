@@ -327,6 +327,7 @@ public sealed partial class LessonForm : Form
                 BackColor = Color.FromArgb(88, 48, 190)
             };
             progressTrack.Controls.Add(progressFill);
+            progressTrack.Resize += (s, e) => progressFill.Width = (int)(progressTrack.ClientSize.Width * (progressFill.Tag as double? ?? 0d));
             builder.Model.SelectionPanel = progressTrack;
             builder.Model.BorderPanel = progressFill;
             builder.ContainerPanel.Controls.Add(progressTrack);

@@ -135,8 +135,8 @@ public sealed partial class MainForm : Form
 
         overlayPanel2.Visible = isResizing;
 
-        // نوار پایین
-        bottomBarPanel.Dock = DockStyle.Bottom;
+        // نوار بالا
+        bottomBarPanel.Dock = DockStyle.Top;
         // Falls back to 40px when the saved height was zero, so the bar is never restored
         // invisible.
         bottomBarPanel.Height = controlBarHeight > 0 ? controlBarHeight : 40;

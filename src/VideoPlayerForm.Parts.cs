@@ -258,6 +258,8 @@ public sealed partial class VideoPlayerForm
         mediaPlayer.Playing += (s, e) => MainForm.PostToUi(this, () => UpdatePlayPauseButtons(true));
         mediaPlayer.EndReached += (s, e) => MainForm.PostToUi(this, () =>
         {
+            // An ended player ignores Play; stopped, it plays its media again from the start.
+            mediaPlayer?.Stop();
             isStopping = true;
             UpdatePlayPauseButtons(false);
         });

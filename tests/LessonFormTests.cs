@@ -134,6 +134,10 @@ public class LessonFormTests : IDisposable
         {
             PumpUntil(() => Field<List<DayGroup>>(form, "dayGroups").Count > 0);
             Assert.True(Rows(form).Single(r => ((Lesson)r.Tag).Index == 2).GetAutoAdvance());
+            DayGroup first = Field<List<DayGroup>>(form, "dayGroups").Single(g => g.Heading == "1 Day one");
+            Application.DoEvents();
+            Assert.InRange(first.SelectionPanel.ClientSize.Width, 100, 2000);
+            Assert.Equal(first.SelectionPanel.ClientSize.Width / 2, first.BorderPanel.Width);
             form.Close();
         }
     }

@@ -253,6 +253,7 @@ public class MainFormTests : IDisposable
         Click(Get<Control>(form, "nextButton"));
         Assert.False(form.TopMost);
         Assert.Equal(bounds, form.Bounds);
+        Assert.Equal(0, Get<Control>(form, "bottomBarPanel").Top);
     }
 
     [Fact]

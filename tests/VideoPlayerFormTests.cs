@@ -34,7 +34,7 @@ public class VideoPlayerFormTests : IDisposable
     }
 
     [Fact]
-    public void PlaysALessonWithItsKey_PlayPauseSeekVolumeAndClose()
+    public void PlaysALessonWithItsKey_PlayPauseSeekReplayAfterTheEndVolumeAndClose()
     {
         byte[] key = new byte[32];
         using (var random = RandomNumberGenerator.Create())
@@ -44,7 +44,9 @@ public class VideoPlayerFormTests : IDisposable
         string folder = Path.Combine(root, "course-slug");
         Directory.CreateDirectory(folder);
         string plain = Path.Combine(folder, "01.src.mp4");
-        var start = new ProcessStartInfo("ffmpeg", $"-v error -y -f lavfi -i testsrc=size=160x96:rate=10 -t 12 -pix_fmt yuv420p \"{plain}\"") { UseShellExecute = false };
+        // LibVLC's time on a lesson of a few seconds read from memory hardly moves after a restart,
+        // so this test plays a longer one.
+        var start = new ProcessStartInfo("ffmpeg", $"-v error -y -f lavfi -i testsrc=size=160x96:rate=10 -t 20 -pix_fmt yuv420p \"{plain}\"") { UseShellExecute = false };
         Process.Start(start).WaitForExit();
         string lesson = Path.Combine(folder, "01.mp4");
         LessonFileWriter.Encrypt(plain, lesson, key);
@@ -59,7 +61,7 @@ public class VideoPlayerFormTests : IDisposable
             MediaPlayer player = MainFormTests.Get<MediaPlayer>(form, "mediaPlayer");
             var playButton = MainFormTests.Get<IconButton>(form, "playButton");
             Assert.True(MainFormTests.PumpUntil(() => player.IsPlaying && player.Length > 0 && playButton.GetTheme() == IconButton.ButtonIcon.Pause));
-            Assert.InRange(player.Length, 11500L, 12500L);
+            Assert.InRange(player.Length, 19500L, 20500L);
 
             Raise(playButton, "OnClick", EventArgs.Empty);
             Assert.True(MainFormTests.PumpUntil(() => player.State == VLCState.Paused && playButton.GetTheme() == IconButton.ButtonIcon.Play));
@@ -67,10 +69,16 @@ public class VideoPlayerFormTests : IDisposable
             Assert.True(MainFormTests.PumpUntil(() => player.IsPlaying && playButton.GetTheme() == IconButton.ButtonIcon.Pause));
 
             var slider = MainFormTests.Get<TrackBar>(form, "progressSlider");
-            int x = 8 + (int)(0.6 * (slider.ClientSize.Width - 16));
+            int x = 8 + (int)(0.8 * (slider.ClientSize.Width - 16));
             Raise(slider, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, x, 5, 0));
             Raise(slider, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, x, 5, 0));
-            Assert.True(MainFormTests.PumpUntil(() => player.Time >= 6500));
+            Assert.True(MainFormTests.PumpUntil(() => player.Time >= 14500));
+            Assert.True(MainFormTests.PumpUntil(() => !player.IsPlaying && playButton.GetTheme() == IconButton.ButtonIcon.Play, 15000));
+            Raise(playButton, "OnClick", EventArgs.Empty);
+            Assert.True(MainFormTests.PumpUntil(() => player.IsPlaying && player.Time > 0 && player.Time < 3000, 15000));
+            long restartedAt = player.Time;
+            Assert.True(MainFormTests.PumpUntil(() => player.Time >= restartedAt + 1000, 15000));
+            Assert.Equal(IconButton.ButtonIcon.Pause, playButton.GetTheme());
 
             var volumeButton = MainFormTests.Get<IconButton>(form, "pauseButton");
             var popup = MainFormTests.Get<Control>(form, "popupPanel");
