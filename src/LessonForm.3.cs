@@ -45,8 +45,8 @@ public sealed partial class LessonForm : Form
             return;
         }
 
-        // The access object is checked both for presence and for HasCourseKey() before any dialog is shown,
-        // so a refused lesson never flashes the wait window.
+        // The access object is checked both for presence and for HasCourseKey() before any dialog
+        // is shown, so a refused lesson never flashes the wait window.
         if (activeSearch == null || !activeSearch.HasCourseKey())
         {
             ShowMessageBox(StringTable.czn(-1881680389), StringTable.czn(-1881680596), StringTable.czn(-1881680834));
@@ -133,8 +133,8 @@ public sealed partial class LessonForm : Form
                 byte[] secret = null;
                 try
                 {
-                    // The byte array is only requested when HasCourseKey() is true; otherwise null is
-                    // passed on to StoreKeyAsync.
+                    // The byte array is only requested when HasCourseKey() is true; otherwise null
+                    // is passed on to StoreKeyAsync.
                     secret = activeSearch?.HasCourseKey() ?? false ? activeSearch.GetCourseKey() : null;
                     await context.CurrentWindow.StoreKeyAsync(filePath, secret, activeSearch?.Token);
                 }
