@@ -579,7 +579,6 @@ public sealed partial class LessonForm : Form
     private void OnLayoutChanged(object sender, EventArgs e)
     {
         UpdateHeaderLayout();
-        RefreshSections(false);
         UpdateScrollThumbVisibility();
     }
 
