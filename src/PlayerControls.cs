@@ -26,8 +26,6 @@ internal sealed class IconButton : Control
 
     private ButtonIcon icon;
 
-    private bool transparentBackground = true;
-
     private bool isHovered;
 
     public IconButton(ButtonIcon icon)
@@ -57,7 +55,6 @@ internal sealed class IconButton : Control
 
     public void SetTransparentBackground(bool value)
     {
-        transparentBackground = value;
         BackColor = value ? Color.Transparent : Color.FromArgb(32, 32, 32);
         Invalidate();
     }
