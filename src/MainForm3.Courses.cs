@@ -132,7 +132,8 @@ public sealed partial class MainForm3 : Form
                     continue;
                 }
                 string folder = Path.Combine(cacheRoot ?? CourseTokenStore.dsw(), session.CourseSlug);
-                string file = Directory.Exists(folder) ? Directory.GetFiles(folder).FirstOrDefault() : null;
+                // The folder also holds the program's own JSON files (course.json, the notes).
+                string file = Directory.Exists(folder) ? Directory.GetFiles(folder).FirstOrDefault(f => !string.Equals(Path.GetExtension(f), ".json", StringComparison.OrdinalIgnoreCase)) : null;
                 if (file == null)
                 {
                     continue;
