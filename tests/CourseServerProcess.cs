@@ -63,7 +63,11 @@ public sealed class CourseServerProcess : IDisposable
 
     public byte[] CourseKey(string slug)
     {
-        string hex = File.ReadAllText(Path.Combine(DataFolder, slug, "key")).Trim();
+        return FromHex(File.ReadAllText(Path.Combine(DataFolder, slug, "key")).Trim());
+    }
+
+    internal static byte[] FromHex(string hex)
+    {
         return Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray();
     }
 

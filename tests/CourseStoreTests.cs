@@ -27,11 +27,6 @@ public class CourseStoreTests : IDisposable
         return key;
     }
 
-    private static byte[] FromHex(string hex)
-    {
-        return Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray();
-    }
-
     [Fact]
     public void LicencesAreListedFoundBySlugAndRemoved()
     {
@@ -65,7 +60,7 @@ public class CourseStoreTests : IDisposable
         byte[] key = NewKey();
         CourseTokenStore.SaveLicense(new CourseSession { LicenseId = 5, CourseId = 42, CourseSlug = "course", Token = "t" }, (byte[])key.Clone());
         Assert.Null(CourseTokenStore.dsz("garvizo-spr-v1:43"));
-        byte[] storedKey = FromHex(CourseTokenStore.dsz("garvizo-spr-v1:42"));
+        byte[] storedKey = CourseServerProcess.FromHex(CourseTokenStore.dsz("garvizo-spr-v1:42"));
         Assert.Equal(key, storedKey);
 
         byte[] plain = new byte[10000];

@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
 using PririRel.Properties;
+using static MainFormTests;
 
 /// <summary>LessonForm's jobs against the course server stand-in, with a licence in a temporary store.</summary>
 public class LessonFormTests : IDisposable
@@ -31,25 +32,6 @@ public class LessonFormTests : IDisposable
         }
         catch
         {
-        }
-    }
-
-    private static T Field<T>(LessonForm form, string name)
-    {
-        return (T)typeof(LessonForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
-    }
-
-    /// <summary>
-    /// Pumps messages until DONE holds or 15 s pass; any dialog that opens meanwhile (the form's
-    /// message box) has its text recorded and is closed.
-    /// </summary>
-    private void PumpUntil(Func<bool> done)
-    {
-        var watch = Stopwatch.StartNew();
-        while (!done() && watch.ElapsedMilliseconds < 15000)
-        {
-            Application.DoEvents();
-            System.Threading.Thread.Sleep(20);
         }
     }
 
@@ -90,14 +72,14 @@ public class LessonFormTests : IDisposable
 
     private static List<PlaybackControl> Rows(LessonForm form)
     {
-        return Field<List<DayGroup>>(form, "dayGroups").SelectMany(g => g.ImagePanel.Controls.Cast<Control>()).Select(r => (PlaybackControl)r.Controls[0]).ToList();
+        return Get<List<DayGroup>>(form, "dayGroups").SelectMany(g => g.ImagePanel.Controls.Cast<Control>()).Select(r => (PlaybackControl)r.Controls[0]).ToList();
     }
 
     /// <summary>Opens every day group as a click on its header does.</summary>
     private static void ExpandGroups(LessonForm form)
     {
         MethodInfo onClick = typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance);
-        foreach (DayGroup group in Field<List<DayGroup>>(form, "dayGroups"))
+        foreach (DayGroup group in Get<List<DayGroup>>(form, "dayGroups"))
         {
             onClick.Invoke(group.ThumbnailPanel, new object[] { EventArgs.Empty });
         }
@@ -115,8 +97,8 @@ public class LessonFormTests : IDisposable
     {
         using (LessonForm form = OpenList(server.BaseUrl + Slug))
         {
-            PumpUntil(() => Field<List<DayGroup>>(form, "dayGroups").Count > 0);
-            List<DayGroup> groups = Field<List<DayGroup>>(form, "dayGroups");
+            PumpUntil(() => Get<List<DayGroup>>(form, "dayGroups").Count > 0, 15000);
+            List<DayGroup> groups = Get<List<DayGroup>>(form, "dayGroups");
             Assert.Equal(new[] { "1 Day one", "2 Day two" }, groups.Select(g => g.Heading).OrderBy(h => h));
             DayGroup first = groups.Single(g => g.Heading == "1 Day one");
             Assert.Equal(new[] { "Lesson one", "Lesson two" }, first.Items.Select(l => l.Title));
@@ -132,9 +114,9 @@ public class LessonFormTests : IDisposable
 
         using (LessonForm form = OpenList(server.BaseUrl + Slug))
         {
-            PumpUntil(() => Field<List<DayGroup>>(form, "dayGroups").Count > 0);
+            PumpUntil(() => Get<List<DayGroup>>(form, "dayGroups").Count > 0, 15000);
             Assert.True(Rows(form).Single(r => ((Lesson)r.Tag).Index == 2).GetAutoAdvance());
-            DayGroup first = Field<List<DayGroup>>(form, "dayGroups").Single(g => g.Heading == "1 Day one");
+            DayGroup first = Get<List<DayGroup>>(form, "dayGroups").Single(g => g.Heading == "1 Day one");
             Application.DoEvents();
             Assert.InRange(first.SelectionPanel.ClientSize.Width, 100, 2000);
             Assert.Equal(first.SelectionPanel.ClientSize.Width / 2, first.BorderPanel.Width);
@@ -152,17 +134,17 @@ public class LessonFormTests : IDisposable
         {
             using (LessonForm form = OpenList(server.BaseUrl + "no-such-course"))
             {
-                PumpUntil(() => messages.Count > 0);
+                PumpUntil(() => messages.Count > 0, 15000);
                 Assert.Single(messages);
-                Assert.Empty(Field<List<DayGroup>>(form, "dayGroups"));
+                Assert.Empty(Get<List<DayGroup>>(form, "dayGroups"));
             }
             int port = new CourseServerProcess.FreePort().Port;
             HttpListener listener = ServeOnce(port, "{\"" + StringTable.czn(-1881678664) + "\": [{]");
             using (LessonForm form = OpenList("http://127.0.0.1:" + port + "/list"))
             {
-                PumpUntil(() => messages.Count > 1);
+                PumpUntil(() => messages.Count > 1, 15000);
                 Assert.Equal(2, messages.Count);
-                Assert.Null(Field<List<Lesson>>(form, "lessons"));
+                Assert.Null(Get<List<Lesson>>(form, "lessons"));
             }
             listener.Close();
         }
@@ -177,7 +159,7 @@ public class LessonFormTests : IDisposable
     {
         using (LessonForm form = OpenList(server.BaseUrl + Slug))
         {
-            PumpUntil(() => Field<List<DayGroup>>(form, "dayGroups").Count > 0);
+            PumpUntil(() => Get<List<DayGroup>>(form, "dayGroups").Count > 0, 15000);
             ExpandGroups(form);
             PlaybackControl row = Rows(form).Single(r => ((Lesson)r.Tag).Index == 1);
             string folder = Path.Combine(root, Slug);
@@ -185,9 +167,9 @@ public class LessonFormTests : IDisposable
             string attachment = Path.Combine(folder, StringTable.czn(-1881683042), "notes.txt");
 
             RowButton(row, 2).PerformClick();
-            PumpUntil(() => File.Exists(lessonFile) && Application.OpenForms.OfType<TaskRunnerForm>().Count() == 0);
+            PumpUntil(() => File.Exists(lessonFile) && Application.OpenForms.OfType<TaskRunnerForm>().Count() == 0, 15000);
             RowButton(row, 1).PerformClick();
-            PumpUntil(() => File.Exists(attachment) && Application.OpenForms.OfType<TaskRunnerForm>().Count() == 0);
+            PumpUntil(() => File.Exists(attachment) && Application.OpenForms.OfType<TaskRunnerForm>().Count() == 0, 15000);
 
             using (var lesson = new EncryptedFileStream(lessonFile, server.CourseKey(Slug)))
             using (var plain = new MemoryStream())
@@ -211,14 +193,14 @@ public class LessonFormTests : IDisposable
         timer.Tick += CloseDialogs;
         using (LessonForm form = OpenList(server.BaseUrl + Slug))
         {
-            PumpUntil(() => Field<List<DayGroup>>(form, "dayGroups").Count > 0);
+            PumpUntil(() => Get<List<DayGroup>>(form, "dayGroups").Count > 0, 15000);
             ExpandGroups(form);
             List<PlaybackControl> rows = Rows(form);
             string folder = Path.Combine(root, Slug);
             foreach (int index in new[] { 1, 3 })
             {
                 RowButton(rows.Single(r => ((Lesson)r.Tag).Index == index), 2).PerformClick();
-                PumpUntil(() => Directory.Exists(folder) && Directory.GetFiles(folder).Length == (index == 1 ? 1 : 2) && Application.OpenForms.OfType<TaskRunnerForm>().Count() == 0);
+                PumpUntil(() => Directory.Exists(folder) && Directory.GetFiles(folder).Length == (index == 1 ? 1 : 2) && Application.OpenForms.OfType<TaskRunnerForm>().Count() == 0, 15000);
             }
             string third = Path.Combine(folder, StringTable.czn(-1881678319) + "03" + StringTable.czn(-1881678321));
             var playlist = (List<MainForm.FileItem>)typeof(LessonForm).GetMethod("BuildPlaylist", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { third });
@@ -226,7 +208,7 @@ public class LessonFormTests : IDisposable
 
             timer.Start();
             RowButton(rows.Single(r => ((Lesson)r.Tag).Index == 3), 3).PerformClick();
-            PumpUntil(() => messages.Count > 0 && !Field<bool>(form, "isLoading"));
+            PumpUntil(() => messages.Count > 0 && !Get<bool>(form, "isLoading"), 15000);
             timer.Dispose();
             Assert.Single(messages);
             Assert.Empty(Application.OpenForms.OfType<MainForm>());
@@ -239,7 +221,7 @@ public class LessonFormTests : IDisposable
                 player.Show();
                 player.StoreKeyAsync(third, licence.GetCourseKey(), licence.Token).GetAwaiter().GetResult();
                 var media = (LibVLCSharp.Shared.MediaPlayer)typeof(MainForm).GetField("mediaPlayer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(player);
-                PumpUntil(() => media.IsPlaying && media.Length > 0);
+                PumpUntil(() => media.IsPlaying && media.Length > 0, 15000);
                 Assert.InRange(media.Length, 1800L, 2200L);
                 player.Close();
             }
@@ -267,8 +249,8 @@ public class LessonFormTests : IDisposable
         {
             using (LessonForm form = OpenList("http://127.0.0.1:" + port + "/list/course"))
             {
-                PumpUntil(() => Field<List<Lesson>>(form, "lessons") != null);
-                List<Lesson> lessons = Field<List<Lesson>>(form, "lessons");
+                PumpUntil(() => Get<List<Lesson>>(form, "lessons") != null, 15000);
+                List<Lesson> lessons = Get<List<Lesson>>(form, "lessons");
                 Assert.Equal(new[] { StringTable.czn(-1881680816) + 1, "Two", "Three" }, lessons.Select(l => l.Title));
                 Assert.Equal("v1", lessons[0].VideoUrl);
                 Assert.Equal(12, lessons[0].DurationSeconds);

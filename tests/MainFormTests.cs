@@ -32,8 +32,8 @@ public class MainFormTests : IDisposable
         string folder = Path.Combine(root, "course-slug");
         playlist = new List<MainForm.FileItem>
         {
-            new MainForm.FileItem(MakeLesson(folder, "01", 3), "one"),
-            new MainForm.FileItem(MakeLesson(folder, "02", 1), "two")
+            new MainForm.FileItem(MakeLesson(folder, "01", 3, key), "one"),
+            new MainForm.FileItem(MakeLesson(folder, "02", 1, key), "two")
         };
     }
 
@@ -53,7 +53,7 @@ public class MainFormTests : IDisposable
         Directory.Delete(root, true);
     }
 
-    private string MakeLesson(string folder, string name, int seconds)
+    internal static string MakeLesson(string folder, string name, int seconds, byte[] key)
     {
         Directory.CreateDirectory(folder);
         string plain = Path.Combine(folder, name + ".src.mp4");
@@ -98,7 +98,7 @@ public class MainFormTests : IDisposable
 
     private static MediaPlayer Player(MainForm form) => Get<MediaPlayer>(form, "mediaPlayer");
 
-    private static void Click(Control control)
+    internal static void Click(Control control)
     {
         typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { EventArgs.Empty });
     }
@@ -163,7 +163,7 @@ public class MainFormTests : IDisposable
     {
         // LibVLC's time on a lesson of a few seconds read from memory hardly moves, so this test
         // plays a longer one.
-        playlist.Insert(0, new MainForm.FileItem(MakeLesson(Path.Combine(root, "course-slug"), "00", 20), "long"));
+        playlist.Insert(0, new MainForm.FileItem(MakeLesson(Path.Combine(root, "course-slug"), "00", 20, key), "long"));
         MainForm form = Open();
         MediaPlayer player = Player(form);
         Assert.True(PumpUntil(() => player.IsPlaying && player.Length > 0, 15000));

@@ -1,10 +1,8 @@
-using System.Diagnostics;
 using System.Drawing;
 using System.IO;
-using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using PririRel.Properties;
+using static MainFormTests;
 
 public class MainWindowTests : IDisposable
 {
@@ -30,21 +28,6 @@ public class MainWindowTests : IDisposable
         }
     }
 
-    internal static T Field<T>(object owner, string name)
-    {
-        return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
-    }
-
-    internal static void PumpUntil(Func<bool> done, int milliseconds = 15000)
-    {
-        Stopwatch watch = Stopwatch.StartNew();
-        while (!done() && watch.ElapsedMilliseconds < milliseconds)
-        {
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
-    }
-
     internal static void Store(int licenseId, int courseId, string slug)
     {
         CourseTokenStore.SaveLicense(new CourseSession { LicenseId = licenseId, CourseId = courseId, CourseSlug = slug, Token = "token-" + slug, ActivatedUtc = DateTime.UtcNow }, null);
@@ -52,7 +35,7 @@ public class MainWindowTests : IDisposable
 
     private static string[] CardTexts(MainForm3 form)
     {
-        return Field<FlowLayoutPanel>(form, "entryListPanel").Controls.Cast<Control>()
+        return Get<FlowLayoutPanel>(form, "entryListPanel").Controls.Cast<Control>()
             .Select(card => card.Controls.OfType<Label>().Single().Text).ToArray();
     }
 
@@ -63,13 +46,13 @@ public class MainWindowTests : IDisposable
         Store(2, 10, "alpha-course");
         using MainForm3 form = new MainForm3();
         form.Show();
-        PumpUntil(() => CardTexts(form).Length == 2);
+        PumpUntil(() => CardTexts(form).Length == 2, 15000);
 
         Assert.Equal(new[] { "alpha-course", "zeta-course" }, CardTexts(form));
 
         Store(3, 30, "mid-course");
         Task refresh = form.RefreshAsync();
-        PumpUntil(() => refresh.IsCompleted);
+        PumpUntil(() => refresh.IsCompleted, 15000);
         Assert.Equal(new[] { "alpha-course", "mid-course", "zeta-course" }, CardTexts(form));
     }
 
@@ -79,15 +62,10 @@ public class MainWindowTests : IDisposable
         using MainForm3 form = new MainForm3();
         form.Show();
         Task refresh = form.RefreshAsync();
-        PumpUntil(() => refresh.IsCompleted);
+        PumpUntil(() => refresh.IsCompleted, 15000);
 
         Assert.True(form.Visible);
         Assert.Empty(CardTexts(form));
-    }
-
-    private static void Click(Control control)
-    {
-        typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { EventArgs.Empty });
     }
 
     [Fact]
@@ -105,22 +83,22 @@ public class MainWindowTests : IDisposable
         CourseTokenStore.SaveLicense(new CourseSession { LicenseId = 2, CourseId = 2, CourseSlug = "basics-course", Token = "t2", ActivatedUtc = DateTime.UtcNow }, server.CourseKey("basics-course"));
         using MainForm3 form = new MainForm3();
         form.Show();
-        FlowLayoutPanel list = Field<FlowLayoutPanel>(form, "entryListPanel");
-        Panel backdrop = Field<Panel>(form, "backdropPanel");
-        PumpUntil(() => list.Controls.Count == 2);
+        FlowLayoutPanel list = Get<FlowLayoutPanel>(form, "entryListPanel");
+        Panel backdrop = Get<Panel>(form, "backdropPanel");
+        PumpUntil(() => list.Controls.Count == 2, 15000);
 
         Click(list.Controls[0]);
-        PumpUntil(() => backdrop.Controls.OfType<LessonForm>().Any());
+        PumpUntil(() => backdrop.Controls.OfType<LessonForm>().Any(), 15000);
         LessonForm first = backdrop.Controls.OfType<LessonForm>().Single();
         Assert.Equal("basics-course", first.Text);
-        Assert.Equal("basics-course", Field<Label>(form, "titleLabel").Text);
-        Assert.Equal("3", Field<Label>(form, "firstValueLabel").Text);
-        Assert.Equal("1", Field<Label>(form, "fileCountLabel").Text);
+        Assert.Equal("basics-course", Get<Label>(form, "titleLabel").Text);
+        Assert.Equal("3", Get<Label>(form, "firstValueLabel").Text);
+        Assert.Equal("1", Get<Label>(form, "fileCountLabel").Text);
 
         Click(list.Controls[1]);
-        PumpUntil(() => first.IsDisposed && backdrop.Controls.OfType<LessonForm>().Any());
+        PumpUntil(() => first.IsDisposed && backdrop.Controls.OfType<LessonForm>().Any(), 15000);
         Assert.Equal("demo-course", backdrop.Controls.OfType<LessonForm>().Single().Text);
-        Assert.Equal("demo-course", Field<Label>(form, "titleLabel").Text);
+        Assert.Equal("demo-course", Get<Label>(form, "titleLabel").Text);
     }
 
     [Fact]
@@ -132,9 +110,9 @@ public class MainWindowTests : IDisposable
         {
             ThemeManager.ApplyTheme(ThemeMode.Light);
             ThemeManager.ApplyTheme(ThemeMode.Dark);
-            Assert.Equal(Color.FromArgb(15, 23, 42).ToArgb(), Field<Panel>(form, "sidebarPanel").BackColor.ToArgb());
+            Assert.Equal(Color.FromArgb(15, 23, 42).ToArgb(), Get<Panel>(form, "sidebarPanel").BackColor.ToArgb());
             ThemeManager.ApplyTheme(ThemeMode.Light);
-            Assert.Equal(Color.FromArgb(250, 249, 254).ToArgb(), Field<Panel>(form, "sidebarPanel").BackColor.ToArgb());
+            Assert.Equal(Color.FromArgb(250, 249, 254).ToArgb(), Get<Panel>(form, "sidebarPanel").BackColor.ToArgb());
         }
         finally
         {
@@ -155,22 +133,22 @@ public class MainWindowTests : IDisposable
             {
                 return;
             }
-            Button ok = Field<Button>(dialog, "okButton");
+            Button ok = Get<Button>(dialog, "okButton");
             if (!typed)
             {
                 typed = true;
-                Field<TextBox>(dialog, "keyBox").Text = key;
+                Get<TextBox>(dialog, "keyBox").Text = key;
                 ok.PerformClick();
             }
-            else if (ok.Enabled && Field<Label>(dialog, "messageLabel").Text.Length > 0)
+            else if (ok.Enabled && Get<Label>(dialog, "messageLabel").Text.Length > 0)
             {
                 timer.Stop();
-                shown = Field<Label>(dialog, "messageLabel").Text;
+                shown = Get<Label>(dialog, "messageLabel").Text;
                 dialog.Close();
             }
         };
         timer.Start();
-        Field<Button>(form, "accentButtonTwo").PerformClick();
+        Get<Button>(form, "accentButtonTwo").PerformClick();
         return shown;
     }
 

@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using static MainFormTests;
 
 public class PlanFormTests : IDisposable
 {
@@ -25,18 +26,13 @@ public class PlanFormTests : IDisposable
         Directory.Delete(folder, true);
     }
 
-    private static T Field<T>(object owner, string name)
-    {
-        return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
-    }
-
     /// <summary>Shows the form and pumps messages until its plan has loaded.</summary>
     private static PlanForm Open(string url, string folder)
     {
         PlanForm form = new PlanForm(1, "t", url, folder);
         form.Show();
         Stopwatch clock = Stopwatch.StartNew();
-        while ((Field<DataGridView>(form, "dataGridView1").Rows.Count == 0 || Field<bool>(form, "isLoading")) && clock.ElapsedMilliseconds < 10000)
+        while ((Get<DataGridView>(form, "dataGridView1").Rows.Count == 0 || Get<bool>(form, "isLoading")) && clock.ElapsedMilliseconds < 10000)
         {
             Application.DoEvents();
             Thread.Sleep(20);
@@ -46,7 +42,7 @@ public class PlanFormTests : IDisposable
 
     private static string[] Sessions(PlanForm form)
     {
-        return Field<DataGridView>(form, "dataGridView1").Rows.Cast<DataGridViewRow>().Select(r => ((PlanForm.PlanRow)r.DataBoundItem).Session).ToArray();
+        return Get<DataGridView>(form, "dataGridView1").Rows.Cast<DataGridViewRow>().Select(r => ((PlanForm.PlanRow)r.DataBoundItem).Session).ToArray();
     }
 
     private PlanForm OpenCached()
@@ -85,7 +81,7 @@ public class PlanFormTests : IDisposable
         {
             Assert.Equal(new[] { "1", "2", "10" }, Sessions(form));
 
-            Field<Button>(form, "button1").PerformClick();
+            Get<Button>(form, "button1").PerformClick();
             Stopwatch clock = Stopwatch.StartNew();
             while (Sessions(form).Length != 4 && clock.ElapsedMilliseconds < 10000)
             {
@@ -105,13 +101,13 @@ public class PlanFormTests : IDisposable
     {
         using (PlanForm form = OpenCached())
         {
-            DataGridView grid = Field<DataGridView>(form, "dataGridView1");
+            DataGridView grid = Get<DataGridView>(form, "dataGridView1");
             grid.Rows[1].Cells["isatispace_done"].Value = true;
             Assert.Contains("\"done\": true", File.ReadAllText(Path.Combine(folder, "isatispace_progress.json")));
         }
 
         using PlanForm again = Open(string.Empty, folder);
-        Assert.Equal(new[] { false, true, false }, Field<DataGridView>(again, "dataGridView1").Rows.Cast<DataGridViewRow>().Select(r => ((PlanForm.PlanRow)r.DataBoundItem).Done));
+        Assert.Equal(new[] { false, true, false }, Get<DataGridView>(again, "dataGridView1").Rows.Cast<DataGridViewRow>().Select(r => ((PlanForm.PlanRow)r.DataBoundItem).Done));
     }
 
     [Fact]
@@ -119,7 +115,7 @@ public class PlanFormTests : IDisposable
     {
         using (PlanForm form = OpenCached())
         {
-            DataGridView grid = Field<DataGridView>(form, "dataGridView1");
+            DataGridView grid = Get<DataGridView>(form, "dataGridView1");
             System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += (s, e) =>
             {
@@ -127,7 +123,7 @@ public class PlanFormTests : IDisposable
                 if (dialog != null)
                 {
                     timer.Stop();
-                    Field<TextBox>(dialog, "inputBox").Text = "my note";
+                    Get<TextBox>(dialog, "inputBox").Text = "my note";
                     dialog.DialogResult = DialogResult.OK;
                 }
             };
@@ -139,7 +135,7 @@ public class PlanFormTests : IDisposable
         }
 
         using PlanForm again = Open(string.Empty, folder);
-        Assert.Equal("my note", ((PlanForm.PlanRow)Field<DataGridView>(again, "dataGridView1").Rows[0].DataBoundItem).UserNote);
+        Assert.Equal("my note", ((PlanForm.PlanRow)Get<DataGridView>(again, "dataGridView1").Rows[0].DataBoundItem).UserNote);
     }
 
     [Fact]
@@ -147,7 +143,7 @@ public class PlanFormTests : IDisposable
     {
         string csv = Path.Combine(folder, "out.csv");
         using PlanForm form = OpenCached();
-        Field<DataGridView>(form, "dataGridView1").Rows[1].Cells["isatispace_done"].Value = true;
+        Get<DataGridView>(form, "dataGridView1").Rows[1].Cells["isatispace_done"].Value = true;
         System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
         timer.Tick += (s, e) =>
         {
@@ -161,7 +157,7 @@ public class PlanFormTests : IDisposable
             }
         };
         timer.Start();
-        Field<Button>(form, "button2").PerformClick();
+        Get<Button>(form, "button2").PerformClick();
         timer.Dispose();
 
         string[] lines = File.ReadAllLines(csv);

@@ -1,16 +1,11 @@
 using System.ComponentModel;
 using System.Drawing;
-using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.Win32;
+using static MainFormTests;
 
 public class ScreensTests
 {
-    private static T Field<T>(object owner, string name)
-    {
-        return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
-    }
-
     [Fact]
     public void EachScreenOpensWhenCreated()
     {
@@ -35,7 +30,7 @@ public class ScreensTests
 
         // Under Mono gdi32 is missing: the dialog still opens, its buttons square.
         using FileSizeDialog dialog = new FileSizeDialog(0, 0);
-        Assert.Null(Field<Button>(dialog, "okButton").Region);
+        Assert.Null(Get<Button>(dialog, "okButton").Region);
 
         // Each form finds its blank icon under the name it asks for (for MainForm5, a token).
         Assert.IsType<Icon>(new ComponentResourceManager(typeof(MainForm5)).GetObject(StringTable.czn(-1881689679)));
@@ -50,11 +45,11 @@ public class ScreensTests
     {
         using DateInputDialog dialog = new DateInputDialog();
         dialog.Show();
-        Field<TextBox>(dialog, "valueTextBox").Text = "2030-01-01";
-        Field<Button>(dialog, "applyButton").PerformClick();
+        Get<TextBox>(dialog, "valueTextBox").Text = "2030-01-01";
+        Get<Button>(dialog, "applyButton").PerformClick();
         Assert.NotEqual(DialogResult.OK, dialog.DialogResult);
         Assert.Equal(default(DateTime), dialog.GetSelectedDate());
-        Assert.True(Field<Label>(dialog, "errorLabel").Visible);
+        Assert.True(Get<Label>(dialog, "errorLabel").Visible);
     }
 
     [Fact]
@@ -71,7 +66,7 @@ public class ScreensTests
             InterstitialAd ad = new InterstitialAd { DismissId = id, MaxDaily = 3 };
             using InterstitialForm form = new InterstitialForm(ad, new Bitmap(64, 36));
             form.Show();
-            Field<Button>(form, "skipButton").PerformClick();
+            Get<Button>(form, "skipButton").PerformClick();
 
             Assert.Equal(DialogResult.OK, form.DialogResult);
             using RegistryKey saved = Registry.CurrentUser.OpenSubKey(path);

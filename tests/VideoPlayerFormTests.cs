@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -41,15 +40,9 @@ public class VideoPlayerFormTests : IDisposable
         {
             random.GetBytes(key);
         }
-        string folder = Path.Combine(root, "course-slug");
-        Directory.CreateDirectory(folder);
-        string plain = Path.Combine(folder, "01.src.mp4");
         // LibVLC's time on a lesson of a few seconds read from memory hardly moves after a restart,
         // so this test plays a longer one.
-        var start = new ProcessStartInfo("ffmpeg", $"-v error -y -f lavfi -i testsrc=size=160x96:rate=10 -t 20 -pix_fmt yuv420p \"{plain}\"") { UseShellExecute = false };
-        Process.Start(start).WaitForExit();
-        string lesson = Path.Combine(folder, "01.mp4");
-        LessonFileWriter.Encrypt(plain, lesson, key);
+        string lesson = MainFormTests.MakeLesson(Path.Combine(root, "course-slug"), "01", 20, key);
 
         var form = new VideoPlayerForm(lesson, "one");
         try
