@@ -84,7 +84,7 @@ public sealed partial class MainForm : Form
                         {
                             graphics.FillPath(gradientBrush, path);
                             graphics.DrawPath(borderPen, path);
-                            var format = new StringFormat
+                            using var format = new StringFormat
                             {
                                 Alignment = StringAlignment.Center,
                                 LineAlignment = StringAlignment.Center
@@ -434,7 +434,7 @@ public sealed class KeyboardHook
                 var ctrlDown = IsKeyDown(17);
                 if (keyCode == 44)
                 {
-                    this.IsFlagged();
+                    this.SetFlagged(true);
                     // Returning a nonzero value swallows the key, so no other hook or window
                     // receives it. Every other key falls through to CallNextHookEx, so normal
                     // typing is unaffected.
@@ -446,7 +446,7 @@ public sealed class KeyboardHook
                 // Win+Shift+S is blocked whether or not the hook is enabled.
                 if (winShift && keyCode == 83)
                 {
-                    this.IsFlagged();
+                    this.SetFlagged(true);
                     return (IntPtr)1;
                 }
 
@@ -454,7 +454,7 @@ public sealed class KeyboardHook
                 // Win+Shift+S are always blocked while the hook is installed.
                 if (this.IsEnabled() && ctrlShift && keyCode == 83)
                 {
-                    this.IsFlagged();
+                    this.SetFlagged(true);
                     return (IntPtr)1;
                 }
             }
@@ -512,9 +512,12 @@ internal sealed class MemoryScanner
 
         MemoryScanner.isRunning = true;
         MemoryScanner.cancellationSource = new CancellationTokenSource();
+        // Each loop keeps its own token, so a Stop cancels it even after a later Start has
+        // replaced the static source.
+        CancellationToken token = MemoryScanner.cancellationSource.Token;
         Task.Run(async () =>
         {
-            while (!MemoryScanner.cancellationSource.Token.IsCancellationRequested)
+            while (!token.IsCancellationRequested)
             {
                 try
                 {
@@ -529,9 +532,9 @@ internal sealed class MemoryScanner
                 // The random 4 to 7 second gap spreads out the scans. Cancelling the token ends
                 // the delay with an exception, which ends the task.
                 await Task.Delay(new Random().Next(4000, 7000),
-                    MemoryScanner.cancellationSource.Token);
+                    token);
             }
-        }, MemoryScanner.cancellationSource.Token);
+        }, token);
     }
 
     public static void Stop()

@@ -77,9 +77,13 @@ public sealed class EncryptedFileStream : Stream
                 throw new IOException(StringTable.Get(-1881676894));
             }
 
-            // Chunk size and plaintext length come from the header; a chunk size of zero would
-            // make Read divide by zero.
+            // Chunk size and plaintext length come from the header; a chunk size of zero (or one
+            // past the int range) is refused here, since Read divides by it.
             chunkSize = (int)header.GetChecksum();
+            if (chunkSize <= 0)
+            {
+                throw new IOException(StringTable.Get(-1881676894));
+            }
             length = (long)header.GetTotalLength();
             position = 0L;
             cipherBuffer = new byte[chunkSize];

@@ -388,6 +388,8 @@ public static partial class FileDownloader
                         lastReportedBytes = receivedBytes;
                     }
                 }
+                // A reply without a length (chunked) is whole once its stream ends without error.
+                totalLength ??= receivedBytes;
             }
             catch (OperationCanceledException) when (!cancelToken.IsCancellationRequested)
             {
@@ -409,8 +411,7 @@ public static partial class FileDownloader
             {
                 throw new Exception(StringTable.czn(-1881677688));
             }
-            // With an unknown total length this never breaks, and the loop only ends through the
-            // stall timeout or cancellation.
+            // The total length is unknown here only after a pass that failed before its end.
             if (totalLength.HasValue && receivedBytes == totalLength.Value) break;
 
             await Task.Delay(1000, cancelToken).ConfigureAwait(false);
@@ -580,16 +581,16 @@ public static partial class FileDownloader
         }
 
         /// <summary>
-        /// The check measures the time since the session started, not the time since the last data,
-        /// so an attempt is cancelled once it has run for StallTimeoutSeconds even while data is
-        /// still flowing. It is checked every 1.5 seconds.
+        /// The check measures the time since the last progress report, which each read moves on
+        /// once 0.2 seconds have passed, so an attempt is cancelled only once no data has arrived
+        /// for StallTimeoutSeconds. It is checked every 1.5 seconds.
         /// </summary>
         internal async Task RunProgressTickerAsync()
         {
             while (!CancelSource.IsCancellationRequested)
             {
                 await Task.Delay(1500, CancelSource.Token).ConfigureAwait(false);
-                if ((DateTime.UtcNow - StartTime).TotalSeconds >= Job.StallTimeoutSeconds)
+                if ((DateTime.UtcNow - LastReportTime).TotalSeconds >= Job.StallTimeoutSeconds)
                 {
                     CancelSource.Cancel();
                     break;

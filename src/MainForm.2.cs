@@ -510,7 +510,7 @@ public sealed partial class MainForm : Form
             Point point = base.PointToClient(System.Windows.Forms.Cursor.Position);
             if (!overlayHost.Bounds.Contains(point))
             {
-                if (!recordButton.Bounds.Contains(point))
+                if (!RectangleToClient(recordButton.RectangleToScreen(recordButton.ClientRectangle)).Contains(point))
                 {
                     overlayHost.Visible = false;
                     if (healthCheckTimer != null)

@@ -176,8 +176,9 @@ public sealed partial class MainForm : Form
             {
                 const int border = 8;
                 // The low and high words of LParam are the cursor's screen X and Y; the Point(int)
-                // constructor splits them that way.
-                var cursorPos = new Point(m.LParam.ToInt32()); // LParam contains cursor position
+                // constructor splits them that way. Only the low 32 bits are taken: a negative Y
+                // makes the value too large for ToInt32 in a 64-bit process.
+                var cursorPos = new Point((int)m.LParam.ToInt64()); // LParam contains cursor position
                 var client = PointToClient(new Point(cursorPos.X, cursorPos.Y));
 
                 bool left = client.X <= border;
@@ -713,7 +714,7 @@ public sealed partial class MainForm : Form
         {
             // Removes zero-width and bidirectional control characters, which are invisible but
             // break comparisons.
-            x = Regex.Replace(x, @"[\x{200B}-\x{200F}\x{202A}-\x{202E}\x{2066}-\x{2069}]", string.Empty);
+            x = Regex.Replace(x, @"[\u200B-\u200F\u202A-\u202E\u2066-\u2069]", string.Empty);
         }
         catch { }
 
@@ -734,7 +735,7 @@ public sealed partial class MainForm : Form
         // حذف جداکننده/نمادهای نویزی
         try
         {
-            x = Regex.Replace(x, @"[\x{200B}-\x{200F}\x{202A}-\x{202E}\x{2066}-\x{2069}]", string.Empty);
+            x = Regex.Replace(x, @"[\u200B-\u200F\u202A-\u202E\u2066-\u2069]", string.Empty);
         }
         catch { }
 

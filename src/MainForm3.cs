@@ -149,7 +149,7 @@ public sealed partial class MainForm3 : Form
 		{
 			return;
 		}
-		float fontSize = titleLabel.Font.Size * GetDpiScale();
+		float fontSize = Font.Size * GetDpiScale();
 		titleLabel.Font = new Font(titleLabel.Font.FontFamily, fontSize);
 		descriptionLabel.Font = new Font(descriptionLabel.Font.FontFamily, fontSize);
 		authorLabel.Font = new Font(authorLabel.Font.FontFamily, fontSize);
@@ -215,7 +215,12 @@ public sealed partial class MainForm3 : Form
 		{
 			reserved += footerIcon.Height + 8;
 		}
-		// The reserved space must cover the footer button and icon that LayoutFooter places. The
+		if (versionLabel != null)
+		{
+			reserved += versionLabel.Height;
+		}
+		// The reserved space must cover the footer button, version label and icon that
+		// LayoutFooter places. The
 		// height is clamped at zero so a short window cannot produce a negative size.
 		entryListPanel.Height = sidebarPanel.Height - y - reserved;
 		if (entryListPanel.Height < 0)
@@ -595,7 +600,8 @@ public sealed partial class MainForm3 : Form
 	private void OnEntryClick(object sender, EventArgs e)
 	{
 		Panel panel = sender as Panel;
-		if (panel == null)
+		// The selection dot is a panel too; only the card holds the record.
+		if (panel == null || !(panel.Tag is BannerRecord))
 		{
 			Control control = sender as Control;
 			if (control != null)

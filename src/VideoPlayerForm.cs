@@ -134,6 +134,7 @@ public sealed partial class VideoPlayerForm : Form
             elapsedLabel.Text = StringTable.Get(-879823439);
             durationLabel.Text = StringTable.Get(-879823439);
             controlsTimer.Start();
+            UpdatePlayPauseButtons(true);
 
             controlBar.BringToFront();
             topBar.BringToFront();

@@ -94,5 +94,9 @@ public class CourseStoreTests : IDisposable
             Assert.Equal(4096, stream.Read(first, 0, first.Length));
             Assert.Throws<CryptographicException>(() => stream.Read(first, 0, first.Length));
         }
+
+        Array.Clear(bytes, 4, 4);
+        File.WriteAllBytes(lesson, bytes);
+        Assert.Throws<IOException>(() => new EncryptedFileStream(lesson, (byte[])key.Clone()));
     }
 }

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Net;
 using System.Threading;
 
 /// <summary>FileDownloader against the course server stand-in: segmented, cut off, resumed from its leftovers.</summary>
@@ -70,6 +71,64 @@ public class FileDownloaderTests : IDisposable
             File.WriteAllBytes(parts + StringTable.czn(-1881676495) + StringTable.czn(-1881676681) + 0, Enumerable.Repeat((byte)0xBB, kept).ToArray());
             Download(server, parts, 4);
             Assert.Equal(Enumerable.Repeat((byte)0xBB, kept).Concat(served.Skip(kept)), File.ReadAllBytes(parts));
+        }
+    }
+
+    /// <summary>
+    /// A slow segmented download outlasts the stall timeout while data keeps coming, and ends
+    /// whole instead of being cut off at each attempt.
+    /// </summary>
+    [Fact]
+    public void ASlowDownloadIsNotTakenForAStall()
+    {
+        using (var server = new CourseServerProcess())
+        {
+            byte[] large = new byte[2560 * 1024];
+            new Random(2).NextBytes(large);
+            large[0] = 0;
+            Directory.CreateDirectory(Path.Combine(server.DataFolder, "demo-course", "served"));
+            File.WriteAllBytes(Path.Combine(server.DataFolder, "demo-course", "served", LessonName), large);
+            string slow = FileDownloader.DownloadFileAsync(server.BaseUrl + "demo-course/" + LessonName, Path.Combine(folder, "slow"), "token", null, null, CancellationToken.None, 1, 2, 0.8).GetAwaiter().GetResult();
+            Assert.Equal(large, File.ReadAllBytes(slow));
+        }
+    }
+
+    /// <summary>A reply without a length (chunked, no ranges) is complete when its stream ends.</summary>
+    [Fact]
+    public void AChunkedReplyWithoutALengthEnds()
+    {
+        byte[] body = new byte[300 * 1024];
+        new Random(3).NextBytes(body);
+        body[0] = 0;
+        int port = new CourseServerProcess.FreePort().Port;
+        var listener = new HttpListener();
+        listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+        listener.Start();
+        Task.Run(() =>
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext context = listener.GetContext();
+                context.Response.SendChunked = true;
+                if (context.Request.HttpMethod != "HEAD")
+                {
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                }
+                context.Response.Close();
+            }
+        });
+        try
+        {
+            using var cancel = new CancellationTokenSource();
+            Task<string> download = FileDownloader.DownloadFileAsync("http://127.0.0.1:" + port + "/lesson", Path.Combine(folder, "chunked"), "token", null, null, cancel.Token, 30, 4, null);
+            bool ended = download.Wait(10000);
+            cancel.Cancel();
+            Assert.True(ended);
+            Assert.Equal(body, File.ReadAllBytes(download.Result));
+        }
+        finally
+        {
+            listener.Close();
         }
     }
 }

@@ -66,6 +66,7 @@ public class MainWindowTests : IDisposable
 
         Assert.True(form.Visible);
         Assert.Empty(CardTexts(form));
+        Assert.True(Get<FlowLayoutPanel>(form, "entryListPanel").Bottom <= Get<PictureBox>(form, "footerIcon").Top);
     }
 
     [Fact]
