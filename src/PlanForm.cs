@@ -927,7 +927,11 @@ public sealed class PlanForm : Form {
     private void SaveProgress() {
         try {
             // The progress file is rebuilt from the rows currently shown, so saved entries for Ids
-            // that are no longer in the plan are dropped on the next save.
+            // that are no longer in the plan are dropped on the next save. With no rows shown (no
+            // plan, or not loaded yet) there is nothing to rebuild it from, and it is kept.
+            if (rows.Count == 0) {
+                return;
+            }
             Dictionary<string, ProgressRow> progress = new(StringComparer.OrdinalIgnoreCase);
             foreach (PlanRow row in rows) {
                 if (row == null) {

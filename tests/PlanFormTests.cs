@@ -97,7 +97,7 @@ public class PlanFormTests : IDisposable
     }
 
     [Fact]
-    public void MarkingAnItemDoneSavesTheProgress()
+    public void MarkingAnItemDoneSavesTheProgressAndAFormWithNoPlanKeepsIt()
     {
         using (PlanForm form = OpenCached())
         {
@@ -105,6 +105,17 @@ public class PlanFormTests : IDisposable
             grid.Rows[1].Cells["isatispace_done"].Value = true;
             Assert.Contains("\"done\": true", File.ReadAllText(Path.Combine(folder, "isatispace_progress.json")));
         }
+
+        // With neither an address nor a cached plan the form shows no rows; closing it keeps the progress.
+        string cache = Path.Combine(folder, "isatispace_plan.cache.json");
+        File.Move(cache, cache + ".off");
+        using (PlanForm none = new PlanForm(1, "t", string.Empty, folder))
+        {
+            none.Show();
+            PumpUntil(() => Get<Label>(none, "labelStatus").Text == "برنامه‌ای یافت نشد.");
+            none.Close();
+        }
+        File.Move(cache + ".off", cache);
 
         using PlanForm again = Open(string.Empty, folder);
         Assert.Equal(new[] { false, true, false }, Get<DataGridView>(again, "dataGridView1").Rows.Cast<DataGridViewRow>().Select(r => ((PlanForm.PlanRow)r.DataBoundItem).Done));
