@@ -506,7 +506,9 @@ public sealed class PlanForm : Form {
                 }
             }
             if (plan == null) {
-                labelStatus.Text = "برنامه‌ای یافت نشد.";
+                if (string.IsNullOrWhiteSpace(lastError)) {
+                    labelStatus.Text = "برنامه‌ای یافت نشد.";
+                }
                 rows.Clear();
                 UpdateTotal();
                 UpdateProgress();
