@@ -748,6 +748,7 @@ public sealed class PlanForm : Form {
             x += widths[i];
         }
         y += headerHeight;
+        int bodyTop = y;
         // Resumes from printRowIndex so each page continues where the previous page stopped; the
         // index is reset to 0 only after the last row is drawn, so a new print job starts from the
         // first row.
@@ -767,15 +768,17 @@ public sealed class PlanForm : Form {
                 }
             }
             // A row that does not fit on the remaining page is deferred whole to the next page
-            // rather than split. pageHeight is in scaled units: with a 900-unit margin height and
-            // scale 0.75, pageHeight is 1200.
-            if (y + rowHeight > pageHeight) {
+            // rather than split; a row taller than a whole page is cut at the page's end instead.
+            // pageHeight is in scaled units: with a 900-unit margin height and scale 0.75,
+            // pageHeight is 1200.
+            if (y + rowHeight > pageHeight && y > bodyTop) {
                 e.HasMorePages = true;
                 // The transform must be reset before returning, because the same Graphics is used
                 // to begin the next page.
                 graphics.ResetTransform();
                 return;
             }
+            rowHeight = Math.Min(rowHeight, pageHeight - y);
             x = 0;
             for (int i = 0; i < columns.Count; i++) {
                 cellBounds = new Rectangle(x, y, widths[i], rowHeight);

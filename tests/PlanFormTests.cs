@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Printing;
 using System.IO;
 using System.Net;
 using System.Reflection;
@@ -147,6 +149,26 @@ public class PlanFormTests : IDisposable
 
         using PlanForm again = Open(string.Empty, folder);
         Assert.Equal("my note", ((PlanForm.PlanRow)Get<DataGridView>(again, "dataGridView1").Rows[0].DataBoundItem).UserNote);
+    }
+
+    [Fact]
+    public void PrintingEndsWhenANoteIsTallerThanAPage()
+    {
+        using PlanForm form = OpenCached();
+        ((PlanForm.PlanRow)Get<DataGridView>(form, "dataGridView1").Rows[0].DataBoundItem).UserNote = string.Join(" ", Enumerable.Repeat("note", 3000));
+        MethodInfo printPage = typeof(PlanForm).GetMethod("PrintDocument_PrintPage", BindingFlags.Instance | BindingFlags.NonPublic);
+        using Bitmap paper = new Bitmap(850, 1100);
+        using Graphics graphics = Graphics.FromImage(paper);
+        int pages = 0;
+        PrintPageEventArgs page;
+        do
+        {
+            page = new PrintPageEventArgs(graphics, new Rectangle(50, 50, 750, 1000), new Rectangle(0, 0, 850, 1100), null);
+            printPage.Invoke(form, new object[] { null, page });
+            pages++;
+        }
+        while (page.HasMorePages && pages < 5);
+        Assert.Equal(2, pages);
     }
 
     [Fact]
