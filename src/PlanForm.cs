@@ -705,11 +705,12 @@ public sealed class PlanForm : Form {
         } else {
             title = "باشگاه بصیرت - " + courseTitle;
         }
-        graphics.DrawString(title, titleFont, Brushes.Black, new RectangleF(margin.Left, y, margin.Width, titleFont.Height), new StringFormat() {
+        using StringFormat titleFormat = new() {
             Alignment = StringAlignment.Far,
             LineAlignment = StringAlignment.Near,
             FormatFlags = StringFormatFlags.DirectionRightToLeft
-        });
+        };
+        graphics.DrawString(title, titleFont, Brushes.Black, new RectangleF(margin.Left, y, margin.Width, titleFont.Height), titleFormat);
         // y starts at 0 and, after the title, is measured in the translated and scaled space. The
         // title itself is drawn before the transform is applied, so it is not scaled.
         y += (int)(titleFont.GetHeight(graphics) + 10f);
@@ -737,14 +738,21 @@ public sealed class PlanForm : Form {
         int headerHeight = (int)(headerFont.GetHeight(graphics) + 12f);
         int x = 0;
         Rectangle cellBounds;
+        using StringFormat headerFormat = new() {
+            Alignment = StringAlignment.Center,
+            LineAlignment = StringAlignment.Center,
+            FormatFlags = StringFormatFlags.DirectionRightToLeft
+        };
+        using StringFormat cellFormat = new() {
+            Alignment = StringAlignment.Center,
+            LineAlignment = StringAlignment.Center,
+            Trimming = StringTrimming.EllipsisCharacter,
+            FormatFlags = StringFormatFlags.DirectionRightToLeft
+        };
         for (int i = 0; i < columns.Count; i++) {
             cellBounds = new Rectangle(x, y, widths[i], headerHeight);
             graphics.DrawRectangle(gridPen, cellBounds);
-            graphics.DrawString(columns[i].HeaderText, headerFont, Brushes.Black, cellBounds, new StringFormat() {
-                Alignment = StringAlignment.Center,
-                LineAlignment = StringAlignment.Center,
-                FormatFlags = StringFormatFlags.DirectionRightToLeft
-            });
+            graphics.DrawString(columns[i].HeaderText, headerFont, Brushes.Black, cellBounds, headerFormat);
             x += widths[i];
         }
         y += headerHeight;
@@ -789,12 +797,7 @@ public sealed class PlanForm : Form {
                     Rectangle textBounds = new(cellBounds.X + 4, cellBounds.Y + 4, cellBounds.Width - 8, cellBounds.Height - 8);
                     graphics.DrawString(cellText, bodyFont, Brushes.Black, textBounds, noteFormat);
                 } else {
-                    graphics.DrawString(cellText, bodyFont, Brushes.Black, cellBounds, new StringFormat() {
-                        Alignment = StringAlignment.Center,
-                        LineAlignment = StringAlignment.Center,
-                        Trimming = StringTrimming.EllipsisCharacter,
-                        FormatFlags = StringFormatFlags.DirectionRightToLeft
-                    });
+                    graphics.DrawString(cellText, bodyFont, Brushes.Black, cellBounds, cellFormat);
                 }
                 x += widths[i];
             }
