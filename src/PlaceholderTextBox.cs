@@ -38,7 +38,7 @@ public sealed class PlaceholderTextBox : UserControl
         };
         _input.TextChanged += In_TextChanged;
         _input.Enter += In_EnterOrLeave;
-        _input.Leave += In_EnterOrLeave;
+        _input.Leave += (_, _) => UpdatePlaceholderState(true);
         Controls.Add(_input);
 
         _hint = new Label
@@ -158,11 +158,12 @@ public sealed class PlaceholderTextBox : UserControl
         Invalidate();
     }
 
-    private void UpdatePlaceholderState()
+    private void UpdatePlaceholderState(bool leaving = false)
     {
         if (_hint == null || _input == null)
             return;
-        _hint.Visible = string.IsNullOrEmpty(_input.Text) && !_input.Focused;
+        // Leave is raised while the input still reports focus.
+        _hint.Visible = string.IsNullOrEmpty(_input.Text) && (leaving || !_input.Focused);
         if (_hint.Visible)
             _hint.BringToFront();
     }

@@ -41,6 +41,22 @@ public class ScreensTests
     }
 
     [Fact]
+    public void PlaceholderTextBox_ShowsItsHintAgainWhenTheKeyboardLeavesItEmpty()
+    {
+        using Form form = new Form();
+        PlaceholderTextBox box = new PlaceholderTextBox();
+        box.SetPlaceholder("hint");
+        form.Controls.Add(box);
+        form.Controls.Add(new TextBox());
+        form.Show();
+        Get<TextBox>(box, "_input").Focus();
+        Application.DoEvents();
+        form.SelectNextControl(form.ActiveControl, true, true, true, true);
+        Application.DoEvents();
+        Assert.True(Get<Label>(box, "_hint").Visible);
+    }
+
+    [Fact]
     public void DateInputDialog_StaysOpenWhenTheHiddenCheckRefuses()
     {
         using DateInputDialog dialog = new DateInputDialog();
