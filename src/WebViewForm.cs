@@ -20,20 +20,27 @@ public sealed class WebViewForm : Form
 
     private async void WebViewForm_Load(object sender, EventArgs e)
     {
-        string userData = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "PririRel",
-            "WebView2");
+        try
+        {
+            string userData = Path.Combine(
+                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                "PririRel",
+                "WebView2");
 
-        Directory.CreateDirectory(userData);
+            Directory.CreateDirectory(userData);
 
-        CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, userData);
-        await wvMain.EnsureCoreWebView2Async(env);
+            CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, userData);
+            await wvMain.EnsureCoreWebView2Async(env);
 
-        wvMain.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
-        wvMain.CoreWebView2.Settings.AreDevToolsEnabled = false;
+            wvMain.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
+            wvMain.CoreWebView2.Settings.AreDevToolsEnabled = false;
 
-        wvMain.Source = new Uri(_url);
+            wvMain.Source = new Uri(_url);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
     }
 
     protected override void Dispose(bool disposing)
