@@ -1280,13 +1280,11 @@ public sealed class SettingsForm : Form
     /// <param name="scale">ساختار داده‌های DPI</param>
     private static void ScaleFonts(Control target, ref ScaleInfo scale)
     {
-        if (target.Font != null)
+        // A child that inherits its parent's font already carries the parent's factor, so only a
+        // font of the control's own is scaled.
+        if (target.Font != null && (target.Parent == null || !ReferenceEquals(target.Font, target.Parent.Font)))
         {
             Font font = target.Font;
-            // Each level scales the font it has at that moment, and a child that inherits its
-            // parent's font already carries the parent's factor. Nested fonts can therefore shrink
-            // more than once. At 192 DPI a child inheriting from a parent already at 0.8 ends up
-            // at 0.8 × 0.8 = 0.64 of its size.
             target.Font = new Font(font.FontFamily, font.Size * scale.Factor, font.Style, font.Unit);
         }
         foreach (Control control in target.Controls)
