@@ -809,9 +809,8 @@ public sealed class SettingsForm : Form
     private bool SaveSettings()
     {
         string text = pathTextBox.Text.Trim();
-        // The flag is reset on every save attempt, so only changes that succeed in this call lead
-        // to a relaunch.
-        restartRequired = false;
+        // restartRequired is not reset here: a change that an earlier, failed save already made
+        // (a moved store root) still needs the relaunch.
         if (string.IsNullOrWhiteSpace(text))
         {
             MessageBox.Show(StringTable.Get(-1881720741), StringTable.Get(-1881726850), MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
