@@ -43,7 +43,7 @@ public sealed class SeparatedTextColumn : DataGridViewColumn
         {
             // Null is accepted, which clears the template; other types are rejected with
             // InvalidCastException.
-            if (value != null && !value.GetType().IsAssignableFrom(typeof(MaskedTextBoxCell)))
+            if (value != null && !typeof(MaskedTextBoxCell).IsAssignableFrom(value.GetType()))
             {
                 throw new InvalidCastException(StringTable.czn(-1881720592));
             }
