@@ -117,8 +117,13 @@ internal sealed class FileSizeDialog : Form
         // Where gdi32 is missing (Mono on Linux) the call fails and the buttons stay square.
         try
         {
-            okButton.Region = Region.FromHrgn(NativeMethods.CreateRoundRectRgn(0, 0, okButton.Width, okButton.Height, 12, 12));
-            cancelButton.Region = Region.FromHrgn(NativeMethods.CreateRoundRectRgn(0, 0, cancelButton.Width, cancelButton.Height, 12, 12));
+            IntPtr okRegion = NativeMethods.CreateRoundRectRgn(0, 0, okButton.Width, okButton.Height, 12, 12);
+            IntPtr cancelRegion = NativeMethods.CreateRoundRectRgn(0, 0, cancelButton.Width, cancelButton.Height, 12, 12);
+            okButton.Region = Region.FromHrgn(okRegion);
+            cancelButton.Region = Region.FromHrgn(cancelRegion);
+            // Region.FromHrgn copies the native regions, so these are deleted.
+            NativeMethods.DeleteObject(okRegion);
+            NativeMethods.DeleteObject(cancelRegion);
         }
         catch (Exception ex) when (ex is DllNotFoundException || ex is EntryPointNotFoundException)
         {
@@ -178,5 +183,8 @@ internal sealed class FileSizeDialog : Form
     {
         [DllImport("gdi32.dll", EntryPoint = "CreateRoundRectRgn")]
         public static extern IntPtr CreateRoundRectRgn(int leftRect, int topRect, int rightRect, int bottomRect, int widthEllipse, int heightEllipse);
+
+        [DllImport("gdi32.dll", EntryPoint = "DeleteObject")]
+        public static extern bool DeleteObject(IntPtr handle);
     }
 }
