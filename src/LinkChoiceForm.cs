@@ -23,6 +23,7 @@ public sealed class LinkChoiceForm : Form
 	{
 		InitializeComponent();
 		Text = title;
+		titleLabel.Text = title;
 		messageLabel.Text = message;
 		ApplyTheme();
 		AddLinkButtons(links);
