@@ -57,6 +57,25 @@ public class ScreensTests
     }
 
     [Fact]
+    public void WebViewForm_ShowsWhyItsBrowserDoesNotStart()
+    {
+        System.Threading.SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        using WebViewForm web = new WebViewForm(string.Empty, "t");
+        string caption = null;
+        using System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (s, e) =>
+        {
+            Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm");
+            caption ??= box?.Text;
+            box?.Close();
+        };
+        timer.Start();
+        typeof(Form).GetMethod("OnLoad", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(web, new object[] { EventArgs.Empty });
+        PumpUntil(() => caption != null, 3000);
+        Assert.Equal("t", caption);
+    }
+
+    [Fact]
     public void DateInputDialog_StaysOpenWhenTheHiddenCheckRefuses()
     {
         using DateInputDialog dialog = new DateInputDialog();
