@@ -506,7 +506,9 @@ public sealed class PlanForm : Form {
                 }
             }
             if (plan == null) {
-                labelStatus.Text = "برنامه‌ای یافت نشد.";
+                if (string.IsNullOrWhiteSpace(lastError)) {
+                    labelStatus.Text = "برنامه‌ای یافت نشد.";
+                }
                 rows.Clear();
                 UpdateTotal();
                 UpdateProgress();
@@ -703,11 +705,12 @@ public sealed class PlanForm : Form {
         } else {
             title = "باشگاه بصیرت - " + courseTitle;
         }
-        graphics.DrawString(title, titleFont, Brushes.Black, new RectangleF(margin.Left, y, margin.Width, titleFont.Height), new StringFormat() {
+        using StringFormat titleFormat = new() {
             Alignment = StringAlignment.Far,
             LineAlignment = StringAlignment.Near,
             FormatFlags = StringFormatFlags.DirectionRightToLeft
-        });
+        };
+        graphics.DrawString(title, titleFont, Brushes.Black, new RectangleF(margin.Left, y, margin.Width, titleFont.Height), titleFormat);
         // y starts at 0 and, after the title, is measured in the translated and scaled space. The
         // title itself is drawn before the transform is applied, so it is not scaled.
         y += (int)(titleFont.GetHeight(graphics) + 10f);
@@ -735,17 +738,25 @@ public sealed class PlanForm : Form {
         int headerHeight = (int)(headerFont.GetHeight(graphics) + 12f);
         int x = 0;
         Rectangle cellBounds;
+        using StringFormat headerFormat = new() {
+            Alignment = StringAlignment.Center,
+            LineAlignment = StringAlignment.Center,
+            FormatFlags = StringFormatFlags.DirectionRightToLeft
+        };
+        using StringFormat cellFormat = new() {
+            Alignment = StringAlignment.Center,
+            LineAlignment = StringAlignment.Center,
+            Trimming = StringTrimming.EllipsisCharacter,
+            FormatFlags = StringFormatFlags.DirectionRightToLeft
+        };
         for (int i = 0; i < columns.Count; i++) {
             cellBounds = new Rectangle(x, y, widths[i], headerHeight);
             graphics.DrawRectangle(gridPen, cellBounds);
-            graphics.DrawString(columns[i].HeaderText, headerFont, Brushes.Black, cellBounds, new StringFormat() {
-                Alignment = StringAlignment.Center,
-                LineAlignment = StringAlignment.Center,
-                FormatFlags = StringFormatFlags.DirectionRightToLeft
-            });
+            graphics.DrawString(columns[i].HeaderText, headerFont, Brushes.Black, cellBounds, headerFormat);
             x += widths[i];
         }
         y += headerHeight;
+        int bodyTop = y;
         // Resumes from printRowIndex so each page continues where the previous page stopped; the
         // index is reset to 0 only after the last row is drawn, so a new print job starts from the
         // first row.
@@ -765,15 +776,17 @@ public sealed class PlanForm : Form {
                 }
             }
             // A row that does not fit on the remaining page is deferred whole to the next page
-            // rather than split. pageHeight is in scaled units: with a 900-unit margin height and
-            // scale 0.75, pageHeight is 1200.
-            if (y + rowHeight > pageHeight) {
+            // rather than split; a row taller than a whole page is cut at the page's end instead.
+            // pageHeight is in scaled units: with a 900-unit margin height and scale 0.75,
+            // pageHeight is 1200.
+            if (y + rowHeight > pageHeight && y > bodyTop) {
                 e.HasMorePages = true;
                 // The transform must be reset before returning, because the same Graphics is used
                 // to begin the next page.
                 graphics.ResetTransform();
                 return;
             }
+            rowHeight = Math.Min(rowHeight, pageHeight - y);
             x = 0;
             for (int i = 0; i < columns.Count; i++) {
                 cellBounds = new Rectangle(x, y, widths[i], rowHeight);
@@ -784,12 +797,7 @@ public sealed class PlanForm : Form {
                     Rectangle textBounds = new(cellBounds.X + 4, cellBounds.Y + 4, cellBounds.Width - 8, cellBounds.Height - 8);
                     graphics.DrawString(cellText, bodyFont, Brushes.Black, textBounds, noteFormat);
                 } else {
-                    graphics.DrawString(cellText, bodyFont, Brushes.Black, cellBounds, new StringFormat() {
-                        Alignment = StringAlignment.Center,
-                        LineAlignment = StringAlignment.Center,
-                        Trimming = StringTrimming.EllipsisCharacter,
-                        FormatFlags = StringFormatFlags.DirectionRightToLeft
-                    });
+                    graphics.DrawString(cellText, bodyFont, Brushes.Black, cellBounds, cellFormat);
                 }
                 x += widths[i];
             }
@@ -927,7 +935,11 @@ public sealed class PlanForm : Form {
     private void SaveProgress() {
         try {
             // The progress file is rebuilt from the rows currently shown, so saved entries for Ids
-            // that are no longer in the plan are dropped on the next save.
+            // that are no longer in the plan are dropped on the next save. With no rows shown (no
+            // plan, or not loaded yet) there is nothing to rebuild it from, and it is kept.
+            if (rows.Count == 0) {
+                return;
+            }
             Dictionary<string, ProgressRow> progress = new(StringComparer.OrdinalIgnoreCase);
             foreach (PlanRow row in rows) {
                 if (row == null) {

@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Printing;
 using System.IO;
 using System.Net;
 using System.Reflection;
@@ -97,7 +99,7 @@ public class PlanFormTests : IDisposable
     }
 
     [Fact]
-    public void MarkingAnItemDoneSavesTheProgress()
+    public void MarkingAnItemDoneSavesTheProgressAndAFormWithNoPlanKeepsIt()
     {
         using (PlanForm form = OpenCached())
         {
@@ -105,6 +107,17 @@ public class PlanFormTests : IDisposable
             grid.Rows[1].Cells["isatispace_done"].Value = true;
             Assert.Contains("\"done\": true", File.ReadAllText(Path.Combine(folder, "isatispace_progress.json")));
         }
+
+        // With neither an address nor a cached plan the form shows no rows; closing it keeps the progress.
+        string cache = Path.Combine(folder, "isatispace_plan.cache.json");
+        File.Move(cache, cache + ".off");
+        using (PlanForm none = new PlanForm(1, "t", string.Empty, folder))
+        {
+            none.Show();
+            PumpUntil(() => Get<Label>(none, "labelStatus").Text == "برنامه‌ای یافت نشد.");
+            none.Close();
+        }
+        File.Move(cache + ".off", cache);
 
         using PlanForm again = Open(string.Empty, folder);
         Assert.Equal(new[] { false, true, false }, Get<DataGridView>(again, "dataGridView1").Rows.Cast<DataGridViewRow>().Select(r => ((PlanForm.PlanRow)r.DataBoundItem).Done));
@@ -136,6 +149,26 @@ public class PlanFormTests : IDisposable
 
         using PlanForm again = Open(string.Empty, folder);
         Assert.Equal("my note", ((PlanForm.PlanRow)Get<DataGridView>(again, "dataGridView1").Rows[0].DataBoundItem).UserNote);
+    }
+
+    [Fact]
+    public void PrintingEndsWhenANoteIsTallerThanAPage()
+    {
+        using PlanForm form = OpenCached();
+        ((PlanForm.PlanRow)Get<DataGridView>(form, "dataGridView1").Rows[0].DataBoundItem).UserNote = string.Join(" ", Enumerable.Repeat("note", 3000));
+        MethodInfo printPage = typeof(PlanForm).GetMethod("PrintDocument_PrintPage", BindingFlags.Instance | BindingFlags.NonPublic);
+        using Bitmap paper = new Bitmap(850, 1100);
+        using Graphics graphics = Graphics.FromImage(paper);
+        int pages = 0;
+        PrintPageEventArgs page;
+        do
+        {
+            page = new PrintPageEventArgs(graphics, new Rectangle(50, 50, 750, 1000), new Rectangle(0, 0, 850, 1100), null);
+            printPage.Invoke(form, new object[] { null, page });
+            pages++;
+        }
+        while (page.HasMorePages && pages < 5);
+        Assert.Equal(2, pages);
     }
 
     [Fact]
