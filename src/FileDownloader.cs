@@ -127,7 +127,6 @@ public static partial class FileDownloader
                 LastReportTime = DateTime.UtcNow
             };
             session.LastReportedBytes = session.BytesReceived;
-            session.StartTime = DateTime.UtcNow;
             session.CancelSource = CancellationTokenSource.CreateLinkedTokenSource(cancelToken);
 
             try
@@ -555,7 +554,6 @@ public static partial class FileDownloader
         public long BytesReceived;
         public long LastReportedBytes;
         public CancellationTokenSource CancelSource = null!;
-        public DateTime StartTime;
         public DownloadJob Job = null!;
 
         internal void ReportProgress()

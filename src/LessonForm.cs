@@ -145,12 +145,7 @@ public sealed partial class LessonForm : Form
         // Right padding leaves room for the system scrollbar width plus a margin, so cards do not
         // sit under a scrollbar.
         this.contentPanel.Padding = new Padding(8, 14, SystemInformation.VerticalScrollBarWidth + 16, 14);
-        List<Control> oldCards = this.contentPanel.Controls.Cast<Control>().ToList();
-        this.contentPanel.Controls.Clear();
-        foreach (Control card in oldCards)
-        {
-            card.Dispose();
-        }
+        MainForm3.ClearAndDispose(this.contentPanel);
         this.dayGroups.Clear();
         float scale = this.ComputeDpiScale();
         Dictionary<string, List<Lesson>> groups = new Dictionary<string, List<Lesson>>();

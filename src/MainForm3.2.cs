@@ -356,12 +356,7 @@ public sealed partial class MainForm3 : Form
 			// The reference is cleared even if disposal failed, so the dead form is not closed
 			// again next time.
 			ownerForm = null;
-			List<Control> oldContent = backdropPanel.Controls.Cast<Control>().ToList();
-			backdropPanel.Controls.Clear();
-			foreach (Control removed in oldContent)
-			{
-				removed.Dispose();
-			}
+			ClearAndDispose(backdropPanel);
 			Panel noticePanel = new Panel
 			{
 				Dock = System.Windows.Forms.DockStyle.Fill,
@@ -423,12 +418,7 @@ public sealed partial class MainForm3 : Form
 						}
 					}
 					ownerForm = null;
-					List<Control> oldContent = backdropPanel.Controls.Cast<Control>().ToList();
-					backdropPanel.Controls.Clear();
-					foreach (Control removed in oldContent)
-					{
-						removed.Dispose();
-					}
+					ClearAndDispose(backdropPanel);
 					// TopLevel must be false before the form is added to a panel's Controls.
 					// WinForms rejects adding a top-level form as a child control.
 					LessonForm lessonForm = new LessonForm(entry.Title, entry.Url)

@@ -85,18 +85,24 @@ public sealed partial class MainForm3 : Form
     private void PopulateGroups(List<BannerRecord> entries)
     {
         entryListPanel.SuspendLayout();
-        List<Control> old = entryListPanel.Controls.Cast<Control>().ToList();
-        entryListPanel.Controls.Clear();
-        foreach (Control control in old)
-        {
-            control.Dispose();
-        }
+        ClearAndDispose(entryListPanel);
         foreach (BannerRecord entry in entries)
         {
             entryListPanel.Controls.Add(CreateEntryPanel(entry));
         }
         entryListPanel.ResumeLayout(true);
         UpdateScrollThumb();
+    }
+
+    /// <summary>Removes PARENT's controls and disposes them, with their own children.</summary>
+    internal static void ClearAndDispose(Control parent)
+    {
+        List<Control> old = parent.Controls.Cast<Control>().ToList();
+        parent.Controls.Clear();
+        foreach (Control control in old)
+        {
+            control.Dispose();
+        }
     }
 
     /// <summary>

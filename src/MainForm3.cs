@@ -220,8 +220,8 @@ public sealed partial class MainForm3 : Form
 			reserved += versionLabel.Height;
 		}
 		// The reserved space must cover the footer button, version label and icon that
-		// LayoutFooter places. The
-		// height is clamped at zero so a short window cannot produce a negative size.
+		// LayoutFooter places. The height is clamped at zero so a short window cannot produce a
+		// negative size.
 		entryListPanel.Height = sidebarPanel.Height - y - reserved;
 		if (entryListPanel.Height < 0)
 		{
