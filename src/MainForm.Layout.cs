@@ -10,25 +10,25 @@ using System.Windows.Forms;
 public sealed partial class MainForm : Form
 {
     /// <summary>
-    /// Enters fullscreen; isDragging is the fullscreen flag. The fields saved below are what
+    /// Enters fullscreen; isFullscreen is the fullscreen flag. The fields saved below are what
     /// ExitFullscreen restores, so a saved field must be restored there.
     /// </summary>
     private void EnterFullscreen()
     {
         // اگر قبلاً Fullscreen هستیم، دیگه کارت رو تکرار نکن
-        if (isDragging)
+        if (isFullscreen)
             return;
 
         // اگر IMAX فعال بوده؛ قبل از ورود به FullScreen خاموشش کن تا حالت‌ها تداخل نکنند.
-        if (isEmbedded)
+        if (isImaxMode)
         {
-            // Leaves embedded mode first so the two layouts are never active together; a failure
+            // Leaves IMAX mode first so the two layouts are never active together; a failure
             // in the toggle is ignored and fullscreen continues.
-            try { ToggleFullscreen(); } catch { }
+            try { ToggleImaxMode(); } catch { }
         }
 
         // حالت قبل از فول‌اسکرین را نگه می‌داریم تا بعد از خروج دقیقاً برگردیم
-        isDragging = true;
+        isFullscreen = true;
         // The snapshot must be taken before any property below changes, or Exit would restore the
         // fullscreen values.
         normalBounds = base.Bounds;
@@ -89,14 +89,14 @@ public sealed partial class MainForm : Form
         {
             // Hides every button in the flow, then shows only the ones meant for fullscreen.
             foreach (System.Windows.Forms.Control c in leftButtonFlow.Controls) c.Visible = false;
-            if (liveButton != null) liveButton.Visible = true;
+            if (fullscreenPlayPauseButton != null) fullscreenPlayPauseButton.Visible = true;
         }
 
         if (rightButtonFlow != null)
         {
             foreach (System.Windows.Forms.Control c in rightButtonFlow.Controls) c.Visible = false;
-            if (nextButton != null) nextButton.Visible = true;
-            if (nextButton2 != null) nextButton2.Visible = true;
+            if (fullscreenExitButton != null) fullscreenExitButton.Visible = true;
+            if (fullscreenCloseButton != null) fullscreenCloseButton.Visible = true;
             // در FullScreen نباید نوار ابزار پایین نمایش داده شود
             if (settingsButton != null) settingsButton.Visible = false;
         }
@@ -111,10 +111,10 @@ public sealed partial class MainForm : Form
     /// </summary>
     private void ExitFullscreen()
     {
-        if (!isDragging)
+        if (!isFullscreen)
             return;
 
-        isDragging = false;
+        isFullscreen = false;
 
         // هدر را دوباره مخفی کن
         headerPanel.Visible = false;
@@ -145,9 +145,9 @@ public sealed partial class MainForm : Form
         if (leftPanel != null) leftPanel.Visible = false;
         if (leftButtonFlow != null) foreach (System.Windows.Forms.Control c in leftButtonFlow.Controls) c.Visible = true;
         if (rightButtonFlow != null) foreach (System.Windows.Forms.Control c in rightButtonFlow.Controls) c.Visible = true;
-        if (liveButton != null) liveButton.Visible = false;
-        if (nextButton != null) nextButton.Visible = false;
-        if (nextButton2 != null) nextButton2.Visible = false;
+        if (fullscreenPlayPauseButton != null) fullscreenPlayPauseButton.Visible = false;
+        if (fullscreenExitButton != null) fullscreenExitButton.Visible = false;
+        if (fullscreenCloseButton != null) fullscreenCloseButton.Visible = false;
         statusLabel.Visible = true;
         playButton.Visible = true;
         // نوار ابزار پایین را در حالت عادی دوباره مخفی نگه دار
@@ -156,7 +156,7 @@ public sealed partial class MainForm : Form
         try { LayoutVideo(); } catch { }
     }
 
-    private void HandleExitClick(object sender, System.EventArgs e)
+    private void OnExitFullscreenClick(object sender, System.EventArgs e)
     {
         ExitFullscreen();
     }
@@ -248,13 +248,13 @@ public sealed partial class MainForm : Form
         }
         else if (e.KeyCode == Keys.F || e.KeyCode == Keys.Enter)
         {
-            // F and Enter both toggle the embedded layout.
-            ToggleFullscreen();
+            // F and Enter both toggle the IMAX layout.
+            ToggleImaxMode();
             e.Handled = true;
         }
-        else if (e.KeyCode == Keys.Escape && isEmbedded)
+        else if (e.KeyCode == Keys.Escape && isImaxMode)
         {
-            ToggleFullscreen();
+            ToggleImaxMode();
             e.Handled = true;
         }
     }
@@ -277,8 +277,8 @@ public sealed partial class MainForm : Form
             if (key == Keys.Left) { SeekBy(-10); return true; }
             if (key == Keys.Up) { ChangeVolume(5); return true; }
             if (key == Keys.Down) { ChangeVolume(-5); return true; }
-            if (key == Keys.F || key == Keys.Enter) { ToggleFullscreen(); return true; }
-            if (key == Keys.Escape && isEmbedded) { ToggleFullscreen(); return true; }
+            if (key == Keys.F || key == Keys.Enter) { ToggleImaxMode(); return true; }
+            if (key == Keys.Escape && isImaxMode) { ToggleImaxMode(); return true; }
         }
         catch { }
 
@@ -363,11 +363,11 @@ public sealed partial class MainForm : Form
 
     private void LayoutOverlay()
     {
-        // Positions the playback panel along the bottom edge; it is only done in embedded mode.
+        // Positions the playback panel along the bottom edge; it is only done in IMAX mode.
         if (overlayPanel2 == null || overlayPanel2.IsDisposed) return;
 
         // فقط وقتی در IMAX فعال باشد نمایش داده می‌شود
-        if (!isEmbedded)
+        if (!isImaxMode)
             return;
 
         overlayPanel2.Dock = DockStyle.None;
@@ -383,17 +383,17 @@ public sealed partial class MainForm : Form
     }
 
     /// <summary>
-    /// Exactly one layout runs: fullscreen takes priority over embedded, and windowed is the
+    /// Exactly one layout runs: fullscreen takes priority over IMAX, and windowed is the
     /// fallback. The overlay and quick controls are updated afterwards in every mode.
     /// </summary>
     private void LayoutVideo()
     {
         if (videoView == null || videoView.IsDisposed) return;
 
-        if (isDragging)
+        if (isFullscreen)
             LayoutFullscreen();
-        else if (isEmbedded)
-            LayoutEmbedded();
+        else if (isImaxMode)
+            LayoutImaxMode();
         else
             LayoutWindowed();
 
@@ -448,7 +448,7 @@ public sealed partial class MainForm : Form
         videoView.Bounds = new Rectangle(x, y, w, h);
     }
 
-    private void LayoutEmbedded()
+    private void LayoutImaxMode()
     {
         if (videoView == null || videoView.IsDisposed) return;
 
@@ -458,7 +458,7 @@ public sealed partial class MainForm : Form
             if (leftPanel.Visible)
                 effectiveBottom = Math.Min(effectiveBottom, leftPanel.Top);
 
-        // In embedded mode the video starts at the top of the client area; only a visible left
+        // In IMAX mode the video starts at the top of the client area; only a visible left
         // panel limits the bottom.
         int headerBottom = 0;
         int effectiveBottom_ = effectiveBottom;

@@ -357,7 +357,7 @@ public sealed partial class MainForm
         if (IsFullscreenPending())
         {
             SetFullscreenPending(false);
-            ToggleFullscreen();
+            ToggleImaxMode();
         }
         ReloadLayout();
     }
@@ -421,7 +421,7 @@ public sealed partial class MainForm
 
     private void HideOverlay(object sender, EventArgs e)
     {
-        if (!isEmbedded || isFading)
+        if (!isImaxMode || isFading)
         {
             return;
         }
@@ -486,19 +486,19 @@ public sealed partial class MainForm
         TogglePlayPause();
     }
 
-    private void OnStopClick(object sender, EventArgs e)
+    private void OnFullscreenPlayPauseClick(object sender, EventArgs e)
     {
         TogglePlayPause();
     }
 
-    private void OnPlayPauseClick(object sender, EventArgs e)
+    private void OnImaxClick(object sender, EventArgs e)
     {
-        ToggleFullscreen();
+        ToggleImaxMode();
     }
 
     private void OnFullscreenClick(object sender, EventArgs e)
     {
-        if (isDragging)
+        if (isFullscreen)
         {
             ExitFullscreen();
         }
@@ -606,7 +606,7 @@ public sealed partial class MainForm
     {
         statusTimer.Stop();
         mouseIdleTicks = 0;
-        ToggleFullscreen();
+        ToggleImaxMode();
     }
 
     private void OnVideoMouseDown(object sender, MouseEventArgs e)

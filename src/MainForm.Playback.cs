@@ -218,10 +218,10 @@ public sealed partial class MainForm : Form
     {
         stopButton.SetTheme(playing ? IconButton.ButtonIcon.Pause : IconButton.ButtonIcon.Play);
         stopButton.Invalidate();
-        if (liveButton != null)
+        if (fullscreenPlayPauseButton != null)
         {
-            liveButton.SetTheme(stopButton.GetTheme());
-            liveButton.Invalidate();
+            fullscreenPlayPauseButton.SetTheme(stopButton.GetTheme());
+            fullscreenPlayPauseButton.Invalidate();
         }
     }
 
@@ -547,7 +547,7 @@ public sealed partial class MainForm : Form
     {
         if (overlayPanel2 == null || overlayPanel2.IsDisposed)
             return;
-        if (!isEmbedded)
+        if (!isImaxMode)
             return;
 
         try
@@ -575,7 +575,7 @@ public sealed partial class MainForm : Form
                 {
                     try
                     {
-                        if (!isEmbedded)
+                        if (!isImaxMode)
                             return;
                         // The overlay stays visible while isFading is set.
                         if (isFading)
@@ -599,7 +599,7 @@ public sealed partial class MainForm : Form
     {
         if (overlayPanel2 == null || overlayPanel2.IsDisposed)
             return;
-        if (!isEmbedded)
+        if (!isImaxMode)
             return;
 
         try
@@ -632,7 +632,7 @@ public sealed partial class MainForm : Form
             fadeTimer = new Timer { Interval = 50 };
             fadeTimer.Tick += (s, e) =>
             {
-                if (!isEmbedded)
+                if (!isImaxMode)
                     return;
                 Point cursor = System.Windows.Forms.Cursor.Position;
                 if (cursor == dragOrigin)
@@ -660,9 +660,9 @@ public sealed partial class MainForm : Form
     /// <summary>
     /// Tam ekran ⇄ normal pencere geçişi.
     /// </summary>
-    private void ToggleFullscreen()
+    private void ToggleImaxMode()
     {
-        if (!isEmbedded)
+        if (!isImaxMode)
         {
             // Bounds and state are saved before the border and state change them, so the way back
             // restores the earlier window.
@@ -671,7 +671,7 @@ public sealed partial class MainForm : Form
             TopMost = true;
             FormBorderStyle = FormBorderStyle.None;
             WindowState = FormWindowState.Maximized;
-            isEmbedded = true;
+            isImaxMode = true;
             StartCursorWatch();
             overlayPanel2.Visible = true;
             overlayPanel2.BringToFront();
@@ -694,7 +694,7 @@ public sealed partial class MainForm : Form
                 overlayPanel2.Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
             }
             TopMost = false;
-            isEmbedded = false;
+            isImaxMode = false;
             StopCursorWatch();
             overlayPanel2.Visible = true;
             overlayPanel2.Dock = DockStyle.Bottom;
@@ -707,7 +707,7 @@ public sealed partial class MainForm : Form
         if (overlayHost.Visible)
             ToggleVolumePanel();
         // The bottom bar is shown only in windowed mode.
-        bottomBarPanel.Visible = !isEmbedded;
+        bottomBarPanel.Visible = !isImaxMode;
         CheckCaptureProtection();
         LayoutVideo();
     }

@@ -74,8 +74,8 @@ public sealed partial class MainForm : Form
         pauseButton.Dock = DockStyle.Right;
         pauseButton.Click += delegate
         {
-            // While isDragging is set, this button leaves fullscreen instead of closing the form.
-            if (isDragging)
+            // While isFullscreen is set, this button leaves fullscreen instead of closing the form.
+            if (isFullscreen)
             {
                 ExitFullscreen();
             }
@@ -109,11 +109,11 @@ public sealed partial class MainForm : Form
         {
             statusTimer.Stop();
             // Play/pause toggles only when exactly one click was counted, and never while
-            // isDragging is set.
+            // isFullscreen is set.
             if (mouseIdleTicks == 1)
             {
                 mouseIdleTicks = 0;
-                if (!isDragging)
+                if (!isFullscreen)
                     TogglePlayPause();
             }
         };
@@ -261,7 +261,7 @@ public sealed partial class MainForm : Form
         settingsButton.Visible = false;
         settingsButton.Anchor = AnchorStyles.Top | AnchorStyles.Right;
          
-        settingsButton.Click += HandleExitClick;
+        settingsButton.Click += OnExitFullscreenClick;
 
         leftPanel.Controls.Add(settingsButton);
         // The button is placed by hand against the strip's current width and anchored right so it
@@ -430,12 +430,12 @@ public sealed partial class MainForm : Form
             {
             }
         }));
-        muteButton = new IconButton(IconButton.ButtonIcon.Fullscreen);
-        tooltip.SetToolTip(muteButton, StringTable.Get(-1881715779));
-        rightButtonFlow.Controls.Add(muteButton);
-        muteButton.Click += delegate
+        fullscreenButton = new IconButton(IconButton.ButtonIcon.Fullscreen);
+        tooltip.SetToolTip(fullscreenButton, StringTable.Get(-1881715779));
+        rightButtonFlow.Controls.Add(fullscreenButton);
+        fullscreenButton.Click += delegate
         {
-            if (isDragging)
+            if (isFullscreen)
             {
                 ExitFullscreen();
             }
@@ -444,25 +444,25 @@ public sealed partial class MainForm : Form
                 EnterFullscreen();
             }
         };
-        fullscreenButton = new IconButton(IconButton.ButtonIcon.Menu);
-        tooltip.SetToolTip(fullscreenButton, StringTable.Get(-1881715822));
-        rightButtonFlow.Controls.Add(fullscreenButton);
-        fullscreenButton.Click += OnPlayPauseClick;
-        liveButton = new IconButton(IconButton.ButtonIcon.Play);
-        tooltip.SetToolTip(liveButton, StringTable.Get(-1881715721));
-        liveButton.Click += OnStopClick;
-        liveButton.Visible = false;
-        leftButtonFlow.Controls.Add(liveButton);
-        nextButton = new IconButton(IconButton.ButtonIcon.Fullscreen);
-        tooltip.SetToolTip(nextButton, StringTable.Get(-1881715750));
-        nextButton.Click += OnFullscreenClick;
-        nextButton.Visible = false;
-        rightButtonFlow.Controls.Add(nextButton);
-        nextButton2 = new IconButton(IconButton.ButtonIcon.Close);
-        tooltip.SetToolTip(nextButton2, StringTable.Get(-1881715927));
-        nextButton2.Click += OnExitClick;
-        nextButton2.Visible = false;
-        rightButtonFlow.Controls.Add(nextButton2);
+        imaxButton = new IconButton(IconButton.ButtonIcon.Menu);
+        tooltip.SetToolTip(imaxButton, StringTable.Get(-1881715822));
+        rightButtonFlow.Controls.Add(imaxButton);
+        imaxButton.Click += OnImaxClick;
+        fullscreenPlayPauseButton = new IconButton(IconButton.ButtonIcon.Play);
+        tooltip.SetToolTip(fullscreenPlayPauseButton, StringTable.Get(-1881715721));
+        fullscreenPlayPauseButton.Click += OnFullscreenPlayPauseClick;
+        fullscreenPlayPauseButton.Visible = false;
+        leftButtonFlow.Controls.Add(fullscreenPlayPauseButton);
+        fullscreenExitButton = new IconButton(IconButton.ButtonIcon.Fullscreen);
+        tooltip.SetToolTip(fullscreenExitButton, StringTable.Get(-1881715750));
+        fullscreenExitButton.Click += OnFullscreenClick;
+        fullscreenExitButton.Visible = false;
+        rightButtonFlow.Controls.Add(fullscreenExitButton);
+        fullscreenCloseButton = new IconButton(IconButton.ButtonIcon.Close);
+        tooltip.SetToolTip(fullscreenCloseButton, StringTable.Get(-1881715927));
+        fullscreenCloseButton.Click += OnExitClick;
+        fullscreenCloseButton.Visible = false;
+        rightButtonFlow.Controls.Add(fullscreenCloseButton);
 
 
         // Volume popup
@@ -579,9 +579,9 @@ public sealed partial class MainForm : Form
             // again.
             stopButton.Enabled = false;
         }
-        if (liveButton != null)
+        if (fullscreenPlayPauseButton != null)
         {
-            liveButton.Enabled = false;
+            fullscreenPlayPauseButton.Enabled = false;
         }
         LayoutLoadingPanel();
     }
@@ -610,9 +610,9 @@ public sealed partial class MainForm : Form
         {
             stopButton.Enabled = true;
         }
-        if (liveButton != null)
+        if (fullscreenPlayPauseButton != null)
         {
-            liveButton.Enabled = true;
+            fullscreenPlayPauseButton.Enabled = true;
         }
     }
     private void LayoutLoadingPanel()

@@ -117,17 +117,17 @@ public sealed partial class MainForm : Form
 
 	private IconButton recordButton;
 
-	private IconButton muteButton;
-
 	private IconButton fullscreenButton;
+
+	private IconButton imaxButton;
 
 	private IconButton settingsButton;
 
-	private IconButton liveButton;
+	private IconButton fullscreenPlayPauseButton;
 
-	private IconButton nextButton;
+	private IconButton fullscreenExitButton;
 
-	private IconButton nextButton2;
+	private IconButton fullscreenCloseButton;
 
 	private RoundedMenuButton seekBar;
 
@@ -167,7 +167,7 @@ public sealed partial class MainForm : Form
 
 	private int retryCount;
 
-	private bool isDragging;
+	private bool isFullscreen;
 
 	private Rectangle normalBounds;
 
@@ -189,7 +189,7 @@ public sealed partial class MainForm : Form
 
 	private Label messageLabel;
 
-	private bool isEmbedded;
+	private bool isImaxMode;
 
 	private Timer messageTimer;
 

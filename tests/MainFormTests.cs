@@ -132,7 +132,7 @@ public class MainFormTests : IDisposable
         Assert.True(PumpUntil(() => player.IsPlaying && player.Time > 0));
         Assert.True(PumpUntil(() => PlayIcon(form) == IconButton.ButtonIcon.Pause));
         Assert.InRange(player.Length, 2800L, 3200L);
-        Assert.True(Get<bool>(form, "isEmbedded"));
+        Assert.True(Get<bool>(form, "isImaxMode"));
         Assert.True(form.TopMost);
         var watermark = Get<Control>(form, "contentPanelHost");
         Assert.True(watermark.Visible);
@@ -236,21 +236,21 @@ public class MainFormTests : IDisposable
     public void WindowModes_FullWindowAndMiniAndBack()
     {
         MainForm form = Open();
-        Assert.True(PumpUntil(() => Get<bool>(form, "isEmbedded")));
+        Assert.True(PumpUntil(() => Get<bool>(form, "isImaxMode")));
         Press(form, Keys.Escape);
-        Assert.False(Get<bool>(form, "isEmbedded"));
+        Assert.False(Get<bool>(form, "isImaxMode"));
         Assert.False(form.TopMost);
-        Click(Get<Control>(form, "fullscreenButton"));
-        Assert.True(Get<bool>(form, "isEmbedded"));
+        Click(Get<Control>(form, "imaxButton"));
+        Assert.True(Get<bool>(form, "isImaxMode"));
         Press(form, Keys.F);
-        Assert.False(Get<bool>(form, "isEmbedded"));
+        Assert.False(Get<bool>(form, "isImaxMode"));
 
         var bounds = form.Bounds;
-        Click(Get<Control>(form, "muteButton"));
+        Click(Get<Control>(form, "fullscreenButton"));
         Assert.True(form.TopMost);
         Assert.Equal(480, form.ClientSize.Width);
-        Assert.True(Get<Control>(form, "nextButton").Visible);
-        Click(Get<Control>(form, "nextButton"));
+        Assert.True(Get<Control>(form, "fullscreenExitButton").Visible);
+        Click(Get<Control>(form, "fullscreenExitButton"));
         Assert.False(form.TopMost);
         Assert.Equal(bounds, form.Bounds);
         Assert.Equal(0, Get<Control>(form, "bottomBarPanel").Top);
@@ -260,7 +260,7 @@ public class MainFormTests : IDisposable
     public void BorderlessWindow_MovesByItsTitleAndCloses()
     {
         MainForm form = Open();
-        Assert.True(PumpUntil(() => Get<bool>(form, "isEmbedded")));
+        Assert.True(PumpUntil(() => Get<bool>(form, "isImaxMode")));
         Press(form, Keys.Escape);
         var title = Get<Control>(form, "statusLabel");
         var start = form.Location;
