@@ -32,15 +32,15 @@ public sealed partial class MainForm : Form
         // The snapshot must be taken before any property below changes, or Exit would restore the
         // fullscreen values.
         normalBounds = base.Bounds;
-        // wasMaximized holds the TopMost value, not the window state, and Exit writes it back to
+        // wasTopMost holds the TopMost value, not the window state, and Exit writes it back to
         // TopMost.
-        wasMaximized = base.TopMost;
-        isResizing = overlayPanel2.Visible;
-        controlBarVisible = bottomBarPanel.Visible;
-        normalSize = this.MinimumSize;
-        controlBarHeight = bottomBarPanel.Height;
-        dockStyle = videoView.Dock;
-        savedBounds = videoView.Bounds;
+        wasTopMost = base.TopMost;
+        controlsWereVisible = controlsPanel.Visible;
+        titleBarWasVisible = titleBarPanel.Visible;
+        normalMinimumSize = this.MinimumSize;
+        titleBarHeight = titleBarPanel.Height;
+        videoDock = videoView.Dock;
+        videoBounds = videoView.Bounds;
 
         // Forces Normal so ClientSize and Bounds can be set; a maximized window would ignore them.
         base.WindowState = FormWindowState.Normal;
@@ -49,7 +49,7 @@ public sealed partial class MainForm : Form
         // پنجره را کمی بزرگ‌تر کن و مطمئن شو هدر دیده میشه و از روی ویدئو نیست
         const int minClientW = 480;
         const int minClientH = 270;
-        int extraH = overlayPanel2.Height;
+        int extraH = controlsPanel.Height;
         // Client area is the 16:9 video block plus the playlist panel and the header. For example,
         // a 60px panel and a 40px header give 480x370.
         base.ClientSize = new Size(minClientW, minClientH + extraH + headerPanel.Height);
@@ -65,24 +65,24 @@ public sealed partial class MainForm : Form
         videoView.Bounds = new Rectangle(0, headerBottom, minClientW, minClientH);
 
         // نوار پایین فعلی را جمع کن
-        bottomBarPanel.Visible = false;
+        titleBarPanel.Visible = false;
         // Undocking and zero height keep the hidden bar from taking space when the layout runs.
-        bottomBarPanel.Dock = DockStyle.None;
-        bottomBarPanel.Height = 0;
+        titleBarPanel.Dock = DockStyle.None;
+        titleBarPanel.Height = 0;
 
         // هدر را نشان بده
         headerPanel.Visible = true;
         headerPanel.BringToFront();
 
         // عنوان فایل فعلی
-        loadingLabel.Text = sourceName;
+        headerLabel.Text = sourceName;
 
         // Panel Playlist را نشان بده
-        overlayPanel2.Visible = true;
-        if (leftPanel != null) leftPanel.Visible = false; // پنل قدیمی مخفی می‌شود
+        controlsPanel.Visible = true;
+        if (bottomStripPanel != null) bottomStripPanel.Visible = false; // پنل قدیمی مخفی می‌شود
 
-        statusLabel.Visible = false;
-        playButton.Visible = false;
+        titleBarLabel.Visible = false;
+        minimizeButton.Visible = false;
         // نوار ابزار جدید (پایین) در FullScreen نباید نمایش داده شود
         if (settingsButton != null) settingsButton.Visible = false;
         if (leftButtonFlow != null)
@@ -120,36 +120,36 @@ public sealed partial class MainForm : Form
         headerPanel.Visible = false;
 
         // چیزی که قبل از فول‌اسکرین بود را برگردان
-        base.TopMost = wasMaximized;
+        base.TopMost = wasTopMost;
         // WindowState را همیشه Normal می‌گذاریم تا هرگز maximize یا minimize نماند
         base.WindowState = FormWindowState.Normal;
         // Bounds را مستقیماً برگردان
         base.Bounds = normalBounds;
 
         // حداقل اندازه
-        if (normalSize != Size.Empty) this.MinimumSize = normalSize;
+        if (normalMinimumSize != Size.Empty) this.MinimumSize = normalMinimumSize;
 
         // کنترل‌های ویدئو و پایین را برگردان
-        videoView.Dock = dockStyle;
-        videoView.Bounds = savedBounds;
+        videoView.Dock = videoDock;
+        videoView.Bounds = videoBounds;
 
-        overlayPanel2.Visible = isResizing;
+        controlsPanel.Visible = controlsWereVisible;
 
         // نوار بالا
-        bottomBarPanel.Dock = DockStyle.Top;
+        titleBarPanel.Dock = DockStyle.Top;
         // Falls back to 40px when the saved height was zero, so the bar is never restored
         // invisible.
-        bottomBarPanel.Height = controlBarHeight > 0 ? controlBarHeight : 40;
-        bottomBarPanel.Visible = controlBarVisible;
+        titleBarPanel.Height = titleBarHeight > 0 ? titleBarHeight : 40;
+        titleBarPanel.Visible = titleBarWasVisible;
 
-        if (leftPanel != null) leftPanel.Visible = false;
+        if (bottomStripPanel != null) bottomStripPanel.Visible = false;
         if (leftButtonFlow != null) foreach (System.Windows.Forms.Control c in leftButtonFlow.Controls) c.Visible = true;
         if (rightButtonFlow != null) foreach (System.Windows.Forms.Control c in rightButtonFlow.Controls) c.Visible = true;
         if (fullscreenPlayPauseButton != null) fullscreenPlayPauseButton.Visible = false;
         if (fullscreenExitButton != null) fullscreenExitButton.Visible = false;
         if (fullscreenCloseButton != null) fullscreenCloseButton.Visible = false;
-        statusLabel.Visible = true;
-        playButton.Visible = true;
+        titleBarLabel.Visible = true;
+        minimizeButton.Visible = true;
         // نوار ابزار پایین را در حالت عادی دوباره مخفی نگه دار
         if (settingsButton != null) settingsButton.Visible = false;
 
@@ -334,8 +334,8 @@ public sealed partial class MainForm : Form
             try { volumeTrackBar.Value = Math.Max(volumeTrackBar.Minimum, Math.Min(volumeTrackBar.Maximum, q)); } catch { }
 
             // Icon 5-state را نیز هماهنگ کن
-            recordButton.SetTheme((q == 0) ? IconButton.ButtonIcon.Muted : IconButton.ButtonIcon.Volume);
-            recordButton.Invalidate();
+            volumeButton.SetTheme((q == 0) ? IconButton.ButtonIcon.Muted : IconButton.ButtonIcon.Volume);
+            volumeButton.Invalidate();
         }
         catch { }
     }
@@ -364,22 +364,22 @@ public sealed partial class MainForm : Form
     private void LayoutOverlay()
     {
         // Positions the playback panel along the bottom edge; it is only done in IMAX mode.
-        if (overlayPanel2 == null || overlayPanel2.IsDisposed) return;
+        if (controlsPanel == null || controlsPanel.IsDisposed) return;
 
         // فقط وقتی در IMAX فعال باشد نمایش داده می‌شود
         if (!isImaxMode)
             return;
 
-        overlayPanel2.Dock = DockStyle.None;
-        overlayPanel2.Anchor = AnchorStyles.Left | AnchorStyles.Bottom | AnchorStyles.Right;
-        overlayPanel2.Left = 0;
-        overlayPanel2.Width = this.ClientSize.Width;
-        overlayPanel2.Top = this.ClientSize.Height - overlayPanel2.Height;
+        controlsPanel.Dock = DockStyle.None;
+        controlsPanel.Anchor = AnchorStyles.Left | AnchorStyles.Bottom | AnchorStyles.Right;
+        controlsPanel.Left = 0;
+        controlsPanel.Width = this.ClientSize.Width;
+        controlsPanel.Top = this.ClientSize.Height - controlsPanel.Height;
 
-        overlayPanel2.BringToFront();
+        controlsPanel.BringToFront();
         // نوار ابزار IMAX همیشه روی نوار پخش باشد
-        if (overlayHost != null) overlayHost.BringToFront();
-        bottomBarPanel?.BringToFront();
+        if (volumePopup != null) volumePopup.BringToFront();
+        titleBarPanel?.BringToFront();
     }
 
     /// <summary>
@@ -406,19 +406,19 @@ public sealed partial class MainForm : Form
 
     private void LayoutWindowed()
     {
-        if (videoView == null || videoView.IsDisposed || overlayPanel2 == null || bottomBarPanel == null) return;
+        if (videoView == null || videoView.IsDisposed || controlsPanel == null || titleBarPanel == null) return;
 
         // Video را دقیقاً فضای بین Header و نوارهای کنترل قرار بده
-        int headerBottom = (bottomBarPanel != null && bottomBarPanel.Visible) ? bottomBarPanel.Bottom : 0;
+        int headerBottom = (titleBarPanel != null && titleBarPanel.Visible) ? titleBarPanel.Bottom : 0;
 
         int effectiveBottom = base.ClientSize.Height;
 
-        if (overlayPanel2 != null)
-            if (overlayPanel2.Visible)
-                effectiveBottom = Math.Min(effectiveBottom, overlayPanel2.Top);
+        if (controlsPanel != null)
+            if (controlsPanel.Visible)
+                effectiveBottom = Math.Min(effectiveBottom, controlsPanel.Top);
 
-        if (leftPanel != null && leftPanel.Visible)
-            effectiveBottom = Math.Min(effectiveBottom, leftPanel.Top);
+        if (bottomStripPanel != null && bottomStripPanel.Visible)
+            effectiveBottom = Math.Min(effectiveBottom, bottomStripPanel.Top);
 
         int availableH = effectiveBottom - headerBottom;
         int availableW = base.ClientSize.Width;
@@ -454,12 +454,12 @@ public sealed partial class MainForm : Form
 
         int effectiveBottom = base.ClientSize.Height;
 
-        if (leftPanel != null)
-            if (leftPanel.Visible)
-                effectiveBottom = Math.Min(effectiveBottom, leftPanel.Top);
+        if (bottomStripPanel != null)
+            if (bottomStripPanel.Visible)
+                effectiveBottom = Math.Min(effectiveBottom, bottomStripPanel.Top);
 
-        // In IMAX mode the video starts at the top of the client area; only a visible left
-        // panel limits the bottom.
+        // In IMAX mode the video starts at the top of the client area; only a visible bottom
+        // strip limits the bottom.
         int headerBottom = 0;
         int effectiveBottom_ = effectiveBottom;
         int availableH = effectiveBottom_ - headerBottom;
@@ -484,17 +484,17 @@ public sealed partial class MainForm : Form
 
     private void LayoutFullscreen()
     {
-        if (videoView == null || videoView.IsDisposed || overlayPanel2 == null) return;
+        if (videoView == null || videoView.IsDisposed || controlsPanel == null) return;
 
         int headerBottom = (headerPanel != null && headerPanel.Visible) ? headerPanel.Bottom : 0;
 
         int effectiveBottom = base.ClientSize.Height;
 
-        if (overlayPanel2 != null && overlayPanel2.Visible)
-            effectiveBottom = Math.Min(effectiveBottom, overlayPanel2.Top);
+        if (controlsPanel != null && controlsPanel.Visible)
+            effectiveBottom = Math.Min(effectiveBottom, controlsPanel.Top);
 
-        if (leftPanel != null && leftPanel.Visible)
-            effectiveBottom = Math.Min(effectiveBottom, leftPanel.Top);
+        if (bottomStripPanel != null && bottomStripPanel.Visible)
+            effectiveBottom = Math.Min(effectiveBottom, bottomStripPanel.Top);
 
         int clientW = base.ClientSize.Width;
         int availableH = effectiveBottom - headerBottom;
@@ -530,7 +530,7 @@ public sealed partial class MainForm : Form
 
         // اطمینان از حداقل اندازه پنجره تا کنترل‌ها از ارتفاع پنجره رد نشوند.
         int min_w = w;
-        int min_h = h + overlayPanel2.Height;
+        int min_h = h + controlsPanel.Height;
         {
             // Every layout pass rewrites MinimumSize, so the window cannot shrink below the video
             // plus the playlist panel.

@@ -138,9 +138,9 @@ public sealed partial class MainForm
         try
         {
             cursorHideTimer?.Stop();
-            actionMenu.Value = 0;
+            seekSlider.Value = 0;
             elapsedLabel.Text = StringTable.Get(-1881716173);
-            remainingLabel.Text = StringTable.Get(-1881716173);
+            durationLabel.Text = StringTable.Get(-1881716173);
             SetPlayingState(false);
         }
         catch
@@ -240,13 +240,13 @@ public sealed partial class MainForm
     /// </summary>
     private void LayoutControls(object sender, EventArgs e)
     {
-        if (centerPanel == null || actionMenu == null || remainingLabel == null)
+        if (centerPanel == null || seekSlider == null || durationLabel == null)
         {
             return;
         }
-        remainingLabel.Location = new Point(Math.Max(0, centerPanel.ClientSize.Width - remainingLabel.Width), elapsedLabel.Top);
-        actionMenu.Left = elapsedLabel.Right + 10;
-        actionMenu.Width = Math.Max(20, remainingLabel.Left - 10 - actionMenu.Left);
+        durationLabel.Location = new Point(Math.Max(0, centerPanel.ClientSize.Width - durationLabel.Width), elapsedLabel.Top);
+        seekSlider.Left = elapsedLabel.Right + 10;
+        seekSlider.Width = Math.Max(20, durationLabel.Left - 10 - seekSlider.Left);
     }
 
     /// <summary>
@@ -416,7 +416,7 @@ public sealed partial class MainForm
     private void OnHideOverlayTick(object sender, EventArgs e)
     {
         healthCheckTimer.Stop();
-        overlayHost.Visible = false;
+        volumePopup.Visible = false;
     }
 
     private void HideOverlay(object sender, EventArgs e)
@@ -425,14 +425,14 @@ public sealed partial class MainForm
         {
             return;
         }
-        overlayPanel2.Visible = false;
+        controlsPanel.Visible = false;
         messageTimer?.Stop();
     }
 
     private void OnDividerPaint(object sender, PaintEventArgs e)
     {
         using var pen = new Pen(Color.FromArgb(52, 52, 52));
-        e.Graphics.DrawLine(pen, 0, 0, overlayPanel2.Width, 0);
+        e.Graphics.DrawLine(pen, 0, 0, controlsPanel.Width, 0);
     }
 
     // --- Player events (raised on LibVLC's threads) ---
@@ -541,7 +541,7 @@ public sealed partial class MainForm
         catch
         {
         }
-        recordButton.SetTheme(volume == 0 ? IconButton.ButtonIcon.Muted : IconButton.ButtonIcon.Volume);
+        volumeButton.SetTheme(volume == 0 ? IconButton.ButtonIcon.Muted : IconButton.ButtonIcon.Volume);
         healthCheckTimer.Stop();
         healthCheckTimer.Start();
     }

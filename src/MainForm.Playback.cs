@@ -23,7 +23,7 @@ public sealed partial class MainForm : Form
         VerifyProcessIdentity();
 
         // Görünen başlığı güncelle
-        statusLabel.Text = displayName ?? StringTable.Get(-1881716578);
+        titleBarLabel.Text = displayName ?? StringTable.Get(-1881716578);
         try
         {
             StopPlayback();
@@ -103,13 +103,13 @@ public sealed partial class MainForm : Form
             try { mediaPlayer.Volume = volumeTrackBar.Value; }
             catch { /* yoksay */ }
 
-            actionMenu.Value = 0;
+            seekSlider.Value = 0;
             elapsedLabel.Text = StringTable.Get(-1881716173);
-            remainingLabel.Text = StringTable.Get(-1881716173);
+            durationLabel.Text = StringTable.Get(-1881716173);
 
             cursorHideTimer.Start();
-            overlayPanel2.BringToFront();
-            bottomBarPanel.BringToFront();
+            controlsPanel.BringToFront();
+            titleBarPanel.BringToFront();
             // Posted rather than called directly, so the layout reload runs after the current
             // message has finished and the controls above are in place.
             if (IsHandleCreated && !IsDisposed) BeginInvoke(new Action(ReloadLayout));
@@ -155,7 +155,7 @@ public sealed partial class MainForm : Form
             if (string.IsNullOrWhiteSpace(path)) return;
 
             // Görünen başlığı güncelle
-            statusLabel.Text = displayName ?? StringTable.Get(-1881716578);
+            titleBarLabel.Text = displayName ?? StringTable.Get(-1881716578);
 
             StopPlayback();
             ReleaseMedia();
@@ -188,9 +188,9 @@ public sealed partial class MainForm : Form
             try { mediaPlayer.Volume = volumeTrackBar.Value; }
             catch { /* yoksay */ }
 
-            actionMenu.Value = 0;
+            seekSlider.Value = 0;
             elapsedLabel.Text = StringTable.Get(-1881716173);
-            remainingLabel.Text = StringTable.Get(-1881716173);
+            durationLabel.Text = StringTable.Get(-1881716173);
 
             cursorHideTimer.Start();
             // Unlike the stream path, this path sets the Pause icon itself right after Play
@@ -216,11 +216,11 @@ public sealed partial class MainForm : Form
     // Oynat/Duraklat düğmesi durumunu ayarla
     private void SetPlayingState(bool playing)
     {
-        stopButton.SetTheme(playing ? IconButton.ButtonIcon.Pause : IconButton.ButtonIcon.Play);
-        stopButton.Invalidate();
+        playPauseButton.SetTheme(playing ? IconButton.ButtonIcon.Pause : IconButton.ButtonIcon.Play);
+        playPauseButton.Invalidate();
         if (fullscreenPlayPauseButton != null)
         {
-            fullscreenPlayPauseButton.SetTheme(stopButton.GetTheme());
+            fullscreenPlayPauseButton.SetTheme(playPauseButton.GetTheme());
             fullscreenPlayPauseButton.Invalidate();
         }
     }
@@ -286,7 +286,7 @@ public sealed partial class MainForm : Form
                 return;
 
             elapsedLabel.Text = FormatTime(cur);
-            remainingLabel.Text = FormatTime(total);
+            durationLabel.Text = FormatTime(total);
 
             try
             {
@@ -348,9 +348,9 @@ public sealed partial class MainForm : Form
             {
                 // Time is mapped onto the bar range and clamped, e.g. 30 s of 120 s with Maximum
                 // 1000 gives 250.
-                int value = (int)Math.Round(cur / total * actionMenu.Maximum);
-                value = Math.Max(actionMenu.Minimum, Math.Min(actionMenu.Maximum, value));
-                actionMenu.Value = value;
+                int value = (int)Math.Round(cur / total * seekSlider.Maximum);
+                value = Math.Max(seekSlider.Minimum, Math.Min(seekSlider.Maximum, value));
+                seekSlider.Value = value;
             }
         }
         catch
@@ -366,16 +366,16 @@ public sealed partial class MainForm : Form
     {
         try
         {
-            int width = Math.Max(1, actionMenu.ClientSize.Width);
+            int width = Math.Max(1, seekSlider.ClientSize.Width);
             // An 8 px margin on each side is left out of the usable track. Example: width 216
             // gives 200 usable, and x = 108 gives a ratio of (108 - 8) / 200 = 0.5.
             int usable = Math.Max(1, width - 8 - 8);
             double ratio = (double)Math.Max(0, Math.Min(usable, x - 8)) / usable;
-            int value = actionMenu.Minimum + (int)Math.Round(ratio * (actionMenu.Maximum - actionMenu.Minimum));
-            value = Math.Max(actionMenu.Minimum, Math.Min(actionMenu.Maximum, value));
+            int value = seekSlider.Minimum + (int)Math.Round(ratio * (seekSlider.Maximum - seekSlider.Minimum));
+            value = Math.Max(seekSlider.Minimum, Math.Min(seekSlider.Maximum, value));
             // Assigned only when the value changes, to avoid raising needless change events.
-            if (actionMenu.Value != value)
-                actionMenu.Value = value;
+            if (seekSlider.Value != value)
+                seekSlider.Value = value;
         }
         catch { }
     }
@@ -393,7 +393,7 @@ public sealed partial class MainForm : Form
             if (total <= 0.0)
                 return;
 
-            controller.Position = (double)actionMenu.Value / actionMenu.Maximum * total;
+            controller.Position = (double)seekSlider.Value / seekSlider.Maximum * total;
             // A seek on stopped or paused media restarts playback. The position is then applied by
             // the controller asynchronously rather than by SeekTo.
             if (isStopping || (mediaPlayer != null && !mediaPlayer.IsPlaying))
@@ -426,11 +426,11 @@ public sealed partial class MainForm : Form
             if (total <= 0.0)
                 return;
 
-            double seconds = (double)actionMenu.Value / actionMenu.Maximum * total;
-            if (messageLabel == null)
+            double seconds = (double)seekSlider.Value / seekSlider.Maximum * total;
+            if (seekTooltipLabel == null)
             {
                 // The label is created lazily on first use and reused afterwards.
-                messageLabel = new Label
+                seekTooltipLabel = new Label
                 {
                     AutoSize = true,
                     BackColor = Color.FromArgb(60, 60, 60),
@@ -439,32 +439,32 @@ public sealed partial class MainForm : Form
                     Padding = new Padding(4, 2, 4, 2),
                     Visible = false
                 };
-                centerPanel.Controls.Add(messageLabel);
+                centerPanel.Controls.Add(seekTooltipLabel);
             }
 
-            messageLabel.Text = FormatTime(seconds);
-            messageLabel.Visible = true;
+            seekTooltipLabel.Text = FormatTime(seconds);
+            seekTooltipLabel.Visible = true;
 
-            int width = Math.Max(1, actionMenu.ClientSize.Width);
+            int width = Math.Max(1, seekSlider.ClientSize.Width);
             int usable = Math.Max(1, width - 8 - 8);
-            double ratio = (double)(actionMenu.Value - actionMenu.Minimum) / (actionMenu.Maximum - actionMenu.Minimum);
+            double ratio = (double)(seekSlider.Value - seekSlider.Minimum) / (seekSlider.Maximum - seekSlider.Minimum);
             // The same 8 px margins as SetSeekBarFromX, so the tooltip sits over the thumb.
             int thumbX = 8 + (int)Math.Round(ratio * usable);
 
-            int left = actionMenu.Left + thumbX - messageLabel.Width / 2;
+            int left = seekSlider.Left + thumbX - seekTooltipLabel.Width / 2;
             // The label is kept within centerPanel horizontally and 4 px above the bar, never
             // above the top edge.
             if (left < 0)
                 left = 0;
-            if (left + messageLabel.Width > centerPanel.Width)
-                left = centerPanel.Width - messageLabel.Width;
+            if (left + seekTooltipLabel.Width > centerPanel.Width)
+                left = centerPanel.Width - seekTooltipLabel.Width;
 
-            int top = actionMenu.Top - messageLabel.Height - 4;
+            int top = seekSlider.Top - seekTooltipLabel.Height - 4;
             if (top < 0)
                 top = 0;
 
-            messageLabel.Location = new Point(left, top);
-            messageLabel.BringToFront();
+            seekTooltipLabel.Location = new Point(left, top);
+            seekTooltipLabel.BringToFront();
         }
         catch { }
     }
@@ -473,8 +473,8 @@ public sealed partial class MainForm : Form
     {
         try
         {
-            if (messageLabel != null)
-                messageLabel.Visible = false;
+            if (seekTooltipLabel != null)
+                seekTooltipLabel.Visible = false;
         }
         catch { }
     }
@@ -545,7 +545,7 @@ public sealed partial class MainForm : Form
     /// </summary>
     private void ShowControlsAt(float x, float y)
     {
-        if (overlayPanel2 == null || overlayPanel2.IsDisposed)
+        if (controlsPanel == null || controlsPanel.IsDisposed)
             return;
         if (!isImaxMode)
             return;
@@ -554,14 +554,14 @@ public sealed partial class MainForm : Form
         {
             // While the controls are visible, moves under 1 px are ignored so the hide timer is
             // not restarted endlessly.
-            if (overlayPanel2.Visible && Math.Abs(x - dragStartX) < 1f && Math.Abs(y - dragStartY) < 1f)
+            if (controlsPanel.Visible && Math.Abs(x - dragStartX) < 1f && Math.Abs(y - dragStartY) < 1f)
                 return;
 
             dragStartX = x;
             dragStartY = y;
 
-            overlayPanel2.Visible = true;
-            overlayPanel2.BringToFront();
+            controlsPanel.Visible = true;
+            controlsPanel.BringToFront();
             this.Cursor = Cursors.Default;
             if (videoView != null)
                 videoView.Cursor = Cursors.Default;
@@ -580,7 +580,7 @@ public sealed partial class MainForm : Form
                         // The overlay stays visible while isFading is set.
                         if (isFading)
                             return;
-                        overlayPanel2.Visible = false;
+                        controlsPanel.Visible = false;
                     }
                     catch { }
                 };
@@ -597,15 +597,15 @@ public sealed partial class MainForm : Form
     /// </summary>
     private void ShowControls()
     {
-        if (overlayPanel2 == null || overlayPanel2.IsDisposed)
+        if (controlsPanel == null || controlsPanel.IsDisposed)
             return;
         if (!isImaxMode)
             return;
 
         try
         {
-            overlayPanel2.Visible = true;
-            overlayPanel2.BringToFront();
+            controlsPanel.Visible = true;
+            controlsPanel.BringToFront();
             this.Cursor = Cursors.Default;
             if (videoView != null)
                 videoView.Cursor = Cursors.Default;
@@ -673,8 +673,8 @@ public sealed partial class MainForm : Form
             WindowState = FormWindowState.Maximized;
             isImaxMode = true;
             StartCursorWatch();
-            overlayPanel2.Visible = true;
-            overlayPanel2.BringToFront();
+            controlsPanel.Visible = true;
+            controlsPanel.BringToFront();
             ShowControls();
         }
         else
@@ -687,27 +687,27 @@ public sealed partial class MainForm : Form
                 try { messageTimer.Stop(); }
                 catch { }
             }
-            overlayPanel2.Visible = true;
-            if (overlayPanel2 != null && !overlayPanel2.IsDisposed)
+            controlsPanel.Visible = true;
+            if (controlsPanel != null && !controlsPanel.IsDisposed)
             {
-                overlayPanel2.Dock = DockStyle.Bottom;
-                overlayPanel2.Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
+                controlsPanel.Dock = DockStyle.Bottom;
+                controlsPanel.Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
             }
             TopMost = false;
             isImaxMode = false;
             StopCursorWatch();
-            overlayPanel2.Visible = true;
-            overlayPanel2.Dock = DockStyle.Bottom;
-            overlayPanel2.BringToFront();
+            controlsPanel.Visible = true;
+            controlsPanel.Dock = DockStyle.Bottom;
+            controlsPanel.BringToFront();
         }
 
-        overlayPanel2.BringToFront();
-        overlayHost.BringToFront();
+        controlsPanel.BringToFront();
+        volumePopup.BringToFront();
         // An open volume panel is closed, since its position depends on the old layout.
-        if (overlayHost.Visible)
+        if (volumePopup.Visible)
             ToggleVolumePanel();
         // The bottom bar is shown only in windowed mode.
-        bottomBarPanel.Visible = !isImaxMode;
+        titleBarPanel.Visible = !isImaxMode;
         CheckCaptureProtection();
         LayoutVideo();
     }
@@ -800,17 +800,17 @@ public sealed partial class MainForm : Form
     // Ses panelini ses düğmesinin üstünde açar/kapatır.
     private void ToggleVolumePanel()
     {
-        bool show = !overlayHost.Visible;
-        overlayHost.Visible = show;
+        bool show = !volumePopup.Visible;
+        volumePopup.Visible = show;
         if (show)
         {
-            Point screen = recordButton.PointToScreen(Point.Empty);
+            Point screen = volumeButton.PointToScreen(Point.Empty);
             Point client = PointToClient(screen);
             // The panel is centred horizontally on the button and placed 4 px above the control
             // bar.
-            overlayHost.Left = client.X + (recordButton.Width - overlayHost.Width) / 2;
-            overlayHost.Top = overlayPanel2.Top - overlayHost.Height - 4;
-            overlayHost.BringToFront();
+            volumePopup.Left = client.X + (volumeButton.Width - volumePopup.Width) / 2;
+            volumePopup.Top = controlsPanel.Top - volumePopup.Height - 4;
+            volumePopup.BringToFront();
             if (healthCheckTimer != null)
             {
                 // The timer is restarted each time the panel opens and stopped when it closes.
@@ -827,7 +827,7 @@ public sealed partial class MainForm : Form
     public void SetTitle(string? title)
     {
         sourceName = title ?? string.Empty;
-        statusLabel.Text = sourceName;
+        titleBarLabel.Text = sourceName;
     }
 
     // Başlık alanından pencereyi sürükle

@@ -30,17 +30,17 @@ public sealed partial class MainForm : Form
         Resize += new EventHandler(OnLayoutTick);
 
         // Top bar
-        bottomBarPanel = new Panel
+        titleBarPanel = new Panel
         {
             Height = 40,
             Dock = DockStyle.Top,
             BackColor = Color.FromArgb(36, 36, 36)
         };
-        bottomBarPanel.MouseDown += OnTitleMouseDown;
-        base.Controls.Add(bottomBarPanel);
+        titleBarPanel.MouseDown += OnTitleMouseDown;
+        base.Controls.Add(titleBarPanel);
 
         // Title label (simple & cheap)
-        statusLabel = new Label
+        titleBarLabel = new Label
         {
             Text = sourceName,
             Dock = DockStyle.Fill,
@@ -50,29 +50,29 @@ public sealed partial class MainForm : Form
             Font = new System.Drawing.Font(StringTable.Get(-1881673614), 9.5f),
             BackColor = Color.Transparent
         };
-        statusLabel.MouseDown += OnTitleMouseDown;
-        bottomBarPanel.Controls.Add(statusLabel);
+        titleBarLabel.MouseDown += OnTitleMouseDown;
+        titleBarPanel.Controls.Add(titleBarLabel);
 
         // Minimize button
-        playButton = new IconButton(IconButton.ButtonIcon.Minimize)
+        minimizeButton = new IconButton(IconButton.ButtonIcon.Minimize)
         {
             Width = 36,
             Height = 30,
             Margin = new Padding(0)
         };
-        playButton.Dock = DockStyle.Right;
-        playButton.Click += MinimizeWindow;
-        bottomBarPanel.Controls.Add(playButton);
+        minimizeButton.Dock = DockStyle.Right;
+        minimizeButton.Click += MinimizeWindow;
+        titleBarPanel.Controls.Add(minimizeButton);
 
         // Close button
-        pauseButton = new IconButton(IconButton.ButtonIcon.Close)
+        closeButton = new IconButton(IconButton.ButtonIcon.Close)
         {
             Width = 36,
             Height = 30,
             Margin = new Padding(0)
         };
-        pauseButton.Dock = DockStyle.Right;
-        pauseButton.Click += delegate
+        closeButton.Dock = DockStyle.Right;
+        closeButton.Click += delegate
         {
             // While isFullscreen is set, this button leaves fullscreen instead of closing the form.
             if (isFullscreen)
@@ -84,7 +84,7 @@ public sealed partial class MainForm : Form
                 Close();
             }
         };
-        bottomBarPanel.Controls.Add(pauseButton);
+        titleBarPanel.Controls.Add(closeButton);
 
         // ========== VLC (LibVLCSharp) setup ==========
         libVlc = CreateLibVlc();
@@ -125,14 +125,14 @@ public sealed partial class MainForm : Form
         //
         //  Loading overlay
         //
-        topBarPanel = new Panel
+        loadingPanel = new Panel
         {
             BackColor = Color.FromArgb(12, 12, 12),
             Visible = false,
             UseWaitCursor = true,
             TabStop = false
         };
-        titleLabel = new Label
+        loadingLabel = new Label
         {
             Text = StringTable.Get(-1881716037),
             ForeColor = Color.White,
@@ -147,12 +147,12 @@ public sealed partial class MainForm : Form
             MarqueeAnimationSpeed = 25,
             TabStop = false
         };
-        topBarPanel.Controls.Add(titleLabel);
-        topBarPanel.Controls.Add(bufferProgressBar);
+        loadingPanel.Controls.Add(loadingLabel);
+        loadingPanel.Controls.Add(bufferProgressBar);
         // The loading overlay is a sibling above the video view. It is sized to the view's bounds
         // in LayoutLoadingPanel.
-        base.Controls.Add(topBarPanel);
-        topBarPanel.BringToFront();
+        base.Controls.Add(loadingPanel);
+        loadingPanel.BringToFront();
 
         videoView.MouseMove += OnVideoMouseDown;
         base.MouseMove += OnVideoMouseMove;
@@ -224,7 +224,7 @@ public sealed partial class MainForm : Form
             Cursor = Cursors.SizeAll // drag window by title strip too
         };
         headerPanel.MouseDown += OnTitleMouseDown;
-        loadingLabel = new Label
+        headerLabel = new Label
         {
             Dock = DockStyle.Fill,
             TextAlign = ContentAlignment.MiddleLeft,
@@ -234,12 +234,12 @@ public sealed partial class MainForm : Form
             Text = sourceName,
             BackColor = Color.Transparent
         };
-        loadingLabel.MouseDown += OnTitleMouseDown;
-        headerPanel.Controls.Add(loadingLabel);
+        headerLabel.MouseDown += OnTitleMouseDown;
+        headerPanel.Controls.Add(headerLabel);
         base.Controls.Add(headerPanel);
         headerPanel.BringToFront();
         // Bottom strip
-        leftPanel = new Panel
+        bottomStripPanel = new Panel
         {
             Height = 26,
             Dock = DockStyle.Bottom,
@@ -247,8 +247,8 @@ public sealed partial class MainForm : Form
             Visible = false,
             Cursor = Cursors.SizeAll
         };
-        leftPanel.MouseDown += OnTitleMouseDown;
-        Controls.Add(leftPanel);
+        bottomStripPanel.MouseDown += OnTitleMouseDown;
+        Controls.Add(bottomStripPanel);
 
         settingsButton = new IconButton(IconButton.ButtonIcon.Settings)
         {
@@ -263,21 +263,21 @@ public sealed partial class MainForm : Form
          
         settingsButton.Click += OnExitFullscreenClick;
 
-        leftPanel.Controls.Add(settingsButton);
+        bottomStripPanel.Controls.Add(settingsButton);
         // The button is placed by hand against the strip's current width and anchored right so it
         // follows later resizes.
-        settingsButton.Location = new System.Drawing.Point(leftPanel.ClientSize.Width - settingsButton.Width - 8, (leftPanel.Height - settingsButton.Height) / 2);
+        settingsButton.Location = new System.Drawing.Point(bottomStripPanel.ClientSize.Width - settingsButton.Width - 8, (bottomStripPanel.Height - settingsButton.Height) / 2);
         settingsButton.BringToFront();
         // Controls strip
-        overlayPanel2 = new Panel
+        controlsPanel = new Panel
         {
             Height = 68,
             Dock = DockStyle.Bottom,
             BackColor = Color.FromArgb(30, 30, 30)
         };
-        overlayPanel2.MouseMove += OnSeekMouseDown;
-        overlayPanel2.Paint += OnDividerPaint;
-        Controls.Add(overlayPanel2);
+        controlsPanel.MouseMove += OnSeekMouseDown;
+        controlsPanel.Paint += OnDividerPaint;
+        Controls.Add(controlsPanel);
         // Root layout: 3 columns
         buttonLayout = new TableLayoutPanel
         {
@@ -291,7 +291,7 @@ public sealed partial class MainForm : Form
         buttonLayout.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));          // lewa kolumna
         buttonLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));     // środkowa kolumna
         buttonLayout.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));          // prawa kolumna
-        overlayPanel2.Controls.Add(buttonLayout);
+        controlsPanel.Controls.Add(buttonLayout);
 
         // helper do pogrupowania guzików
         leftButtonFlow = new FlowLayoutPanel
@@ -310,7 +310,7 @@ public sealed partial class MainForm : Form
         {
             Dock = DockStyle.Fill,
             Padding = new Padding(0, 10, 0, 8),
-            BackColor = overlayPanel2.BackColor,
+            BackColor = controlsPanel.BackColor,
             Margin = new Padding(0)
         };
         buttonLayout.Controls.Add(centerPanel, 1, 0);
@@ -335,10 +335,10 @@ public sealed partial class MainForm : Form
         
 
         // Build buttons & row widgets
-        stopButton = new IconButton(IconButton.ButtonIcon.Play);
-        tooltip.SetToolTip(stopButton, StringTable.Get(-1881716004));
-        stopButton.Click += OnNextClick;
-        leftButtonFlow.Controls.Add(stopButton);
+        playPauseButton = new IconButton(IconButton.ButtonIcon.Play);
+        tooltip.SetToolTip(playPauseButton, StringTable.Get(-1881716004));
+        playPauseButton.Click += OnNextClick;
+        leftButtonFlow.Controls.Add(playPauseButton);
 
         Label rtime = new Label
         {
@@ -367,25 +367,25 @@ public sealed partial class MainForm : Form
         centerPanel.Controls.Add(elapsedLabel);
 
         // Seek slider
-        actionMenu = new FocuslessTrackBar
+        seekSlider = new FocuslessTrackBar
         {
             Minimum = 0,
             Maximum = 1000,
             TickStyle = TickStyle.None,
             Height = 30,
-            BackColor = overlayPanel2.BackColor,
+            BackColor = controlsPanel.BackColor,
             Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right,
             TabStop = false
         };
         // The slider starts 10 px right of the elapsed label. LayoutControls repositions it when
         // centerPanel resizes.
-        actionMenu.Location = new System.Drawing.Point(elapsedLabel.Right + 10, 24);
-        centerPanel.Controls.Add(actionMenu);
-        actionMenu.MouseDown += OnVolumeMouseDown;
-        actionMenu.MouseMove += OnVolumeMouseMove;
-        actionMenu.MouseUp += OnVolumeMouseUp;
+        seekSlider.Location = new System.Drawing.Point(elapsedLabel.Right + 10, 24);
+        centerPanel.Controls.Add(seekSlider);
+        seekSlider.MouseDown += OnVolumeMouseDown;
+        seekSlider.MouseMove += OnVolumeMouseMove;
+        seekSlider.MouseUp += OnVolumeMouseUp;
 
-        remainingLabel = new Label
+        durationLabel = new Label
         {
             Text = StringTable.Get(-1881716173),
             ForeColor = Color.Gainsboro,
@@ -394,7 +394,7 @@ public sealed partial class MainForm : Form
             BackColor = Color.Transparent,
             Anchor = AnchorStyles.Top | AnchorStyles.Right
         };
-        centerPanel.Controls.Add(remainingLabel);
+        centerPanel.Controls.Add(durationLabel);
 
         centerPanel.Resize += LayoutControls;
         
@@ -407,18 +407,18 @@ public sealed partial class MainForm : Form
         tooltip.SetToolTip(seekForwardButton, StringTable.Get(-1881716222));
         seekForwardButton.Click += OnSeekForwardClick;
         rightButtonFlow.Controls.Add(seekForwardButton);
-        recordButton = new IconButton(IconButton.ButtonIcon.Volume);
-        tooltip.SetToolTip(recordButton, StringTable.Get(-1881716135));
-        recordButton.Click += delegate
+        volumeButton = new IconButton(IconButton.ButtonIcon.Volume);
+        tooltip.SetToolTip(volumeButton, StringTable.Get(-1881716135));
+        volumeButton.Click += delegate
         {
             ToggleVolumePanel();
         };
-        rightButtonFlow.Controls.Add(recordButton);
-        seekBar = new RoundedMenuButton();
-        tooltip.SetToolTip(seekBar, StringTable.Get(-1881716140));
-        rightButtonFlow.Controls.Add(seekBar);
+        rightButtonFlow.Controls.Add(volumeButton);
+        speedButton = new RoundedMenuButton();
+        tooltip.SetToolTip(speedButton, StringTable.Get(-1881716140));
+        rightButtonFlow.Controls.Add(speedButton);
         // The chosen speed is stored even if SetRate throws or no player exists yet.
-        seekBar.AddSpeedChangedHandler(new Action<double>(a =>
+        speedButton.AddSpeedChangedHandler(new Action<double>(a =>
         {
             zoomFactor = a;
 
@@ -466,13 +466,13 @@ public sealed partial class MainForm : Form
 
 
         // Volume popup
-        overlayHost = new Panel
+        volumePopup = new Panel
         {
             Size = new System.Drawing.Size(48, 160),
             BackColor = Color.FromArgb(40, 40, 40),
             Visible = false
         };
-        base.Controls.Add(overlayHost);
+        base.Controls.Add(volumePopup);
         volumeTrackBar = new TrackBar
         {
             Orientation = Orientation.Vertical,
@@ -487,8 +487,8 @@ public sealed partial class MainForm : Form
             BackColor = Color.FromArgb(40, 40, 40)
         };
         volumeTrackBar.Scroll += OnVolumeChanged;
-        overlayHost.Controls.Add(volumeTrackBar);
-        overlayHost.BringToFront();
+        volumePopup.Controls.Add(volumeTrackBar);
+        volumePopup.BringToFront();
 
         // Auto-hide timer for bottom strip
         healthCheckTimer = new System.Windows.Forms.Timer { Interval = 2500 };
@@ -503,16 +503,16 @@ public sealed partial class MainForm : Form
         // click on the button is left for its own handler, which toggles it.
         this.MouseDown += delegate
         {
-            if (!overlayHost.Visible)
+            if (!volumePopup.Visible)
             {
                 return;
             }
             Point point = base.PointToClient(System.Windows.Forms.Cursor.Position);
-            if (!overlayHost.Bounds.Contains(point))
+            if (!volumePopup.Bounds.Contains(point))
             {
-                if (!RectangleToClient(recordButton.RectangleToScreen(recordButton.ClientRectangle)).Contains(point))
+                if (!RectangleToClient(volumeButton.RectangleToScreen(volumeButton.ClientRectangle)).Contains(point))
                 {
-                    overlayHost.Visible = false;
+                    volumePopup.Visible = false;
                     if (healthCheckTimer != null)
                     {
                         healthCheckTimer.Stop();
@@ -568,16 +568,16 @@ public sealed partial class MainForm : Form
             }
             return;
         }
-        if (topBarPanel == null || topBarPanel.IsDisposed)
+        if (loadingPanel == null || loadingPanel.IsDisposed)
         {
             return;
         }
-        topBarPanel.Visible = true;
-        if (stopButton != null)
+        loadingPanel.Visible = true;
+        if (playPauseButton != null)
         {
-            // The stop and live buttons stay disabled while loading. HideLoading enables them
+            // The play/pause buttons stay disabled while loading. HideLoading enables them
             // again.
-            stopButton.Enabled = false;
+            playPauseButton.Enabled = false;
         }
         if (fullscreenPlayPauseButton != null)
         {
@@ -602,13 +602,13 @@ public sealed partial class MainForm : Form
             }
             return;
         }
-        if (topBarPanel != null && !topBarPanel.IsDisposed)
+        if (loadingPanel != null && !loadingPanel.IsDisposed)
         {
-            topBarPanel.Visible = false;
+            loadingPanel.Visible = false;
         }
-        if (stopButton != null)
+        if (playPauseButton != null)
         {
-            stopButton.Enabled = true;
+            playPauseButton.Enabled = true;
         }
         if (fullscreenPlayPauseButton != null)
         {
@@ -617,32 +617,32 @@ public sealed partial class MainForm : Form
     }
     private void LayoutLoadingPanel()
     {
-        if (topBarPanel == null || topBarPanel.IsDisposed || videoView == null || videoView.IsDisposed)
+        if (loadingPanel == null || loadingPanel.IsDisposed || videoView == null || videoView.IsDisposed)
         {
             return;
         }
-        topBarPanel.Bounds = videoView.Bounds;
+        loadingPanel.Bounds = videoView.Bounds;
         int num = 360;
         int num2 = 120;
-        int width = topBarPanel.ClientSize.Width;
+        int width = loadingPanel.ClientSize.Width;
         // The content width is the overlay width minus 48, clamped to 120..360. For example, 800
         // gives 360, 300 gives 252, and 100 gives 120.
         int num3 = Math.Min(num, Math.Max(num2, width - 48));
-        int num4 = Math.Max(0, (topBarPanel.ClientSize.Width - num3) / 2);
+        int num4 = Math.Max(0, (loadingPanel.ClientSize.Width - num3) / 2);
         // 78 is the label height (56), the gap (8) and the bar (8) plus spacing, so the pair is
         // centred vertically. For example, a height of 500 gives top 211, with the bar at 275.
-        int num5 = Math.Max(0, (topBarPanel.ClientSize.Height - 78) / 2);
-        titleLabel.SetBounds(num4, num5, num3, 56);
+        int num5 = Math.Max(0, (loadingPanel.ClientSize.Height - 78) / 2);
+        loadingLabel.SetBounds(num4, num5, num3, 56);
         bufferProgressBar.SetBounds(num4, num5 + 64, num3, 8);
         // While visible, the overlay is raised and then the control strips are raised above it, so
         // they stay clickable during loading.
-        if (topBarPanel.Visible)
+        if (loadingPanel.Visible)
         {
-            topBarPanel.BringToFront();
-            overlayPanel2?.BringToFront();
-            bottomBarPanel?.BringToFront();
+            loadingPanel.BringToFront();
+            controlsPanel?.BringToFront();
+            titleBarPanel?.BringToFront();
             headerPanel?.BringToFront();
-            leftPanel?.BringToFront();
+            bottomStripPanel?.BringToFront();
         }
     }
 

@@ -42,7 +42,7 @@ public sealed partial class MainForm : Form
 
 	private Panel headerPanel;
 
-	private Label loadingLabel;
+	private Label headerLabel;
 
 	/// <summary>
 	/// Volatile because the stop flag may be read from threads other than the one that sets it.
@@ -85,25 +85,25 @@ public sealed partial class MainForm : Form
 
 	private LibVLCSharp.WinForms.VideoView videoView;
 
-	private Panel topBarPanel;
+	private Panel loadingPanel;
 
-	private Label titleLabel;
+	private Label loadingLabel;
 
 	private ProgressBar bufferProgressBar;
 
 	private EncryptedFileStream progressTracker;
 
-	private Panel bottomBarPanel;
+	private Panel titleBarPanel;
 
-	private Label statusLabel;
+	private Label titleBarLabel;
 
-	private IconButton playButton;
+	private IconButton minimizeButton;
 
-	private IconButton pauseButton;
+	private IconButton closeButton;
 
-	private Panel leftPanel;
+	private Panel bottomStripPanel;
 
-	private Panel overlayPanel2;
+	private Panel controlsPanel;
 
 	private TableLayoutPanel buttonLayout;
 
@@ -113,9 +113,9 @@ public sealed partial class MainForm : Form
 
 	private FlowLayoutPanel rightButtonFlow;
 
-	private IconButton stopButton;
+	private IconButton playPauseButton;
 
-	private IconButton recordButton;
+	private IconButton volumeButton;
 
 	private IconButton fullscreenButton;
 
@@ -129,15 +129,15 @@ public sealed partial class MainForm : Form
 
 	private IconButton fullscreenCloseButton;
 
-	private RoundedMenuButton seekBar;
+	private RoundedMenuButton speedButton;
 
 	private Label elapsedLabel;
 
-	private Label remainingLabel;
+	private Label durationLabel;
 
-	private FocuslessTrackBar actionMenu;
+	private FocuslessTrackBar seekSlider;
 
-	private Panel overlayHost;
+	private Panel volumePopup;
 
 	private TrackBar volumeTrackBar;
 
@@ -171,23 +171,23 @@ public sealed partial class MainForm : Form
 
 	private Rectangle normalBounds;
 
-	private bool wasMaximized;
+	private bool wasTopMost;
 
-	private bool isResizing;
+	private bool controlsWereVisible;
 
-	private bool controlBarVisible;
+	private bool titleBarWasVisible;
 
-	private Size normalSize;
+	private Size normalMinimumSize;
 
-	private int controlBarHeight;
+	private int titleBarHeight;
 
-	private DockStyle dockStyle;
+	private DockStyle videoDock;
 
-	private Rectangle savedBounds;
+	private Rectangle videoBounds;
 
 	private bool isFading;
 
-	private Label messageLabel;
+	private Label seekTooltipLabel;
 
 	private bool isImaxMode;
 
@@ -300,8 +300,8 @@ public sealed partial class MainForm : Form
 		// Index 0 puts the overlay on top of the other controls; the two bars are then brought
 		// above it so they remain reachable.
 		Controls.SetChildIndex(overlayPanel, 0);
-		overlayPanel2.BringToFront();
-		bottomBarPanel.BringToFront();
+		controlsPanel.BringToFront();
+		titleBarPanel.BringToFront();
 		try
 		{
 			Logger.LogInfo(StringTable.Get(-1881716564), new Dictionary<string, object>

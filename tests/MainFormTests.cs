@@ -112,7 +112,7 @@ public class MainFormTests : IDisposable
 
     private static void DragSeekBar(MainForm form, double ratio)
     {
-        var bar = Get<TrackBar>(form, "actionMenu");
+        var bar = Get<TrackBar>(form, "seekSlider");
         int x = 8 + (int)(ratio * (bar.ClientSize.Width - 16));
         var args = new MouseEventArgs(MouseButtons.Left, 1, x, 5, 0);
         foreach (string handler in new[] { "OnVolumeMouseDown", "OnVolumeMouseMove", "OnVolumeMouseUp" })
@@ -121,7 +121,7 @@ public class MainFormTests : IDisposable
         }
     }
 
-    private static IconButton.ButtonIcon PlayIcon(MainForm form) => Get<IconButton>(form, "stopButton").GetTheme();
+    private static IconButton.ButtonIcon PlayIcon(MainForm form) => Get<IconButton>(form, "playPauseButton").GetTheme();
 
     [Fact]
     public void StoreKeyAsync_PlaysTheFirstLessonInItsWindowWithTheWatermark()
@@ -147,7 +147,7 @@ public class MainFormTests : IDisposable
         MediaPlayer player = Player(form);
         Assert.True(PumpUntil(() => player.IsPlaying));
 
-        Click(Get<Control>(form, "stopButton"));
+        Click(Get<Control>(form, "playPauseButton"));
         Assert.True(PumpUntil(() => player.State == VLCState.Paused && PlayIcon(form) == IconButton.ButtonIcon.Play));
         Press(form, Keys.Space);
         Assert.True(PumpUntil(() => player.IsPlaying && PlayIcon(form) == IconButton.ButtonIcon.Pause));
@@ -177,7 +177,7 @@ public class MainFormTests : IDisposable
         Assert.True(PumpUntil(() => player.Time >= 9000, 15000));
         Press(form, Keys.Right);
         Assert.True(PumpUntil(() => !player.IsPlaying && PlayIcon(form) == IconButton.ButtonIcon.Play, 15000));
-        Click(Get<Control>(form, "stopButton"));
+        Click(Get<Control>(form, "playPauseButton"));
         Assert.True(PumpUntil(() => player.IsPlaying && player.Time > 0 && player.Time < 2000, 15000));
         long restartedAt = player.Time;
         Assert.True(PumpUntil(() => player.Time >= restartedAt + 1000, 15000));
@@ -190,10 +190,10 @@ public class MainFormTests : IDisposable
         MainForm form = Open();
         MediaPlayer player = Player(form);
         Assert.True(PumpUntil(() => player.IsPlaying));
-        var popup = Get<Control>(form, "overlayHost");
+        var popup = Get<Control>(form, "volumePopup");
         var slider = Get<TrackBar>(form, "volumeTrackBar");
 
-        var icon = Get<IconButton>(form, "recordButton");
+        var icon = Get<IconButton>(form, "volumeButton");
 
         Click(icon);
         Assert.True(popup.Visible);
@@ -216,7 +216,7 @@ public class MainFormTests : IDisposable
         MainForm form = Open();
         MediaPlayer player = Player(form);
         Assert.True(PumpUntil(() => player.IsPlaying));
-        var button = Get<Button>(form, "seekBar");
+        var button = Get<Button>(form, "speedButton");
         var menu = Get<ContextMenuStrip>(button, "contextMenu");
 
         ToolStripItem item = null;
@@ -253,7 +253,7 @@ public class MainFormTests : IDisposable
         Click(Get<Control>(form, "fullscreenExitButton"));
         Assert.False(form.TopMost);
         Assert.Equal(bounds, form.Bounds);
-        Assert.Equal(0, Get<Control>(form, "bottomBarPanel").Top);
+        Assert.Equal(0, Get<Control>(form, "titleBarPanel").Top);
     }
 
     [Fact]
@@ -262,7 +262,7 @@ public class MainFormTests : IDisposable
         MainForm form = Open();
         Assert.True(PumpUntil(() => Get<bool>(form, "isImaxMode")));
         Press(form, Keys.Escape);
-        var title = Get<Control>(form, "statusLabel");
+        var title = Get<Control>(form, "titleBarLabel");
         var start = form.Location;
         var handlers = typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance);
         handlers.Invoke(title, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0) });
@@ -271,7 +271,7 @@ public class MainFormTests : IDisposable
         typeof(Control).GetMethod("OnMouseUp", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(title, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 35, 25, 0) });
         Assert.Equal(new System.Drawing.Point(start.X + 30, start.Y + 20), form.Location);
 
-        Click(Get<Control>(form, "pauseButton"));
+        Click(Get<Control>(form, "closeButton"));
         Assert.True(PumpUntil(() => form.IsDisposed));
     }
 
