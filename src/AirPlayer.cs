@@ -187,7 +187,7 @@ public sealed partial class MainForm : Form
 
             try
             {
-                this.form.hideControlsTimer?.Stop();
+                this.form.errorResetTimer?.Stop();
             }
             catch
             {

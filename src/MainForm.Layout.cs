@@ -401,7 +401,7 @@ public sealed partial class MainForm : Form
         LayoutOverlay();
 
         // نمایش یا مخفی کردن کنترل‌های سریع بر اساس حالت نمایش
-        gwv();
+        LayoutVideoLayers();
     }
 
     private void LayoutWindowed()
@@ -788,17 +788,17 @@ public sealed partial class MainForm : Form
     {
         ShowMarquee();
         if (string.IsNullOrWhiteSpace(startPath))
-            LoadTextFromJson();
+            SetRandomMarqueeText();
         else
             SetMarqueeText(startPath);
 
         // The 2-second timer is created only once, even if this is called again.
-        if (hideTimer == null)
+        if (marqueeTimer == null)
         {
-            hideTimer = new System.Windows.Forms.Timer();
-            hideTimer.Interval = 2000;
-            hideTimer.Tick += OnRefreshTick;
-            hideTimer.Start();
+            marqueeTimer = new System.Windows.Forms.Timer();
+            marqueeTimer.Interval = 2000;
+            marqueeTimer.Tick += MoveMarquee;
+            marqueeTimer.Start();
         }
 
         try
@@ -806,8 +806,8 @@ public sealed partial class MainForm : Form
             if (mediaPlayer != null)
             {
                 // Unsubscribing first keeps repeated calls from attaching the handler twice.
-                mediaPlayer.Playing -= RefreshWhenReady;
-                mediaPlayer.Playing += RefreshWhenReady;
+                mediaPlayer.Playing -= MoveMarqueeWhenPlaying;
+                mediaPlayer.Playing += MoveMarqueeWhenPlaying;
             }
         }
         catch { }

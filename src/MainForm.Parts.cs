@@ -123,7 +123,7 @@ public sealed partial class MainForm
     {
         try
         {
-            cursorHideTimer?.Stop();
+            progressTimer?.Stop();
             mediaPlayer?.Stop();
         }
         catch
@@ -137,7 +137,7 @@ public sealed partial class MainForm
     {
         try
         {
-            cursorHideTimer?.Stop();
+            progressTimer?.Stop();
             seekSlider.Value = 0;
             elapsedLabel.Text = StringTable.Get(-1881716173);
             durationLabel.Text = StringTable.Get(-1881716173);
@@ -253,12 +253,12 @@ public sealed partial class MainForm
     /// Keeps the layers over the video (loading panel, watermark) on the video's bounds after a
     /// layout pass.
     /// </summary>
-    private void gwv()
+    private void LayoutVideoLayers()
     {
         LayoutLoadingPanel();
         if (contentPanelHost != null && !videoView.Bounds.Contains(contentPanelHost.Bounds))
         {
-            OnRefreshTick(this, EventArgs.Empty);
+            MoveMarquee(this, EventArgs.Empty);
         }
     }
 
@@ -282,14 +282,14 @@ public sealed partial class MainForm
         {
             contentPanelHost.Text = marqueeText;
         }
-        OnRefreshTick(this, EventArgs.Empty);
+        MoveMarquee(this, EventArgs.Empty);
     }
 
     /// <summary>
     /// The watermark text: the licence code's suffix and a few random characters, so every view
     /// carries its own mark; the suffix alone when no random text can be made.
     /// </summary>
-    private void LoadTextFromJson()
+    private void SetRandomMarqueeText()
     {
         string text = licenseSuffix;
         try
@@ -305,7 +305,7 @@ public sealed partial class MainForm
     /// <summary>
     /// Moves the watermark to a random place over the video.
     /// </summary>
-    private void OnRefreshTick(object sender, EventArgs e)
+    private void MoveMarquee(object sender, EventArgs e)
     {
         if (contentPanelHost == null || contentPanelHost.IsDisposed || videoView == null)
         {
@@ -318,13 +318,13 @@ public sealed partial class MainForm
         contentPanelHost.BringToFront();
     }
 
-    private void RefreshWhenReady(object sender, EventArgs e)
+    private void MoveMarqueeWhenPlaying(object sender, EventArgs e)
     {
         if (IsHandleCreated && !IsDisposed)
         {
             try
             {
-                BeginInvoke(new Action(() => OnRefreshTick(this, EventArgs.Empty)));
+                BeginInvoke(new Action(() => MoveMarquee(this, EventArgs.Empty)));
             }
             catch
             {
@@ -371,7 +371,7 @@ public sealed partial class MainForm
 
     private void StopTimers()
     {
-        foreach (Timer timer in new[] { reconnectTimer, processCheckTimer, viewTimer, cursorHideTimer, statusTimer, healthCheckTimer, messageTimer, fadeTimer, hideTimer, hideControlsTimer })
+        foreach (Timer timer in new[] { remoteSessionTimer, processCheckTimer, heartbeatTimer, progressTimer, clickTimer, volumeHideTimer, controlsHideTimer, cursorWatchTimer, marqueeTimer, errorResetTimer })
         {
             timer?.Stop();
         }
@@ -380,7 +380,7 @@ public sealed partial class MainForm
     /// <summary>
     /// Every 2 s: a remote desktop session puts the player into its error state.
     /// </summary>
-    private void OnTextRequested(object sender, EventArgs e)
+    private void OnRemoteSessionTick(object sender, EventArgs e)
     {
         if (IsRemoteSession())
         {
@@ -405,7 +405,7 @@ public sealed partial class MainForm
         stateChanged?.Invoke();
     }
 
-    private void OnLayoutTick(object sender, EventArgs e)
+    private void OnFormResize(object sender, EventArgs e)
     {
         LayoutVideo();
     }
@@ -413,20 +413,20 @@ public sealed partial class MainForm
     /// <summary>
     /// The volume popup closes by itself 2.5 s after it was opened or moved.
     /// </summary>
-    private void OnHideOverlayTick(object sender, EventArgs e)
+    private void OnVolumeHideTick(object sender, EventArgs e)
     {
-        healthCheckTimer.Stop();
+        volumeHideTimer.Stop();
         volumePopup.Visible = false;
     }
 
-    private void HideOverlay(object sender, EventArgs e)
+    private void HideControls(object sender, EventArgs e)
     {
         if (!isImaxMode || isFading)
         {
             return;
         }
         controlsPanel.Visible = false;
-        messageTimer?.Stop();
+        controlsHideTimer?.Stop();
     }
 
     private void OnDividerPaint(object sender, PaintEventArgs e)
@@ -437,12 +437,12 @@ public sealed partial class MainForm
 
     // --- Player events (raised on LibVLC's threads) ---
 
-    private void OnRefreshRequested(object sender, EventArgs e)
+    private void OnPlayerPaused(object sender, EventArgs e)
     {
         PostToUi(this, () => SetPlayingState(false));
     }
 
-    private void OnMediaLoaded(object sender, EventArgs e)
+    private void OnEndReached(object sender, EventArgs e)
     {
         PostToUi(this, () =>
         {
@@ -454,7 +454,7 @@ public sealed partial class MainForm
         });
     }
 
-    private void OnConnectionLost(object sender, EventArgs e)
+    private void OnPlayerError(object sender, EventArgs e)
     {
         EndPlaybackTrace(StringTable.Get(-1881713441));
         HideLoading();
@@ -481,7 +481,7 @@ public sealed partial class MainForm
 
     // --- Buttons ---
 
-    private void OnNextClick(object sender, EventArgs e)
+    private void OnPlayPauseClick(object sender, EventArgs e)
     {
         TogglePlayPause();
     }
@@ -542,13 +542,13 @@ public sealed partial class MainForm
         {
         }
         volumeButton.SetTheme(volume == 0 ? IconButton.ButtonIcon.Muted : IconButton.ButtonIcon.Volume);
-        healthCheckTimer.Stop();
-        healthCheckTimer.Start();
+        volumeHideTimer.Stop();
+        volumeHideTimer.Start();
     }
 
     // --- Seek slider drag (isFading is set while the user holds the thumb) ---
 
-    private void OnVolumeMouseDown(object sender, MouseEventArgs e)
+    private void OnSeekSliderMouseDown(object sender, MouseEventArgs e)
     {
         if (e.Button != MouseButtons.Left)
         {
@@ -559,7 +559,7 @@ public sealed partial class MainForm
         ShowSeekTooltip();
     }
 
-    private void OnVolumeMouseMove(object sender, MouseEventArgs e)
+    private void OnSeekSliderMouseMove(object sender, MouseEventArgs e)
     {
         if (!isFading)
         {
@@ -569,7 +569,7 @@ public sealed partial class MainForm
         ShowSeekTooltip();
     }
 
-    private void OnVolumeMouseUp(object sender, MouseEventArgs e)
+    private void OnSeekSliderMouseUp(object sender, MouseEventArgs e)
     {
         if (!isFading)
         {
@@ -587,40 +587,40 @@ public sealed partial class MainForm
     /// A click on the video is counted; the single-click timer toggles play/pause when it stays one
     /// click.
     /// </summary>
-    private void OnTitleMouseDown2(object sender, MouseEventArgs e)
+    private void OnVideoMouseUp(object sender, MouseEventArgs e)
     {
         if (e.Button != MouseButtons.Left)
         {
             return;
         }
-        if (!statusTimer.Enabled)
+        if (!clickTimer.Enabled)
         {
-            mouseIdleTicks = 0;
+            clickCount = 0;
         }
-        mouseIdleTicks++;
-        statusTimer.Stop();
-        statusTimer.Start();
+        clickCount++;
+        clickTimer.Stop();
+        clickTimer.Start();
     }
 
-    private void OnDoubleClickTimeout(object sender, EventArgs e)
+    private void OnVideoDoubleClick(object sender, EventArgs e)
     {
-        statusTimer.Stop();
-        mouseIdleTicks = 0;
+        clickTimer.Stop();
+        clickCount = 0;
         ToggleImaxMode();
     }
 
-    private void OnVideoMouseDown(object sender, MouseEventArgs e)
+    private void OnVideoMouseMove(object sender, MouseEventArgs e)
     {
         Point point = PointToClient(videoView.PointToScreen(e.Location));
         ShowControlsAt(point.X, point.Y);
     }
 
-    private void OnVideoMouseMove(object sender, MouseEventArgs e)
+    private void OnFormMouseMove(object sender, MouseEventArgs e)
     {
         ShowControlsAt(e.X, e.Y);
     }
 
-    private void OnSeekMouseDown(object sender, MouseEventArgs e)
+    private void OnControlsMouseMove(object sender, MouseEventArgs e)
     {
         ShowControls();
     }

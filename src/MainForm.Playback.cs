@@ -107,7 +107,7 @@ public sealed partial class MainForm : Form
             elapsedLabel.Text = StringTable.Get(-1881716173);
             durationLabel.Text = StringTable.Get(-1881716173);
 
-            cursorHideTimer.Start();
+            progressTimer.Start();
             controlsPanel.BringToFront();
             titleBarPanel.BringToFront();
             // Posted rather than called directly, so the layout reload runs after the current
@@ -123,7 +123,7 @@ public sealed partial class MainForm : Form
             EndPlaybackTrace(StringTable.Get(-1881713441));
             // The cleanup steps are wrapped one by one, so a failure in one still lets the rest
             // run and the error is still shown.
-            try { cursorHideTimer?.Stop(); }
+            try { progressTimer?.Stop(); }
             catch { }
             ReleaseMedia();
             channelName = null;
@@ -192,7 +192,7 @@ public sealed partial class MainForm : Form
             elapsedLabel.Text = StringTable.Get(-1881716173);
             durationLabel.Text = StringTable.Get(-1881716173);
 
-            cursorHideTimer.Start();
+            progressTimer.Start();
             // Unlike the stream path, this path sets the Pause icon itself right after Play
             // succeeds.
             SetPlayingState(true);
@@ -566,12 +566,12 @@ public sealed partial class MainForm : Form
             if (videoView != null)
                 videoView.Cursor = Cursors.Default;
 
-            if (messageTimer == null)
+            if (controlsHideTimer == null)
             {
                 // The timer is created once. Each later call only restarts it, so the controls
                 // hide hideDelayMs after the last movement.
-                messageTimer = new Timer { Interval = hideDelayMs };
-                messageTimer.Tick += (s, e) =>
+                controlsHideTimer = new Timer { Interval = hideDelayMs };
+                controlsHideTimer.Tick += (s, e) =>
                 {
                     try
                     {
@@ -585,9 +585,9 @@ public sealed partial class MainForm : Form
                     catch { }
                 };
             }
-            messageTimer.Stop();
-            messageTimer.Interval = hideDelayMs;
-            messageTimer.Start();
+            controlsHideTimer.Stop();
+            controlsHideTimer.Interval = hideDelayMs;
+            controlsHideTimer.Start();
         }
         catch { }
     }
@@ -610,14 +610,14 @@ public sealed partial class MainForm : Form
             if (videoView != null)
                 videoView.Cursor = Cursors.Default;
 
-            if (messageTimer == null)
+            if (controlsHideTimer == null)
             {
-                messageTimer = new Timer { Interval = hideDelayMs };
-                messageTimer.Tick += HideOverlay;
+                controlsHideTimer = new Timer { Interval = hideDelayMs };
+                controlsHideTimer.Tick += HideControls;
             }
-            messageTimer.Stop();
-            messageTimer.Interval = hideDelayMs;
-            messageTimer.Start();
+            controlsHideTimer.Stop();
+            controlsHideTimer.Interval = hideDelayMs;
+            controlsHideTimer.Start();
         }
         catch { }
     }
@@ -625,12 +625,12 @@ public sealed partial class MainForm : Form
     // İmleç konumunu izleyip hareket olduğunda kontrolleri gösterir.
     private void StartCursorWatch()
     {
-        if (fadeTimer == null)
+        if (cursorWatchTimer == null)
         {
             // The cursor is polled every 50 ms, because mouse events may not reach the form while
             // the video view covers it.
-            fadeTimer = new Timer { Interval = 50 };
-            fadeTimer.Tick += (s, e) =>
+            cursorWatchTimer = new Timer { Interval = 50 };
+            cursorWatchTimer.Tick += (s, e) =>
             {
                 if (!isImaxMode)
                     return;
@@ -645,14 +645,14 @@ public sealed partial class MainForm : Form
         // The position that cannot occur makes the first tick always count as movement and show
         // the controls.
         dragOrigin = new Point(int.MinValue, int.MinValue);
-        fadeTimer.Start();
+        cursorWatchTimer.Start();
     }
 
     private void StopCursorWatch()
     {
         try
         {
-            fadeTimer?.Stop();
+            cursorWatchTimer?.Stop();
         }
         catch { }
     }
@@ -682,9 +682,9 @@ public sealed partial class MainForm : Form
             WindowState = windowState;
             FormBorderStyle = FormBorderStyle.None;
             Bounds = restoreBounds;
-            if (messageTimer != null)
+            if (controlsHideTimer != null)
             {
-                try { messageTimer.Stop(); }
+                try { controlsHideTimer.Stop(); }
                 catch { }
             }
             controlsPanel.Visible = true;
@@ -768,16 +768,16 @@ public sealed partial class MainForm : Form
         }
         catch { }
 
-        if (hideControlsTimer == null)
+        if (errorResetTimer == null)
         {
             // Created once, so its Tick handler stays bound to the closure of the first call.
             // Later calls only restart the 8 s countdown.
-            hideControlsTimer = new Timer { Interval = 8000 };
-            hideControlsTimer.Tick += closure.Shutdown;
+            errorResetTimer = new Timer { Interval = 8000 };
+            errorResetTimer.Tick += closure.Shutdown;
         }
-        try { hideControlsTimer?.Stop(); }
+        try { errorResetTimer?.Stop(); }
         catch { }
-        try { hideControlsTimer?.Start(); }
+        try { errorResetTimer?.Start(); }
         catch { }
     }
 
@@ -811,16 +811,16 @@ public sealed partial class MainForm : Form
             volumePopup.Left = client.X + (volumeButton.Width - volumePopup.Width) / 2;
             volumePopup.Top = controlsPanel.Top - volumePopup.Height - 4;
             volumePopup.BringToFront();
-            if (healthCheckTimer != null)
+            if (volumeHideTimer != null)
             {
                 // The timer is restarted each time the panel opens and stopped when it closes.
-                healthCheckTimer.Stop();
-                healthCheckTimer.Start();
+                volumeHideTimer.Stop();
+                volumeHideTimer.Start();
             }
         }
-        else if (healthCheckTimer != null)
+        else if (volumeHideTimer != null)
         {
-            healthCheckTimer.Stop();
+            volumeHideTimer.Stop();
         }
     }
 

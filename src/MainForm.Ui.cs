@@ -27,7 +27,7 @@ public sealed partial class MainForm : Form
         SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint, value: true);
         KeyPreview = true;
         base.KeyDown += new KeyEventHandler(HandleKeyDown);
-        Resize += new EventHandler(OnLayoutTick);
+        Resize += new EventHandler(OnFormResize);
 
         // Top bar
         titleBarPanel = new Panel
@@ -102,17 +102,17 @@ public sealed partial class MainForm : Form
         }
 
         // The single-click action waits one system double-click interval. If a double click
-        // arrives first it can reset mouseIdleTicks, and then play/pause is not toggled.
-        statusTimer = new System.Windows.Forms.Timer();
-        statusTimer.Interval = SystemInformation.DoubleClickTime;
-        statusTimer.Tick += (_, __) =>
+        // arrives first it can reset clickCount, and then play/pause is not toggled.
+        clickTimer = new System.Windows.Forms.Timer();
+        clickTimer.Interval = SystemInformation.DoubleClickTime;
+        clickTimer.Tick += (_, __) =>
         {
-            statusTimer.Stop();
+            clickTimer.Stop();
             // Play/pause toggles only when exactly one click was counted, and never while
             // isFullscreen is set.
-            if (mouseIdleTicks == 1)
+            if (clickCount == 1)
             {
-                mouseIdleTicks = 0;
+                clickCount = 0;
                 if (!isFullscreen)
                     TogglePlayPause();
             }
@@ -154,10 +154,10 @@ public sealed partial class MainForm : Form
         base.Controls.Add(loadingPanel);
         loadingPanel.BringToFront();
 
-        videoView.MouseMove += OnVideoMouseDown;
-        base.MouseMove += OnVideoMouseMove;
-        videoView.MouseUp += OnTitleMouseDown2;
-        videoView.DoubleClick += OnDoubleClickTimeout;
+        videoView.MouseMove += OnVideoMouseMove;
+        base.MouseMove += OnFormMouseMove;
+        videoView.MouseUp += OnVideoMouseUp;
+        videoView.DoubleClick += OnVideoDoubleClick;
 
         //
         // LibVLC player events
@@ -185,7 +185,7 @@ public sealed partial class MainForm : Form
                 }
             }
         };
-        mediaPlayer.Paused += new EventHandler<EventArgs>(OnRefreshRequested);
+        mediaPlayer.Paused += new EventHandler<EventArgs>(OnPlayerPaused);
 
         mediaPlayer.Stopped += (_, __) =>
         {
@@ -206,9 +206,9 @@ public sealed partial class MainForm : Form
                 }
             }
         };
-        mediaPlayer.EndReached += OnMediaLoaded;
+        mediaPlayer.EndReached += OnEndReached;
 
-        mediaPlayer.EncounteredError += OnConnectionLost;
+        mediaPlayer.EncounteredError += OnPlayerError;
 
         //
         //  UI
@@ -275,7 +275,7 @@ public sealed partial class MainForm : Form
             Dock = DockStyle.Bottom,
             BackColor = Color.FromArgb(30, 30, 30)
         };
-        controlsPanel.MouseMove += OnSeekMouseDown;
+        controlsPanel.MouseMove += OnControlsMouseMove;
         controlsPanel.Paint += OnDividerPaint;
         Controls.Add(controlsPanel);
         // Root layout: 3 columns
@@ -337,7 +337,7 @@ public sealed partial class MainForm : Form
         // Build buttons & row widgets
         playPauseButton = new IconButton(IconButton.ButtonIcon.Play);
         tooltip.SetToolTip(playPauseButton, StringTable.Get(-1881716004));
-        playPauseButton.Click += OnNextClick;
+        playPauseButton.Click += OnPlayPauseClick;
         leftButtonFlow.Controls.Add(playPauseButton);
 
         Label rtime = new Label
@@ -381,9 +381,9 @@ public sealed partial class MainForm : Form
         // centerPanel resizes.
         seekSlider.Location = new System.Drawing.Point(elapsedLabel.Right + 10, 24);
         centerPanel.Controls.Add(seekSlider);
-        seekSlider.MouseDown += OnVolumeMouseDown;
-        seekSlider.MouseMove += OnVolumeMouseMove;
-        seekSlider.MouseUp += OnVolumeMouseUp;
+        seekSlider.MouseDown += OnSeekSliderMouseDown;
+        seekSlider.MouseMove += OnSeekSliderMouseMove;
+        seekSlider.MouseUp += OnSeekSliderMouseUp;
 
         durationLabel = new Label
         {
@@ -491,13 +491,13 @@ public sealed partial class MainForm : Form
         volumePopup.BringToFront();
 
         // Auto-hide timer for bottom strip
-        healthCheckTimer = new System.Windows.Forms.Timer { Interval = 2500 };
+        volumeHideTimer = new System.Windows.Forms.Timer { Interval = 2500 };
         
-        healthCheckTimer.Tick += OnHideOverlayTick;
+        volumeHideTimer.Tick += OnVolumeHideTick;
 
         // Watcher timer
-        cursorHideTimer = new System.Windows.Forms.Timer { Interval = 200 };
-        cursorHideTimer.Tick += OnProgressTick;
+        progressTimer = new System.Windows.Forms.Timer { Interval = 200 };
+        progressTimer.Tick += OnProgressTick;
 
         // A click on the form outside both the popup and the volume button hides the popup. A
         // click on the button is left for its own handler, which toggles it.
@@ -513,9 +513,9 @@ public sealed partial class MainForm : Form
                 if (!RectangleToClient(volumeButton.RectangleToScreen(volumeButton.ClientRectangle)).Contains(point))
                 {
                     volumePopup.Visible = false;
-                    if (healthCheckTimer != null)
+                    if (volumeHideTimer != null)
                     {
-                        healthCheckTimer.Stop();
+                        volumeHideTimer.Stop();
                     }
                 }
             }

@@ -30,9 +30,9 @@ public sealed partial class MainForm : Form
 
 	private OverlayPanel overlayPanel;
 
-	private Timer hideControlsTimer;
+	private Timer errorResetTimer;
 
-	private Timer reconnectTimer;
+	private Timer remoteSessionTimer;
 
 	private bool isReconnecting;
 
@@ -141,17 +141,17 @@ public sealed partial class MainForm : Form
 
 	private TrackBar volumeTrackBar;
 
-	private Timer cursorHideTimer;
+	private Timer progressTimer;
 
-	private Timer statusTimer;
+	private Timer clickTimer;
 
 	private Point lastMousePosition;
 
-	private int mouseIdleTicks;
+	private int clickCount;
 
 	private ToolTip tooltip;
 
-	private Timer healthCheckTimer;
+	private Timer volumeHideTimer;
 
 	private Timer processCheckTimer;
 
@@ -163,7 +163,7 @@ public sealed partial class MainForm : Form
 
 	private int captureFailureCount;
 
-	private Timer viewTimer;
+	private Timer heartbeatTimer;
 
 	private int retryCount;
 
@@ -191,7 +191,7 @@ public sealed partial class MainForm : Form
 
 	private bool isImaxMode;
 
-	private Timer messageTimer;
+	private Timer controlsHideTimer;
 
 	private int hideDelayMs = 2500;
 
@@ -202,7 +202,7 @@ public sealed partial class MainForm : Form
 
 	private float dragStartY = -1000f;
 
-	private Timer fadeTimer;
+	private Timer cursorWatchTimer;
 
 	private Rectangle restoreBounds;
 
@@ -247,7 +247,7 @@ public sealed partial class MainForm : Form
 
 	private string startPath;
 
-	private Timer hideTimer;
+	private Timer marqueeTimer;
 
 	private static readonly Random randomSource = new Random();
 
@@ -328,15 +328,15 @@ public sealed partial class MainForm : Form
 		{
 			// The timer is only built once; repeated runs of this block just start the existing
 			// one.
-			if (reconnectTimer == null)
+			if (remoteSessionTimer == null)
 			{
-				reconnectTimer = new Timer
+				remoteSessionTimer = new Timer
 				{
 					Interval = 2000
 				};
-				reconnectTimer.Tick += OnTextRequested;
+				remoteSessionTimer.Tick += OnRemoteSessionTick;
 			}
-			reconnectTimer.Start();
+			remoteSessionTimer.Start();
 		}
 		catch
 		{
@@ -355,12 +355,12 @@ public sealed partial class MainForm : Form
 		};
 		processCheckTimer.Tick += OnResized;
 		processCheckTimer.Start();
-		viewTimer = new Timer
+		heartbeatTimer = new Timer
 		{
 			Interval = 5000
 		};
-		viewTimer.Tick += OnHeartbeat;
-		viewTimer.Start();
+		heartbeatTimer.Tick += OnHeartbeat;
+		heartbeatTimer.Start();
 	}
 
 	public string GetTitleText()

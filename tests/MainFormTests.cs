@@ -115,7 +115,7 @@ public class MainFormTests : IDisposable
         var bar = Get<TrackBar>(form, "seekSlider");
         int x = 8 + (int)(ratio * (bar.ClientSize.Width - 16));
         var args = new MouseEventArgs(MouseButtons.Left, 1, x, 5, 0);
-        foreach (string handler in new[] { "OnVolumeMouseDown", "OnVolumeMouseMove", "OnVolumeMouseUp" })
+        foreach (string handler in new[] { "OnSeekSliderMouseDown", "OnSeekSliderMouseMove", "OnSeekSliderMouseUp" })
         {
             typeof(MainForm).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { bar, args });
         }
@@ -153,7 +153,7 @@ public class MainFormTests : IDisposable
         Assert.True(PumpUntil(() => player.IsPlaying && PlayIcon(form) == IconButton.ButtonIcon.Pause));
 
         var video = Get<Control>(form, "videoView");
-        typeof(MainForm).GetMethod("OnTitleMouseDown2", BindingFlags.NonPublic | BindingFlags.Instance)
+        typeof(MainForm).GetMethod("OnVideoMouseUp", BindingFlags.NonPublic | BindingFlags.Instance)
             .Invoke(form, new object[] { video, new MouseEventArgs(MouseButtons.Left, 1, 10, 10, 0) });
         Assert.True(PumpUntil(() => player.State == VLCState.Paused));
     }
