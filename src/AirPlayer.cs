@@ -15,7 +15,7 @@ public sealed partial class MainForm : Form
 {
     private sealed partial class RoundedMenuButton : Button
     {
-        public void RemoveValueChanged(Action<double> handler)
+        public void RemoveSpeedChangedHandler(Action<double> handler)
         {
             // This is a lock-free removal. If another thread swaps the delegate between the read
             // and the CompareExchange, the loop retries against the newer value, so no concurrent
@@ -161,21 +161,21 @@ public sealed partial class MainForm : Form
     private sealed class ErrorClosure
     {
         public MainForm form;
-        public string target;
+        public string message;
 
         internal void Run()
         {
-            this.form.ShowPlaybackError(this.target);
+            this.form.ShowPlaybackError(this.message);
         }
 
         /// <summary>
         /// Each step is guarded on its own so that one failing step does not stop the remaining
         /// cleanup.
         /// </summary>
-        internal void Shutdown(object sender, EventArgs e)
+        internal void ClearError(object sender, EventArgs e)
         {
-            this.form.isReconnecting = false;
-            this.form.isControlsVisible = false;
+            this.form.isErrorShown = false;
+            this.form.isPausedForError = false;
             this.form.isCaptureAlerted = false;
             try
             {

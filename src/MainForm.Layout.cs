@@ -267,7 +267,7 @@ public sealed partial class MainForm : Form
         try
         {
             // While reconnecting, every key gets default handling and no shortcut fires.
-            if (isReconnecting) return base.ProcessCmdKey(ref msg, keyData);
+            if (isErrorShown) return base.ProcessCmdKey(ref msg, keyData);
             // Masking to the low 16 bits drops the modifier flags, so Shift+Space or Ctrl+Right
             // fire the same shortcut.
             var key = (Keys)((int)keyData & 0xFFFF);
@@ -656,21 +656,21 @@ public sealed partial class MainForm : Form
             }
 
             // اگر نقشه پوشه قبلاً موجود است فقط index را صحیح کن
-            if (channelItems != null && channelItems.Count > 0) {
-                int idx = channelItems.FindIndex(m => string.Equals(m.GetPath(), a, StringComparison.OrdinalIgnoreCase));
+            if (playlistItems != null && playlistItems.Count > 0) {
+                int idx = playlistItems.FindIndex(m => string.Equals(m.GetPath(), a, StringComparison.OrdinalIgnoreCase));
                 if (idx < 0) {
                     // Falls back to a normalized name comparison, then to index 0, so the index is
                     // always valid.
                     string target = NormalizeForMatch(Path.GetFileNameWithoutExtension(a));
-                    for (int k = 0; k < channelItems.Count; k++) {
-                        if (string.Equals(NormalizeForMatch(Path.GetFileNameWithoutExtension(channelItems[k].GetPath())), target, StringComparison.OrdinalIgnoreCase)) {
+                    for (int k = 0; k < playlistItems.Count; k++) {
+                        if (string.Equals(NormalizeForMatch(Path.GetFileNameWithoutExtension(playlistItems[k].GetPath())), target, StringComparison.OrdinalIgnoreCase)) {
                             idx = k;
                             break;
                         }
                     }
                     if (idx < 0) idx = 0;
                 }
-                activeChannelIndex = idx;
+                playlistIndex = idx;
                 return;
             }
 
@@ -682,14 +682,14 @@ public sealed partial class MainForm : Form
 
             // An empty folder leaves the previous list and index untouched.
             if (map == null || map.Count == 0) return;
-            channelItems = map;
-            int i = channelItems.FindIndex(m => string.Equals(m.GetPath(), a, StringComparison.OrdinalIgnoreCase));
+            playlistItems = map;
+            int i = playlistItems.FindIndex(m => string.Equals(m.GetPath(), a, StringComparison.OrdinalIgnoreCase));
             if (i < 0)
             {
                 string target = NormalizeForMatch(Path.GetFileNameWithoutExtension(a));
-                for (int k = 0; k < channelItems.Count; k++)
+                for (int k = 0; k < playlistItems.Count; k++)
                 {
-                    if (string.Equals(NormalizeForMatch(Path.GetFileNameWithoutExtension(channelItems[k].GetPath())), target, StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(NormalizeForMatch(Path.GetFileNameWithoutExtension(playlistItems[k].GetPath())), target, StringComparison.OrdinalIgnoreCase))
                     {
                         i = k;
                         break;
@@ -697,7 +697,7 @@ public sealed partial class MainForm : Form
                 }
                 if (i < 0) i = 0;
             }
-            activeChannelIndex = i;
+            playlistIndex = i;
         }
         catch { }
     }

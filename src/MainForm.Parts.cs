@@ -53,8 +53,8 @@ public sealed partial class MainForm
     public MainForm(List<FileItem> playlist, int index)
         : this(playlist[index].GetPath(), playlist[index].GetTitle(), null, null)
     {
-        channelItems = playlist;
-        activeChannelIndex = index;
+        playlistItems = playlist;
+        playlistIndex = index;
         Disposed += (s, e) => StopTimers();
     }
 
@@ -67,8 +67,8 @@ public sealed partial class MainForm
         isKeyStored = true;
         SetChannelCode(channel);
         LoadMediaFolder(filePath, key);
-        string title = channelItems != null && activeChannelIndex >= 0 && activeChannelIndex < channelItems.Count
-            ? channelItems[activeChannelIndex].GetTitle()
+        string title = playlistItems != null && playlistIndex >= 0 && playlistIndex < playlistItems.Count
+            ? playlistItems[playlistIndex].GetTitle()
             : sourceName;
         PlayStream(filePath, key, title);
         return Task.CompletedTask;
@@ -129,7 +129,7 @@ public sealed partial class MainForm
         catch
         {
         }
-        isStopping = true;
+        isStopped = true;
         SetPlayingState(false);
     }
 
@@ -160,7 +160,7 @@ public sealed partial class MainForm
             Owner = this,
             Position = seconds
         };
-        return Task.Run(controller.StartPlaybackAsync);
+        return Task.Run(controller.SeekWhenPlayingAsync);
     }
 
     /// <summary>
@@ -173,7 +173,7 @@ public sealed partial class MainForm
 
         public double Position;
 
-        public async Task StartPlaybackAsync()
+        public async Task SeekWhenPlayingAsync()
         {
             if (await WhenPlayingAsync(Owner, () => Owner.mediaPlayer))
             {
@@ -216,7 +216,7 @@ public sealed partial class MainForm
             if (mediaPlayer != null)
             {
                 mediaPlayer.Volume = volumeTrackBar.Value;
-                mediaPlayer.SetRate((float)zoomFactor);
+                mediaPlayer.SetRate((float)playbackSpeed);
             }
         }
         catch
@@ -421,7 +421,7 @@ public sealed partial class MainForm
 
     private void HideControls(object sender, EventArgs e)
     {
-        if (!isImaxMode || isFading)
+        if (!isImaxMode || isSeekDragging)
         {
             return;
         }
@@ -448,7 +448,7 @@ public sealed partial class MainForm
         {
             // An ended player ignores Play; stopped, it plays its media again from the start.
             mediaPlayer?.Stop();
-            isStopping = true;
+            isStopped = true;
             SetPlayingState(false);
             playbackEnded?.Invoke();
         });
@@ -546,7 +546,7 @@ public sealed partial class MainForm
         volumeHideTimer.Start();
     }
 
-    // --- Seek slider drag (isFading is set while the user holds the thumb) ---
+    // --- Seek slider drag (isSeekDragging is set while the user holds the thumb) ---
 
     private void OnSeekSliderMouseDown(object sender, MouseEventArgs e)
     {
@@ -554,14 +554,14 @@ public sealed partial class MainForm
         {
             return;
         }
-        isFading = true;
+        isSeekDragging = true;
         SetSeekBarFromX(e.X);
         ShowSeekTooltip();
     }
 
     private void OnSeekSliderMouseMove(object sender, MouseEventArgs e)
     {
-        if (!isFading)
+        if (!isSeekDragging)
         {
             return;
         }
@@ -571,12 +571,12 @@ public sealed partial class MainForm
 
     private void OnSeekSliderMouseUp(object sender, MouseEventArgs e)
     {
-        if (!isFading)
+        if (!isSeekDragging)
         {
             return;
         }
         SetSeekBarFromX(e.X);
-        isFading = false;
+        isSeekDragging = false;
         HideSeekTooltip();
         SyncSeekToPlayer();
     }

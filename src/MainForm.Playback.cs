@@ -30,7 +30,7 @@ public sealed partial class MainForm : Form
             ReleaseMedia();
             // The stream gets its own copy of the key, so the caller can clear or reuse its array
             // without changing what the stream decrypts with.
-            progressTracker = new EncryptedFileStream(path, (byte[])key.Clone());
+            lessonStream = new EncryptedFileStream(path, (byte[])key.Clone());
             buffer = null;
             try
             {
@@ -39,16 +39,16 @@ public sealed partial class MainForm : Form
                     buffer = new byte[262144];
                     // This trial read of the first 256 KiB (262144 bytes) runs before the media is
                     // built. A failure here is swallowed rather than aborting playback.
-                    progressTracker.Read(buffer, 0, buffer.Length);
+                    lessonStream.Read(buffer, 0, buffer.Length);
                     // Rewind after the trial read so the media input starts reading from byte 0.
                     // Without this, the first 256 KiB would be skipped.
-                    progressTracker.Position = 0L;
+                    lessonStream.Position = 0L;
                 }
                 catch
                 {
                     // The rewind is retried even when the read failed, because the stream may
                     // already have moved forward.
-                    try { progressTracker.Position = 0L; }
+                    try { lessonStream.Position = 0L; }
                     catch { }
                 }
             }
@@ -64,22 +64,22 @@ public sealed partial class MainForm : Form
             }
 
             // Akıştan medya inşa et
-            streamInput = new StreamMediaInput(progressTracker);
+            streamInput = new StreamMediaInput(lessonStream);
             currentMedia = new Media(libVlc, streamInput);
             mediaPlayer.Media = currentMedia;
 
             // Durum / süre izleyicilerini sıfırla
-            channelName = path;
+            mediaPath = path;
             // -1.0 means there is no previous sample yet, so the first progress tick after loading
             // never adds watch time.
-            lastPositionRatio = -1.0;
-            lastActivityTime = DateTime.MinValue;
-            playbackRate = 0.0;
+            lastMediaSeconds = -1.0;
+            lastSampleTime = DateTime.MinValue;
+            watchedSeconds = 0.0;
             lastSeekTime = DateTime.UtcNow;
             // The saved resume position is read before Play so it can be applied once playback has
             // started.
-            lastSeekSeconds = UsageHistory.GetSavedValue(channelName);
-            isStopping = false;
+            resumeSeconds = UsageHistory.GetSavedValue(mediaPath);
+            isStopped = false;
             BeginPlaybackTrace(StringTable.Get(-1881713507), path);
 
             if (!mediaPlayer.Play())
@@ -88,11 +88,11 @@ public sealed partial class MainForm : Form
                 throw new InvalidOperationException(StringTable.Get(-1881713413));
             }
 
-            if (lastSeekSeconds.HasValue)
+            if (resumeSeconds.HasValue)
             {
-                double resumeAt = lastSeekSeconds.Value;
+                double resumeAt = resumeSeconds.Value;
                 // Cleared first so the resume is applied only once per load.
-                lastSeekSeconds = null;
+                resumeSeconds = null;
                 // A saved position under one second is treated as the start, e.g. 0.6 becomes 0.
                 if (resumeAt < 1) resumeAt = 0;
                 ResumeAtAsync(resumeAt);
@@ -126,9 +126,9 @@ public sealed partial class MainForm : Form
             try { progressTimer?.Stop(); }
             catch { }
             ReleaseMedia();
-            channelName = null;
-            lastSeekSeconds = null;
-            isStopping = false;
+            mediaPath = null;
+            resumeSeconds = null;
+            isStopped = false;
             try { SetPlayingState(false); }
             catch { }
             ResetPlaybackUi();
@@ -162,13 +162,13 @@ public sealed partial class MainForm : Form
             currentMedia = new Media(libVlc, path, FromType.FromPath);
             mediaPlayer.Media = currentMedia;
 
-            channelName = path;
-            lastPositionRatio = -1.0;
-            lastActivityTime = DateTime.MinValue;
-            playbackRate = 0.0;
+            mediaPath = path;
+            lastMediaSeconds = -1.0;
+            lastSampleTime = DateTime.MinValue;
+            watchedSeconds = 0.0;
             lastSeekTime = DateTime.UtcNow;
-            lastSeekSeconds = UsageHistory.GetSavedValue(channelName);
-            isStopping = false;
+            resumeSeconds = UsageHistory.GetSavedValue(mediaPath);
+            isStopped = false;
             BeginPlaybackTrace(StringTable.Get(-1881680015), path);
 
             if (!mediaPlayer.Play())
@@ -177,10 +177,10 @@ public sealed partial class MainForm : Form
                 throw new InvalidOperationException(StringTable.Get(-1881713413));
             }
 
-            if (lastSeekSeconds.HasValue)
+            if (resumeSeconds.HasValue)
             {
-                double resumeAt = lastSeekSeconds.Value;
-                lastSeekSeconds = null;
+                double resumeAt = resumeSeconds.Value;
+                resumeSeconds = null;
                 if (resumeAt < 1) resumeAt = 0;
                 ResumeAtAsync(resumeAt);
             }
@@ -291,28 +291,27 @@ public sealed partial class MainForm : Form
             try
             {
                 DateTime now = DateTime.UtcNow;
-                if (mediaPlayer != null && mediaPlayer.IsPlaying && !isFading && !isReconnecting)
+                if (mediaPlayer != null && mediaPlayer.IsPlaying && !isSeekDragging && !isErrorShown)
                 {
-                    // lastPositionRatio holds the media time in seconds from the previous tick,
-                    // not a ratio.
-                    if (lastActivityTime != DateTime.MinValue && lastPositionRatio >= 0.0)
+                    // lastMediaSeconds holds the media time in seconds from the previous tick.
+                    if (lastSampleTime != DateTime.MinValue && lastMediaSeconds >= 0.0)
                     {
-                        double wallSeconds = (now - lastActivityTime).TotalSeconds;
-                        double mediaSeconds = cur - lastPositionRatio;
+                        double wallSeconds = (now - lastSampleTime).TotalSeconds;
+                        double mediaSeconds = cur - lastMediaSeconds;
                         // Watch time grows only when both wall-clock time and media time moved
                         // forward by less than 5 s. Seeks, stalls and long gaps add nothing.
                         // Example: a tick 1.0 s later with the media 1.0 s further adds 1.0. A 30
                         // s jump adds 0.
                         if (wallSeconds > 0.0 && wallSeconds < 5.0 && mediaSeconds > 0.0 && mediaSeconds < 5.0)
                         {
-                            playbackRate += mediaSeconds;
+                            watchedSeconds += mediaSeconds;
                         }
                     }
                 }
                 // The sample is always refreshed, even when paused or not counted, so the next
                 // delta is measured from here.
-                lastActivityTime = now;
-                lastPositionRatio = cur;
+                lastSampleTime = now;
+                lastMediaSeconds = cur;
             }
             catch { }
 
@@ -324,11 +323,11 @@ public sealed partial class MainForm : Form
                     // The position is saved at most once every 5 s. A time of 1 s or less is never
                     // saved, which matches the resume rule that treats anything under 1 s as the
                     // start.
-                    if ((now - lastClickTime).TotalSeconds >= 5.0 && !isFading && cur > 1.0)
+                    if ((now - lastSaveTime).TotalSeconds >= 5.0 && !isSeekDragging && cur > 1.0)
                     {
                         try
                         {
-                            UsageHistory.SaveValue(channelName, cur, total);
+                            UsageHistory.SaveValue(mediaPath, cur, total);
                         }
                         catch (Exception ex)
                         {
@@ -336,15 +335,15 @@ public sealed partial class MainForm : Form
                         }
                         // The timestamp advances even when saving failed, so a failing save is
                         // retried only every 5 s instead of on every tick.
-                        lastClickTime = now;
+                        lastSaveTime = now;
                     }
                 }
             }
             catch { }
 
-            // While isFading is set, the bar is left alone so the tick does not overwrite the
+            // While isSeekDragging is set, the bar is left alone so the tick does not overwrite the
             // value the user is setting.
-            if (!isFading)
+            if (!isSeekDragging)
             {
                 // Time is mapped onto the bar range and clamped, e.g. 30 s of 120 s with Maximum
                 // 1000 gives 250.
@@ -396,13 +395,13 @@ public sealed partial class MainForm : Form
             controller.Position = (double)seekSlider.Value / seekSlider.Maximum * total;
             // A seek on stopped or paused media restarts playback. The position is then applied by
             // the controller asynchronously rather than by SeekTo.
-            if (isStopping || (mediaPlayer != null && !mediaPlayer.IsPlaying))
+            if (isStopped || (mediaPlayer != null && !mediaPlayer.IsPlaying))
             {
-                isStopping = false;
-                if (mediaPlayer != null && currentMedia != null && !isReconnecting)
+                isStopped = false;
+                if (mediaPlayer != null && currentMedia != null && !isErrorShown)
                 {
                     mediaPlayer.Play();
-                    Task.Run(controller.StartPlaybackAsync);
+                    Task.Run(controller.SeekWhenPlayingAsync);
                     return;
                 }
             }
@@ -418,8 +417,8 @@ public sealed partial class MainForm : Form
     {
         try
         {
-            // The tooltip is shown only while isFading is set.
-            if (!isFading)
+            // The tooltip is shown only while isSeekDragging is set.
+            if (!isSeekDragging)
                 return;
 
             double total = GetDurationSeconds();
@@ -486,7 +485,7 @@ public sealed partial class MainForm : Form
     {
         try
         {
-            if (isReconnecting)
+            if (isErrorShown)
                 return;
             if (mediaPlayer is null)
                 return;
@@ -494,7 +493,7 @@ public sealed partial class MainForm : Form
             if (mediaPlayer.IsPlaying)
             {
                 mediaPlayer.Pause();
-                isBuffering = true;
+                isPausedByUser = true;
                 try { Logger.LogInfo(StringTable.Get(-1881713231), null, null); }
                 catch { }
                 SetPlayingState(false);
@@ -519,16 +518,16 @@ public sealed partial class MainForm : Form
                 double cur = GetTimeSeconds();
                 // At the end, within 1 s of the duration, or after a stop, pressing play restarts
                 // from 0 instead of resuming at the end.
-                if (isStopping || (total > 0.0 && cur >= total - 1.0))
+                if (isStopped || (total > 0.0 && cur >= total - 1.0))
                 {
-                    isStopping = false;
+                    isStopped = false;
                     SeekTo(0.0);
                 }
             }
             catch { }
 
             mediaPlayer.Play();
-            isBuffering = false;
+            isPausedByUser = false;
             try { Logger.LogInfo(StringTable.Get(-1881713253), null, null); }
             catch { }
             SetPlayingState(true);
@@ -554,11 +553,11 @@ public sealed partial class MainForm : Form
         {
             // While the controls are visible, moves under 1 px are ignored so the hide timer is
             // not restarted endlessly.
-            if (controlsPanel.Visible && Math.Abs(x - dragStartX) < 1f && Math.Abs(y - dragStartY) < 1f)
+            if (controlsPanel.Visible && Math.Abs(x - lastPointerX) < 1f && Math.Abs(y - lastPointerY) < 1f)
                 return;
 
-            dragStartX = x;
-            dragStartY = y;
+            lastPointerX = x;
+            lastPointerY = y;
 
             controlsPanel.Visible = true;
             controlsPanel.BringToFront();
@@ -577,8 +576,8 @@ public sealed partial class MainForm : Form
                     {
                         if (!isImaxMode)
                             return;
-                        // The overlay stays visible while isFading is set.
-                        if (isFading)
+                        // The overlay stays visible while isSeekDragging is set.
+                        if (isSeekDragging)
                             return;
                         controlsPanel.Visible = false;
                     }
@@ -635,16 +634,16 @@ public sealed partial class MainForm : Form
                 if (!isImaxMode)
                     return;
                 Point cursor = System.Windows.Forms.Cursor.Position;
-                if (cursor == dragOrigin)
+                if (cursor == lastCursorPosition)
                     return;
-                dragOrigin = cursor;
+                lastCursorPosition = cursor;
                 Point client = PointToClient(cursor);
                 ShowControlsAt(client.X, client.Y);
             };
         }
         // The position that cannot occur makes the first tick always count as movement and show
         // the controls.
-        dragOrigin = new Point(int.MinValue, int.MinValue);
+        lastCursorPosition = new Point(int.MinValue, int.MinValue);
         cursorWatchTimer.Start();
     }
 
@@ -719,7 +718,7 @@ public sealed partial class MainForm : Form
     {
         var closure = new ErrorClosure();
         closure.form = this;
-        closure.target = message;
+        closure.message = message;
 
         // After disposal, nothing is logged or shown.
         if (IsDisposed || Disposing)
@@ -738,7 +737,7 @@ public sealed partial class MainForm : Form
         {
             Logger.LogWarning(StringTable.Get(-1881713278), null, new Dictionary<string, object>
             {
-                [StringTable.Get(-1881713184)] = closure.target ?? string.Empty,
+                [StringTable.Get(-1881713184)] = closure.message ?? string.Empty,
                 [StringTable.Get(-1881713185)] = mediaPlayer?.IsPlaying ?? false,
                 [StringTable.Get(-1881673576)] = DateTime.Now.ToString(StringTable.Get(-1881713201))
             }, null);
@@ -746,17 +745,17 @@ public sealed partial class MainForm : Form
         catch { }
 
         // The error state blocks play/pause toggling and seek restarts until it is cleared.
-        isReconnecting = true;
-        // isControlsVisible makes sure the pause happens only once per error, and only if media
+        isErrorShown = true;
+        // isPausedForError makes sure the pause happens only once per error, and only if media
         // was playing.
-        if (!isControlsVisible)
+        if (!isPausedForError)
         {
             try
             {
                 if (mediaPlayer != null && mediaPlayer.IsPlaying)
                 {
                     mediaPlayer.SetPause(true);
-                    isControlsVisible = true;
+                    isPausedForError = true;
                 }
             }
             catch { }
@@ -764,7 +763,7 @@ public sealed partial class MainForm : Form
 
         try
         {
-            overlayPanel?.ShowMessage(true, string.IsNullOrWhiteSpace(closure.target) ? StringTable.Get(-1881713360) : closure.target);
+            overlayPanel?.ShowMessage(true, string.IsNullOrWhiteSpace(closure.message) ? StringTable.Get(-1881713360) : closure.message);
         }
         catch { }
 
@@ -773,7 +772,7 @@ public sealed partial class MainForm : Form
             // Created once, so its Tick handler stays bound to the closure of the first call.
             // Later calls only restart the 8 s countdown.
             errorResetTimer = new Timer { Interval = 8000 };
-            errorResetTimer.Tick += closure.Shutdown;
+            errorResetTimer.Tick += closure.ClearError;
         }
         try { errorResetTimer?.Stop(); }
         catch { }

@@ -420,11 +420,11 @@ public sealed partial class MainForm : Form
         // The chosen speed is stored even if SetRate throws or no player exists yet.
         speedButton.AddSpeedChangedHandler(new Action<double>(a =>
         {
-            zoomFactor = a;
+            playbackSpeed = a;
 
             try
             {
-                mediaPlayer?.SetRate((float)zoomFactor);
+                mediaPlayer?.SetRate((float)playbackSpeed);
             }
             catch
             {
@@ -794,7 +794,7 @@ public sealed partial class MainForm : Form
         try
         { temp2?.Dispose(); }
         catch { }
-        EncryptedFileStream temp3 = progressTracker; progressTracker = null;
+        EncryptedFileStream temp3 = lessonStream; lessonStream = null;
         try
         { temp3?.Dispose(); }
         catch { }

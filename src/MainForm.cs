@@ -14,15 +14,15 @@ using Timer = System.Windows.Forms.Timer;
 public sealed partial class MainForm : Form
 {
 	/// <summary>
-	/// -1 marks that no position has been recorded yet, since real ratios are never negative.
+	/// -1 marks that no position has been recorded yet, since real media times are never negative.
 	/// </summary>
-	private double lastPositionRatio = -1.0;
+	private double lastMediaSeconds = -1.0;
 
 	private string titleText;
 
 	private string subtitleText;
 
-	private DateTime lastActivityTime = DateTime.MinValue;
+	private DateTime lastSampleTime = DateTime.MinValue;
 
 	private bool isFullscreenPending = false;
 
@@ -34,7 +34,7 @@ public sealed partial class MainForm : Form
 
 	private Timer remoteSessionTimer;
 
-	private bool isReconnecting;
+	private bool isErrorShown;
 
 	private KeyboardHook screenCaptureGuard;
 
@@ -47,15 +47,15 @@ public sealed partial class MainForm : Form
 	/// <summary>
 	/// Volatile because the stop flag may be read from threads other than the one that sets it.
 	/// </summary>
-	private volatile bool isStopping;
+	private volatile bool isStopped;
 
-	private double playbackRate;
+	private double watchedSeconds;
 
 	private bool isSeeking;
 
-	private bool isBuffering;
+	private bool isPausedByUser;
 
-	private bool isControlsVisible;
+	private bool isPausedForError;
 
 	private bool isMuted = false;
 
@@ -91,7 +91,7 @@ public sealed partial class MainForm : Form
 
 	private ProgressBar bufferProgressBar;
 
-	private EncryptedFileStream progressTracker;
+	private EncryptedFileStream lessonStream;
 
 	private Panel titleBarPanel;
 
@@ -155,7 +155,7 @@ public sealed partial class MainForm : Form
 
 	private Timer processCheckTimer;
 
-	private bool isWindowHidden;
+	private bool wasCaptureProtected;
 
 	private string licenseSuffix = StringTable.Get(-1881716557);
 
@@ -185,7 +185,7 @@ public sealed partial class MainForm : Form
 
 	private Rectangle videoBounds;
 
-	private bool isFading;
+	private bool isSeekDragging;
 
 	private Label seekTooltipLabel;
 
@@ -196,38 +196,38 @@ public sealed partial class MainForm : Form
 	private int hideDelayMs = 2500;
 
 	/// <summary>
-	/// -1000 marks that no drag start point has been taken.
+	/// -1000 marks that no pointer position has been taken yet.
 	/// </summary>
-	private float dragStartX = -1000f;
+	private float lastPointerX = -1000f;
 
-	private float dragStartY = -1000f;
+	private float lastPointerY = -1000f;
 
 	private Timer cursorWatchTimer;
 
 	private Rectangle restoreBounds;
 
 	/// <summary>
-	/// int.MinValue marks that no drag is in progress.
+	/// int.MinValue marks that no cursor position has been seen yet.
 	/// </summary>
-	private Point dragOrigin = new Point(int.MinValue, int.MinValue);
+	private Point lastCursorPosition = new Point(int.MinValue, int.MinValue);
 
 	private FormWindowState windowState;
 
-	private List<FileItem> channelItems;
+	private List<FileItem> playlistItems;
 
-	private string channelName;
+	private string mediaPath;
 
-	private int activeChannelIndex = -1;
+	private int playlistIndex = -1;
 
-	private double zoomFactor = 1.0;
+	private double playbackSpeed = 1.0;
 
 	private int selectedChannelIndex;
 
 	private ItemRecord viewState;
 
-	private double? lastSeekSeconds;
+	private double? resumeSeconds;
 
-	private DateTime lastClickTime = DateTime.MinValue;
+	private DateTime lastSaveTime = DateTime.MinValue;
 
 	private int reconnectAttempts;
 
@@ -523,7 +523,7 @@ public sealed partial class MainForm : Form
 			{
 				// A success resets the failure streak and re-arms the alert, so a later loss of
 				// protection is reported again.
-				isWindowHidden = true;
+				wasCaptureProtected = true;
 				captureFailureCount = 0;
 				isCaptureAlerted = false;
 				return true;
@@ -545,7 +545,7 @@ public sealed partial class MainForm : Form
 			// The user is alerted once per streak, and only after protection had worked at least
 			// once and has then failed twice in a row; a window that was never protected is logged
 			// but never raises the alert.
-			if (isWindowHidden && captureFailureCount >= 2 && !isCaptureAlerted)
+			if (wasCaptureProtected && captureFailureCount >= 2 && !isCaptureAlerted)
 			{
 				isCaptureAlerted = true;
 				ShowPlaybackError(StringTable.Get(-1881716320));
