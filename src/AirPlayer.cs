@@ -285,10 +285,10 @@ public sealed partial class MainForm : Form
     internal sealed class ItemRecord
     {
         public int Index;
-        public long Size;
-        public string Name;
-        public string Description;
-        public int Level;
+        public long StartTimestamp;
+        public string Kind;
+        public string FileName;
+        public int Ended;
     }
 }
 public sealed class KeyboardHook

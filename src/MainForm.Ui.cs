@@ -647,40 +647,40 @@ public sealed partial class MainForm : Form
     }
 
     /// <summary>
-    /// Opens a new trace with a sequence number taken atomically from selectedChannelIndex and a
-    /// Stopwatch start timestamp kept in Size. Null inputs become empty strings, and only the file
-    /// name part of b is kept.
+    /// Opens a new trace with a sequence number taken atomically from traceCount and a
+    /// Stopwatch start timestamp kept in StartTimestamp. Null inputs become empty strings, and only the file
+    /// name part of path is kept.
     /// </summary>
-    private void BeginPlaybackTrace(string a, string b)
+    private void BeginPlaybackTrace(string kind, string path)
     {
-        BeginPlaybackTrace(ref viewState, ref selectedChannelIndex, a, b);
+        BeginPlaybackTrace(ref currentTrace, ref traceCount, kind, path);
     }
 
     /// <summary>
     /// The trace itself, on the slot and counter of the player that keeps them (VideoPlayerForm
     /// traces through it too).
     /// </summary>
-    internal static void BeginPlaybackTrace(ref ItemRecord viewState, ref int selectedChannelIndex, string a, string b)
+    internal static void BeginPlaybackTrace(ref ItemRecord trace, ref int traceCount, string kind, string path)
     {
         var info = new ItemRecord
         {
-            Index = System.Threading.Interlocked.Increment(ref selectedChannelIndex),
-            Size = Stopwatch.GetTimestamp(),
-            Name = a ?? string.Empty,
-            Description = Path.GetFileName(b ?? string.Empty)
+            Index = System.Threading.Interlocked.Increment(ref traceCount),
+            StartTimestamp = Stopwatch.GetTimestamp(),
+            Kind = kind ?? string.Empty,
+            FileName = Path.GetFileName(path ?? string.Empty)
         };
 
-        // This replaces any open trace without logging its end. That trace's Level stays 0, but it
-        // is no longer reachable from viewState.
-        System.Threading.Interlocked.Exchange(ref viewState, info);
+        // This replaces any open trace without logging its end. That trace's Ended stays 0, but it
+        // is no longer reachable from the slot.
+        System.Threading.Interlocked.Exchange(ref trace, info);
 
         try
         {
             Logger.LogInfo(StringTable.Get(-1881715952), new System.Collections.Generic.Dictionary<string, object>
             {
                 [StringTable.Get(-1881715848)] = info.Index,
-                [StringTable.Get(-1881715850)] = info.Name,
-                [StringTable.Get(-1881680015)] = info.Description
+                [StringTable.Get(-1881715850)] = info.Kind,
+                [StringTable.Get(-1881680015)] = info.FileName
             }, null);
         }
         catch { }
@@ -692,34 +692,34 @@ public sealed partial class MainForm : Form
     /// </summary>
     private void EndPlaybackTrace(string reason)
     {
-        EndPlaybackTrace(ref viewState, reason);
+        EndPlaybackTrace(ref currentTrace, reason);
     }
 
-    internal static void EndPlaybackTrace(ref ItemRecord viewState, string reason)
+    internal static void EndPlaybackTrace(ref ItemRecord trace, string reason)
     {
-        var info = System.Threading.Volatile.Read(ref viewState);
+        var info = System.Threading.Volatile.Read(ref trace);
         if (info == null)
         return;
 
         // atomowo "wyzeruj" (tylko raz)
-        if (System.Threading.Interlocked.CompareExchange(ref info.Level, 1, 0) != 0)
+        if (System.Threading.Interlocked.CompareExchange(ref info.Ended, 1, 0) != 0)
             return;
 
         // The slot is cleared only if it still holds this record. A newer trace stored by
         // BeginPlaybackTrace in the meantime is left in place.
-        System.Threading.Interlocked.CompareExchange(ref viewState, null, info);
+        System.Threading.Interlocked.CompareExchange(ref trace, null, info);
 
         long elapsedMs;
         // If the timestamp cannot be turned into an elapsed time, -1 is logged so the end record
         // is still written.
-        try { elapsedMs = (long)Stopwatch.GetElapsedTime(info.Size).TotalMilliseconds; }
+        try { elapsedMs = (long)Stopwatch.GetElapsedTime(info.StartTimestamp).TotalMilliseconds; }
         catch { elapsedMs = -1; }
 
-        var p = new System.Collections.Generic.Dictionary<string, object>
+        var details = new System.Collections.Generic.Dictionary<string, object>
         {
             [StringTable.Get(-1881715848)] = info.Index,
-            [StringTable.Get(-1881715850)] = info.Name,
-            [StringTable.Get(-1881680015)] = info.Description,
+            [StringTable.Get(-1881715850)] = info.Kind,
+            [StringTable.Get(-1881680015)] = info.FileName,
             [StringTable.Get(-1881715880)] = reason ?? string.Empty,
             [StringTable.Get(-1881715882)] = elapsedMs
         };
@@ -729,9 +729,9 @@ public sealed partial class MainForm : Form
             // The Playing reason is logged at info level; any other reason, including null, is
             // logged as a warning.
             if (string.Equals(reason, StringTable.Get(-1881713479), StringComparison.Ordinal))
-                Logger.LogInfo(StringTable.Get(-1881713481), p, null);
+                Logger.LogInfo(StringTable.Get(-1881713481), details, null);
             else
-                Logger.LogWarning(StringTable.Get(-1881713481), null, p, null);
+                Logger.LogWarning(StringTable.Get(-1881713481), null, details, null);
         }
         catch { }
     }

@@ -221,9 +221,9 @@ public sealed partial class MainForm : Form
 
 	private double playbackSpeed = 1.0;
 
-	private int selectedChannelIndex;
+	private int traceCount;
 
-	private ItemRecord viewState;
+	private ItemRecord currentTrace;
 
 	private double? resumeSeconds;
 
