@@ -270,7 +270,7 @@ public sealed partial class MainForm : Form
             if (isErrorShown) return base.ProcessCmdKey(ref msg, keyData);
             // Masking to the low 16 bits drops the modifier flags, so Shift+Space or Ctrl+Right
             // fire the same shortcut.
-            var key = (Keys)((int)keyData & 0xFFFF);
+            var key = keyData & Keys.KeyCode;
 
             if (key == Keys.Space) { TogglePlayPause(); return true; }
             if (key == Keys.Right) { SeekBy(10); return true; }
@@ -288,25 +288,25 @@ public sealed partial class MainForm : Form
     /// <summary>
     /// Seeks relative to the current time, in seconds.
     /// </summary>
-    private void SeekBy(double a)
+    private void SeekBy(double seconds)
     {
         try
         {
-            double c_ = GetTimeSeconds();
-            double b = GetDurationSeconds();
+            double current = GetTimeSeconds();
+            double duration = GetDurationSeconds();
             // Without a known duration the target could not be clamped, so the seek is skipped.
-            if (b <= 0) return; // اگر duration نداریم، seek بی‌معناست
+            if (duration <= 0) return; // اگر duration نداریم، seek بی‌معناست
             // Keeps the target within [0, duration]. At 5s, seeking -10 goes to 0; at 95s of 100s,
             // +10 goes to 100.
-            double c = Math.Max(0, Math.Min(b, c_ + a));
-            SeekTo(c);
+            double target = Math.Max(0, Math.Min(duration, current + seconds));
+            SeekTo(target);
         }
         catch { }
     }
 
     // Vol -+ کلید
 
-    private void ChangeVolume(int a)
+    private void ChangeVolume(int delta)
     {
         try
         {
@@ -320,21 +320,21 @@ public sealed partial class MainForm : Form
             catch { }
 
             // Clamps volume to 0..100. From 98, +5 gives 100.
-            int q = Math.Max(0, Math.Min(100, current + a));
+            int volume = Math.Max(0, Math.Min(100, current + delta));
 
             try
             {
                 if (mediaPlayer != null)
-                    mediaPlayer.Volume = q;
+                    mediaPlayer.Volume = volume;
             }
             catch { }
 
             // Clamps again to the track bar's own range, because setting Value outside
             // Minimum..Maximum throws.
-            try { volumeTrackBar.Value = Math.Max(volumeTrackBar.Minimum, Math.Min(volumeTrackBar.Maximum, q)); } catch { }
+            try { volumeTrackBar.Value = Math.Max(volumeTrackBar.Minimum, Math.Min(volumeTrackBar.Maximum, volume)); } catch { }
 
             // Icon 5-state را نیز هماهنگ کن
-            volumeButton.SetTheme((q == 0) ? IconButton.ButtonIcon.Muted : IconButton.ButtonIcon.Volume);
+            volumeButton.SetTheme((volume == 0) ? IconButton.ButtonIcon.Muted : IconButton.ButtonIcon.Volume);
             volumeButton.Invalidate();
         }
         catch { }
@@ -344,16 +344,16 @@ public sealed partial class MainForm : Form
     /// Rounds to whole seconds. NaN, infinity and negative input give 00:00. For example, 3725
     /// gives "1:02:05" and 65 gives "01:05".
     /// </summary>
-    internal static string FormatTime(double a)
+    internal static string FormatTime(double time)
     {
-        if (double.IsNaN(a) || double.IsInfinity(a))
+        if (double.IsNaN(time) || double.IsInfinity(time))
             return "00:00";
 
-        int b = Math.Max(0, (int)Math.Round(a));
+        int wholeSeconds = Math.Max(0, (int)Math.Round(time));
 
-        int hours = b / 3600;
-        int minutes = (b % 3600) / 60;
-        int seconds = b % 60;
+        int hours = wholeSeconds / 3600;
+        int minutes = (wholeSeconds % 3600) / 60;
+        int seconds = wholeSeconds % 60;
 
         if (hours > 0)
             return $"{hours}:{minutes:00}:{seconds:00}";
@@ -461,8 +461,7 @@ public sealed partial class MainForm : Form
         // In IMAX mode the video starts at the top of the client area; only a visible bottom
         // strip limits the bottom.
         int headerBottom = 0;
-        int effectiveBottom_ = effectiveBottom;
-        int availableH = effectiveBottom_ - headerBottom;
+        int availableH = effectiveBottom - headerBottom;
         int availableW = base.ClientSize.Width;
 
         if (availableW <= 0 || availableH <= 0) return;
@@ -702,10 +701,10 @@ public sealed partial class MainForm : Form
         catch { }
     }
 
-    private static string CleanDisplayName(string a)
+    private static string CleanDisplayName(string name)
     {
-        if (string.IsNullOrWhiteSpace(a)) return string.Empty;
-        string x = a.Trim();
+        if (string.IsNullOrWhiteSpace(name)) return string.Empty;
+        string x = name.Trim();
 
         // یکسان‌سازی حروف ایران برای جستجو
         x = x.Replace('ي', 'ی').Replace('ك', 'ک');
@@ -722,14 +721,14 @@ public sealed partial class MainForm : Form
         x = x.Replace('_', ' ').Replace('-', ' ').Replace('.', ' ').Trim();
 
         // If cleaning leaves nothing, the original text is returned so the name is never blank.
-        return string.IsNullOrWhiteSpace(x) ? a : x;
+        return string.IsNullOrWhiteSpace(x) ? name : x;
     }
 
-    private static string NormalizeForMatch(string a)
+    private static string NormalizeForMatch(string name)
     {
-        if (string.IsNullOrWhiteSpace(a)) return string.Empty;
+        if (string.IsNullOrWhiteSpace(name)) return string.Empty;
 
-        string x = a.Trim();
+        string x = name.Trim();
         x = x.Replace('ي', 'ی').Replace('ك', 'ک');
 
         // حذف جداکننده/نمادهای نویزی
@@ -750,12 +749,12 @@ public sealed partial class MainForm : Form
         return x;
     }
 
-    private static (int Num, string NormName) ParseSortKey(string a)
+    private static (int Num, string NormName) ParseSortKey(string name)
     {
         // Names without digits get 10,000,000 so they sort after numbered ones. If the digits
         // overflow an int, TryParse sets 0.
         int num = 10_000_000;
-        string norm = a ?? string.Empty;
+        string norm = name ?? string.Empty;
         try
         {
             var m = Regex.Match(norm, @"(\d+)");
@@ -769,19 +768,19 @@ public sealed partial class MainForm : Form
         return (num, norm.ToLowerInvariant());
     }
 
-    private int GetItemHeight(Rectangle a)
+    private int GetItemHeight(Rectangle bounds)
     {
         return 28; // ثابت: دیگر وابسته به رزولوشن ویدیو نیست
     }
 
-    private Size MeasureLabel(string a, int b)
+    private Size MeasureLabel(string text, int fontSize)
     {
         // Measures ".." for blank text so the label still gets a real height.
-        if (string.IsNullOrWhiteSpace(a)) a = "..";
-        using var f = new Font("Tahoma", b, FontStyle.Regular, GraphicsUnit.Pixel);
-        var sz = TextRenderer.MeasureText(a, f, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoClipping | TextFormatFlags.NoPadding);
+        if (string.IsNullOrWhiteSpace(text)) text = "..";
+        using var font = new Font("Tahoma", fontSize, FontStyle.Regular, GraphicsUnit.Pixel);
+        var measured = TextRenderer.MeasureText(text, font, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoClipping | TextFormatFlags.NoPadding);
         // Adds 8px width and 6px height of padding around the measured text.
-        return new Size(sz.Width + 8, sz.Height + 6);
+        return new Size(measured.Width + 8, measured.Height + 6);
     }
 
     public void InitializeView()

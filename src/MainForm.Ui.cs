@@ -622,18 +622,18 @@ public sealed partial class MainForm : Form
             return;
         }
         loadingPanel.Bounds = videoView.Bounds;
-        int num = 360;
-        int num2 = 120;
+        int maxWidth = 360;
+        int minWidth = 120;
         int width = loadingPanel.ClientSize.Width;
         // The content width is the overlay width minus 48, clamped to 120..360. For example, 800
         // gives 360, 300 gives 252, and 100 gives 120.
-        int num3 = Math.Min(num, Math.Max(num2, width - 48));
-        int num4 = Math.Max(0, (loadingPanel.ClientSize.Width - num3) / 2);
+        int contentWidth = Math.Min(maxWidth, Math.Max(minWidth, width - 48));
+        int left = Math.Max(0, (loadingPanel.ClientSize.Width - contentWidth) / 2);
         // 78 is the label height (56), the gap (8) and the bar (8) plus spacing, so the pair is
         // centred vertically. For example, a height of 500 gives top 211, with the bar at 275.
-        int num5 = Math.Max(0, (loadingPanel.ClientSize.Height - 78) / 2);
-        loadingLabel.SetBounds(num4, num5, num3, 56);
-        bufferProgressBar.SetBounds(num4, num5 + 64, num3, 8);
+        int top = Math.Max(0, (loadingPanel.ClientSize.Height - 78) / 2);
+        loadingLabel.SetBounds(left, top, contentWidth, 56);
+        bufferProgressBar.SetBounds(left, top + 64, contentWidth, 8);
         // While visible, the overlay is raised and then the control strips are raised above it, so
         // they stay clickable during loading.
         if (loadingPanel.Visible)
@@ -786,17 +786,17 @@ public sealed partial class MainForm : Form
         catch { }
         // Each field is nulled before its object is disposed, so a second call never disposes the
         // same object twice.
-        Media temp = currentMedia; currentMedia = null;
+        Media media = currentMedia; currentMedia = null;
         try
-        { temp?.Dispose(); }
+        { media?.Dispose(); }
         catch { }
-        var temp2 = streamInput; streamInput = null;
+        var input = streamInput; streamInput = null;
         try
-        { temp2?.Dispose(); }
+        { input?.Dispose(); }
         catch { }
-        EncryptedFileStream temp3 = lessonStream; lessonStream = null;
+        EncryptedFileStream stream = lessonStream; lessonStream = null;
         try
-        { temp3?.Dispose(); }
+        { stream?.Dispose(); }
         catch { }
     }
 }

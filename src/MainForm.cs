@@ -507,19 +507,19 @@ public sealed partial class MainForm : Form
 			// Affinity 17 asks Windows to leave the window out of captures entirely; when the
 			// system rejects that value with error 87 (invalid parameter), the code falls back to
 			// affinity 1, which shows the window as black in captures instead.
-			bool value = SetWindowDisplayAffinity(base.Handle, 17u);
-			int num = value ? 0 : Marshal.GetLastWin32Error();
-			if (!value && num == 87)
+			bool isSet = SetWindowDisplayAffinity(base.Handle, 17u);
+			int setError = isSet ? 0 : Marshal.GetLastWin32Error();
+			if (!isSet && setError == 87)
 			{
-				value = SetWindowDisplayAffinity(base.Handle, 1u);
-				num = value ? 0 : Marshal.GetLastWin32Error();
+				isSet = SetWindowDisplayAffinity(base.Handle, 1u);
+				setError = isSet ? 0 : Marshal.GetLastWin32Error();
 			}
 			// The affinity is read back rather than trusting the set call, so protection only
 			// counts as active when both calls succeed and the stored value is one of the two
 			// requested ones.
-			bool value2 = GetWindowDisplayAffinity(base.Handle, out uint val);
-			int id = value2 ? 0 : Marshal.GetLastWin32Error();
-			if (value && value2 && (val == 17 || val == 1))
+			bool isRead = GetWindowDisplayAffinity(base.Handle, out uint affinity);
+			int readError = isRead ? 0 : Marshal.GetLastWin32Error();
+			if (isSet && isRead && (affinity == 17 || affinity == 1))
 			{
 				// A success resets the failure streak and re-arms the alert, so a later loss of
 				// protection is reported again.
@@ -535,11 +535,11 @@ public sealed partial class MainForm : Form
 			{
 				Logger.LogWarning(StringTable.Get(-1881716536), StringTable.Get(-1881716689), new Dictionary<string, object>
 				{
-					[StringTable.Get(-1881716617)] = value,
-					[StringTable.Get(-1881716638)] = value2,
-					[StringTable.Get(-1881716656)] = val,
-					[StringTable.Get(-1881716671)] = num,
-					[StringTable.Get(-1881716303)] = id
+					[StringTable.Get(-1881716617)] = isSet,
+					[StringTable.Get(-1881716638)] = isRead,
+					[StringTable.Get(-1881716656)] = affinity,
+					[StringTable.Get(-1881716671)] = setError,
+					[StringTable.Get(-1881716303)] = readError
 				}, null);
 			}
 			// The user is alerted once per streak, and only after protection had worked at least
@@ -592,32 +592,31 @@ public sealed partial class MainForm : Form
 		// Only letters and digits of the upper-cased code are kept, and the last four become the
 		// suffix; for "ab-12 cd" the kept text is "AB12CD" and the suffix "12CD". With fewer than
 		// four such characters the previous suffix stays.
-		string text = new string(code.ToUpperInvariant().ToCharArray());
-		string text2 = string.Empty;
-		string text3 = text;
-		foreach (char c in text3)
+		string upper = new string(code.ToUpperInvariant().ToCharArray());
+		string kept = string.Empty;
+		foreach (char c in upper)
 		{
 			if (char.IsLetterOrDigit(c))
 			{
-				text2 += c;
+				kept += c;
 			}
 		}
-		if (text2.Length >= 4)
+		if (kept.Length >= 4)
 		{
-			licenseSuffix = text2.Substring(text2.Length - 4);
+			licenseSuffix = kept.Substring(kept.Length - 4);
 		}
 	}
 
 	private static string GenerateRandomToken(int length)
 	{
-		char[] array = new char[length];
-		for (int num = 0; num < length; num++)
+		char[] chars = new char[length];
+		for (int i = 0; i < length; i++)
 		{
 			// Each character is drawn from the first 32 entries of the table, so that string must
 			// hold at least 32 characters.
-			array[num] = StringTable.Get(-1881734623)[randomSource.Next(32)];
+			chars[i] = StringTable.Get(-1881734623)[randomSource.Next(32)];
 		}
-		return new string(array);
+		return new string(chars);
 	}
 
 	/// <summary>
@@ -627,17 +626,17 @@ public sealed partial class MainForm : Form
 	/// </summary>
 	public void AddStateChangedHandler(Action handler)
 	{
-		Action action = stateChanged;
+		Action current = stateChanged;
 		while (true)
 		{
-			Action action2 = action;
-			Action value = (Action)Delegate.Combine(action2, handler);
-			Action action3 = Interlocked.CompareExchange(ref stateChanged, value, action2);
-			if (action3 == action2)
+			Action expected = current;
+			Action updated = (Action)Delegate.Combine(expected, handler);
+			Action actual = Interlocked.CompareExchange(ref stateChanged, updated, expected);
+			if (actual == expected)
 			{
 				break;
 			}
-			action = action3;
+			current = actual;
 		}
 	}
 
@@ -647,49 +646,49 @@ public sealed partial class MainForm : Form
 	/// </summary>
 	public void RemoveStateChangedHandler(Action handler)
 	{
-		Action action = stateChanged;
+		Action current = stateChanged;
 		while (true)
 		{
-			Action action2 = action;
-			Action value = (Action)Delegate.Remove(action2, handler);
-			Action action3 = Interlocked.CompareExchange(ref stateChanged, value, action2);
-			if (action3 == action2)
+			Action expected = current;
+			Action updated = (Action)Delegate.Remove(expected, handler);
+			Action actual = Interlocked.CompareExchange(ref stateChanged, updated, expected);
+			if (actual == expected)
 			{
 				break;
 			}
-			action = action3;
+			current = actual;
 		}
 	}
 
 	public void AddPlaybackEndedHandler(Action handler)
 	{
-		Action action = playbackEnded;
+		Action current = playbackEnded;
 		while (true)
 		{
-			Action action2 = action;
-			Action value = (Action)Delegate.Combine(action2, handler);
-			Action action3 = Interlocked.CompareExchange(ref playbackEnded, value, action2);
-			if (action3 == action2)
+			Action expected = current;
+			Action updated = (Action)Delegate.Combine(expected, handler);
+			Action actual = Interlocked.CompareExchange(ref playbackEnded, updated, expected);
+			if (actual == expected)
 			{
 				break;
 			}
-			action = action3;
+			current = actual;
 		}
 	}
 
 	public void RemovePlaybackEndedHandler(Action handler)
 	{
-		Action action = playbackEnded;
+		Action current = playbackEnded;
 		while (true)
 		{
-			Action action2 = action;
-			Action value = (Action)Delegate.Remove(action2, handler);
-			Action action3 = Interlocked.CompareExchange(ref playbackEnded, value, action2);
-			if (action3 == action2)
+			Action expected = current;
+			Action updated = (Action)Delegate.Remove(expected, handler);
+			Action actual = Interlocked.CompareExchange(ref playbackEnded, updated, expected);
+			if (actual == expected)
 			{
 				break;
 			}
-			action = action3;
+			current = actual;
 		}
 	}
 
