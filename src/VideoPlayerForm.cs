@@ -19,10 +19,10 @@ public sealed partial class VideoPlayerForm : Form
     /// </summary>
     private void ReleaseMedia()
     {
-        // Step 1: Stop the current media presentation to release the file.
+        // Stop the current media presentation to release the file.
         try { mediaPlayer?.Stop(); } catch { }
 
-        // Step 2: Detach the media from the player so the file can be fully released.
+        // Detach the media from the player so the file can be fully released.
         try
         {
             if (mediaPlayer != null)
@@ -32,7 +32,7 @@ public sealed partial class VideoPlayerForm : Form
         }
         catch { }
 
-        // Step 3: Dispose of the existing media instance if one exists.
+        // Dispose of the existing media instance if one exists.
         Media existingMedia = currentMedia;
         currentMedia = null;
 
@@ -45,13 +45,13 @@ public sealed partial class VideoPlayerForm : Form
         }
         catch { }
 
-        // Step 4: Dispose of the existing stream media input.
+        // Dispose of the existing stream media input.
         var existingInput = streamInput;
         streamInput = null;
 
         try { existingInput?.Dispose(); } catch { }
 
-        // Step 5: Close and dispose of the stream that feeds data to VLC.
+        // Close and dispose of the stream that feeds data to VLC.
         Stream oldStream = timelineState;
         timelineState = null;
 
@@ -105,7 +105,7 @@ public sealed partial class VideoPlayerForm : Form
 
             lastStatus = sourcePath;
 
-            // Step 8: Reset the playback timeline and statistics.
+            // Reset the playback timeline and statistics.
             durationSeconds = -1.0;
             lastClickTime = DateTime.MinValue;
             lastPosition = 0.0;
@@ -113,11 +113,11 @@ public sealed partial class VideoPlayerForm : Form
             pendingSeekPosition = UsageHistory.GetSavedValue(lastStatus);
             isStopping = false;
 
-            // Step 9: Start playback.
+            // Start playback.
             TracePlayback(StringTable.Get(-879826145), sourcePath);
             if (!mediaPlayer.Play()) { TracePlaybackFailure(StringTable.Get(-879826155)); throw new InvalidOperationException(StringTable.Get(-879826055)); }
 
-            // Step 9: Seek to a pending resume point if one was set before playback started.
+            // Seek to a pending resume point if one was set before playback started.
             if (pendingSeekPosition.HasValue)
             {
                 double seekSeconds = pendingSeekPosition.Value;
@@ -126,10 +126,10 @@ public sealed partial class VideoPlayerForm : Form
                 SeekToAsync(seekSeconds);
             }
 
-            // Step 10: Apply current volume.
+            // Apply current volume.
             try { mediaPlayer.Volume = volumeBar.Value; } catch { }
 
-            // Step 12: Reset and start the progress timer.
+            // Reset and start the progress timer.
             progressSlider.Value = 0;
             elapsedLabel.Text = StringTable.Get(-879823439);
             durationLabel.Text = StringTable.Get(-879823439);
@@ -139,7 +139,7 @@ public sealed partial class VideoPlayerForm : Form
             controlBar.BringToFront();
             topBar.BringToFront();
 
-            // Step 13: Defer the refresh so it applies after window activation.
+            // Defer the refresh so it applies after window activation.
             if (IsHandleCreated && !IsDisposed)
             {
                 BeginInvoke(new Action(OnResizeRefresh));
@@ -193,7 +193,7 @@ public sealed partial class VideoPlayerForm : Form
 
             lastStatus = path;
 
-            // Step 8: Reset the playback timeline and statistics.
+            // Reset the playback timeline and statistics.
             durationSeconds = -1.0;
             lastClickTime = DateTime.MinValue;
             lastPosition = 0.0;
@@ -204,10 +204,10 @@ public sealed partial class VideoPlayerForm : Form
             // Trace before starting playback.
             TracePlayback(StringTable.Get(-879859469), path);
 
-            // Step 9: Start playback.
+            // Start playback.
             if (!mediaPlayer.Play()) { TracePlaybackFailure(StringTable.Get(-879826155)); throw new InvalidOperationException(StringTable.Get(-879826055)); }
 
-            // Step 9: Seek to a pending resume point if one exists.
+            // Seek to a pending resume point if one exists.
             if (pendingSeekPosition.HasValue)
             {
                 double seekSeconds = pendingSeekPosition.Value;
@@ -219,13 +219,13 @@ public sealed partial class VideoPlayerForm : Form
             // Apply current volume.
             try { mediaPlayer.Volume = volumeBar.Value; } catch { }
 
-            // Step 12: Reset the progress bar and start the timer.
+            // Reset the progress bar and start the timer.
             progressSlider.Value = 0;
             elapsedLabel.Text = StringTable.Get(-879823439);
             durationLabel.Text = StringTable.Get(-879823439);
             controlsTimer.Start();
 
-            // Step 13: Show the playing state.
+            // Show the playing state.
             UpdatePlayPauseButtons(true);
 
             if (IsHandleCreated && !IsDisposed)
@@ -356,7 +356,7 @@ public sealed partial class VideoPlayerForm : Form
             }
             catch { }
 
-            // Step 5: Update progress bar (when not dragging)
+            // Update progress bar (when not dragging)
             if (!isFocusPending)
             {
                 int value = (int)Math.Round((current / total) * progressSlider.Maximum);
@@ -503,7 +503,7 @@ public sealed partial class VideoPlayerForm : Form
             }
             else
             {
-                // Step 1: Reopen the media source if it was released.
+                // Reopen the media source if it was released.
                 if ((currentMedia is null) && (!string.IsNullOrWhiteSpace(filePath)))
                 {
                     if (Path.GetExtension(filePath).Equals(StringTable.Get(-879861363), StringComparison.OrdinalIgnoreCase))
@@ -518,7 +518,7 @@ public sealed partial class VideoPlayerForm : Form
                     this.OpenLocalFile(filePath!, fileName);
                 }
 
-                // Step 2: Restart from the beginning when stopped or at the end.
+                // Restart from the beginning when stopped or at the end.
                 try
                 {
                     double total = GetDurationSeconds();
@@ -545,19 +545,19 @@ public sealed partial class VideoPlayerForm : Form
     }
     private void ShowControlBar(float x, float y)
     {
-        // Step 1: Guard against disposed or empty control-bar references.
+        // Guard against disposed or empty control-bar references.
         if ((controlBar is null)
             || (controlBar.IsDisposed))
         {
             return;
         }
 
-        // Step 2: Only show the bar in fullscreen.
+        // Only show the bar in fullscreen.
         if (!isHovering) return;
 
         try
         {
-            // Step 3: Ignore sub-pixel jitter when control bar is already visible.
+            // Ignore sub-pixel jitter when control bar is already visible.
             if (!controlBar.Visible)
             {
                 lastMouseX = x;
@@ -574,7 +574,7 @@ public sealed partial class VideoPlayerForm : Form
                 lastMouseY = y;
             }
 
-            // Step 4: Make the fullscreen control bar visible.
+            // Make the fullscreen control bar visible.
             controlBar.Visible = true;
             controlBar.BringToFront();
             this.Cursor = Cursors.Default;
@@ -584,7 +584,7 @@ public sealed partial class VideoPlayerForm : Form
                 videoView.Cursor = Cursors.Default;
             }
 
-            // Step 5: Arm the auto-hide timer.
+            // Arm the auto-hide timer.
             if (fadeTimer2 is null)
             {
                 fadeTimer2 = new System.Windows.Forms.Timer
@@ -605,19 +605,19 @@ public sealed partial class VideoPlayerForm : Form
     }
     private void ShowControlBar()
     {
-        // Step 1: Guard against disposed or empty control-bar references.
+        // Guard against disposed or empty control-bar references.
         if ((controlBar is null)
             || (controlBar.IsDisposed))
         {
             return;
         }
 
-        // Step 2: Only show the bar in fullscreen.
+        // Only show the bar in fullscreen.
         if (!isHovering) return;
 
         try
         {
-            // Step 3: Make the fullscreen control bar visible.
+            // Make the fullscreen control bar visible.
             controlBar.Visible = true;
             controlBar.BringToFront();
             this.Cursor = Cursors.Default;
@@ -627,7 +627,7 @@ public sealed partial class VideoPlayerForm : Form
                 videoView.Cursor = Cursors.Default;
             }
 
-            // Step 4: Arm the auto-hide timer.
+            // Arm the auto-hide timer.
             if (fadeTimer2 is null)
             {
                 fadeTimer2 = new System.Windows.Forms.Timer
@@ -638,13 +638,13 @@ public sealed partial class VideoPlayerForm : Form
                 fadeTimer2.Tick += delegate (object? sender, EventArgs e) {
                     try
                     {
-                        // Step 5: Ignore timer ticks after leaving fullscreen.
+                        // Ignore timer ticks after leaving fullscreen.
                         if (!isHovering) return;
 
-                        // Step 6: Keep the control bar visible while the progress slider is in use.
+                        // Keep the control bar visible while the progress slider is in use.
                         if (isFocusPending) return;
 
-                        // Step 7: Hide the control bar when inactivity remains.
+                        // Hide the control bar when inactivity remains.
                         controlBar.Visible = false;
                     }
                     catch
