@@ -82,8 +82,7 @@ public sealed partial class VideoPlayerForm : Form
             // Pre-read the first portion of the stream, then rewind it.
             try
             {
-                byte[] initContent = new byte[262144];
-                prefetchBuffer = initContent;
+                prefetchBuffer = new byte[262144];
                 timelineState.Read(prefetchBuffer, 0, prefetchBuffer.Length);
                 timelineState.Position = 0;
             }
@@ -95,11 +94,11 @@ public sealed partial class VideoPlayerForm : Form
             {
                 if (prefetchBuffer != null)
                 {
-                    CryptographicOperations.ZeroMemory((Span<byte>)prefetchBuffer);
+                    CryptographicOperations.ZeroMemory(prefetchBuffer);
                 }
             }
 
-            streamInput = new StreamMediaInput((Stream)timelineState);
+            streamInput = new StreamMediaInput(timelineState);
             currentMedia = new Media(libVlc, streamInput, Array.Empty<string>());
             mediaPlayer.Media = currentMedia;
 
@@ -257,8 +256,7 @@ public sealed partial class VideoPlayerForm : Form
     {
         try
         {
-            long msRaw = mediaPlayer?.Length ?? 0;
-            long ms = msRaw;
+            long ms = mediaPlayer?.Length ?? 0;
 
             if (ms <= 0) return 0.0;
             return (ms / 1000.0);
@@ -272,8 +270,7 @@ public sealed partial class VideoPlayerForm : Form
     {
         try
         {
-            long msRaw = mediaPlayer?.Time ?? 0;
-            long ms = msRaw;
+            long ms = mediaPlayer?.Time ?? 0;
 
             if (ms <= 0) return 0.0;
             return (ms / 1000.0);
