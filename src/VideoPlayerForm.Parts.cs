@@ -105,32 +105,32 @@ public sealed partial class VideoPlayerForm
 
     private double? pendingSeekPosition;
 
-    private volatile bool isStopping;
+    private volatile bool isStopped;
 
     /// <summary>
     /// Set while the user holds the seek slider.
     /// </summary>
-    private bool isFocusPending;
+    private bool isDraggingSlider;
 
     /// <summary>
     /// Set while the background (error) layer is up; play/pause is blocked then.
     /// </summary>
-    private bool isClosing;
+    private bool isInBackground;
 
     /// <summary>
     /// Set when the background layer paused playback, so it pauses once.
     /// </summary>
-    private bool isFullscreenPending;
+    private bool isPausedForBackground;
 
     /// <summary>
     /// Set while the user has paused playback.
     /// </summary>
-    private bool isMuted;
+    private bool isPausedByUser;
 
     /// <summary>
     /// Set while the window is in fullscreen.
     /// </summary>
-    private bool isHovering;
+    private bool isFullscreen;
 
     private float lastMouseX;
 
@@ -183,14 +183,14 @@ public sealed partial class VideoPlayerForm
         {
             if (e.Button == MouseButtons.Left)
             {
-                isFocusPending = true;
+                isDraggingSlider = true;
                 SetSliderFromClientX(e.X);
                 ShowSeekPreview();
             }
         };
         progressSlider.MouseMove += (s, e) =>
         {
-            if (isFocusPending)
+            if (isDraggingSlider)
             {
                 SetSliderFromClientX(e.X);
                 ShowSeekPreview();
@@ -198,10 +198,10 @@ public sealed partial class VideoPlayerForm
         };
         progressSlider.MouseUp += (s, e) =>
         {
-            if (isFocusPending)
+            if (isDraggingSlider)
             {
                 SetSliderFromClientX(e.X);
-                isFocusPending = false;
+                isDraggingSlider = false;
                 HideSeekPreview();
                 SeekToSliderValue();
             }
@@ -260,7 +260,7 @@ public sealed partial class VideoPlayerForm
         {
             // An ended player ignores Play; stopped, it plays its media again from the start.
             mediaPlayer?.Stop();
-            isStopping = true;
+            isStopped = true;
             UpdatePlayPauseButtons(false);
         });
         mediaPlayer.EncounteredError += (s, e) =>
@@ -315,7 +315,7 @@ public sealed partial class VideoPlayerForm
         catch
         {
         }
-        isStopping = true;
+        isStopped = true;
         UpdatePlayPauseButtons(false);
     }
 
@@ -397,7 +397,7 @@ public sealed partial class VideoPlayerForm
         // The bars are docked to the edges; their heights are read rather than their places, which
         // the docking layout may not have updated yet.
         int top = topBar.Visible ? topBar.Height : 0;
-        int bottom = ClientSize.Height - (controlBar.Visible && !isHovering ? controlBar.Height : 0);
+        int bottom = ClientSize.Height - (controlBar.Visible && !isFullscreen ? controlBar.Height : 0);
         videoView.Bounds = new Rectangle(0, top, ClientSize.Width, Math.Max(0, bottom - top));
     }
 
@@ -416,7 +416,7 @@ public sealed partial class VideoPlayerForm
     /// </summary>
     private void OnVolumeTimerTick(object sender, EventArgs e)
     {
-        if (!isHovering || isFocusPending)
+        if (!isFullscreen || isDraggingSlider)
         {
             return;
         }
@@ -429,7 +429,7 @@ public sealed partial class VideoPlayerForm
     /// </summary>
     private void PollCursorPosition(object sender, EventArgs e)
     {
-        if (!isHovering || Cursor.Position == lastCursorPosition)
+        if (!isFullscreen || Cursor.Position == lastCursorPosition)
         {
             return;
         }
@@ -443,8 +443,8 @@ public sealed partial class VideoPlayerForm
     /// </summary>
     private void OnBackgroundTimerTick(string reason)
     {
-        isClosing = false;
-        isFullscreenPending = false;
+        isInBackground = false;
+        isPausedForBackground = false;
         try
         {
             overlayPanel?.ShowMessage(false, null);

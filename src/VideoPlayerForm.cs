@@ -110,7 +110,7 @@ public sealed partial class VideoPlayerForm : Form
             lastPosition = 0.0;
             lastSeekTime = DateTime.UtcNow;
             pendingSeekPosition = UsageHistory.GetSavedValue(lastStatus);
-            isStopping = false;
+            isStopped = false;
 
             // Start playback.
             TracePlayback(StringTable.Get(-879826145), sourcePath);
@@ -155,7 +155,7 @@ public sealed partial class VideoPlayerForm : Form
             this.ReleaseMedia();
             lastStatus = null;
             pendingSeekPosition = null;
-            isStopping = false;
+            isStopped = false;
             try { this.UpdatePlayPauseButtons(false); } catch { }
             this.ShowIdleState();
 
@@ -198,7 +198,7 @@ public sealed partial class VideoPlayerForm : Form
             lastPosition = 0.0;
             lastSeekTime = DateTime.UtcNow;
             pendingSeekPosition = UsageHistory.GetSavedValue(lastStatus);
-            isStopping = false;
+            isStopped = false;
 
             // Trace before starting playback.
             TracePlayback(StringTable.Get(-879859469), path);
@@ -309,7 +309,7 @@ public sealed partial class VideoPlayerForm : Form
                 DateTime now = DateTime.UtcNow;
                 if (mediaPlayer != null)
                 {
-                    if (mediaPlayer.IsPlaying && !isFocusPending && !isClosing)
+                    if (mediaPlayer.IsPlaying && !isDraggingSlider && !isInBackground)
                     {
                         if (lastClickTime != DateTime.MinValue && durationSeconds >= 0)
                         {
@@ -342,7 +342,7 @@ public sealed partial class VideoPlayerForm : Form
                     DateTime saveWall = DateTime.UtcNow;
                     var sinceLast = saveWall - lastInteractionTime;
                     if (sinceLast.TotalSeconds >= 5.0
-                        && !isFocusPending
+                        && !isDraggingSlider
                         && current > 1.0)
                     {
                         try { UsageHistory.SaveValue(lastStatus, current, total); }
@@ -354,7 +354,7 @@ public sealed partial class VideoPlayerForm : Form
             catch { }
 
             // Update progress bar (when not dragging)
-            if (!isFocusPending)
+            if (!isDraggingSlider)
             {
                 int value = (int)Math.Round((current / total) * progressSlider.Maximum);
                 value = Math.Max(progressSlider.Minimum, Math.Min(progressSlider.Maximum, value));
@@ -399,13 +399,13 @@ public sealed partial class VideoPlayerForm : Form
             if (total <= 0) return;
 
             double targetSeconds = ((double)progressSlider.Value / (double)progressSlider.Maximum) * total;
-            if (isStopping || (mediaPlayer is not null && !mediaPlayer.IsPlaying))
+            if (isStopped || (mediaPlayer is not null && !mediaPlayer.IsPlaying))
             {
-                isStopping = false;
+                isStopped = false;
 
                 if ((mediaPlayer is not null)
                     && (currentMedia is not null)
-                    && (!isClosing))
+                    && (!isInBackground))
                 {
                     mediaPlayer.Play();
 
@@ -423,7 +423,7 @@ public sealed partial class VideoPlayerForm : Form
     {
         try
         {
-            if (!isFocusPending) return;
+            if (!isDraggingSlider) return;
 
             double total = GetDurationSeconds();
             if (total <= 0) return;
@@ -483,14 +483,14 @@ public sealed partial class VideoPlayerForm : Form
     {
         try
         {
-            if (isClosing) return;
+            if (isInBackground) return;
 
             if (mediaPlayer == null) return;
 
             if (mediaPlayer.IsPlaying)
             {
                 mediaPlayer.Pause();
-                isMuted = true;
+                isPausedByUser = true;
                 try
                 {
                     Logger.LogInfo(StringTable.Get(-879826381), null, null);
@@ -520,16 +520,16 @@ public sealed partial class VideoPlayerForm : Form
                 {
                     double total = GetDurationSeconds();
                     double cur = GetCurrentSeconds();
-                    if (isStopping || (total > 0 && cur >= total - 1.0))
+                    if (isStopped || (total > 0 && cur >= total - 1.0))
                     {
-                        isStopping = false;
+                        isStopped = false;
                         SetPlaybackTime(0.0);
                     }
                 }
                 catch { }
 
                 mediaPlayer.Play();
-                isMuted = false;
+                isPausedByUser = false;
                 try
                 {
                     Logger.LogInfo(StringTable.Get(-879826407), null, null);
@@ -550,7 +550,7 @@ public sealed partial class VideoPlayerForm : Form
         }
 
         // Only show the bar in fullscreen.
-        if (!isHovering) return;
+        if (!isFullscreen) return;
 
         try
         {
@@ -610,7 +610,7 @@ public sealed partial class VideoPlayerForm : Form
         }
 
         // Only show the bar in fullscreen.
-        if (!isHovering) return;
+        if (!isFullscreen) return;
 
         try
         {
@@ -636,10 +636,10 @@ public sealed partial class VideoPlayerForm : Form
                     try
                     {
                         // Ignore timer ticks after leaving fullscreen.
-                        if (!isHovering) return;
+                        if (!isFullscreen) return;
 
                         // Keep the control bar visible while the progress slider is in use.
-                        if (isFocusPending) return;
+                        if (isDraggingSlider) return;
 
                         // Hide the control bar when inactivity remains.
                         controlBar.Visible = false;
@@ -688,14 +688,14 @@ public sealed partial class VideoPlayerForm : Form
     }
     private void ToggleFullscreen()
     {
-        if (!isHovering)
+        if (!isFullscreen)
         {
             normalBounds = base.Bounds;
             previousWindowState = base.WindowState;
             base.TopMost = true;
             base.FormBorderStyle = FormBorderStyle.None;
             base.WindowState = FormWindowState.Maximized;
-            isHovering = true;
+            isFullscreen = true;
 
             StartCursorPolling();
 
@@ -723,7 +723,7 @@ public sealed partial class VideoPlayerForm : Form
                 controlBar.Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
             }
             base.TopMost = false;
-            isHovering = false;
+            isFullscreen = false;
 
             StopCursorPolling();
 
@@ -738,7 +738,7 @@ public sealed partial class VideoPlayerForm : Form
         {
             TogglePopupPanel();
         }
-        topBar.Visible = !isHovering;
+        topBar.Visible = !isFullscreen;
 
         TryApplyCaptureExclusion();
         RefreshLayout();
@@ -782,15 +782,15 @@ public sealed partial class VideoPlayerForm : Form
         {
         }
 
-        isClosing = true;
-        if (!isFullscreenPending)
+        isInBackground = true;
+        if (!isPausedForBackground)
         {
             try
             {
                 if ((mediaPlayer is not null) && mediaPlayer.IsPlaying)
                 {
                     mediaPlayer.SetPause(true);
-                    isFullscreenPending = true;
+                    isPausedForBackground = true;
                 }
             }
             catch
