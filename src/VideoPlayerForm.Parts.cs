@@ -72,15 +72,15 @@ public sealed partial class VideoPlayerForm
 
     private OverlayPanel overlayPanel;
 
-    private Timer controlsTimer;
+    private Timer progressTimer;
 
-    private Timer autoHideTimer;
+    private Timer volumePopupTimer;
 
-    private Timer fadeTimer;
+    private Timer backgroundTimer;
 
-    private Timer fadeTimer2;
+    private Timer controlBarHideTimer;
 
-    private Timer hideCursorTimer;
+    private Timer cursorPollTimer;
 
     private Timer remoteSessionTimer;
 
@@ -226,8 +226,8 @@ public sealed partial class VideoPlayerForm
         {
             try { mediaPlayer.Volume = volumeBar.Value; } catch { }
             pauseButton.SetTheme(volumeBar.Value == 0 ? IconButton.ButtonIcon.Muted : IconButton.ButtonIcon.Volume);
-            autoHideTimer.Stop();
-            autoHideTimer.Start();
+            volumePopupTimer.Stop();
+            volumePopupTimer.Start();
         };
         popupPanel.Controls.Add(volumeBar);
         Controls.Add(popupPanel);
@@ -235,12 +235,12 @@ public sealed partial class VideoPlayerForm
         overlayPanel = new OverlayPanel { Dock = DockStyle.Fill, Visible = false };
         Controls.Add(overlayPanel);
 
-        controlsTimer = new Timer { Interval = 200 };
-        controlsTimer.Tick += OnProgressTimerTick;
-        autoHideTimer = new Timer { Interval = 2500 };
-        autoHideTimer.Tick += (s, e) =>
+        progressTimer = new Timer { Interval = 200 };
+        progressTimer.Tick += OnProgressTimerTick;
+        volumePopupTimer = new Timer { Interval = 2500 };
+        volumePopupTimer.Tick += (s, e) =>
         {
-            autoHideTimer.Stop();
+            volumePopupTimer.Stop();
             popupPanel.Visible = false;
         };
         remoteSessionTimer = new Timer { Interval = 2000 };
@@ -278,7 +278,7 @@ public sealed partial class VideoPlayerForm
         };
         FormClosing += (s, e) =>
         {
-            foreach (Timer timer in new[] { controlsTimer, autoHideTimer, fadeTimer, fadeTimer2, hideCursorTimer, remoteSessionTimer })
+            foreach (Timer timer in new[] { progressTimer, volumePopupTimer, backgroundTimer, controlBarHideTimer, cursorPollTimer, remoteSessionTimer })
             {
                 timer?.Stop();
             }
@@ -309,7 +309,7 @@ public sealed partial class VideoPlayerForm
     {
         try
         {
-            controlsTimer?.Stop();
+            progressTimer?.Stop();
             mediaPlayer?.Stop();
         }
         catch
@@ -326,7 +326,7 @@ public sealed partial class VideoPlayerForm
     {
         try
         {
-            controlsTimer?.Stop();
+            progressTimer?.Stop();
             progressSlider.Value = 0;
             elapsedLabel.Text = StringTable.Get(-879823439);
             durationLabel.Text = StringTable.Get(-879823439);
@@ -414,14 +414,14 @@ public sealed partial class VideoPlayerForm
     /// <summary>
     /// Hides the fullscreen control bar after the mouse rested, unless the seek slider is held.
     /// </summary>
-    private void OnVolumeTimerTick(object sender, EventArgs e)
+    private void OnControlBarHideTimerTick(object sender, EventArgs e)
     {
         if (!isFullscreen || isDraggingSlider)
         {
             return;
         }
         controlBar.Visible = false;
-        fadeTimer2?.Stop();
+        controlBarHideTimer?.Stop();
     }
 
     /// <summary>
@@ -452,7 +452,7 @@ public sealed partial class VideoPlayerForm
         catch
         {
         }
-        fadeTimer?.Stop();
+        backgroundTimer?.Stop();
     }
 
     /// <summary>

@@ -132,7 +132,7 @@ public sealed partial class VideoPlayerForm : Form
             progressSlider.Value = 0;
             elapsedLabel.Text = StringTable.Get(-879823439);
             durationLabel.Text = StringTable.Get(-879823439);
-            controlsTimer.Start();
+            progressTimer.Start();
             UpdatePlayPauseButtons(true);
 
             controlBar.BringToFront();
@@ -151,7 +151,7 @@ public sealed partial class VideoPlayerForm : Form
         catch (Exception ex)
         {
             this.TracePlaybackFailure(StringTable.Get(-879826083));
-            try { controlsTimer?.Stop(); } catch { }
+            try { progressTimer?.Stop(); } catch { }
             this.ReleaseMedia();
             lastStatus = null;
             pendingSeekPosition = null;
@@ -222,7 +222,7 @@ public sealed partial class VideoPlayerForm : Form
             progressSlider.Value = 0;
             elapsedLabel.Text = StringTable.Get(-879823439);
             durationLabel.Text = StringTable.Get(-879823439);
-            controlsTimer.Start();
+            progressTimer.Start();
 
             // Show the playing state.
             UpdatePlayPauseButtons(true);
@@ -582,19 +582,19 @@ public sealed partial class VideoPlayerForm : Form
             }
 
             // Arm the auto-hide timer.
-            if (fadeTimer2 is null)
+            if (controlBarHideTimer is null)
             {
-                fadeTimer2 = new System.Windows.Forms.Timer
+                controlBarHideTimer = new System.Windows.Forms.Timer
                 {
                     Interval = hideDelayMs
                 };
 
-                fadeTimer2.Tick += OnVolumeTimerTick;
+                controlBarHideTimer.Tick += OnControlBarHideTimerTick;
             }
 
-            fadeTimer2.Stop();
-            fadeTimer2.Interval = hideDelayMs;
-            fadeTimer2.Start();
+            controlBarHideTimer.Stop();
+            controlBarHideTimer.Interval = hideDelayMs;
+            controlBarHideTimer.Start();
         }
         catch
         {
@@ -625,14 +625,14 @@ public sealed partial class VideoPlayerForm : Form
             }
 
             // Arm the auto-hide timer.
-            if (fadeTimer2 is null)
+            if (controlBarHideTimer is null)
             {
-                fadeTimer2 = new System.Windows.Forms.Timer
+                controlBarHideTimer = new System.Windows.Forms.Timer
                 {
                     Interval = hideDelayMs
                 };
 
-                fadeTimer2.Tick += delegate (object? sender, EventArgs e) {
+                controlBarHideTimer.Tick += delegate (object? sender, EventArgs e) {
                     try
                     {
                         // Ignore timer ticks after leaving fullscreen.
@@ -650,9 +650,9 @@ public sealed partial class VideoPlayerForm : Form
                 };
             }
 
-            fadeTimer2.Stop();
-            fadeTimer2.Interval = hideDelayMs;
-            fadeTimer2.Start();
+            controlBarHideTimer.Stop();
+            controlBarHideTimer.Interval = hideDelayMs;
+            controlBarHideTimer.Start();
         }
         catch
         {
@@ -660,25 +660,25 @@ public sealed partial class VideoPlayerForm : Form
     }
     private void StartCursorPolling()
     {
-        if (hideCursorTimer == null)
+        if (cursorPollTimer == null)
         {
-            hideCursorTimer = new System.Windows.Forms.Timer
+            cursorPollTimer = new System.Windows.Forms.Timer
             {
                 Interval = 50
             };
 
-            hideCursorTimer.Tick += PollCursorPosition;
+            cursorPollTimer.Tick += PollCursorPosition;
         }
         lastCursorPosition = new Point(int.MinValue, int.MinValue);
-        hideCursorTimer.Start();
+        cursorPollTimer.Start();
     }
     private void StopCursorPolling()
     {
         try
         {
-            if (hideCursorTimer != null)
+            if (cursorPollTimer != null)
             {
-                hideCursorTimer.Stop();
+                cursorPollTimer.Stop();
                 return;
             }
         }
@@ -710,9 +710,9 @@ public sealed partial class VideoPlayerForm : Form
             base.WindowState = previousWindowState;
             base.FormBorderStyle = FormBorderStyle.None;
             base.Bounds = normalBounds;
-            if (fadeTimer2 is not null)
+            if (controlBarHideTimer is not null)
             {
-                try { fadeTimer2.Stop(); } catch { }
+                try { controlBarHideTimer.Stop(); } catch { }
             }
 
             controlBar.Visible = true;
@@ -802,20 +802,20 @@ public sealed partial class VideoPlayerForm : Form
             overlayPanel?.ShowMessage(true, string.IsNullOrWhiteSpace(reason) ? StringTable.Get(-879826254) : reason);
         } catch { }
 
-        if (fadeTimer is null)
+        if (backgroundTimer is null)
         {
-            fadeTimer = new System.Windows.Forms.Timer
+            backgroundTimer = new System.Windows.Forms.Timer
             {
                 Interval = 8000
             };
-            fadeTimer.Tick += delegate (object? sender, EventArgs e) {
+            backgroundTimer.Tick += delegate (object? sender, EventArgs e) {
                 OnBackgroundTimerTick(reason);
             };
         }
 
         try
         {
-            fadeTimer?.Stop();
+            backgroundTimer?.Stop();
         }
         catch
         {
@@ -823,7 +823,7 @@ public sealed partial class VideoPlayerForm : Form
 
         try
         {
-            fadeTimer?.Start();
+            backgroundTimer?.Start();
         }
         catch
         {
@@ -865,15 +865,15 @@ public sealed partial class VideoPlayerForm : Form
             popupPanel.Top = controlBar.Top - popupPanel.Height - 4;
             popupPanel.BringToFront();
 
-            if (autoHideTimer != null)
+            if (volumePopupTimer != null)
             {
-                autoHideTimer.Stop();
-                autoHideTimer.Start();
+                volumePopupTimer.Stop();
+                volumePopupTimer.Start();
             }
         }
-        else if (autoHideTimer != null)
+        else if (volumePopupTimer != null)
         {
-            autoHideTimer.Stop();
+            volumePopupTimer.Stop();
         }
     }
 }
