@@ -51,12 +51,12 @@ public sealed partial class VideoPlayerForm
     /// <summary>
     /// A second play/pause button that follows the first; this screen has none.
     /// </summary>
-    private IconButton muteButton;
+    private IconButton secondPlayButton;
 
     /// <summary>
     /// The volume button; the volume popup opens above it.
     /// </summary>
-    private IconButton pauseButton;
+    private IconButton volumeButton;
 
     private FocuslessTrackBar progressSlider;
 
@@ -64,7 +64,7 @@ public sealed partial class VideoPlayerForm
 
     private Label durationLabel;
 
-    private Label messageLabel;
+    private Label seekPreviewLabel;
 
     private Panel popupPanel;
 
@@ -213,11 +213,11 @@ public sealed partial class VideoPlayerForm
         contentPanel.Controls.Add(durationLabel);
         playButton = new IconButton(IconButton.ButtonIcon.Play) { Dock = DockStyle.Left, Width = 56 };
         playButton.Click += (s, e) => TogglePlayPause();
-        pauseButton = new IconButton(IconButton.ButtonIcon.Volume) { Dock = DockStyle.Right, Width = 56 };
-        pauseButton.Click += (s, e) => TogglePopupPanel();
+        volumeButton = new IconButton(IconButton.ButtonIcon.Volume) { Dock = DockStyle.Right, Width = 56 };
+        volumeButton.Click += (s, e) => TogglePopupPanel();
         controlBar.Controls.Add(contentPanel);
         controlBar.Controls.Add(playButton);
-        controlBar.Controls.Add(pauseButton);
+        controlBar.Controls.Add(volumeButton);
         Controls.Add(controlBar);
 
         popupPanel = new Panel { Size = new Size(48, 160), BackColor = Color.FromArgb(40, 40, 40), Visible = false };
@@ -225,7 +225,7 @@ public sealed partial class VideoPlayerForm
         volumeBar.Scroll += (s, e) =>
         {
             try { mediaPlayer.Volume = volumeBar.Value; } catch { }
-            pauseButton.SetTheme(volumeBar.Value == 0 ? IconButton.ButtonIcon.Muted : IconButton.ButtonIcon.Volume);
+            volumeButton.SetTheme(volumeBar.Value == 0 ? IconButton.ButtonIcon.Muted : IconButton.ButtonIcon.Volume);
             volumePopupTimer.Stop();
             volumePopupTimer.Start();
         };

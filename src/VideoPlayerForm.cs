@@ -246,10 +246,10 @@ public sealed partial class VideoPlayerForm : Form
         playButton.SetTheme(isPlaying ? IconButton.ButtonIcon.Pause : IconButton.ButtonIcon.Play);
         playButton.Invalidate();
 
-        if (muteButton != null)
+        if (secondPlayButton != null)
         {
-            muteButton.SetTheme(playButton.GetTheme());
-            muteButton.Invalidate();
+            secondPlayButton.SetTheme(playButton.GetTheme());
+            secondPlayButton.Invalidate();
         }
     }
     private double GetDurationSeconds()
@@ -430,9 +430,9 @@ public sealed partial class VideoPlayerForm : Form
 
             double targetSeconds = ((double)progressSlider.Value / (double)progressSlider.Maximum) * total;
 
-            if (messageLabel == null)
+            if (seekPreviewLabel == null)
             {
-                messageLabel = new Label
+                seekPreviewLabel = new Label
                 {
                     AutoSize = true,
                     BackColor = Color.FromArgb(60, 60, 60),
@@ -441,11 +441,11 @@ public sealed partial class VideoPlayerForm : Form
                     Padding = new Padding(4, 2, 4, 2),
                     Visible = false
                 };
-                contentPanel.Controls.Add(messageLabel);
+                contentPanel.Controls.Add(seekPreviewLabel);
             }
 
-            messageLabel.Text = MainForm.FormatTime(targetSeconds);
-            messageLabel.Visible = true;
+            seekPreviewLabel.Text = MainForm.FormatTime(targetSeconds);
+            seekPreviewLabel.Visible = true;
 
             int margin = 8;
             int trackWidth = Math.Max(1, progressSlider.ClientSize.Width);
@@ -453,16 +453,16 @@ public sealed partial class VideoPlayerForm : Form
             double frac = (double)(progressSlider.Value - progressSlider.Minimum) / (double)(progressSlider.Maximum - progressSlider.Minimum);
             int knobContainerX = margin + (int)Math.Round(frac * innerWidth);
 
-            int labelX = progressSlider.Left + knobContainerX - messageLabel.Width / 2;
+            int labelX = progressSlider.Left + knobContainerX - seekPreviewLabel.Width / 2;
             if (labelX < 0) labelX = 0;
-            if (labelX + messageLabel.Width > contentPanel.Width)
-                labelX = contentPanel.Width - messageLabel.Width;
+            if (labelX + seekPreviewLabel.Width > contentPanel.Width)
+                labelX = contentPanel.Width - seekPreviewLabel.Width;
 
-            int labelY = progressSlider.Top - messageLabel.Height - 4;
+            int labelY = progressSlider.Top - seekPreviewLabel.Height - 4;
             if (labelY < 0) labelY = 0;
 
-            messageLabel.Location = new Point(labelX, labelY);
-            messageLabel.BringToFront();
+            seekPreviewLabel.Location = new Point(labelX, labelY);
+            seekPreviewLabel.BringToFront();
         }
         catch { }
     }
@@ -470,9 +470,9 @@ public sealed partial class VideoPlayerForm : Form
     {
         try
         {
-            if (messageLabel == null) return;
+            if (seekPreviewLabel == null) return;
 
-            messageLabel.Visible = false;
+            seekPreviewLabel.Visible = false;
         }
         catch { }
     }
@@ -851,7 +851,7 @@ public sealed partial class VideoPlayerForm : Form
         return false;
     }
     /// <summary>
-    /// Toggles the popup panel above the pause button.
+    /// Toggles the popup panel above the volume button.
     /// </summary>
     private void TogglePopupPanel()
     {
@@ -859,9 +859,9 @@ public sealed partial class VideoPlayerForm : Form
         popupPanel.Visible = next;
         if (next)
         {
-            Point btnScreen = pauseButton.PointToScreen(Point.Empty);
+            Point btnScreen = volumeButton.PointToScreen(Point.Empty);
             Point local = this.PointToClient(btnScreen);
-            popupPanel.Left = local.X + (pauseButton.Width - popupPanel.Width) / 2;
+            popupPanel.Left = local.X + (volumeButton.Width - popupPanel.Width) / 2;
             popupPanel.Top = controlBar.Top - popupPanel.Height - 4;
             popupPanel.BringToFront();
 

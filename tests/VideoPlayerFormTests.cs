@@ -73,7 +73,7 @@ public class VideoPlayerFormTests : IDisposable
             Assert.True(MainFormTests.PumpUntil(() => player.Time >= restartedAt + 1000, 15000));
             Assert.Equal(IconButton.ButtonIcon.Pause, playButton.GetTheme());
 
-            var volumeButton = MainFormTests.Get<IconButton>(form, "pauseButton");
+            var volumeButton = MainFormTests.Get<IconButton>(form, "volumeButton");
             var popup = MainFormTests.Get<Control>(form, "popupPanel");
             var volume = MainFormTests.Get<TrackBar>(form, "volumeBar");
             Raise(volumeButton, "OnClick", EventArgs.Empty);
