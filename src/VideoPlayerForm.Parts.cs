@@ -31,7 +31,7 @@ public sealed partial class VideoPlayerForm
     /// <summary>
     /// The decrypting stream that feeds the current media.
     /// </summary>
-    private EncryptedFileStream timelineState;
+    private EncryptedFileStream decryptingStream;
 
     private VideoView videoView;
 
@@ -87,21 +87,21 @@ public sealed partial class VideoPlayerForm
     /// <summary>
     /// The source of the current media, under which its resume position is kept.
     /// </summary>
-    private string lastStatus;
+    private string currentSourcePath;
 
     /// <summary>
-    /// Media time (s) and wall time of the previous progress tick; lastPosition adds up the seconds
-    /// watched, lastInteractionTime is when the position was last saved.
+    /// Media time (s) and wall time of the previous progress tick; watchedSeconds adds up the seconds
+    /// watched, lastSaveTime is when the position was last saved.
     /// </summary>
-    private double durationSeconds = -1.0;
+    private double lastTickMediaSeconds = -1.0;
 
-    private DateTime lastClickTime = DateTime.MinValue;
+    private DateTime lastTickTime = DateTime.MinValue;
 
-    private double lastPosition;
+    private double watchedSeconds;
 
     private DateTime lastSeekTime = DateTime.MinValue;
 
-    private DateTime lastInteractionTime = DateTime.MinValue;
+    private DateTime lastSaveTime = DateTime.MinValue;
 
     private double? pendingSeekPosition;
 

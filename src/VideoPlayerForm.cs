@@ -52,8 +52,8 @@ public sealed partial class VideoPlayerForm : Form
         try { existingInput?.Dispose(); } catch { }
 
         // Close and dispose of the stream that feeds data to VLC.
-        Stream oldStream = timelineState;
-        timelineState = null;
+        Stream oldStream = decryptingStream;
+        decryptingStream = null;
 
         try { oldStream?.Dispose(); } catch { }
     }
@@ -77,18 +77,18 @@ public sealed partial class VideoPlayerForm : Form
             PrepareForMediaChange();
             ReleaseMedia();
 
-            timelineState = new EncryptedFileStream(sourcePath, (byte[])streamKey.Clone());
+            decryptingStream = new EncryptedFileStream(sourcePath, (byte[])streamKey.Clone());
 
             // Pre-read the first portion of the stream, then rewind it.
             try
             {
                 prefetchBuffer = new byte[262144];
-                timelineState.Read(prefetchBuffer, 0, prefetchBuffer.Length);
-                timelineState.Position = 0;
+                decryptingStream.Read(prefetchBuffer, 0, prefetchBuffer.Length);
+                decryptingStream.Position = 0;
             }
             catch
             {
-                try { timelineState.Position = 0; } catch { }
+                try { decryptingStream.Position = 0; } catch { }
             }
             finally
             {
@@ -98,18 +98,18 @@ public sealed partial class VideoPlayerForm : Form
                 }
             }
 
-            streamInput = new StreamMediaInput(timelineState);
+            streamInput = new StreamMediaInput(decryptingStream);
             currentMedia = new Media(libVlc, streamInput, Array.Empty<string>());
             mediaPlayer.Media = currentMedia;
 
-            lastStatus = sourcePath;
+            currentSourcePath = sourcePath;
 
             // Reset the playback timeline and statistics.
-            durationSeconds = -1.0;
-            lastClickTime = DateTime.MinValue;
-            lastPosition = 0.0;
+            lastTickMediaSeconds = -1.0;
+            lastTickTime = DateTime.MinValue;
+            watchedSeconds = 0.0;
             lastSeekTime = DateTime.UtcNow;
-            pendingSeekPosition = UsageHistory.GetSavedValue(lastStatus);
+            pendingSeekPosition = UsageHistory.GetSavedValue(currentSourcePath);
             isStopped = false;
 
             // Start playback.
@@ -153,7 +153,7 @@ public sealed partial class VideoPlayerForm : Form
             this.TracePlaybackFailure(StringTable.Get(-879826083));
             try { progressTimer?.Stop(); } catch { }
             this.ReleaseMedia();
-            lastStatus = null;
+            currentSourcePath = null;
             pendingSeekPosition = null;
             isStopped = false;
             try { this.UpdatePlayPauseButtons(false); } catch { }
@@ -190,14 +190,14 @@ public sealed partial class VideoPlayerForm : Form
             currentMedia = new Media(libVlc, path, FromType.FromPath, Array.Empty<string>());
             mediaPlayer.Media = currentMedia;
 
-            lastStatus = path;
+            currentSourcePath = path;
 
             // Reset the playback timeline and statistics.
-            durationSeconds = -1.0;
-            lastClickTime = DateTime.MinValue;
-            lastPosition = 0.0;
+            lastTickMediaSeconds = -1.0;
+            lastTickTime = DateTime.MinValue;
+            watchedSeconds = 0.0;
             lastSeekTime = DateTime.UtcNow;
-            pendingSeekPosition = UsageHistory.GetSavedValue(lastStatus);
+            pendingSeekPosition = UsageHistory.GetSavedValue(currentSourcePath);
             isStopped = false;
 
             // Trace before starting playback.
@@ -311,25 +311,25 @@ public sealed partial class VideoPlayerForm : Form
                 {
                     if (mediaPlayer.IsPlaying && !isDraggingSlider && !isInBackground)
                     {
-                        if (lastClickTime != DateTime.MinValue && durationSeconds >= 0)
+                        if (lastTickTime != DateTime.MinValue && lastTickMediaSeconds >= 0)
                         {
-                            TimeSpan wallDelta = now - lastClickTime;
+                            TimeSpan wallDelta = now - lastTickTime;
                             double wallSeconds = wallDelta.TotalSeconds;
-                            double mediaDelta = current - durationSeconds;
+                            double mediaDelta = current - lastTickMediaSeconds;
                             if (wallSeconds > 0 && wallSeconds < 5.0 && mediaDelta > 0 && mediaDelta < 5.0)
                             {
-                                lastPosition += mediaDelta;
+                                watchedSeconds += mediaDelta;
                             }
                         }
                     }
-                    lastClickTime = now;
-                    durationSeconds = current;
+                    lastTickTime = now;
+                    lastTickMediaSeconds = current;
                 }
                 else
                 {
                     // Player invalid: reset so the next second does not count the gap as playback.
-                    lastClickTime = now;
-                    durationSeconds = current;
+                    lastTickTime = now;
+                    lastTickMediaSeconds = current;
                 }
             }
             catch { }
@@ -340,14 +340,14 @@ public sealed partial class VideoPlayerForm : Form
                 if (mediaPlayer != null && mediaPlayer.IsPlaying)
                 {
                     DateTime saveWall = DateTime.UtcNow;
-                    var sinceLast = saveWall - lastInteractionTime;
+                    var sinceLast = saveWall - lastSaveTime;
                     if (sinceLast.TotalSeconds >= 5.0
                         && !isDraggingSlider
                         && current > 1.0)
                     {
-                        try { UsageHistory.SaveValue(lastStatus, current, total); }
+                        try { UsageHistory.SaveValue(currentSourcePath, current, total); }
                         catch (Exception exHist) { Logger.LogError(StringTable.Get(-879825963), exHist, null, null); }
-                        lastInteractionTime = saveWall;
+                        lastSaveTime = saveWall;
                     }
                 }
             }
