@@ -79,7 +79,7 @@ public sealed class EncryptedFileStream : Stream
 
             // Chunk size and plaintext length come from the header; a chunk size of zero (or one
             // past the int range) is refused here, since Read divides by it.
-            chunkSize = (int)header.GetChecksum();
+            chunkSize = (int)header.GetChunkSize();
             if (chunkSize <= 0)
             {
                 throw new IOException(StringTable.Get(-1881676894));

@@ -47,7 +47,7 @@ internal static class StreamHeaderHelper
         public int GetVersion() => version;
 
         /// <summary>The chunk size.</summary>
-        public uint GetChecksum() => chunkSize;
+        public uint GetChunkSize() => chunkSize;
 
         public ulong GetTotalLength() => totalLength;
 
