@@ -31,7 +31,7 @@ public sealed partial class VideoPlayerForm
     /// <summary>
     /// The decrypting stream that feeds the current media.
     /// </summary>
-    private EncryptedFileStream timelineState;
+    private EncryptedFileStream decryptingStream;
 
     private VideoView videoView;
 
@@ -51,12 +51,12 @@ public sealed partial class VideoPlayerForm
     /// <summary>
     /// A second play/pause button that follows the first; this screen has none.
     /// </summary>
-    private IconButton muteButton;
+    private IconButton secondPlayButton;
 
     /// <summary>
     /// The volume button; the volume popup opens above it.
     /// </summary>
-    private IconButton pauseButton;
+    private IconButton volumeButton;
 
     private FocuslessTrackBar progressSlider;
 
@@ -64,7 +64,7 @@ public sealed partial class VideoPlayerForm
 
     private Label durationLabel;
 
-    private Label messageLabel;
+    private Label seekPreviewLabel;
 
     private Panel popupPanel;
 
@@ -72,65 +72,65 @@ public sealed partial class VideoPlayerForm
 
     private OverlayPanel overlayPanel;
 
-    private Timer controlsTimer;
+    private Timer progressTimer;
 
-    private Timer autoHideTimer;
+    private Timer volumePopupTimer;
 
-    private Timer fadeTimer;
+    private Timer backgroundTimer;
 
-    private Timer fadeTimer2;
+    private Timer controlBarHideTimer;
 
-    private Timer hideCursorTimer;
+    private Timer cursorPollTimer;
 
     private Timer remoteSessionTimer;
 
     /// <summary>
     /// The source of the current media, under which its resume position is kept.
     /// </summary>
-    private string lastStatus;
+    private string currentSourcePath;
 
     /// <summary>
-    /// Media time (s) and wall time of the previous progress tick; lastPosition adds up the seconds
-    /// watched, lastInteractionTime is when the position was last saved.
+    /// Media time (s) and wall time of the previous progress tick; watchedSeconds adds up the seconds
+    /// watched, lastSaveTime is when the position was last saved.
     /// </summary>
-    private double durationSeconds = -1.0;
+    private double lastTickMediaSeconds = -1.0;
 
-    private DateTime lastClickTime = DateTime.MinValue;
+    private DateTime lastTickTime = DateTime.MinValue;
 
-    private double lastPosition;
+    private double watchedSeconds;
 
     private DateTime lastSeekTime = DateTime.MinValue;
 
-    private DateTime lastInteractionTime = DateTime.MinValue;
+    private DateTime lastSaveTime = DateTime.MinValue;
 
     private double? pendingSeekPosition;
 
-    private volatile bool isStopping;
+    private volatile bool isStopped;
 
     /// <summary>
     /// Set while the user holds the seek slider.
     /// </summary>
-    private bool isFocusPending;
+    private bool isDraggingSlider;
 
     /// <summary>
     /// Set while the background (error) layer is up; play/pause is blocked then.
     /// </summary>
-    private bool isClosing;
+    private bool isInBackground;
 
     /// <summary>
     /// Set when the background layer paused playback, so it pauses once.
     /// </summary>
-    private bool isFullscreenPending;
+    private bool isPausedForBackground;
 
     /// <summary>
     /// Set while the user has paused playback.
     /// </summary>
-    private bool isMuted;
+    private bool isPausedByUser;
 
     /// <summary>
     /// Set while the window is in fullscreen.
     /// </summary>
-    private bool isHovering;
+    private bool isFullscreen;
 
     private float lastMouseX;
 
@@ -183,14 +183,14 @@ public sealed partial class VideoPlayerForm
         {
             if (e.Button == MouseButtons.Left)
             {
-                isFocusPending = true;
+                isDraggingSlider = true;
                 SetSliderFromClientX(e.X);
                 ShowSeekPreview();
             }
         };
         progressSlider.MouseMove += (s, e) =>
         {
-            if (isFocusPending)
+            if (isDraggingSlider)
             {
                 SetSliderFromClientX(e.X);
                 ShowSeekPreview();
@@ -198,10 +198,10 @@ public sealed partial class VideoPlayerForm
         };
         progressSlider.MouseUp += (s, e) =>
         {
-            if (isFocusPending)
+            if (isDraggingSlider)
             {
                 SetSliderFromClientX(e.X);
-                isFocusPending = false;
+                isDraggingSlider = false;
                 HideSeekPreview();
                 SeekToSliderValue();
             }
@@ -213,11 +213,11 @@ public sealed partial class VideoPlayerForm
         contentPanel.Controls.Add(durationLabel);
         playButton = new IconButton(IconButton.ButtonIcon.Play) { Dock = DockStyle.Left, Width = 56 };
         playButton.Click += (s, e) => TogglePlayPause();
-        pauseButton = new IconButton(IconButton.ButtonIcon.Volume) { Dock = DockStyle.Right, Width = 56 };
-        pauseButton.Click += (s, e) => TogglePopupPanel();
+        volumeButton = new IconButton(IconButton.ButtonIcon.Volume) { Dock = DockStyle.Right, Width = 56 };
+        volumeButton.Click += (s, e) => TogglePopupPanel();
         controlBar.Controls.Add(contentPanel);
         controlBar.Controls.Add(playButton);
-        controlBar.Controls.Add(pauseButton);
+        controlBar.Controls.Add(volumeButton);
         Controls.Add(controlBar);
 
         popupPanel = new Panel { Size = new Size(48, 160), BackColor = Color.FromArgb(40, 40, 40), Visible = false };
@@ -225,9 +225,9 @@ public sealed partial class VideoPlayerForm
         volumeBar.Scroll += (s, e) =>
         {
             try { mediaPlayer.Volume = volumeBar.Value; } catch { }
-            pauseButton.SetTheme(volumeBar.Value == 0 ? IconButton.ButtonIcon.Muted : IconButton.ButtonIcon.Volume);
-            autoHideTimer.Stop();
-            autoHideTimer.Start();
+            volumeButton.SetTheme(volumeBar.Value == 0 ? IconButton.ButtonIcon.Muted : IconButton.ButtonIcon.Volume);
+            volumePopupTimer.Stop();
+            volumePopupTimer.Start();
         };
         popupPanel.Controls.Add(volumeBar);
         Controls.Add(popupPanel);
@@ -235,12 +235,12 @@ public sealed partial class VideoPlayerForm
         overlayPanel = new OverlayPanel { Dock = DockStyle.Fill, Visible = false };
         Controls.Add(overlayPanel);
 
-        controlsTimer = new Timer { Interval = 200 };
-        controlsTimer.Tick += OnProgressTimerTick;
-        autoHideTimer = new Timer { Interval = 2500 };
-        autoHideTimer.Tick += (s, e) =>
+        progressTimer = new Timer { Interval = 200 };
+        progressTimer.Tick += OnProgressTimerTick;
+        volumePopupTimer = new Timer { Interval = 2500 };
+        volumePopupTimer.Tick += (s, e) =>
         {
-            autoHideTimer.Stop();
+            volumePopupTimer.Stop();
             popupPanel.Visible = false;
         };
         remoteSessionTimer = new Timer { Interval = 2000 };
@@ -260,7 +260,7 @@ public sealed partial class VideoPlayerForm
         {
             // An ended player ignores Play; stopped, it plays its media again from the start.
             mediaPlayer?.Stop();
-            isStopping = true;
+            isStopped = true;
             UpdatePlayPauseButtons(false);
         });
         mediaPlayer.EncounteredError += (s, e) =>
@@ -278,7 +278,7 @@ public sealed partial class VideoPlayerForm
         };
         FormClosing += (s, e) =>
         {
-            foreach (Timer timer in new[] { controlsTimer, autoHideTimer, fadeTimer, fadeTimer2, hideCursorTimer, remoteSessionTimer })
+            foreach (Timer timer in new[] { progressTimer, volumePopupTimer, backgroundTimer, controlBarHideTimer, cursorPollTimer, remoteSessionTimer })
             {
                 timer?.Stop();
             }
@@ -309,13 +309,13 @@ public sealed partial class VideoPlayerForm
     {
         try
         {
-            controlsTimer?.Stop();
+            progressTimer?.Stop();
             mediaPlayer?.Stop();
         }
         catch
         {
         }
-        isStopping = true;
+        isStopped = true;
         UpdatePlayPauseButtons(false);
     }
 
@@ -326,7 +326,7 @@ public sealed partial class VideoPlayerForm
     {
         try
         {
-            controlsTimer?.Stop();
+            progressTimer?.Stop();
             progressSlider.Value = 0;
             elapsedLabel.Text = StringTable.Get(-879823439);
             durationLabel.Text = StringTable.Get(-879823439);
@@ -397,7 +397,7 @@ public sealed partial class VideoPlayerForm
         // The bars are docked to the edges; their heights are read rather than their places, which
         // the docking layout may not have updated yet.
         int top = topBar.Visible ? topBar.Height : 0;
-        int bottom = ClientSize.Height - (controlBar.Visible && !isHovering ? controlBar.Height : 0);
+        int bottom = ClientSize.Height - (controlBar.Visible && !isFullscreen ? controlBar.Height : 0);
         videoView.Bounds = new Rectangle(0, top, ClientSize.Width, Math.Max(0, bottom - top));
     }
 
@@ -414,14 +414,14 @@ public sealed partial class VideoPlayerForm
     /// <summary>
     /// Hides the fullscreen control bar after the mouse rested, unless the seek slider is held.
     /// </summary>
-    private void OnVolumeTimerTick(object sender, EventArgs e)
+    private void OnControlBarHideTimerTick(object sender, EventArgs e)
     {
-        if (!isHovering || isFocusPending)
+        if (!isFullscreen || isDraggingSlider)
         {
             return;
         }
         controlBar.Visible = false;
-        fadeTimer2?.Stop();
+        controlBarHideTimer?.Stop();
     }
 
     /// <summary>
@@ -429,7 +429,7 @@ public sealed partial class VideoPlayerForm
     /// </summary>
     private void PollCursorPosition(object sender, EventArgs e)
     {
-        if (!isHovering || Cursor.Position == lastCursorPosition)
+        if (!isFullscreen || Cursor.Position == lastCursorPosition)
         {
             return;
         }
@@ -443,8 +443,8 @@ public sealed partial class VideoPlayerForm
     /// </summary>
     private void OnBackgroundTimerTick(string reason)
     {
-        isClosing = false;
-        isFullscreenPending = false;
+        isInBackground = false;
+        isPausedForBackground = false;
         try
         {
             overlayPanel?.ShowMessage(false, null);
@@ -452,7 +452,7 @@ public sealed partial class VideoPlayerForm
         catch
         {
         }
-        fadeTimer?.Stop();
+        backgroundTimer?.Stop();
     }
 
     /// <summary>

@@ -19,10 +19,10 @@ public sealed partial class VideoPlayerForm : Form
     /// </summary>
     private void ReleaseMedia()
     {
-        // Step 1: Stop the current media presentation to release the file.
+        // Stop the current media presentation to release the file.
         try { mediaPlayer?.Stop(); } catch { }
 
-        // Step 2: Detach the media from the player so the file can be fully released.
+        // Detach the media from the player so the file can be fully released.
         try
         {
             if (mediaPlayer != null)
@@ -32,7 +32,7 @@ public sealed partial class VideoPlayerForm : Form
         }
         catch { }
 
-        // Step 3: Dispose of the existing media instance if one exists.
+        // Dispose of the existing media instance if one exists.
         Media existingMedia = currentMedia;
         currentMedia = null;
 
@@ -45,15 +45,15 @@ public sealed partial class VideoPlayerForm : Form
         }
         catch { }
 
-        // Step 4: Dispose of the existing stream media input.
+        // Dispose of the existing stream media input.
         var existingInput = streamInput;
         streamInput = null;
 
         try { existingInput?.Dispose(); } catch { }
 
-        // Step 5: Close and dispose of the stream that feeds data to VLC.
-        Stream oldStream = timelineState;
-        timelineState = null;
+        // Close and dispose of the stream that feeds data to VLC.
+        Stream oldStream = decryptingStream;
+        decryptingStream = null;
 
         try { oldStream?.Dispose(); } catch { }
     }
@@ -77,47 +77,46 @@ public sealed partial class VideoPlayerForm : Form
             PrepareForMediaChange();
             ReleaseMedia();
 
-            timelineState = new EncryptedFileStream(sourcePath, (byte[])streamKey.Clone());
+            decryptingStream = new EncryptedFileStream(sourcePath, (byte[])streamKey.Clone());
 
             // Pre-read the first portion of the stream, then rewind it.
             try
             {
-                byte[] initContent = new byte[262144];
-                prefetchBuffer = initContent;
-                timelineState.Read(prefetchBuffer, 0, prefetchBuffer.Length);
-                timelineState.Position = 0;
+                prefetchBuffer = new byte[262144];
+                decryptingStream.Read(prefetchBuffer, 0, prefetchBuffer.Length);
+                decryptingStream.Position = 0;
             }
             catch
             {
-                try { timelineState.Position = 0; } catch { }
+                try { decryptingStream.Position = 0; } catch { }
             }
             finally
             {
                 if (prefetchBuffer != null)
                 {
-                    CryptographicOperations.ZeroMemory((Span<byte>)prefetchBuffer);
+                    CryptographicOperations.ZeroMemory(prefetchBuffer);
                 }
             }
 
-            streamInput = new StreamMediaInput((Stream)timelineState);
+            streamInput = new StreamMediaInput(decryptingStream);
             currentMedia = new Media(libVlc, streamInput, Array.Empty<string>());
             mediaPlayer.Media = currentMedia;
 
-            lastStatus = sourcePath;
+            currentSourcePath = sourcePath;
 
-            // Step 8: Reset the playback timeline and statistics.
-            durationSeconds = -1.0;
-            lastClickTime = DateTime.MinValue;
-            lastPosition = 0.0;
+            // Reset the playback timeline and statistics.
+            lastTickMediaSeconds = -1.0;
+            lastTickTime = DateTime.MinValue;
+            watchedSeconds = 0.0;
             lastSeekTime = DateTime.UtcNow;
-            pendingSeekPosition = UsageHistory.GetSavedValue(lastStatus);
-            isStopping = false;
+            pendingSeekPosition = UsageHistory.GetSavedValue(currentSourcePath);
+            isStopped = false;
 
-            // Step 9: Start playback.
+            // Start playback.
             TracePlayback(StringTable.Get(-879826145), sourcePath);
             if (!mediaPlayer.Play()) { TracePlaybackFailure(StringTable.Get(-879826155)); throw new InvalidOperationException(StringTable.Get(-879826055)); }
 
-            // Step 9: Seek to a pending resume point if one was set before playback started.
+            // Seek to a pending resume point if one was set before playback started.
             if (pendingSeekPosition.HasValue)
             {
                 double seekSeconds = pendingSeekPosition.Value;
@@ -126,20 +125,20 @@ public sealed partial class VideoPlayerForm : Form
                 SeekToAsync(seekSeconds);
             }
 
-            // Step 10: Apply current volume.
+            // Apply current volume.
             try { mediaPlayer.Volume = volumeBar.Value; } catch { }
 
-            // Step 12: Reset and start the progress timer.
+            // Reset and start the progress timer.
             progressSlider.Value = 0;
             elapsedLabel.Text = StringTable.Get(-879823439);
             durationLabel.Text = StringTable.Get(-879823439);
-            controlsTimer.Start();
+            progressTimer.Start();
             UpdatePlayPauseButtons(true);
 
             controlBar.BringToFront();
             topBar.BringToFront();
 
-            // Step 13: Defer the refresh so it applies after window activation.
+            // Defer the refresh so it applies after window activation.
             if (IsHandleCreated && !IsDisposed)
             {
                 BeginInvoke(new Action(OnResizeRefresh));
@@ -152,11 +151,11 @@ public sealed partial class VideoPlayerForm : Form
         catch (Exception ex)
         {
             this.TracePlaybackFailure(StringTable.Get(-879826083));
-            try { controlsTimer?.Stop(); } catch { }
+            try { progressTimer?.Stop(); } catch { }
             this.ReleaseMedia();
-            lastStatus = null;
+            currentSourcePath = null;
             pendingSeekPosition = null;
-            isStopping = false;
+            isStopped = false;
             try { this.UpdatePlayPauseButtons(false); } catch { }
             this.ShowIdleState();
 
@@ -191,23 +190,23 @@ public sealed partial class VideoPlayerForm : Form
             currentMedia = new Media(libVlc, path, FromType.FromPath, Array.Empty<string>());
             mediaPlayer.Media = currentMedia;
 
-            lastStatus = path;
+            currentSourcePath = path;
 
-            // Step 8: Reset the playback timeline and statistics.
-            durationSeconds = -1.0;
-            lastClickTime = DateTime.MinValue;
-            lastPosition = 0.0;
+            // Reset the playback timeline and statistics.
+            lastTickMediaSeconds = -1.0;
+            lastTickTime = DateTime.MinValue;
+            watchedSeconds = 0.0;
             lastSeekTime = DateTime.UtcNow;
-            pendingSeekPosition = UsageHistory.GetSavedValue(lastStatus);
-            isStopping = false;
+            pendingSeekPosition = UsageHistory.GetSavedValue(currentSourcePath);
+            isStopped = false;
 
             // Trace before starting playback.
             TracePlayback(StringTable.Get(-879859469), path);
 
-            // Step 9: Start playback.
+            // Start playback.
             if (!mediaPlayer.Play()) { TracePlaybackFailure(StringTable.Get(-879826155)); throw new InvalidOperationException(StringTable.Get(-879826055)); }
 
-            // Step 9: Seek to a pending resume point if one exists.
+            // Seek to a pending resume point if one exists.
             if (pendingSeekPosition.HasValue)
             {
                 double seekSeconds = pendingSeekPosition.Value;
@@ -219,13 +218,13 @@ public sealed partial class VideoPlayerForm : Form
             // Apply current volume.
             try { mediaPlayer.Volume = volumeBar.Value; } catch { }
 
-            // Step 12: Reset the progress bar and start the timer.
+            // Reset the progress bar and start the timer.
             progressSlider.Value = 0;
             elapsedLabel.Text = StringTable.Get(-879823439);
             durationLabel.Text = StringTable.Get(-879823439);
-            controlsTimer.Start();
+            progressTimer.Start();
 
-            // Step 13: Show the playing state.
+            // Show the playing state.
             UpdatePlayPauseButtons(true);
 
             if (IsHandleCreated && !IsDisposed)
@@ -247,18 +246,17 @@ public sealed partial class VideoPlayerForm : Form
         playButton.SetTheme(isPlaying ? IconButton.ButtonIcon.Pause : IconButton.ButtonIcon.Play);
         playButton.Invalidate();
 
-        if (muteButton != null)
+        if (secondPlayButton != null)
         {
-            muteButton.SetTheme(playButton.GetTheme());
-            muteButton.Invalidate();
+            secondPlayButton.SetTheme(playButton.GetTheme());
+            secondPlayButton.Invalidate();
         }
     }
     private double GetDurationSeconds()
     {
         try
         {
-            long msRaw = mediaPlayer?.Length ?? 0;
-            long ms = msRaw;
+            long ms = mediaPlayer?.Length ?? 0;
 
             if (ms <= 0) return 0.0;
             return (ms / 1000.0);
@@ -272,8 +270,7 @@ public sealed partial class VideoPlayerForm : Form
     {
         try
         {
-            long msRaw = mediaPlayer?.Time ?? 0;
-            long ms = msRaw;
+            long ms = mediaPlayer?.Time ?? 0;
 
             if (ms <= 0) return 0.0;
             return (ms / 1000.0);
@@ -312,27 +309,27 @@ public sealed partial class VideoPlayerForm : Form
                 DateTime now = DateTime.UtcNow;
                 if (mediaPlayer != null)
                 {
-                    if (mediaPlayer.IsPlaying && !isFocusPending && !isClosing)
+                    if (mediaPlayer.IsPlaying && !isDraggingSlider && !isInBackground)
                     {
-                        if (lastClickTime != DateTime.MinValue && durationSeconds >= 0)
+                        if (lastTickTime != DateTime.MinValue && lastTickMediaSeconds >= 0)
                         {
-                            TimeSpan wallDelta = now - lastClickTime;
+                            TimeSpan wallDelta = now - lastTickTime;
                             double wallSeconds = wallDelta.TotalSeconds;
-                            double mediaDelta = current - durationSeconds;
+                            double mediaDelta = current - lastTickMediaSeconds;
                             if (wallSeconds > 0 && wallSeconds < 5.0 && mediaDelta > 0 && mediaDelta < 5.0)
                             {
-                                lastPosition += mediaDelta;
+                                watchedSeconds += mediaDelta;
                             }
                         }
                     }
-                    lastClickTime = now;
-                    durationSeconds = current;
+                    lastTickTime = now;
+                    lastTickMediaSeconds = current;
                 }
                 else
                 {
                     // Player invalid: reset so the next second does not count the gap as playback.
-                    lastClickTime = now;
-                    durationSeconds = current;
+                    lastTickTime = now;
+                    lastTickMediaSeconds = current;
                 }
             }
             catch { }
@@ -343,21 +340,21 @@ public sealed partial class VideoPlayerForm : Form
                 if (mediaPlayer != null && mediaPlayer.IsPlaying)
                 {
                     DateTime saveWall = DateTime.UtcNow;
-                    var sinceLast = saveWall - lastInteractionTime;
+                    var sinceLast = saveWall - lastSaveTime;
                     if (sinceLast.TotalSeconds >= 5.0
-                        && !isFocusPending
+                        && !isDraggingSlider
                         && current > 1.0)
                     {
-                        try { UsageHistory.SaveValue(lastStatus, current, total); }
+                        try { UsageHistory.SaveValue(currentSourcePath, current, total); }
                         catch (Exception exHist) { Logger.LogError(StringTable.Get(-879825963), exHist, null, null); }
-                        lastInteractionTime = saveWall;
+                        lastSaveTime = saveWall;
                     }
                 }
             }
             catch { }
 
-            // Step 5: Update progress bar (when not dragging)
-            if (!isFocusPending)
+            // Update progress bar (when not dragging)
+            if (!isDraggingSlider)
             {
                 int value = (int)Math.Round((current / total) * progressSlider.Maximum);
                 value = Math.Max(progressSlider.Minimum, Math.Min(progressSlider.Maximum, value));
@@ -402,13 +399,13 @@ public sealed partial class VideoPlayerForm : Form
             if (total <= 0) return;
 
             double targetSeconds = ((double)progressSlider.Value / (double)progressSlider.Maximum) * total;
-            if (isStopping || (mediaPlayer is not null && !mediaPlayer.IsPlaying))
+            if (isStopped || (mediaPlayer is not null && !mediaPlayer.IsPlaying))
             {
-                isStopping = false;
+                isStopped = false;
 
                 if ((mediaPlayer is not null)
                     && (currentMedia is not null)
-                    && (!isClosing))
+                    && (!isInBackground))
                 {
                     mediaPlayer.Play();
 
@@ -426,16 +423,16 @@ public sealed partial class VideoPlayerForm : Form
     {
         try
         {
-            if (!isFocusPending) return;
+            if (!isDraggingSlider) return;
 
             double total = GetDurationSeconds();
             if (total <= 0) return;
 
             double targetSeconds = ((double)progressSlider.Value / (double)progressSlider.Maximum) * total;
 
-            if (messageLabel == null)
+            if (seekPreviewLabel == null)
             {
-                messageLabel = new Label
+                seekPreviewLabel = new Label
                 {
                     AutoSize = true,
                     BackColor = Color.FromArgb(60, 60, 60),
@@ -444,11 +441,11 @@ public sealed partial class VideoPlayerForm : Form
                     Padding = new Padding(4, 2, 4, 2),
                     Visible = false
                 };
-                contentPanel.Controls.Add(messageLabel);
+                contentPanel.Controls.Add(seekPreviewLabel);
             }
 
-            messageLabel.Text = MainForm.FormatTime(targetSeconds);
-            messageLabel.Visible = true;
+            seekPreviewLabel.Text = MainForm.FormatTime(targetSeconds);
+            seekPreviewLabel.Visible = true;
 
             int margin = 8;
             int trackWidth = Math.Max(1, progressSlider.ClientSize.Width);
@@ -456,16 +453,16 @@ public sealed partial class VideoPlayerForm : Form
             double frac = (double)(progressSlider.Value - progressSlider.Minimum) / (double)(progressSlider.Maximum - progressSlider.Minimum);
             int knobContainerX = margin + (int)Math.Round(frac * innerWidth);
 
-            int labelX = progressSlider.Left + knobContainerX - messageLabel.Width / 2;
+            int labelX = progressSlider.Left + knobContainerX - seekPreviewLabel.Width / 2;
             if (labelX < 0) labelX = 0;
-            if (labelX + messageLabel.Width > contentPanel.Width)
-                labelX = contentPanel.Width - messageLabel.Width;
+            if (labelX + seekPreviewLabel.Width > contentPanel.Width)
+                labelX = contentPanel.Width - seekPreviewLabel.Width;
 
-            int labelY = progressSlider.Top - messageLabel.Height - 4;
+            int labelY = progressSlider.Top - seekPreviewLabel.Height - 4;
             if (labelY < 0) labelY = 0;
 
-            messageLabel.Location = new Point(labelX, labelY);
-            messageLabel.BringToFront();
+            seekPreviewLabel.Location = new Point(labelX, labelY);
+            seekPreviewLabel.BringToFront();
         }
         catch { }
     }
@@ -473,9 +470,9 @@ public sealed partial class VideoPlayerForm : Form
     {
         try
         {
-            if (messageLabel == null) return;
+            if (seekPreviewLabel == null) return;
 
-            messageLabel.Visible = false;
+            seekPreviewLabel.Visible = false;
         }
         catch { }
     }
@@ -486,14 +483,14 @@ public sealed partial class VideoPlayerForm : Form
     {
         try
         {
-            if (isClosing) return;
+            if (isInBackground) return;
 
             if (mediaPlayer == null) return;
 
             if (mediaPlayer.IsPlaying)
             {
                 mediaPlayer.Pause();
-                isMuted = true;
+                isPausedByUser = true;
                 try
                 {
                     Logger.LogInfo(StringTable.Get(-879826381), null, null);
@@ -503,7 +500,7 @@ public sealed partial class VideoPlayerForm : Form
             }
             else
             {
-                // Step 1: Reopen the media source if it was released.
+                // Reopen the media source if it was released.
                 if ((currentMedia is null) && (!string.IsNullOrWhiteSpace(filePath)))
                 {
                     if (Path.GetExtension(filePath).Equals(StringTable.Get(-879861363), StringComparison.OrdinalIgnoreCase))
@@ -518,21 +515,21 @@ public sealed partial class VideoPlayerForm : Form
                     this.OpenLocalFile(filePath!, fileName);
                 }
 
-                // Step 2: Restart from the beginning when stopped or at the end.
+                // Restart from the beginning when stopped or at the end.
                 try
                 {
                     double total = GetDurationSeconds();
                     double cur = GetCurrentSeconds();
-                    if (isStopping || (total > 0 && cur >= total - 1.0))
+                    if (isStopped || (total > 0 && cur >= total - 1.0))
                     {
-                        isStopping = false;
+                        isStopped = false;
                         SetPlaybackTime(0.0);
                     }
                 }
                 catch { }
 
                 mediaPlayer.Play();
-                isMuted = false;
+                isPausedByUser = false;
                 try
                 {
                     Logger.LogInfo(StringTable.Get(-879826407), null, null);
@@ -545,19 +542,19 @@ public sealed partial class VideoPlayerForm : Form
     }
     private void ShowControlBar(float x, float y)
     {
-        // Step 1: Guard against disposed or empty control-bar references.
+        // Guard against disposed or empty control-bar references.
         if ((controlBar is null)
             || (controlBar.IsDisposed))
         {
             return;
         }
 
-        // Step 2: Only show the bar in fullscreen.
-        if (!isHovering) return;
+        // Only show the bar in fullscreen.
+        if (!isFullscreen) return;
 
         try
         {
-            // Step 3: Ignore sub-pixel jitter when control bar is already visible.
+            // Ignore sub-pixel jitter when control bar is already visible.
             if (!controlBar.Visible)
             {
                 lastMouseX = x;
@@ -574,7 +571,7 @@ public sealed partial class VideoPlayerForm : Form
                 lastMouseY = y;
             }
 
-            // Step 4: Make the fullscreen control bar visible.
+            // Make the fullscreen control bar visible.
             controlBar.Visible = true;
             controlBar.BringToFront();
             this.Cursor = Cursors.Default;
@@ -584,20 +581,20 @@ public sealed partial class VideoPlayerForm : Form
                 videoView.Cursor = Cursors.Default;
             }
 
-            // Step 5: Arm the auto-hide timer.
-            if (fadeTimer2 is null)
+            // Arm the auto-hide timer.
+            if (controlBarHideTimer is null)
             {
-                fadeTimer2 = new System.Windows.Forms.Timer
+                controlBarHideTimer = new System.Windows.Forms.Timer
                 {
                     Interval = hideDelayMs
                 };
 
-                fadeTimer2.Tick += OnVolumeTimerTick;
+                controlBarHideTimer.Tick += OnControlBarHideTimerTick;
             }
 
-            fadeTimer2.Stop();
-            fadeTimer2.Interval = hideDelayMs;
-            fadeTimer2.Start();
+            controlBarHideTimer.Stop();
+            controlBarHideTimer.Interval = hideDelayMs;
+            controlBarHideTimer.Start();
         }
         catch
         {
@@ -605,19 +602,19 @@ public sealed partial class VideoPlayerForm : Form
     }
     private void ShowControlBar()
     {
-        // Step 1: Guard against disposed or empty control-bar references.
+        // Guard against disposed or empty control-bar references.
         if ((controlBar is null)
             || (controlBar.IsDisposed))
         {
             return;
         }
 
-        // Step 2: Only show the bar in fullscreen.
-        if (!isHovering) return;
+        // Only show the bar in fullscreen.
+        if (!isFullscreen) return;
 
         try
         {
-            // Step 3: Make the fullscreen control bar visible.
+            // Make the fullscreen control bar visible.
             controlBar.Visible = true;
             controlBar.BringToFront();
             this.Cursor = Cursors.Default;
@@ -627,24 +624,24 @@ public sealed partial class VideoPlayerForm : Form
                 videoView.Cursor = Cursors.Default;
             }
 
-            // Step 4: Arm the auto-hide timer.
-            if (fadeTimer2 is null)
+            // Arm the auto-hide timer.
+            if (controlBarHideTimer is null)
             {
-                fadeTimer2 = new System.Windows.Forms.Timer
+                controlBarHideTimer = new System.Windows.Forms.Timer
                 {
                     Interval = hideDelayMs
                 };
 
-                fadeTimer2.Tick += delegate (object? sender, EventArgs e) {
+                controlBarHideTimer.Tick += delegate (object? sender, EventArgs e) {
                     try
                     {
-                        // Step 5: Ignore timer ticks after leaving fullscreen.
-                        if (!isHovering) return;
+                        // Ignore timer ticks after leaving fullscreen.
+                        if (!isFullscreen) return;
 
-                        // Step 6: Keep the control bar visible while the progress slider is in use.
-                        if (isFocusPending) return;
+                        // Keep the control bar visible while the progress slider is in use.
+                        if (isDraggingSlider) return;
 
-                        // Step 7: Hide the control bar when inactivity remains.
+                        // Hide the control bar when inactivity remains.
                         controlBar.Visible = false;
                     }
                     catch
@@ -653,9 +650,9 @@ public sealed partial class VideoPlayerForm : Form
                 };
             }
 
-            fadeTimer2.Stop();
-            fadeTimer2.Interval = hideDelayMs;
-            fadeTimer2.Start();
+            controlBarHideTimer.Stop();
+            controlBarHideTimer.Interval = hideDelayMs;
+            controlBarHideTimer.Start();
         }
         catch
         {
@@ -663,25 +660,25 @@ public sealed partial class VideoPlayerForm : Form
     }
     private void StartCursorPolling()
     {
-        if (hideCursorTimer == null)
+        if (cursorPollTimer == null)
         {
-            hideCursorTimer = new System.Windows.Forms.Timer
+            cursorPollTimer = new System.Windows.Forms.Timer
             {
                 Interval = 50
             };
 
-            hideCursorTimer.Tick += PollCursorPosition;
+            cursorPollTimer.Tick += PollCursorPosition;
         }
         lastCursorPosition = new Point(int.MinValue, int.MinValue);
-        hideCursorTimer.Start();
+        cursorPollTimer.Start();
     }
     private void StopCursorPolling()
     {
         try
         {
-            if (hideCursorTimer != null)
+            if (cursorPollTimer != null)
             {
-                hideCursorTimer.Stop();
+                cursorPollTimer.Stop();
                 return;
             }
         }
@@ -691,14 +688,14 @@ public sealed partial class VideoPlayerForm : Form
     }
     private void ToggleFullscreen()
     {
-        if (!isHovering)
+        if (!isFullscreen)
         {
             normalBounds = base.Bounds;
             previousWindowState = base.WindowState;
             base.TopMost = true;
             base.FormBorderStyle = FormBorderStyle.None;
             base.WindowState = FormWindowState.Maximized;
-            isHovering = true;
+            isFullscreen = true;
 
             StartCursorPolling();
 
@@ -713,9 +710,9 @@ public sealed partial class VideoPlayerForm : Form
             base.WindowState = previousWindowState;
             base.FormBorderStyle = FormBorderStyle.None;
             base.Bounds = normalBounds;
-            if (fadeTimer2 is not null)
+            if (controlBarHideTimer is not null)
             {
-                try { fadeTimer2.Stop(); } catch { }
+                try { controlBarHideTimer.Stop(); } catch { }
             }
 
             controlBar.Visible = true;
@@ -726,7 +723,7 @@ public sealed partial class VideoPlayerForm : Form
                 controlBar.Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
             }
             base.TopMost = false;
-            isHovering = false;
+            isFullscreen = false;
 
             StopCursorPolling();
 
@@ -741,7 +738,7 @@ public sealed partial class VideoPlayerForm : Form
         {
             TogglePopupPanel();
         }
-        topBar.Visible = !isHovering;
+        topBar.Visible = !isFullscreen;
 
         TryApplyCaptureExclusion();
         RefreshLayout();
@@ -785,15 +782,15 @@ public sealed partial class VideoPlayerForm : Form
         {
         }
 
-        isClosing = true;
-        if (!isFullscreenPending)
+        isInBackground = true;
+        if (!isPausedForBackground)
         {
             try
             {
                 if ((mediaPlayer is not null) && mediaPlayer.IsPlaying)
                 {
                     mediaPlayer.SetPause(true);
-                    isFullscreenPending = true;
+                    isPausedForBackground = true;
                 }
             }
             catch
@@ -805,20 +802,20 @@ public sealed partial class VideoPlayerForm : Form
             overlayPanel?.ShowMessage(true, string.IsNullOrWhiteSpace(reason) ? StringTable.Get(-879826254) : reason);
         } catch { }
 
-        if (fadeTimer is null)
+        if (backgroundTimer is null)
         {
-            fadeTimer = new System.Windows.Forms.Timer
+            backgroundTimer = new System.Windows.Forms.Timer
             {
                 Interval = 8000
             };
-            fadeTimer.Tick += delegate (object? sender, EventArgs e) {
+            backgroundTimer.Tick += delegate (object? sender, EventArgs e) {
                 OnBackgroundTimerTick(reason);
             };
         }
 
         try
         {
-            fadeTimer?.Stop();
+            backgroundTimer?.Stop();
         }
         catch
         {
@@ -826,7 +823,7 @@ public sealed partial class VideoPlayerForm : Form
 
         try
         {
-            fadeTimer?.Start();
+            backgroundTimer?.Start();
         }
         catch
         {
@@ -854,7 +851,7 @@ public sealed partial class VideoPlayerForm : Form
         return false;
     }
     /// <summary>
-    /// Toggles the popup panel above the pause button.
+    /// Toggles the popup panel above the volume button.
     /// </summary>
     private void TogglePopupPanel()
     {
@@ -862,21 +859,21 @@ public sealed partial class VideoPlayerForm : Form
         popupPanel.Visible = next;
         if (next)
         {
-            Point btnScreen = pauseButton.PointToScreen(Point.Empty);
+            Point btnScreen = volumeButton.PointToScreen(Point.Empty);
             Point local = this.PointToClient(btnScreen);
-            popupPanel.Left = local.X + (pauseButton.Width - popupPanel.Width) / 2;
+            popupPanel.Left = local.X + (volumeButton.Width - popupPanel.Width) / 2;
             popupPanel.Top = controlBar.Top - popupPanel.Height - 4;
             popupPanel.BringToFront();
 
-            if (autoHideTimer != null)
+            if (volumePopupTimer != null)
             {
-                autoHideTimer.Stop();
-                autoHideTimer.Start();
+                volumePopupTimer.Stop();
+                volumePopupTimer.Start();
             }
         }
-        else if (autoHideTimer != null)
+        else if (volumePopupTimer != null)
         {
-            autoHideTimer.Stop();
+            volumePopupTimer.Stop();
         }
     }
 }
