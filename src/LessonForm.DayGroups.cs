@@ -210,7 +210,7 @@ public sealed partial class LessonForm : Form
                 TextAlign = ContentAlignment.TopCenter,
                 ForeColor = this.accentColor,
                 Tag = "chevron",
-                Font = new Font("微软雅黑", this.groupTitleFontScale * scale, FontStyle.Regular)
+                Font = new Font("微软雅黑", this.chevronFontSize * scale, FontStyle.Regular)
             };
             toggleHost.Controls.Add(builder.ToggleLabel);
             Panel gap = new Panel

@@ -10,7 +10,7 @@ public sealed partial class LessonForm : Form
 {
     /// <summary>
     /// Closes any previously opened player window first, so only one player form is tracked in
-    /// configSource at a time; failures while closing are ignored so a stale or half-disposed
+    /// playerWindow at a time; failures while closing are ignored so a stale or half-disposed
     /// window cannot block opening the next lesson.
     /// </summary>
     private async Task OpenLessonPlayerAsync(Lesson lesson)
@@ -20,17 +20,17 @@ public sealed partial class LessonForm : Form
 
         try
         {
-            if (configSource != null && !configSource.IsDisposed)
+            if (playerWindow != null && !playerWindow.IsDisposed)
             {
                 // Close must run on the thread that owns the window, so a cross-thread call is
                 // marshalled with Invoke.
-                if (configSource.InvokeRequired)
+                if (playerWindow.InvokeRequired)
                 {
-                    configSource.Invoke(new Action(LambdaCache.Instance.CloseMainWindow));
+                    playerWindow.Invoke(new Action(LambdaCache.Instance.CloseMainWindow));
                 }
                 else
                 {
-                    configSource.Close();
+                    playerWindow.Close();
                 }
             }
         }
@@ -111,9 +111,9 @@ public sealed partial class LessonForm : Form
             }
 
             context.CurrentWindow = new MainForm(playlist, 0);
-            // configSource points at the new player before it is shown, so the next call can close
+            // playerWindow points at the new player before it is shown, so the next call can close
             // it; the catch below clears it again if setup fails.
-            configSource = context.CurrentWindow;
+            playerWindow = context.CurrentWindow;
             // Shown closes the wait dialog once the player appears; FormClosed lets the context
             // react when the player goes away.
             context.CurrentWindow.Shown += context.CloseIfOpen;
@@ -157,11 +157,11 @@ public sealed partial class LessonForm : Form
             catch
             {
                 // On any setup failure the half-built player is disposed and the exception is
-                // rethrown; configSource is only cleared if nothing replaced it meanwhile.
+                // rethrown; playerWindow is only cleared if nothing replaced it meanwhile.
                 context.CurrentWindow.Dispose();
-                if (configSource == context.CurrentWindow)
+                if (playerWindow == context.CurrentWindow)
                 {
-                    configSource = null;
+                    playerWindow = null;
                 }
                 throw;
             }
@@ -235,12 +235,12 @@ public sealed partial class LessonForm : Form
         /// </summary>
         private void StoreItemState()
         {
-            JsonCache cache = Context.Owner.itemLookup;
+            JsonCache cache = Context.Owner.noteStates;
             var state = new NoteState();
             state.Seen = Button.GetAutoAdvance();
             state.Note = Button.GetTitleText();
             cache.Set(Row.Index, state);
-            Context.Owner.itemLookup.Save();
+            Context.Owner.noteStates.Save();
             Context.Owner.RefreshSections(false);
         }
     }

@@ -20,7 +20,7 @@ public sealed partial class LessonForm : Form
         {
             // Nothing is saved when no lookup is loaded; all errors during saving are swallowed so
             // closing is never blocked.
-            if (itemLookup == null)
+            if (noteStates == null)
                 return;
             DayGroup group = null;
             foreach (DayGroup current in dayGroups)
@@ -38,7 +38,7 @@ public sealed partial class LessonForm : Form
                         if (!(row.Controls[0] is PlaybackControl playback))
                             continue;
                         if (playback.Tag is Lesson lesson)
-                            itemLookup.Set(lesson.Index, new NoteState
+                            noteStates.Set(lesson.Index, new NoteState
                             {
                                 Seen = playback.GetAutoAdvance(),
                                 Note = playback.GetTitleText()
@@ -48,7 +48,7 @@ public sealed partial class LessonForm : Form
             }
 
             // Save runs once after all groups are collected, not per item.
-            itemLookup.Save();
+            noteStates.Save();
         }
         catch
         {
@@ -62,8 +62,8 @@ public sealed partial class LessonForm : Form
     {
         try
         {
-            if (closeCallback != null)
-                RemoveLayoutChanged(closeCallback);
+            if (layoutChangedHandler != null)
+                RemoveLayoutChanged(layoutChangedHandler);
         }
         catch
         {

@@ -24,12 +24,12 @@ public sealed partial class LessonForm : Form
     private readonly string mediaFolder;
     private readonly HttpClient httpClient;
     private readonly List<DayGroup> dayGroups = new List<DayGroup>();
-    private readonly JsonCache itemLookup;
-    private readonly EventHandler closeCallback;
+    private readonly JsonCache noteStates;
+    private readonly EventHandler layoutChangedHandler;
 
     private CourseSession activeSearch;
     private List<Lesson> lessons;
-    private MainForm configSource;
+    private MainForm playerWindow;
     private bool isLoading;
     private bool hasActiveFilter;
     private bool isDragging;
@@ -37,7 +37,7 @@ public sealed partial class LessonForm : Form
     private ThemeMode currentTheme;
     private Color accentColor = Color.FromArgb(88, 48, 190);
     private Color durationColor = Color.FromArgb(120, 126, 150);
-    private float groupTitleFontScale = 12f;
+    private float chevronFontSize = 12f;
     private float captionFontSize = 9f;
 
     private Panel headerContainer;
@@ -56,12 +56,12 @@ public sealed partial class LessonForm : Form
         mediaFolder = Path.Combine(CourseTokenStore.dsw(), SanitizeFileName(courseSlug));
         activeSearch = CourseTokenStore.FindLicenseBySlug(courseSlug);
         httpClient = HttpClientFactory.CreateClient(null);
-        itemLookup = new JsonCache(Path.Combine(mediaFolder, nameof(NoteState) + ".json"));
+        noteStates = new JsonCache(Path.Combine(mediaFolder, nameof(NoteState) + ".json"));
         InitializeComponent();
         Text = courseSlug;
         headerBar.Text = courseSlug;
-        closeCallback = OnLayoutChanged;
-        AddLayoutChanged(closeCallback);
+        layoutChangedHandler = OnLayoutChanged;
+        AddLayoutChanged(layoutChangedHandler);
         ThemeManager.AddThemeChanged(OnThemeChanged);
         ApplyTheme(ThemeManager.GetTheme());
         Load += OnFormLoad;
@@ -268,7 +268,7 @@ public sealed partial class LessonForm : Form
     {
         var owner = new OwnerInfo
         {
-            IsActive = configSource != null && !configSource.IsDisposed,
+            IsActive = playerWindow != null && !playerWindow.IsDisposed,
             Owner = this
         };
         foreach (DayGroup group in dayGroups)
@@ -322,7 +322,7 @@ public sealed partial class LessonForm : Form
                 Tag = lesson
             };
             playback.SetDuration(lesson.DurationSeconds);
-            NoteState state = itemLookup.Get(lesson.Index);
+            NoteState state = noteStates.Get(lesson.Index);
             if (state != null)
             {
                 playback.SetAutoAdvance(state.Seen);
@@ -699,9 +699,9 @@ public sealed partial class LessonForm : Form
 
         internal void OnFormClosed(object sender, FormClosedEventArgs e)
         {
-            if (Owner.configSource == CurrentWindow)
+            if (Owner.playerWindow == CurrentWindow)
             {
-                Owner.configSource = null;
+                Owner.playerWindow = null;
             }
             if (!Owner.IsDisposed)
             {
