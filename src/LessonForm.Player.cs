@@ -182,7 +182,7 @@ public sealed partial class LessonForm : Form
         /// isLoading on the owner is shared by all items, so a second click anywhere is ignored
         /// while one item is being processed.
         /// </summary>
-        internal async void HandleBusyAsync(object sender, EventArgs e)
+        internal async void OnPlayClicked(object sender, EventArgs e)
         {
             if (Context.Owner.isLoading)
             {
@@ -194,7 +194,7 @@ public sealed partial class LessonForm : Form
             Button.UseWaitCursor = true;
             try
             {
-                await Context.Owner.ProcessItemAsync(Row);
+                await Context.Owner.PlayItemAsync(Row);
             }
             finally
             {
@@ -209,22 +209,22 @@ public sealed partial class LessonForm : Form
             }
         }
 
-        internal async void HandleRemoveAsync(object sender, EventArgs e)
+        internal async void OnDownloadClicked(object sender, EventArgs e)
         {
-            await Context.Owner.PlayItemAsync(Row, Button);
+            await Context.Owner.DownloadItemAsync(Row, Button);
         }
 
-        internal async void HandleMoveAsync(object sender, EventArgs e)
+        internal async void OnAttachmentClicked(object sender, EventArgs e)
         {
-            await Context.Owner.NavigateToItemAsync(Button, Row);
+            await Context.Owner.OpenAttachmentAsync(Button, Row);
         }
 
-        internal void ApplyItemValues(object sender, EventArgs e)
+        internal void OnSeenChanged(object sender, EventArgs e)
         {
             StoreItemState();
         }
 
-        internal void ApplyItemValuesCopy(object sender, EventArgs e)
+        internal void OnNoteChanged(object sender, EventArgs e)
         {
             StoreItemState();
         }

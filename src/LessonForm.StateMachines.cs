@@ -79,7 +79,7 @@ public sealed partial class LessonForm : Form
 
         try
         {
-            DisposeSearch();
+            ReleaseResources();
         }
         catch
         {

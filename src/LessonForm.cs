@@ -205,13 +205,13 @@ public sealed partial class LessonForm : Form
     }
 
     /// <summary>Play: opens the lesson in the player.</summary>
-    private Task ProcessItemAsync(Lesson lesson)
+    private Task PlayItemAsync(Lesson lesson)
     {
         return OpenLessonPlayerAsync(lesson);
     }
 
     /// <summary>Download: fetches the lesson's file in the job window.</summary>
-    private Task PlayItemAsync(Lesson lesson, PlaybackControl panel)
+    private Task DownloadItemAsync(Lesson lesson, PlaybackControl panel)
     {
         return DownloadLessonAsync(lesson, panel);
     }
@@ -220,7 +220,7 @@ public sealed partial class LessonForm : Form
     /// Attachment: opens the lesson's first attachment when it is in the course folder, otherwise
     /// downloads it there in the job window.
     /// </summary>
-    private async Task NavigateToItemAsync(PlaybackControl panel, Lesson lesson)
+    private async Task OpenAttachmentAsync(PlaybackControl panel, Lesson lesson)
     {
         string path = GetAttachmentPath(lesson);
         if (path != null)
@@ -337,11 +337,11 @@ public sealed partial class LessonForm : Form
                 Row = lesson,
                 Context = context
             };
-            playback.PlayClicked += handlers.HandleBusyAsync;
-            playback.DownloadClicked += handlers.HandleRemoveAsync;
-            playback.AttachmentClicked += handlers.HandleMoveAsync;
-            playback.SeenChanged += handlers.ApplyItemValues;
-            playback.NoteChanged += handlers.ApplyItemValuesCopy;
+            playback.PlayClicked += handlers.OnPlayClicked;
+            playback.DownloadClicked += handlers.OnDownloadClicked;
+            playback.AttachmentClicked += handlers.OnAttachmentClicked;
+            playback.SeenChanged += handlers.OnSeenChanged;
+            playback.NoteChanged += handlers.OnNoteChanged;
             var row = new Panel
             {
                 Dock = DockStyle.Top,
@@ -626,7 +626,7 @@ public sealed partial class LessonForm : Form
         Invalidate(true);
     }
 
-    private void DisposeSearch()
+    private void ReleaseResources()
     {
         httpClient.Dispose();
         Load -= OnFormLoad;
