@@ -6,7 +6,7 @@ public sealed class DayGroup
 {
     public string Heading;
     public List<Lesson> Items;
-    public bool IsSelected;
+    public bool IsExpanded;
     public Panel CardPanel;
     public Panel ThumbnailPanel;
     public Label TitleLabel;

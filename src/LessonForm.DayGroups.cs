@@ -176,7 +176,7 @@ public sealed partial class LessonForm : Form
             {
                 Heading = entry.Key,
                 Items = entry.Value,
-                IsSelected = false
+                IsExpanded = false
             };
             builder.ContainerPanel = new Panel
             {
@@ -290,13 +290,13 @@ public sealed partial class LessonForm : Form
             EnableDoubleBuffering(builder.ContentPanel);
             builder.IsExpanded = false;
             builder.Changed = new Action(builder.UpdateLayout);
-            builder.HeaderPanel.Click += new EventHandler(builder.OnDocumentLoaded);
-            titleLabel.Click += new EventHandler(builder.OnDocumentSaved);
-            toggleHost.Click += new EventHandler(builder.OnSelectionChanged);
-            builder.ToggleLabel.Click += new EventHandler(builder.OnFocusLost);
-            icon.Click += new EventHandler(builder.OnValidated);
-            countLabel.Click += new EventHandler(builder.OnMouseLeave);
-            durationLabel.Click += new EventHandler(builder.OnEnabledChanged);
+            builder.HeaderPanel.Click += new EventHandler(builder.OnHeaderClick);
+            titleLabel.Click += new EventHandler(builder.OnTitleClick);
+            toggleHost.Click += new EventHandler(builder.OnToggleHostClick);
+            builder.ToggleLabel.Click += new EventHandler(builder.OnToggleLabelClick);
+            icon.Click += new EventHandler(builder.OnIconClick);
+            countLabel.Click += new EventHandler(builder.OnCountClick);
+            durationLabel.Click += new EventHandler(builder.OnDurationClick);
             builder.HeaderPanel.MouseEnter += new EventHandler(builder.ApplyHoverColor);
             builder.HeaderPanel.MouseLeave += new EventHandler(builder.ResetHeaderColor);
             titleLabel.MouseEnter += new EventHandler(builder.ApplyHoverColor);
@@ -335,7 +335,7 @@ public sealed partial class LessonForm : Form
             // The card starts collapsed: header plus progress strip only, with the content panel
             // at height 0 and hidden.
             builder.ContainerPanel.Height = builder.HeaderPanel.Height + progressTrack.Height;
-            builder.HeaderPanel.Resize += new EventHandler(builder.SyncSecondaryHeight);
+            builder.HeaderPanel.Resize += new EventHandler(builder.SyncCardHeight);
             this.contentPanel.Controls.Add(builder.ContainerPanel);
             // An 11 px spacer is added after each card to keep a gap between cards.
             Panel spacer = new Panel

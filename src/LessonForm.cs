@@ -743,29 +743,29 @@ public sealed partial class LessonForm : Form
             }
             ContentPanel.Visible = IsExpanded;
             ContentPanel.Height = IsExpanded ? rowsHeight + ContentPanel.Padding.Vertical : 0;
-            SyncSecondaryHeight(this, EventArgs.Empty);
+            SyncCardHeight(this, EventArgs.Empty);
         }
 
         private void Toggle()
         {
             IsExpanded = !IsExpanded;
-            Model.IsSelected = IsExpanded;
+            Model.IsExpanded = IsExpanded;
             Changed?.Invoke();
         }
 
-        internal void OnDocumentLoaded(object sender, EventArgs e) => Toggle();
+        internal void OnHeaderClick(object sender, EventArgs e) => Toggle();
 
-        internal void OnDocumentSaved(object sender, EventArgs e) => Toggle();
+        internal void OnTitleClick(object sender, EventArgs e) => Toggle();
 
-        internal void OnSelectionChanged(object sender, EventArgs e) => Toggle();
+        internal void OnToggleHostClick(object sender, EventArgs e) => Toggle();
 
-        internal void OnFocusLost(object sender, EventArgs e) => Toggle();
+        internal void OnToggleLabelClick(object sender, EventArgs e) => Toggle();
 
-        internal void OnValidated(object sender, EventArgs e) => Toggle();
+        internal void OnIconClick(object sender, EventArgs e) => Toggle();
 
-        internal void OnMouseLeave(object sender, EventArgs e) => Toggle();
+        internal void OnCountClick(object sender, EventArgs e) => Toggle();
 
-        internal void OnEnabledChanged(object sender, EventArgs e) => Toggle();
+        internal void OnDurationClick(object sender, EventArgs e) => Toggle();
 
         internal void ApplyHoverColor(object sender, EventArgs e)
         {
@@ -781,7 +781,7 @@ public sealed partial class LessonForm : Form
         }
 
         /// <summary>The card is its header, its progress strip and, when open, its rows.</summary>
-        internal void SyncSecondaryHeight(object sender, EventArgs e)
+        internal void SyncCardHeight(object sender, EventArgs e)
         {
             if (ContainerPanel == null || HeaderPanel == null)
             {
