@@ -15,7 +15,7 @@ public sealed partial class LessonForm : Form
     /// </summary>
     private async Task OpenLessonPlayerAsync(Lesson lesson)
     {
-        var context = new DownloadContext2();
+        var context = new PlayerOpenContext();
         context.Owner = this;
 
         try
@@ -247,7 +247,7 @@ public sealed partial class LessonForm : Form
 
     private sealed class LessonPayload
     {
-        public int Step;
+        public int StatusCode;
         public string Message;
     }
 
@@ -258,16 +258,16 @@ public sealed partial class LessonForm : Form
 
     private struct OwnerInfo
     {
-        public bool IsActive;
+        public bool IsPlayerOpen;
         public LessonForm Owner;
     }
 
     private struct LayoutMetrics
     {
-        public int Row;
-        public int Column;
-        public int Span;
-        public double Weight;
+        public int LessonCount;
+        public int SeenCount;
+        public int TotalSeconds;
+        public double WatchedSeconds;
     }
 
     private struct RawPayload

@@ -138,16 +138,16 @@ public sealed partial class LessonForm : Form
         PlaybackControl playback = control as PlaybackControl;
         if (playback != null)
         {
-            // Row counts playback controls, Column counts those with auto-advance set, Span sums
-            // known durations.
-            metrics.Row++;
+            // LessonCount counts playback controls, SeenCount counts those with auto-advance set,
+            // TotalSeconds sums known durations.
+            metrics.LessonCount++;
             if (playback.GetAutoAdvance())
-                metrics.Column++;
+                metrics.SeenCount++;
             if (playback.GetDuration().HasValue)
-                metrics.Span += playback.GetDuration().Value;
-            // Saved playback positions are folded in only when the owner is not active; failures
+                metrics.TotalSeconds += playback.GetDuration().Value;
+            // Saved playback positions are folded in only when no player is open; failures
             // reading history are ignored per control.
-            if (!owner.IsActive)
+            if (!owner.IsPlayerOpen)
                 try
                 {
                     if (playback.Tag is Lesson lesson)
@@ -167,7 +167,7 @@ public sealed partial class LessonForm : Form
                                 duration = lesson.DurationSeconds.Value;
                             if (duration > 0d)
                             {
-                                metrics.Weight += Math.Min(position, duration);
+                                metrics.WatchedSeconds += Math.Min(position, duration);
                                 // Progress ratio is clamped to 0..1, e.g. 150 s of 600 s gives
                                 // 0.25.
                                 playback.ApplyVolume(Math.Max(0d, Math.Min(1d, position / duration)));
@@ -221,7 +221,7 @@ public sealed partial class LessonForm : Form
                     lessons = new List<Lesson>();
                     // ConfigureAwait(false) means the parsing below may run on a thread-pool
                     // thread, so this method must not touch form controls.
-                    payloadAwaiter = form.DownloadAttachmentAsync(url, CancellationToken.None).ConfigureAwait(continueOnCapturedContext: false).GetAwaiter();
+                    payloadAwaiter = form.FetchTextAsync(url, CancellationToken.None).ConfigureAwait(continueOnCapturedContext: false).GetAwaiter();
                     if (!payloadAwaiter.IsCompleted)
                     {
                         currentState = (state = 0);
@@ -419,10 +419,10 @@ public sealed partial class LessonForm : Form
                     }
                     else
                     {
-                        context.TargetName = form.GetLocalVideoPath(lesson);
+                        context.TargetPath = form.GetLocalVideoPath(lesson);
                         // The target folder is created first so the fetch can write the local
                         // file; an existing folder is not an error.
-                        Directory.CreateDirectory(Path.GetDirectoryName(context.TargetName)!);
+                        Directory.CreateDirectory(Path.GetDirectoryName(context.TargetPath)!);
                         // The job window is parented to the top-level form when this form is
                         // hosted inside another.
                         Form parent = form.TopLevelControl as Form ?? form;
@@ -451,7 +451,7 @@ public sealed partial class LessonForm : Form
     }
 
     [StructLayout(LayoutKind.Auto)]
-    private struct DownloadAttachmentStateMachine : IAsyncStateMachine
+    private struct FetchTextStateMachine : IAsyncStateMachine
     {
         public int state;
         public AsyncTaskMethodBuilder<LessonPayload> builder;
@@ -545,7 +545,7 @@ public sealed partial class LessonForm : Form
                         string body = bodyAwaiter.GetResult();
                         result = new LessonPayload
                         {
-                            Step = (int)response.StatusCode,
+                            StatusCode = (int)response.StatusCode,
                             Message = body
                         };
                     }

@@ -163,9 +163,9 @@ public sealed partial class LessonForm : Form
         return machine.builder.Task;
     }
 
-    private Task<LessonPayload> DownloadAttachmentAsync(string url, CancellationToken cancellation)
+    private Task<LessonPayload> FetchTextAsync(string url, CancellationToken cancellation)
     {
-        var machine = new DownloadAttachmentStateMachine
+        var machine = new FetchTextStateMachine
         {
             builder = AsyncTaskMethodBuilder<LessonPayload>.Create(),
             owner = this,
@@ -268,7 +268,7 @@ public sealed partial class LessonForm : Form
     {
         var owner = new OwnerInfo
         {
-            IsActive = playerWindow != null && !playerWindow.IsDisposed,
+            IsPlayerOpen = playerWindow != null && !playerWindow.IsDisposed,
             Owner = this
         };
         foreach (DayGroup group in dayGroups)
@@ -283,12 +283,12 @@ public sealed partial class LessonForm : Form
             }
             var metrics = new LayoutMetrics();
             AccumulateProgress(group.ImagePanel, ref owner, ref metrics);
-            group.CountLabel.Text = metrics.Column + "/" + metrics.Row;
-            group.BadgeLabel.Text = FormatDuration(metrics.Span);
-            double ratio = metrics.Row > 0 ? (double)metrics.Column / metrics.Row : 0d;
-            if (metrics.Span > 0)
+            group.CountLabel.Text = metrics.SeenCount + "/" + metrics.LessonCount;
+            group.BadgeLabel.Text = FormatDuration(metrics.TotalSeconds);
+            double ratio = metrics.LessonCount > 0 ? (double)metrics.SeenCount / metrics.LessonCount : 0d;
+            if (metrics.TotalSeconds > 0)
             {
-                ratio = Math.Max(ratio, metrics.Weight / metrics.Span);
+                ratio = Math.Max(ratio, metrics.WatchedSeconds / metrics.TotalSeconds);
             }
             group.BorderPanel.Tag = Math.Min(1d, ratio);
             group.BorderPanel.Width = (int)(group.SelectionPanel.ClientSize.Width * Math.Min(1d, ratio));
@@ -668,12 +668,12 @@ public sealed partial class LessonForm : Form
         public LessonForm Owner;
         public PlaybackControl Host;
         public string SourceUrl;
-        public string TargetName;
+        public string TargetPath;
 
-        /// <summary>Segmented and resumable (FileDownloader's part files) into TargetName.</summary>
+        /// <summary>Segmented and resumable (FileDownloader's part files) into TargetPath.</summary>
         internal async Task FetchAsync(IProgress<CachedEntry> progress, CancellationToken cancel)
         {
-            await FileDownloader.DownloadFileAsync(SourceUrl, TargetName, Owner.activeSearch?.Token, null, progress, cancel, DownloadStallSeconds, DownloadSegments, null);
+            await FileDownloader.DownloadFileAsync(SourceUrl, TargetPath, Owner.activeSearch?.Token, null, progress, cancel, DownloadStallSeconds, DownloadSegments, null);
             if (!Host.IsDisposed)
             {
                 Host.SetDownloaded(true);
@@ -683,7 +683,7 @@ public sealed partial class LessonForm : Form
     }
 
     /// <summary>What opening the player needs, and its two handlers.</summary>
-    private sealed class DownloadContext2
+    private sealed class PlayerOpenContext
     {
         public LessonForm Owner;
         public Form Window;
