@@ -4,16 +4,16 @@
 /// </summary>
 public sealed class ProgressRecord
 {
-    private bool flag;
+    private bool responded;
     private ConnectionStatus state;
     private string title;
-    private string note;
-    private string path;
-    private string label;
+    private string host;
+    private string proxy;
+    private string detail;
 
-    public bool GetFlag() => flag;
+    public bool GetFlag() => responded;
 
-    public void SetFlag(bool value) => flag = value;
+    public void SetFlag(bool value) => responded = value;
 
     public ConnectionStatus GetState() => state;
 
@@ -23,15 +23,15 @@ public sealed class ProgressRecord
 
     public void SetTitle(string value) => title = value;
 
-    public string GetNote() => note;
+    public string GetNote() => host;
 
-    public void SetNote(string value) => note = value;
+    public void SetNote(string value) => host = value;
 
-    public string GetPath() => path;
+    public string GetPath() => proxy;
 
-    public void SetPath(string value) => path = value;
+    public void SetPath(string value) => proxy = value;
 
-    public string GetLabel() => label;
+    public string GetLabel() => detail;
 
-    public void SetLabel(string value) => label = value;
+    public void SetLabel(string value) => detail = value;
 }
