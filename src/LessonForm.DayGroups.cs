@@ -27,7 +27,7 @@ public sealed partial class LessonForm : Form
         // Thumb length is the visible fraction of the content applied to the scroll thumb
         // control's height, never below 54 px. Example: viewport 400, content 1600, thumb control
         // 400 gives 100 px.
-        int thumbHeight = Math.Max(54, (int)((float)viewportHeight / (float)contentHeight * (float)this.scrollThumb.Height));
+        int thumbHeight = Math.Max(54, (int)((float)viewportHeight / contentHeight * this.scrollThumb.Height));
         // Travel left for the thumb; when the minimum length fills the whole control there is
         // nowhere to drag, so the method returns.
         int trackLength = this.scrollThumb.Height - thumbHeight;
@@ -41,7 +41,7 @@ public sealed partial class LessonForm : Form
         thumbOffset = Math.Max(0, Math.Min(trackLength, thumbOffset));
         // Maps thumb travel linearly onto scroll range. Example: offset 150 of track 300 with
         // maxOffset 1200 gives scrollY 600.
-        int scrollY = (int)((float)thumbOffset / (float)trackLength * (float)maxOffset);
+        int scrollY = (int)((float)thumbOffset / trackLength * maxOffset);
         // AutoScrollPosition is set with a positive Y, though reading it back gives a negative
         // one.
         this.contentPanel.AutoScrollPosition = new Point(0, scrollY);
@@ -128,7 +128,7 @@ public sealed partial class LessonForm : Form
         }
         try
         {
-            placeholderImage = (Image)((Image)ImageResources.ResourceBitmap37()).Clone();
+            placeholderImage = (Image)ImageResources.ResourceBitmap37().Clone();
         }
         catch
         {
@@ -373,10 +373,9 @@ public sealed partial class LessonForm : Form
                     string path = this.GetLocalVideoPath(lesson);
                     if (File.Exists(path))
                     {
-                        string title = lesson.Title;
                         // An untitled lesson is labelled with its index padded to two digits, e.g.
                         // index 3 gives "章节 03".
-                        items.Add(new MainForm.FileItem(path, title ?? ("章节 " + lesson.Index.ToString("00"))));
+                        items.Add(new MainForm.FileItem(path, lesson.Title ?? ("章节 " + lesson.Index.ToString("00"))));
                     }
                 }
                 catch
@@ -412,7 +411,7 @@ public sealed partial class LessonForm : Form
         this.headerBar.BorderStyle = BorderStyle.None;
         this.headerBar.AutoSize = false;
         // Height scales from 96 DPI; at 144 DPI the bar is 51 px.
-        float scale = (float)DpiHelper.GetDeviceDpi(this) / 96f;
+        float scale = DpiHelper.GetDeviceDpi(this) / 96f;
         this.headerBar.Height = (int)(34f * scale);
         GraphicsPath path = new GraphicsPath();
         try
@@ -513,8 +512,7 @@ public sealed partial class LessonForm : Form
         try
         {
             // Only the first attachment is looked up.
-            List<UpdateSource> attachments = lesson.Attachments;
-            UpdateSource attachment = attachments?.FirstOrDefault();
+            UpdateSource attachment = lesson.Attachments?.FirstOrDefault();
             if (attachment == null || string.IsNullOrWhiteSpace(attachment.Url))
             {
                 return null;

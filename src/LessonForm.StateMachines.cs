@@ -26,8 +26,7 @@ public sealed partial class LessonForm : Form
             foreach (DayGroup current in dayGroups)
             {
                 group = current;
-                Panel itemsPanel = group?.ImagePanel;
-                if (itemsPanel != null)
+                if (group?.ImagePanel != null)
                 {
                     foreach (Control child in group.ImagePanel.Controls)
                     {
@@ -556,7 +555,7 @@ public sealed partial class LessonForm : Form
                         // survives the suspension.
                         if (currentState < 0 && response != null)
                         {
-                            ((IDisposable)response).Dispose();
+                            response.Dispose();
                         }
                     }
                 }
@@ -566,7 +565,7 @@ public sealed partial class LessonForm : Form
                     // disposed only on completion or failure.
                     if (currentState < 0 && request != null)
                     {
-                        ((IDisposable)request).Dispose();
+                        request.Dispose();
                     }
                 }
             }
