@@ -359,10 +359,10 @@ public sealed partial class LessonForm : Form
     /// so the first item matched by the matcher leads and the ones before it go to the end; with no
     /// match the order stays unchanged.
     /// </summary>
-    private List<MainForm.FileItem> BuildPlaylist(string searchText)
+    private List<MainForm.FileItem> BuildPlaylist(string filePath)
     {
         NameMatcher matcher = new NameMatcher();
-        matcher.ExpectedName = searchText;
+        matcher.ExpectedPath = filePath;
         List<MainForm.FileItem> items = new List<MainForm.FileItem>();
         if (this.lessons != null)
         {
@@ -383,7 +383,7 @@ public sealed partial class LessonForm : Form
                 }
             }
         }
-        if (!string.IsNullOrWhiteSpace(matcher.ExpectedName) && items.Count > 0)
+        if (!string.IsNullOrWhiteSpace(matcher.ExpectedPath) && items.Count > 0)
         {
             int startIndex = 0;
             int found = items.FindIndex(matcher.Matches);

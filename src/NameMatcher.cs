@@ -1,16 +1,16 @@
 using System;
 using System.IO;
 
-/// <summary>Finds the playlist item of one file: ExpectedName is its path.</summary>
+/// <summary>Finds the playlist item of one file: ExpectedPath is its path.</summary>
 public sealed class NameMatcher
 {
-    public string ExpectedName;
+    public string ExpectedPath;
 
     public bool Matches(MainForm.FileItem item)
     {
         try
         {
-            return string.Equals(Path.GetFullPath(item.GetPath()), Path.GetFullPath(ExpectedName), StringComparison.OrdinalIgnoreCase);
+            return string.Equals(Path.GetFullPath(item.GetPath()), Path.GetFullPath(ExpectedPath), StringComparison.OrdinalIgnoreCase);
         }
         catch
         {
