@@ -1,544 +1,793 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
 using System.Linq;
-using System.Reflection;
+using System.Net.Http;
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
-using Newtonsoft.Json;
 
+/// <summary>
+/// The lesson list of one course: its constructor, fields and the methods the other parts call.
+/// </summary>
 public sealed partial class LessonForm : Form
 {
-    private void SyncListScrollFromThumb(object sender, MouseEventArgs e)
+    private static Image placeholderImage;
+
+    private readonly string courseSlug;
+    private readonly string listUrl;
+    private readonly string mediaFolder;
+    private readonly HttpClient httpClient;
+    private readonly List<DayGroup> dayGroups = new List<DayGroup>();
+    private readonly JsonCache noteStates;
+    private readonly EventHandler layoutChangedHandler;
+
+    private CourseSession activeSearch;
+    private List<Lesson> lessons;
+    private MainForm playerWindow;
+    private bool isLoading;
+    private bool hasActiveFilter;
+    private bool isDragging;
+    private int dragStartY;
+    private ThemeMode currentTheme;
+    private Color accentColor = Color.FromArgb(88, 48, 190);
+    private Color durationColor = Color.FromArgb(120, 126, 150);
+    private float chevronFontSize = 12f;
+    private float captionFontSize = 9f;
+
+    private Panel headerContainer;
+    private Label headerBar;
+    private Panel contentPanel;
+    private Panel scrollThumb;
+
+    /// <summary>
+    /// TITLE is the course's slug (its licence and the folder of its lesson files under the store
+    /// root); URL is the address of its lesson list.
+    /// </summary>
+    public LessonForm(string title, string url)
     {
-        if (!this.isDragging || this.contentPanel == null || this.scrollThumb == null)
-        {
-            return;
-        }
-        int contentHeight = this.GetContentHeight();
-        int viewportHeight = this.contentPanel.ClientSize.Height;
-        int maxOffset = this.GetMaxScrollOffset();
-        // Nothing to scroll when the content fits, so dragging does nothing.
-        if (maxOffset <= 0)
-        {
-            return;
-        }
-        // Thumb length is the visible fraction of the content applied to the scroll thumb
-        // control's height, never below 54 px. Example: viewport 400, content 1600, thumb control
-        // 400 gives 100 px.
-        int thumbHeight = Math.Max(54, (int)((float)viewportHeight / (float)contentHeight * (float)this.scrollThumb.Height));
-        // Travel left for the thumb; when the minimum length fills the whole control there is
-        // nowhere to drag, so the method returns.
-        int trackLength = this.scrollThumb.Height - thumbHeight;
-        if (trackLength <= 0)
-        {
-            return;
-        }
-        // dragStartY is the grab offset taken on mouse down, so the thumb keeps its position under
-        // the cursor rather than jumping its top edge to it.
-        int thumbOffset = e.Y - this.dragStartY;
-        thumbOffset = Math.Max(0, Math.Min(trackLength, thumbOffset));
-        // Maps thumb travel linearly onto scroll range. Example: offset 150 of track 300 with
-        // maxOffset 1200 gives scrollY 600.
-        int scrollY = (int)((float)thumbOffset / (float)trackLength * (float)maxOffset);
-        // AutoScrollPosition is set with a positive Y, though reading it back gives a negative
-        // one.
-        this.contentPanel.AutoScrollPosition = new Point(0, scrollY);
-        this.scrollThumb.Visible = true;
-        this.scrollThumb.Invalidate();
+        courseSlug = title ?? string.Empty;
+        listUrl = url;
+        mediaFolder = Path.Combine(CourseTokenStore.dsw(), SanitizeFileName(courseSlug));
+        activeSearch = CourseTokenStore.FindLicenseBySlug(courseSlug);
+        httpClient = HttpClientFactory.CreateClient(null);
+        noteStates = new JsonCache(Path.Combine(mediaFolder, nameof(NoteState) + ".json"));
+        InitializeComponent();
+        Text = courseSlug;
+        headerBar.Text = courseSlug;
+        layoutChangedHandler = OnLayoutChanged;
+        AddLayoutChanged(layoutChangedHandler);
+        ThemeManager.AddThemeChanged(OnThemeChanged);
+        ApplyTheme(ThemeManager.GetTheme());
+        Load += OnFormLoad;
+        FormClosing += OnFormClosing;
+        FormClosed += OnFormClosed;
     }
 
-    private List<Lesson> ParseLessons(string json)
+    private void InitializeComponent()
     {
+        SuspendLayout();
+        headerContainer = new Panel
+        {
+            Dock = DockStyle.Top,
+            Height = 62,
+            Padding = new Padding(16, 14, 16, 14)
+        };
+        headerBar = new Label
+        {
+            Left = 16,
+            Top = 14,
+            Width = 600,
+            TextAlign = ContentAlignment.MiddleCenter,
+            Anchor = AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Top
+        };
+        headerContainer.Controls.Add(headerBar);
+        headerBar.Resize += (sender, e) => ApplyRoundedRegion();
+        headerContainer.Resize += (sender, e) => UpdateHeaderLayout();
+        contentPanel = new Panel
+        {
+            Dock = DockStyle.Fill,
+            AutoScroll = true
+        };
+        EnableDoubleBuffering(contentPanel);
+        contentPanel.Scroll += (sender, e) => scrollThumb.Invalidate();
+        contentPanel.MouseWheel += (sender, e) => scrollThumb.Invalidate();
+        contentPanel.MouseDown += OnMouseClick;
+        scrollThumb = new Panel
+        {
+            Dock = DockStyle.Right,
+            Width = 8,
+            Visible = false
+        };
+        EnableDoubleBuffering(scrollThumb);
+        scrollThumb.Paint += PaintScrollThumb;
+        scrollThumb.MouseDown += StartThumbDrag;
+        scrollThumb.MouseMove += SyncListScrollFromThumb;
+        scrollThumb.MouseUp += (sender, e) => isDragging = false;
+        Controls.Add(contentPanel);
+        Controls.Add(scrollThumb);
+        Controls.Add(headerContainer);
+        ClientSize = new Size(900, 600);
+        ResumeLayout(false);
+        headerBar.Width = headerContainer.ClientSize.Width - 32;
+        UpdateHeaderLayout();
+    }
+
+    private async void OnFormLoad(object sender, EventArgs e)
+    {
+        await ReloadAsync();
+    }
+
+    /// <summary>
+    /// Loads the list from listUrl and shows it; a failed request or a list that does not parse
+    /// shows the failure in the form's message box and leaves the list as it was.
+    /// </summary>
+    internal async Task ReloadAsync()
+    {
+        List<Lesson> loaded;
         try
         {
-            // A null or empty result, or JSON without sessions, produces an empty list; a parse
-            // exception returns null instead, so callers must handle both.
-            List<LessonDto> dtos = JsonConvert.DeserializeObject<CourseSessionsResponse>(json)?.Sessions;
-            if (dtos == null)
-            {
-                dtos = new List<LessonDto>();
-            }
-            List<Lesson> lessons = new List<Lesson>();
-            foreach (LessonDto dto in dtos)
-            {
-                Lesson lesson = new Lesson();
-                // Index comes from hiw, or from hip when hiw is null.
-                lesson.Index = dto.hiw ?? dto.hip;
-                lesson.Title = dto.hiq;
-                lesson.Description = dto.his;
-                lesson.VideoUrl = dto.hir;
-                lesson.DurationSeconds = dto.hit;
-                lesson.GroupTitle = dto.hiu;
-                if (dto.hiv != null)
-                {
-                    lesson.Attachments.AddRange(dto.hiv);
-                }
-                lessons.Add(lesson);
-            }
-            return lessons;
+            loaded = await LoadLessonsAsync(listUrl);
         }
-        catch
+        catch (Exception ex)
         {
+            if (!IsDisposed)
+            {
+                ShowMessageBox(ex.Message, Text, StringTable.czn(-1881680834));
+            }
+            return;
+        }
+        if (IsDisposed)
+        {
+            return;
+        }
+        lessons = loaded;
+        RenderDayGroups(lessons);
+    }
+
+    private Task<List<Lesson>> LoadLessonsAsync(string url)
+    {
+        var machine = new LessonLoader
+        {
+            builder = AsyncTaskMethodBuilder<List<Lesson>>.Create(),
+            owner = this,
+            url = url,
+            state = -1
+        };
+        machine.builder.Start(ref machine);
+        return machine.builder.Task;
+    }
+
+    private Task<LessonPayload> FetchTextAsync(string url, CancellationToken cancellation)
+    {
+        var machine = new FetchTextStateMachine
+        {
+            builder = AsyncTaskMethodBuilder<LessonPayload>.Create(),
+            owner = this,
+            url = url,
+            cancellation = cancellation,
+            state = -1
+        };
+        machine.builder.Start(ref machine);
+        return machine.builder.Task;
+    }
+
+    /// <summary>Whether the course's licence (read again from the store) can fetch lessons.</summary>
+    private Task<bool> InitializeAsync()
+    {
+        var machine = new ResponseCheckStateMachine
+        {
+            builder = AsyncTaskMethodBuilder<bool>.Create(),
+            owner = this,
+            state = -1
+        };
+        StartRunner(ref machine);
+        return machine.builder.Task;
+    }
+
+    private Task DownloadLessonAsync(Lesson lesson, PlaybackControl panel)
+    {
+        var machine = new LessonDownloader
+        {
+            builder = AsyncTaskMethodBuilder.Create(),
+            owner = this,
+            lesson = lesson,
+            panel = panel,
+            state = -1
+        };
+        machine.builder.Start(ref machine);
+        return machine.builder.Task;
+    }
+
+    /// <summary>Play: opens the lesson in the player.</summary>
+    private Task PlayItemAsync(Lesson lesson)
+    {
+        return OpenLessonPlayerAsync(lesson);
+    }
+
+    /// <summary>Download: fetches the lesson's file in the job window.</summary>
+    private Task DownloadItemAsync(Lesson lesson, PlaybackControl panel)
+    {
+        return DownloadLessonAsync(lesson, panel);
+    }
+
+    /// <summary>
+    /// Attachment: opens the lesson's first attachment when it is in the course folder, otherwise
+    /// downloads it there in the job window.
+    /// </summary>
+    private async Task OpenAttachmentAsync(PlaybackControl panel, Lesson lesson)
+    {
+        string path = GetAttachmentPath(lesson);
+        if (path != null)
+        {
+            try
+            {
+                Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+            }
+            catch
+            {
+            }
+            return;
+        }
+        UpdateSource attachment = lesson.Attachments.FirstOrDefault();
+        if (attachment == null || string.IsNullOrWhiteSpace(attachment.Url))
+        {
+            return;
+        }
+        if (!await InitializeAsync())
+        {
+            ShowMessageBox(StringTable.czn(-1881683156), StringTable.czn(-1881680665), StringTable.czn(-1881680834));
+            return;
+        }
+        string url = ResolveUrl(attachment.Url);
+        string target = Path.Combine(mediaFolder, StringTable.czn(-1881683042), SanitizeFileName(Path.GetFileName(url)));
+        Directory.CreateDirectory(Path.GetDirectoryName(target));
+        string token = activeSearch?.Token;
+        Form parent = TopLevelControl as Form ?? this;
+        TaskRunnerForm.ShowJob(parent, attachment.Name, (progress, cancel) => FileDownloader.DownloadFileAsync(url, target, token, null, progress, cancel, DownloadStallSeconds, 1, null));
+        if (!panel.IsDisposed)
+        {
+            panel.SetAttachmentState(true, GetAttachmentPath(lesson) != null);
+        }
+    }
+
+    private const int DownloadStallSeconds = 60;
+
+    private const int DownloadSegments = 4;
+
+    /// <summary>
+    /// Rebuilds a group's rows when it has none (or always, with rebuild), then shows each group's
+    /// seen count, total duration and progress.
+    /// </summary>
+    private void RefreshSections(bool rebuild)
+    {
+        var owner = new OwnerInfo
+        {
+            IsPlayerOpen = playerWindow != null && !playerWindow.IsDisposed,
+            Owner = this
+        };
+        foreach (DayGroup group in dayGroups)
+        {
+            if (group.ImagePanel == null)
+            {
+                continue;
+            }
+            if (rebuild || group.ImagePanel.Controls.Count == 0)
+            {
+                BuildRows(group);
+            }
+            var metrics = new LayoutMetrics();
+            AccumulateProgress(group.ImagePanel, ref owner, ref metrics);
+            group.CountLabel.Text = metrics.SeenCount + "/" + metrics.LessonCount;
+            group.BadgeLabel.Text = FormatDuration(metrics.TotalSeconds);
+            double ratio = metrics.LessonCount > 0 ? (double)metrics.SeenCount / metrics.LessonCount : 0d;
+            if (metrics.TotalSeconds > 0)
+            {
+                ratio = Math.Max(ratio, metrics.WatchedSeconds / metrics.TotalSeconds);
+            }
+            group.BorderPanel.Tag = Math.Min(1d, ratio);
+            group.BorderPanel.Width = (int)(group.SelectionPanel.ClientSize.Width * Math.Min(1d, ratio));
+        }
+    }
+
+    private void BuildRows(DayGroup group)
+    {
+        var context = new DayGroupPanelBuilder
+        {
+            Owner = this,
+            Model = group,
+            ContentPanel = group.ImagePanel,
+            ContainerPanel = group.CardPanel,
+            HeaderPanel = group.ThumbnailPanel
+        };
+        Panel rows = group.ImagePanel;
+        rows.SuspendLayout();
+        foreach (Control old in rows.Controls.Cast<Control>().ToList())
+        {
+            old.Dispose();
+        }
+        float scale = ComputeDpiScale();
+        // Rows are docked Top, so they are added last lesson first to show in lesson order.
+        for (int i = group.Items.Count - 1; i >= 0; i--)
+        {
+            Lesson lesson = group.Items[i];
+            var playback = new PlaybackControl(lesson.Title, lesson.DurationSeconds.HasValue ? FormatDuration(lesson.DurationSeconds.Value) : string.Empty, scale)
+            {
+                Dock = DockStyle.Fill,
+                Tag = lesson
+            };
+            playback.SetDuration(lesson.DurationSeconds);
+            NoteState state = noteStates.Get(lesson.Index);
+            if (state != null)
+            {
+                playback.SetAutoAdvance(state.Seen);
+                playback.SetTitleText(state.Note);
+            }
+            playback.SetDownloaded(File.Exists(GetLocalVideoPath(lesson)));
+            playback.SetAttachmentState(lesson.Attachments.Count > 0, GetAttachmentPath(lesson) != null);
+            playback.ApplyTheme(currentTheme);
+            var handlers = new ItemMenuHandlers
+            {
+                Button = playback,
+                Row = lesson,
+                Context = context
+            };
+            playback.PlayClicked += handlers.OnPlayClicked;
+            playback.DownloadClicked += handlers.OnDownloadClicked;
+            playback.AttachmentClicked += handlers.OnAttachmentClicked;
+            playback.SeenChanged += handlers.OnSeenChanged;
+            playback.NoteChanged += handlers.OnNoteChanged;
+            var row = new Panel
+            {
+                Dock = DockStyle.Top,
+                Height = (int)(52 * scale),
+                Padding = new Padding(6, 3, 6, 3)
+            };
+            row.Controls.Add(playback);
+            rows.Controls.Add(row);
+        }
+        rows.ResumeLayout();
+    }
+
+    private static string GetJsonString(JsonElement element, string key)
+    {
+        if (element.ValueKind != JsonValueKind.Object)
+        {
+            return null;
+        }
+        var payload = new RawPayload { Json = element };
+        return ReadFirstString(new[] { key }, ref payload);
+    }
+
+    private static int? GetJsonInt(JsonElement element, string key)
+    {
+        if (element.ValueKind != JsonValueKind.Object)
+        {
+            return null;
+        }
+        var payload = new RawPayload { Json = element };
+        return ReadFirstInt(new[] { key }, ref payload);
+    }
+
+    /// <summary>An absolute address stays; another is taken relative to the list's address.</summary>
+    private string ResolveUrl(string url)
+    {
+        if (string.IsNullOrWhiteSpace(url))
+        {
+            return null;
+        }
+        if (Uri.TryCreate(url.Trim(), UriKind.Absolute, out Uri absolute))
+        {
+            return absolute.ToString();
+        }
+        if (Uri.TryCreate(listUrl, UriKind.Absolute, out Uri baseUri) && Uri.TryCreate(baseUri, url.Trim(), out Uri resolved))
+        {
+            return resolved.ToString();
         }
         return null;
     }
 
-    /// <summary>
-    /// Negative input is clamped to zero. Hours are not wrapped at 24: 90061 seconds gives
-    /// "25:01:01".
-    /// </summary>
-    private static string FormatDuration(int totalSeconds)
+    private string SanitizeFileName(string name)
     {
-        if (totalSeconds < 0)
+        if (string.IsNullOrWhiteSpace(name))
         {
-            totalSeconds = 0;
+            return name;
         }
-        int hours = totalSeconds / 3600;
-        int minutes = totalSeconds % 3600 / 60;
-        int seconds = totalSeconds % 60;
-        return string.Format("{0:00}:{1:00}:{2:00}", hours, minutes, seconds);
+        char[] invalid = Path.GetInvalidFileNameChars();
+        return new string(name.Trim().Select(c => Array.IndexOf(invalid, c) >= 0 ? '_' : c).ToArray());
     }
 
-    private static void EnableDoubleBuffering(Control control)
+    /// <summary>The course's licence token as the store holds it now.</summary>
+    private string ResolveStoredToken()
     {
-        if (control == null)
-        {
-            return;
-        }
-        // DoubleBuffered is protected on Control, so reflection is the only way to set it from
-        // outside; when the property is not found the control stays unchanged.
-        PropertyInfo property = control.GetType().GetProperty("DoubleBuffered", BindingFlags.Instance | BindingFlags.NonPublic);
-        if (property != null)
-        {
-            property.SetValue(control, true, null);
-        }
-    }
-
-    /// <summary>
-    /// The image is cloned once and cached in a static field. When loading fails the cache stays
-    /// null, so each later call tries again.
-    /// </summary>
-    private static Image LoadPlaceholderImage()
-    {
-        if (placeholderImage != null)
-        {
-            return placeholderImage;
-        }
         try
         {
-            placeholderImage = (Image)((Image)ImageResources.ResourceBitmap37()).Clone();
+            return CourseTokenStore.FindLicenseBySlug(courseSlug)?.Token;
         }
         catch
         {
-            placeholderImage = null;
+            return null;
         }
-        return placeholderImage;
     }
 
-    private void RenderDayGroups(List<Lesson> lessons)
+    /// <summary>The form's own message: a small modal box with TEXT, CAPTION and one BUTTON.</summary>
+    private void ShowMessageBox(string text, string caption, string button)
     {
-        // Layout is suspended while every card is rebuilt, and resumed only after RefreshSections
-        // has run.
-        this.contentPanel.SuspendLayout();
-        // Right padding leaves room for the system scrollbar width plus a margin, so cards do not
-        // sit under a scrollbar.
-        this.contentPanel.Padding = new Padding(8, 14, SystemInformation.VerticalScrollBarWidth + 16, 14);
-        MainForm3.ClearAndDispose(this.contentPanel);
-        this.dayGroups.Clear();
-        float scale = this.ComputeDpiScale();
-        Dictionary<string, List<Lesson>> groups = new Dictionary<string, List<Lesson>>();
-        foreach (Lesson lesson in lessons)
+        using (var box = new Form())
         {
-            // Blank or missing group titles all collapse into one shared group; other titles are
-            // trimmed so ones that differ only in outer spaces merge.
-            string key = (string.IsNullOrWhiteSpace(lesson.GroupTitle) ? "未命名" : lesson.GroupTitle.Trim());
-            List<Lesson> list;
-            if (!groups.TryGetValue(key, out list))
+            box.Text = caption ?? string.Empty;
+            box.FormBorderStyle = FormBorderStyle.FixedDialog;
+            box.StartPosition = FormStartPosition.CenterParent;
+            box.MinimizeBox = false;
+            box.MaximizeBox = false;
+            box.ShowInTaskbar = false;
+            box.ClientSize = new Size(380, 150);
+            box.BackColor = BackColor;
+            box.ForeColor = ForeColor;
+            var label = new Label
             {
-                list = new List<Lesson>();
-                groups[key] = list;
-            }
-            list.Add(lesson);
-        }
-        MouseEventHandler rowClickHandler = new MouseEventHandler(this.OnMouseClick);
-        // Groups sort by leading number, highest first, with the full title breaking ties, also
-        // descending. Each card is docked Top and added in turn, and later Top-docked controls sit
-        // above earlier ones, so the lowest number ends up at the top of the list.
-        foreach (KeyValuePair<string, List<Lesson>> entry in from g in groups
-                                                             orderby ParseLeadingNumber(g.Key) descending, g.Key descending
-                                                             select g)
-        {
-            DayGroupPanelBuilder builder = new DayGroupPanelBuilder();
-            builder.Owner = this;
-            builder.Model = new DayGroup
-            {
-                Heading = entry.Key,
-                Items = entry.Value,
-                IsSelected = false
-            };
-            builder.ContainerPanel = new Panel
-            {
-                Dock = DockStyle.Top
-            };
-            builder.Model.CardPanel = builder.ContainerPanel;
-            this.AttachResizeHandler(builder.ContainerPanel, 10);
-            EnableDoubleBuffering(builder.ContainerPanel);
-            builder.HeaderPanel = new Panel
-            {
-                Height = 50,
-                Dock = DockStyle.Top,
-                BackColor = Color.FromArgb(243, 244, 252),
-                Padding = new Padding(12, 8, 16, 8)
-            };
-            builder.HeaderPanel.Resize += builder.ApplyRoundedRegion;
-            builder.HeaderPanel.Paint += builder.PaintBorder;
-            builder.Model.ThumbnailPanel = builder.HeaderPanel;
-            builder.HeaderPanel.Tag = Color.FromArgb(243, 244, 252);
-            Panel toggleHost = new Panel
-            {
-                Dock = DockStyle.Right,
-                Width = 24,
-                Padding = new Padding(0)
-            };
-            builder.ToggleLabel = new Label
-            {
-                AutoSize = false,
+                Text = text ?? string.Empty,
                 Dock = DockStyle.Fill,
-                Text = ">",
-                TextAlign = ContentAlignment.TopCenter,
-                ForeColor = this.accentColor,
-                Tag = "chevron",
-                Font = new Font("微软雅黑", this.groupTitleFontScale * scale, FontStyle.Regular)
+                Padding = new Padding(14),
+                TextAlign = ContentAlignment.MiddleCenter
             };
-            toggleHost.Controls.Add(builder.ToggleLabel);
-            Panel gap = new Panel
+            var ok = new Button
             {
-                Dock = DockStyle.Right,
-                Width = 8
+                Text = button,
+                DialogResult = DialogResult.OK,
+                Dock = DockStyle.Bottom,
+                Height = 32,
+                FlatStyle = FlatStyle.Flat,
+                BackColor = accentColor,
+                ForeColor = Color.White
             };
-            Label titleLabel = new Label
+            box.Controls.Add(label);
+            box.Controls.Add(ok);
+            box.AcceptButton = ok;
+            Form owner = TopLevelControl as Form;
+            if (owner != null && owner.Visible)
             {
-                Text = entry.Key,
-                AutoSize = false,
-                Dock = DockStyle.Fill,
-                TextAlign = ContentAlignment.MiddleLeft,
-                RightToLeft = RightToLeft.Yes,
-                Font = new Font("微软雅黑", 11f * scale)
-            };
-            builder.Model.TitleLabel = titleLabel;
-            PictureBox icon = new PictureBox
+                box.ShowDialog(owner);
+            }
+            else
             {
-                AutoSize = false,
-                Dock = DockStyle.Left,
-                Width = 20,
-                SizeMode = PictureBoxSizeMode.Zoom,
-                BackColor = Color.Transparent,
-                Margin = new Padding(8, 0, 30, 0)
-            };
-            icon.Image = LoadPlaceholderImage();
-            Label durationLabel = new Label
-            {
-                AutoSize = false,
-                Dock = DockStyle.Left,
-                Width = 90,
-                TextAlign = ContentAlignment.MiddleLeft,
-                RightToLeft = RightToLeft.Yes,
-                ForeColor = this.durationColor,
-                Font = new Font("微软雅黑", this.captionFontSize * scale, FontStyle.Regular)
-            };
-            builder.Model.BadgeLabel = durationLabel;
-            Label countLabel = new Label
-            {
-                AutoSize = false,
-                Dock = DockStyle.Left,
-                Width = 70,
-                TextAlign = ContentAlignment.MiddleLeft,
-                Font = new Font("微软雅黑", 10f * scale),
-                Margin = new Padding(20, 0, 30, 0)
-            };
-            builder.Model.CountLabel = countLabel;
-            // Header children are docked, and docking runs from the last added to the first, so
-            // toggleHost and gap take the right edge first and titleLabel fills what is left.
-            builder.HeaderPanel.Controls.Add(durationLabel);
-            builder.HeaderPanel.Controls.Add(countLabel);
-            builder.HeaderPanel.Controls.Add(icon);
-            builder.HeaderPanel.Controls.Add(titleLabel);
-            builder.HeaderPanel.Controls.Add(gap);
-            builder.HeaderPanel.Controls.Add(toggleHost);
-            // Each header child gets the same mouse-down and hover handlers, so a press or hover
-            // anywhere on the row acts like one on the header itself.
-            builder.HeaderPanel.MouseDown += rowClickHandler;
-            titleLabel.MouseDown += rowClickHandler;
-            toggleHost.MouseDown += rowClickHandler;
-            builder.ToggleLabel.MouseDown += rowClickHandler;
-            icon.MouseDown += rowClickHandler;
-            countLabel.MouseDown += rowClickHandler;
-            durationLabel.MouseDown += rowClickHandler;
-            gap.MouseDown += rowClickHandler;
-            builder.ContentPanel = new Panel
-            {
-                Dock = DockStyle.Top,
-                BackColor = Color.Transparent,
-                Padding = new Padding(0, 4, 0, 12),
-                AutoSize = false,
-                Height = 0,
-                Visible = false
-            };
-            builder.Model.ImagePanel = builder.ContentPanel;
-            EnableDoubleBuffering(builder.ContentPanel);
-            builder.IsExpanded = false;
-            builder.Changed = new Action(builder.UpdateLayout);
-            builder.HeaderPanel.Click += new EventHandler(builder.OnDocumentLoaded);
-            titleLabel.Click += new EventHandler(builder.OnDocumentSaved);
-            toggleHost.Click += new EventHandler(builder.OnSelectionChanged);
-            builder.ToggleLabel.Click += new EventHandler(builder.OnFocusLost);
-            icon.Click += new EventHandler(builder.OnValidated);
-            countLabel.Click += new EventHandler(builder.OnMouseLeave);
-            durationLabel.Click += new EventHandler(builder.OnEnabledChanged);
-            builder.HeaderPanel.MouseEnter += new EventHandler(builder.ApplyHoverColor);
-            builder.HeaderPanel.MouseLeave += new EventHandler(builder.ResetHeaderColor);
-            titleLabel.MouseEnter += new EventHandler(builder.ApplyHoverColor);
-            titleLabel.MouseLeave += new EventHandler(builder.ResetHeaderColor);
-            toggleHost.MouseEnter += new EventHandler(builder.ApplyHoverColor);
-            toggleHost.MouseLeave += new EventHandler(builder.ResetHeaderColor);
-            icon.MouseEnter += new EventHandler(builder.ApplyHoverColor);
-            icon.MouseLeave += new EventHandler(builder.ResetHeaderColor);
-            durationLabel.MouseEnter += new EventHandler(builder.ApplyHoverColor);
-            durationLabel.MouseLeave += new EventHandler(builder.ResetHeaderColor);
-            countLabel.MouseEnter += new EventHandler(builder.ApplyHoverColor);
-            countLabel.MouseLeave += new EventHandler(builder.ResetHeaderColor);
-            gap.MouseEnter += new EventHandler(builder.ApplyHoverColor);
-            gap.MouseLeave += new EventHandler(builder.ResetHeaderColor);
-            builder.ContainerPanel.Controls.Add(builder.ContentPanel);
-            Panel progressTrack = new Panel
-            {
-                Dock = DockStyle.Top,
-                Height = 3,
-                BackColor = Color.FromArgb(230, 233, 240)
-            };
-            // The fill starts at width 0 and is docked Right inside the track, so it grows from
-            // the right edge.
-            Panel progressFill = new Panel
-            {
-                Dock = DockStyle.Right,
-                Width = 0,
-                BackColor = Color.FromArgb(88, 48, 190)
-            };
-            progressTrack.Controls.Add(progressFill);
-            progressTrack.Resize += (s, e) => progressFill.Width = (int)(progressTrack.ClientSize.Width * (progressFill.Tag as double? ?? 0d));
-            builder.Model.SelectionPanel = progressTrack;
-            builder.Model.BorderPanel = progressFill;
-            builder.ContainerPanel.Controls.Add(progressTrack);
-            builder.ContainerPanel.Controls.Add(builder.HeaderPanel);
-            // The card starts collapsed: header plus progress strip only, with the content panel
-            // at height 0 and hidden.
-            builder.ContainerPanel.Height = builder.HeaderPanel.Height + progressTrack.Height;
-            builder.HeaderPanel.Resize += new EventHandler(builder.SyncSecondaryHeight);
-            this.contentPanel.Controls.Add(builder.ContainerPanel);
-            // An 11 px spacer is added after each card to keep a gap between cards.
-            Panel spacer = new Panel
-            {
-                Dock = DockStyle.Top,
-                Height = 11,
-                BackColor = Color.Transparent
-            };
-            this.contentPanel.Controls.Add(spacer);
-            this.dayGroups.Add(builder.Model);
+                box.ShowDialog();
+            }
         }
-        this.RefreshSections(false);
-        this.contentPanel.ResumeLayout();
-        // Deferred with BeginInvoke so thumb visibility is worked out after the resumed layout has
-        // produced real sizes.
-        base.BeginInvoke(new Action(this.UpdateScrollThumbVisibility));
     }
 
-    /// <summary>
-    /// The playlist keeps only lessons whose video file exists, in lesson order. It is then rotated
-    /// so the first item matched by the matcher leads and the ones before it go to the end; with no
-    /// match the order stays unchanged.
-    /// </summary>
-    private List<MainForm.FileItem> BuildPlaylist(string searchText)
+    /// <summary>The wait window shown while the player opens.</summary>
+    private Form CreateWaitDialog()
     {
-        NameMatcher matcher = new NameMatcher();
-        matcher.ExpectedName = searchText;
-        List<MainForm.FileItem> items = new List<MainForm.FileItem>();
-        if (this.lessons != null)
+        var window = new Form
         {
-            foreach (Lesson lesson in this.lessons)
-            {
-                try
-                {
-                    string path = this.GetLocalVideoPath(lesson);
-                    if (File.Exists(path))
-                    {
-                        string title = lesson.Title;
-                        // An untitled lesson is labelled with its index padded to two digits, e.g.
-                        // index 3 gives "章节 03".
-                        items.Add(new MainForm.FileItem(path, title ?? ("章节 " + lesson.Index.ToString("00"))));
-                    }
-                }
-                catch
-                {
-                }
-            }
-        }
-        if (!string.IsNullOrWhiteSpace(matcher.ExpectedName) && items.Count > 0)
+            FormBorderStyle = FormBorderStyle.None,
+            StartPosition = FormStartPosition.Manual,
+            ShowInTaskbar = false,
+            Size = new Size(300, 60),
+            BackColor = BackColor
+        };
+        window.Controls.Add(new ProgressBar
         {
-            int startIndex = 0;
-            int found = items.FindIndex(matcher.Matches);
-            if (found >= 0)
-            {
-                startIndex = found;
-            }
-            if (startIndex > 0)
-            {
-                List<MainForm.FileItem> rotated = new List<MainForm.FileItem>();
-                rotated.AddRange(items.GetRange(startIndex, items.Count - startIndex));
-                rotated.AddRange(items.GetRange(0, startIndex));
-                items = rotated;
-            }
-        }
-        return items;
+            Style = ProgressBarStyle.Marquee,
+            Dock = DockStyle.Fill,
+            MarqueeAnimationSpeed = 30
+        });
+        return window;
     }
 
-    private void ApplyRoundedRegion()
+    private float ComputeDpiScale()
     {
-        if (this.headerBar == null || this.headerBar.IsDisposed)
+        return DpiHelper.GetDeviceDpi(this) / 96f;
+    }
+
+    /// <summary>Keeps PANEL's corners rounded with RADIUS as it resizes.</summary>
+    private void AttachResizeHandler(Panel panel, int radius)
+    {
+        panel.Resize += (sender, e) =>
         {
-            return;
-        }
-        this.headerBar.BorderStyle = BorderStyle.None;
-        this.headerBar.AutoSize = false;
-        // Height scales from 96 DPI; at 144 DPI the bar is 51 px.
-        float scale = (float)DpiHelper.GetDeviceDpi(this) / 96f;
-        this.headerBar.Height = (int)(34f * scale);
-        GraphicsPath path = new GraphicsPath();
-        try
-        {
-            int diameter = 15;
-            Rectangle bounds = this.headerBar.ClientRectangle;
-            if (bounds.Width <= 0 || bounds.Height <= 0)
+            if (panel.Width <= 1 || panel.Height <= 1)
             {
                 return;
             }
-            // Shrinking by one pixel keeps the rounded edge inside the client area. The four arcs
-            // run clockwise from top-left, each with diameter 15.
-            bounds.Inflate(-1, -1);
-            path.AddArc(bounds.X, bounds.Y, diameter, diameter, 180f, 90f);
-            path.AddArc(bounds.Right - diameter, bounds.Y, diameter, diameter, 270f, 90f);
-            path.AddArc(bounds.Right - diameter, bounds.Bottom - diameter, diameter, diameter, 0f, 90f);
-            path.AddArc(bounds.X, bounds.Bottom - diameter, diameter, diameter, 90f, 90f);
-            path.CloseFigure();
-            // The old Region is disposed before it is replaced, so resizing does not leak one
-            // region each time.
-            this.headerBar.Region?.Dispose();
-            this.headerBar.Region = new Region(path);
-        }
-        finally
-        {
-            path.Dispose();
-        }
+            using (GraphicsPath path = CreateRoundedPath(new Rectangle(0, 0, panel.Width, panel.Height), radius))
+            {
+                panel.Region?.Dispose();
+                panel.Region = new Region(path);
+            }
+        };
     }
 
-    private void UpdateHeaderLayout()
+    internal static GraphicsPath CreateRoundedPath(Rectangle bounds, int radius)
     {
-        if (this.headerContainer == null || this.headerBar == null || this.headerBar.IsDisposed)
+        var path = new GraphicsPath();
+        int diameter = Math.Max(1, radius * 2);
+        diameter = Math.Min(diameter, Math.Max(1, Math.Min(bounds.Width, bounds.Height)));
+        path.AddArc(bounds.X, bounds.Y, diameter, diameter, 180f, 90f);
+        path.AddArc(bounds.Right - diameter, bounds.Y, diameter, diameter, 270f, 90f);
+        path.AddArc(bounds.Right - diameter, bounds.Bottom - diameter, diameter, diameter, 0f, 90f);
+        path.AddArc(bounds.X, bounds.Bottom - diameter, diameter, diameter, 90f, 90f);
+        path.CloseFigure();
+        return path;
+    }
+
+    private int GetContentHeight()
+    {
+        return Math.Max(1, contentPanel.DisplayRectangle.Height);
+    }
+
+    private int GetMaxScrollOffset()
+    {
+        return Math.Max(0, GetContentHeight() - contentPanel.ClientSize.Height);
+    }
+
+    private void UpdateScrollThumbVisibility()
+    {
+        if (scrollThumb == null || scrollThumb.IsDisposed)
         {
             return;
         }
-        int topPadding = 14;
-        int bottomPadding = 14;
-        Padding padding = this.headerContainer.Padding;
-        this.headerContainer.Padding = new Padding(padding.Left, topPadding, padding.Right, bottomPadding);
-        // Inner height equals the bar height, so the centring term is zero and Top is simply
-        // topPadding.
-        int containerHeight = this.headerBar.Height + topPadding + bottomPadding;
-        this.headerContainer.Height = containerHeight;
-        int innerHeight = containerHeight - topPadding - bottomPadding;
-        this.headerBar.Top = topPadding + (innerHeight - this.headerBar.Height) / 2;
+        scrollThumb.Visible = GetMaxScrollOffset() > 0;
+        scrollThumb.Invalidate();
     }
 
-    private void FocusList()
+    private void StartThumbDrag(object sender, MouseEventArgs e)
     {
-        try
+        GetThumbBounds(out int top, out int height);
+        isDragging = e.Button == MouseButtons.Left;
+        dragStartY = e.Y >= top && e.Y < top + height ? e.Y - top : height / 2;
+    }
+
+    private void GetThumbBounds(out int top, out int height)
+    {
+        int maxOffset = GetMaxScrollOffset();
+        height = Math.Max(54, (int)((float)contentPanel.ClientSize.Height / GetContentHeight() * scrollThumb.Height));
+        int track = Math.Max(0, scrollThumb.Height - height);
+        top = maxOffset > 0 ? (int)((float)-contentPanel.AutoScrollPosition.Y / maxOffset * track) : 0;
+    }
+
+    private void PaintScrollThumb(object sender, PaintEventArgs e)
+    {
+        if (GetMaxScrollOffset() <= 0)
         {
-            if (this.headerBar != null && !this.headerBar.IsDisposed)
-            {
-                if (this.contentPanel != null && !this.contentPanel.IsDisposed)
-                {
-                    this.contentPanel.Focus();
-                }
-                else
-                {
-                    this.ActiveControl = null;
-                }
-            }
+            return;
         }
-        catch
+        GetThumbBounds(out int top, out int height);
+        e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
+        using (GraphicsPath path = CreateRoundedPath(new Rectangle(1, top, scrollThumb.Width - 3, height), 3))
+        using (var brush = new SolidBrush(accentColor))
         {
+            e.Graphics.FillPath(brush, path);
         }
     }
 
-    /// <summary>
-    /// The file name comes from the resolved URL's path, sanitized, inside mediaFolder. If the URL
-    /// is missing or unparsable, or gives no name, it falls back to a name built around the
-    /// two-digit lesson index.
-    /// </summary>
-    private string GetLocalVideoPath(Lesson lesson)
+    private void AddLayoutChanged(EventHandler handler)
     {
-        try
-        {
-            string url = this.ResolveUrl(lesson.VideoUrl);
-            if (!string.IsNullOrWhiteSpace(url))
-            {
-                Uri uri = new Uri(url);
-                string fileName = this.SanitizeFileName(Path.GetFileName(uri.LocalPath));
-                if (!string.IsNullOrWhiteSpace(fileName))
-                {
-                    return Path.Combine(this.mediaFolder, fileName);
-                }
-            }
-        }
-        catch
-        {
-        }
-        string fallbackName = StringTable.czn(-1881678319) + lesson.Index.ToString("00") + StringTable.czn(-1881678321);
-        return Path.Combine(this.mediaFolder, fallbackName);
+        SizeChanged += handler;
     }
 
-    private string GetAttachmentPath(Lesson lesson)
+    private void RemoveLayoutChanged(EventHandler handler)
     {
-        try
+        SizeChanged -= handler;
+    }
+
+    private void OnLayoutChanged(object sender, EventArgs e)
+    {
+        UpdateHeaderLayout();
+        UpdateScrollThumbVisibility();
+    }
+
+    private void OnThemeChanged(ThemeMode theme)
+    {
+        if (IsDisposed)
         {
-            // Only the first attachment is looked up.
-            List<UpdateSource> attachments = lesson.Attachments;
-            UpdateSource attachment = attachments?.FirstOrDefault();
-            if (attachment == null || string.IsNullOrWhiteSpace(attachment.Url))
+            return;
+        }
+        if (InvokeRequired)
+        {
+            BeginInvoke(new Action<ThemeMode>(OnThemeChanged), theme);
+            return;
+        }
+        ApplyTheme(theme);
+    }
+
+    private void ApplyTheme(ThemeMode theme)
+    {
+        currentTheme = theme;
+        bool dark = theme == ThemeMode.Dark;
+        BackColor = dark ? Color.FromArgb(18, 23, 43) : Color.FromArgb(247, 248, 253);
+        ForeColor = dark ? Color.FromArgb(248, 250, 252) : Color.FromArgb(31, 32, 66);
+        headerContainer.BackColor = BackColor;
+        headerBar.BackColor = dark ? Color.FromArgb(31, 32, 66) : Color.White;
+        headerBar.ForeColor = ForeColor;
+        contentPanel.BackColor = BackColor;
+        scrollThumb.BackColor = BackColor;
+        foreach (DayGroup group in dayGroups)
+        {
+            Color header = dark ? Color.FromArgb(31, 32, 66) : Color.FromArgb(243, 244, 252);
+            group.ThumbnailPanel.BackColor = header;
+            group.ThumbnailPanel.Tag = header;
+            group.TitleLabel.ForeColor = ForeColor;
+            group.CountLabel.ForeColor = ForeColor;
+            group.ThumbnailPanel.Invalidate();
+            foreach (Control row in group.ImagePanel.Controls)
             {
-                return null;
-            }
-            string folder = Path.Combine(this.mediaFolder, StringTable.czn(-1881683042));
-            string fileName = this.SanitizeFileName(Path.GetFileName(attachment.Url));
-            if (string.IsNullOrWhiteSpace(fileName) || !Directory.Exists(folder))
-            {
-                return null;
-            }
-            // Files are scanned and compared by name ignoring case, so a match is found whatever
-            // the case of the name on disk.
-            foreach (string file in Directory.GetFiles(folder))
-            {
-                if (string.Equals(Path.GetFileName(file), fileName, StringComparison.OrdinalIgnoreCase))
+                if (row.Controls.Count > 0 && row.Controls[0] is PlaybackControl playback)
                 {
-                    return file;
+                    playback.ApplyTheme(theme);
                 }
             }
-            return null;
         }
-        catch
+        Invalidate(true);
+    }
+
+    private void ReleaseResources()
+    {
+        httpClient.Dispose();
+        Load -= OnFormLoad;
+    }
+
+    private struct ResponseCheckStateMachine : IAsyncStateMachine
+    {
+        public int state;
+        public AsyncTaskMethodBuilder<bool> builder;
+        public LessonForm owner;
+
+        void IAsyncStateMachine.MoveNext()
         {
-            return null;
+            bool result;
+            try
+            {
+                owner.activeSearch = CourseTokenStore.FindLicenseBySlug(owner.courseSlug);
+                result = owner.activeSearch != null && owner.activeSearch.IsSessionValid();
+            }
+            catch (Exception ex)
+            {
+                state = -2;
+                builder.SetException(ex);
+                return;
+            }
+            state = -2;
+            builder.SetResult(result);
+        }
+
+        void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
+        {
+            builder.SetStateMachine(stateMachine);
+        }
+    }
+
+    /// <summary>What a lesson download in the job window needs.</summary>
+    private sealed class FetchContext
+    {
+        public LessonForm Owner;
+        public PlaybackControl Host;
+        public string SourceUrl;
+        public string TargetPath;
+
+        /// <summary>Segmented and resumable (FileDownloader's part files) into TargetPath.</summary>
+        internal async Task FetchAsync(IProgress<CachedEntry> progress, CancellationToken cancel)
+        {
+            await FileDownloader.DownloadFileAsync(SourceUrl, TargetPath, Owner.activeSearch?.Token, null, progress, cancel, DownloadStallSeconds, DownloadSegments, null);
+            if (!Host.IsDisposed)
+            {
+                Host.SetDownloaded(true);
+            }
+            Owner.RefreshSections(false);
+        }
+    }
+
+    /// <summary>What opening the player needs, and its two handlers.</summary>
+    private sealed class PlayerOpenContext
+    {
+        public LessonForm Owner;
+        public Form Window;
+        public MainForm CurrentWindow;
+
+        internal void CloseIfOpen(object sender, EventArgs e)
+        {
+            if (Window != null && !Window.IsDisposed)
+            {
+                Window.Close();
+            }
+        }
+
+        internal void OnFormClosed(object sender, FormClosedEventArgs e)
+        {
+            if (Owner.playerWindow == CurrentWindow)
+            {
+                Owner.playerWindow = null;
+            }
+            if (!Owner.IsDisposed)
+            {
+                Owner.RefreshSections(false);
+            }
+        }
+    }
+
+    private sealed class LambdaCache
+    {
+        public static readonly LambdaCache Instance = new LambdaCache();
+
+        /// <summary>Closes the open player windows (one at most is tracked).</summary>
+        internal void CloseMainWindow()
+        {
+            foreach (MainForm window in Application.OpenForms.OfType<MainForm>().ToList())
+            {
+                window.Close();
+            }
+        }
+    }
+
+    private sealed partial class DayGroupPanelBuilder
+    {
+        /// <summary>Shows or hides the rows and sizes the card to them.</summary>
+        internal void UpdateLayout()
+        {
+            UpdateContentHeight();
+            ToggleLabel.Text = IsExpanded ? "v" : ">";
+            Owner.UpdateScrollThumbVisibility();
+        }
+
+        internal void UpdateContentHeight()
+        {
+            int rowsHeight = 0;
+            foreach (Control row in ContentPanel.Controls)
+            {
+                rowsHeight += row.Height;
+            }
+            ContentPanel.Visible = IsExpanded;
+            ContentPanel.Height = IsExpanded ? rowsHeight + ContentPanel.Padding.Vertical : 0;
+            SyncCardHeight(this, EventArgs.Empty);
+        }
+
+        private void Toggle()
+        {
+            IsExpanded = !IsExpanded;
+            Model.IsExpanded = IsExpanded;
+            Changed?.Invoke();
+        }
+
+        internal void OnHeaderClick(object sender, EventArgs e) => Toggle();
+
+        internal void OnTitleClick(object sender, EventArgs e) => Toggle();
+
+        internal void OnToggleHostClick(object sender, EventArgs e) => Toggle();
+
+        internal void OnToggleLabelClick(object sender, EventArgs e) => Toggle();
+
+        internal void OnIconClick(object sender, EventArgs e) => Toggle();
+
+        internal void OnCountClick(object sender, EventArgs e) => Toggle();
+
+        internal void OnDurationClick(object sender, EventArgs e) => Toggle();
+
+        internal void ApplyHoverColor(object sender, EventArgs e)
+        {
+            HeaderPanel.BackColor = Owner.currentTheme == ThemeMode.Dark ? Color.FromArgb(49, 52, 77) : Color.FromArgb(233, 235, 250);
+        }
+
+        internal void ResetHeaderColor(object sender, EventArgs e)
+        {
+            if (HeaderPanel.Tag is Color color)
+            {
+                HeaderPanel.BackColor = color;
+            }
+        }
+
+        /// <summary>The card is its header, its progress strip and, when open, its rows.</summary>
+        internal void SyncCardHeight(object sender, EventArgs e)
+        {
+            if (ContainerPanel == null || HeaderPanel == null)
+            {
+                return;
+            }
+            ContainerPanel.Height = HeaderPanel.Height + 3 + (IsExpanded ? ContentPanel.Height : 0);
         }
     }
 }

@@ -10,27 +10,27 @@ public sealed partial class LessonForm : Form
 {
     /// <summary>
     /// Closes any previously opened player window first, so only one player form is tracked in
-    /// configSource at a time; failures while closing are ignored so a stale or half-disposed
+    /// playerWindow at a time; failures while closing are ignored so a stale or half-disposed
     /// window cannot block opening the next lesson.
     /// </summary>
     private async Task OpenLessonPlayerAsync(Lesson lesson)
     {
-        var context = new DownloadContext2();
+        var context = new PlayerOpenContext();
         context.Owner = this;
 
         try
         {
-            if (configSource != null && !configSource.IsDisposed)
+            if (playerWindow != null && !playerWindow.IsDisposed)
             {
                 // Close must run on the thread that owns the window, so a cross-thread call is
                 // marshalled with Invoke.
-                if (configSource.InvokeRequired)
+                if (playerWindow.InvokeRequired)
                 {
-                    configSource.Invoke(new Action(LambdaCache.Instance.CloseMainWindow));
+                    playerWindow.Invoke(new Action(LambdaCache.Instance.CloseMainWindow));
                 }
                 else
                 {
-                    configSource.Close();
+                    playerWindow.Close();
                 }
             }
         }
@@ -111,9 +111,9 @@ public sealed partial class LessonForm : Form
             }
 
             context.CurrentWindow = new MainForm(playlist, 0);
-            // configSource points at the new player before it is shown, so the next call can close
+            // playerWindow points at the new player before it is shown, so the next call can close
             // it; the catch below clears it again if setup fails.
-            configSource = context.CurrentWindow;
+            playerWindow = context.CurrentWindow;
             // Shown closes the wait dialog once the player appears; FormClosed lets the context
             // react when the player goes away.
             context.CurrentWindow.Shown += context.CloseIfOpen;
@@ -157,11 +157,11 @@ public sealed partial class LessonForm : Form
             catch
             {
                 // On any setup failure the half-built player is disposed and the exception is
-                // rethrown; configSource is only cleared if nothing replaced it meanwhile.
+                // rethrown; playerWindow is only cleared if nothing replaced it meanwhile.
                 context.CurrentWindow.Dispose();
-                if (configSource == context.CurrentWindow)
+                if (playerWindow == context.CurrentWindow)
                 {
-                    configSource = null;
+                    playerWindow = null;
                 }
                 throw;
             }
@@ -182,7 +182,7 @@ public sealed partial class LessonForm : Form
         /// isLoading on the owner is shared by all items, so a second click anywhere is ignored
         /// while one item is being processed.
         /// </summary>
-        internal async void HandleBusyAsync(object sender, EventArgs e)
+        internal async void OnPlayClicked(object sender, EventArgs e)
         {
             if (Context.Owner.isLoading)
             {
@@ -194,7 +194,7 @@ public sealed partial class LessonForm : Form
             Button.UseWaitCursor = true;
             try
             {
-                await Context.Owner.ProcessItemAsync(Row);
+                await Context.Owner.PlayItemAsync(Row);
             }
             finally
             {
@@ -209,22 +209,22 @@ public sealed partial class LessonForm : Form
             }
         }
 
-        internal async void HandleRemoveAsync(object sender, EventArgs e)
+        internal async void OnDownloadClicked(object sender, EventArgs e)
         {
-            await Context.Owner.PlayItemAsync(Row, Button);
+            await Context.Owner.DownloadItemAsync(Row, Button);
         }
 
-        internal async void HandleMoveAsync(object sender, EventArgs e)
+        internal async void OnAttachmentClicked(object sender, EventArgs e)
         {
-            await Context.Owner.NavigateToItemAsync(Button, Row);
+            await Context.Owner.OpenAttachmentAsync(Button, Row);
         }
 
-        internal void ApplyItemValues(object sender, EventArgs e)
+        internal void OnSeenChanged(object sender, EventArgs e)
         {
             StoreItemState();
         }
 
-        internal void ApplyItemValuesCopy(object sender, EventArgs e)
+        internal void OnNoteChanged(object sender, EventArgs e)
         {
             StoreItemState();
         }
@@ -235,19 +235,19 @@ public sealed partial class LessonForm : Form
         /// </summary>
         private void StoreItemState()
         {
-            JsonCache cache = Context.Owner.itemLookup;
+            JsonCache cache = Context.Owner.noteStates;
             var state = new NoteState();
             state.Seen = Button.GetAutoAdvance();
             state.Note = Button.GetTitleText();
             cache.Set(Row.Index, state);
-            Context.Owner.itemLookup.Save();
+            Context.Owner.noteStates.Save();
             Context.Owner.RefreshSections(false);
         }
     }
 
     private sealed class LessonPayload
     {
-        public int Step;
+        public int StatusCode;
         public string Message;
     }
 
@@ -258,16 +258,16 @@ public sealed partial class LessonForm : Form
 
     private struct OwnerInfo
     {
-        public bool IsActive;
+        public bool IsPlayerOpen;
         public LessonForm Owner;
     }
 
     private struct LayoutMetrics
     {
-        public int Row;
-        public int Column;
-        public int Span;
-        public double Weight;
+        public int LessonCount;
+        public int SeenCount;
+        public int TotalSeconds;
+        public double WatchedSeconds;
     }
 
     private struct RawPayload

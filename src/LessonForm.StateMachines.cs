@@ -20,14 +20,13 @@ public sealed partial class LessonForm : Form
         {
             // Nothing is saved when no lookup is loaded; all errors during saving are swallowed so
             // closing is never blocked.
-            if (itemLookup == null)
+            if (noteStates == null)
                 return;
             DayGroup group = null;
             foreach (DayGroup current in dayGroups)
             {
                 group = current;
-                Panel itemsPanel = group?.ImagePanel;
-                if (itemsPanel != null)
+                if (group?.ImagePanel != null)
                 {
                     foreach (Control child in group.ImagePanel.Controls)
                     {
@@ -38,7 +37,7 @@ public sealed partial class LessonForm : Form
                         if (!(row.Controls[0] is PlaybackControl playback))
                             continue;
                         if (playback.Tag is Lesson lesson)
-                            itemLookup.Set(lesson.Index, new NoteState
+                            noteStates.Set(lesson.Index, new NoteState
                             {
                                 Seen = playback.GetAutoAdvance(),
                                 Note = playback.GetTitleText()
@@ -48,7 +47,7 @@ public sealed partial class LessonForm : Form
             }
 
             // Save runs once after all groups are collected, not per item.
-            itemLookup.Save();
+            noteStates.Save();
         }
         catch
         {
@@ -62,8 +61,8 @@ public sealed partial class LessonForm : Form
     {
         try
         {
-            if (closeCallback != null)
-                RemoveLayoutChanged(closeCallback);
+            if (layoutChangedHandler != null)
+                RemoveLayoutChanged(layoutChangedHandler);
         }
         catch
         {
@@ -79,7 +78,7 @@ public sealed partial class LessonForm : Form
 
         try
         {
-            DisposeSearch();
+            ReleaseResources();
         }
         catch
         {
@@ -138,16 +137,16 @@ public sealed partial class LessonForm : Form
         PlaybackControl playback = control as PlaybackControl;
         if (playback != null)
         {
-            // Row counts playback controls, Column counts those with auto-advance set, Span sums
-            // known durations.
-            metrics.Row++;
+            // LessonCount counts playback controls, SeenCount counts those with auto-advance set,
+            // TotalSeconds sums known durations.
+            metrics.LessonCount++;
             if (playback.GetAutoAdvance())
-                metrics.Column++;
+                metrics.SeenCount++;
             if (playback.GetDuration().HasValue)
-                metrics.Span += playback.GetDuration().Value;
-            // Saved playback positions are folded in only when the owner is not active; failures
+                metrics.TotalSeconds += playback.GetDuration().Value;
+            // Saved playback positions are folded in only when no player is open; failures
             // reading history are ignored per control.
-            if (!owner.IsActive)
+            if (!owner.IsPlayerOpen)
                 try
                 {
                     if (playback.Tag is Lesson lesson)
@@ -167,7 +166,7 @@ public sealed partial class LessonForm : Form
                                 duration = lesson.DurationSeconds.Value;
                             if (duration > 0d)
                             {
-                                metrics.Weight += Math.Min(position, duration);
+                                metrics.WatchedSeconds += Math.Min(position, duration);
                                 // Progress ratio is clamped to 0..1, e.g. 150 s of 600 s gives
                                 // 0.25.
                                 playback.ApplyVolume(Math.Max(0d, Math.Min(1d, position / duration)));
@@ -221,7 +220,7 @@ public sealed partial class LessonForm : Form
                     lessons = new List<Lesson>();
                     // ConfigureAwait(false) means the parsing below may run on a thread-pool
                     // thread, so this method must not touch form controls.
-                    payloadAwaiter = form.DownloadAttachmentAsync(url, CancellationToken.None).ConfigureAwait(continueOnCapturedContext: false).GetAwaiter();
+                    payloadAwaiter = form.FetchTextAsync(url, CancellationToken.None).ConfigureAwait(continueOnCapturedContext: false).GetAwaiter();
                     if (!payloadAwaiter.IsCompleted)
                     {
                         currentState = (state = 0);
@@ -419,10 +418,10 @@ public sealed partial class LessonForm : Form
                     }
                     else
                     {
-                        context.TargetName = form.GetLocalVideoPath(lesson);
+                        context.TargetPath = form.GetLocalVideoPath(lesson);
                         // The target folder is created first so the fetch can write the local
                         // file; an existing folder is not an error.
-                        Directory.CreateDirectory(Path.GetDirectoryName(context.TargetName)!);
+                        Directory.CreateDirectory(Path.GetDirectoryName(context.TargetPath)!);
                         // The job window is parented to the top-level form when this form is
                         // hosted inside another.
                         Form parent = form.TopLevelControl as Form ?? form;
@@ -451,7 +450,7 @@ public sealed partial class LessonForm : Form
     }
 
     [StructLayout(LayoutKind.Auto)]
-    private struct DownloadAttachmentStateMachine : IAsyncStateMachine
+    private struct FetchTextStateMachine : IAsyncStateMachine
     {
         public int state;
         public AsyncTaskMethodBuilder<LessonPayload> builder;
@@ -545,7 +544,7 @@ public sealed partial class LessonForm : Form
                         string body = bodyAwaiter.GetResult();
                         result = new LessonPayload
                         {
-                            Step = (int)response.StatusCode,
+                            StatusCode = (int)response.StatusCode,
                             Message = body
                         };
                     }
@@ -556,7 +555,7 @@ public sealed partial class LessonForm : Form
                         // survives the suspension.
                         if (currentState < 0 && response != null)
                         {
-                            ((IDisposable)response).Dispose();
+                            response.Dispose();
                         }
                     }
                 }
@@ -566,7 +565,7 @@ public sealed partial class LessonForm : Form
                     // disposed only on completion or failure.
                     if (currentState < 0 && request != null)
                     {
-                        ((IDisposable)request).Dispose();
+                        request.Dispose();
                     }
                 }
             }
