@@ -239,7 +239,7 @@ public sealed partial class MainForm3 : Form
 		}
 	}
 
-	private int GetContentHeight()
+	private int GetScrollRange()
 	{
 		if (entryListPanel == null)
 		{
@@ -252,7 +252,7 @@ public sealed partial class MainForm3 : Form
 		return Math.Max(0, displayRectangle.Height - clientSize.Height);
 	}
 
-	private int GetViewportHeight()
+	private int GetContentHeight()
 	{
 		if (entryListPanel == null)
 		{
@@ -271,7 +271,7 @@ public sealed partial class MainForm3 : Form
 		{
 			return;
 		}
-		int contentHeight = GetViewportHeight();
+		int contentHeight = GetContentHeight();
 		int clientHeight = entryListPanel.ClientSize.Height;
 		// The 5 px slack keeps the custom bar hidden when content overflows the client area by
 		// only a few pixels.
@@ -291,7 +291,7 @@ public sealed partial class MainForm3 : Form
 			return;
 		}
 		e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-		int contentHeight = GetViewportHeight();
+		int contentHeight = GetContentHeight();
 		int clientHeight = entryListPanel.ClientSize.Height;
 		if (contentHeight <= clientHeight)
 		{
@@ -309,7 +309,7 @@ public sealed partial class MainForm3 : Form
 		// px. For example, a 300 px client over 900 px of content on a 300 px track gives 100 px,
 		// and 300 over 3000 gives 30, which is raised to 54.
 		int thumbHeight = Math.Max(54, (int)((float)clientHeight / (float)contentHeight * listContainer.Height));
-		int scrollRange = GetContentHeight();
+		int scrollRange = GetScrollRange();
 		int scrollOffset = -entryListPanel.AutoScrollPosition.Y;
 		int thumbTop = 0;
 		if (scrollRange > 0)
@@ -334,7 +334,7 @@ public sealed partial class MainForm3 : Form
 		{
 			return;
 		}
-		int contentHeight = GetViewportHeight();
+		int contentHeight = GetContentHeight();
 		int clientHeight = entryListPanel.ClientSize.Height;
 		if (contentHeight <= clientHeight)
 		{
@@ -343,7 +343,7 @@ public sealed partial class MainForm3 : Form
 		// This must stay identical to the thumb geometry in PaintScrollbar, or the drag anchor
 		// will not match the drawn thumb.
 		int thumbHeight = Math.Max(54, (int)((float)clientHeight / (float)contentHeight * listContainer.Height));
-		int scrollRange = GetContentHeight();
+		int scrollRange = GetScrollRange();
 		int scrollOffset = -entryListPanel.AutoScrollPosition.Y;
 		int thumbTop = 0;
 		if (scrollRange > 0)
@@ -362,9 +362,9 @@ public sealed partial class MainForm3 : Form
 		{
 			return;
 		}
-		int contentHeight = GetViewportHeight();
+		int contentHeight = GetContentHeight();
 		int clientHeight = entryListPanel.ClientSize.Height;
-		int scrollRange = GetContentHeight();
+		int scrollRange = GetScrollRange();
 		// Without a scroll range there is nothing to move. This also keeps the division below from
 		// using a zero range.
 		if (scrollRange <= 0)
