@@ -18,7 +18,7 @@ public sealed partial class MainForm3 : Form
     private Button accentButtonTwo;
     private Button accentButtonThree;
     private FlowLayoutPanel entryListPanel;
-    private Panel listContainer;
+    private Panel scrollBarPanel;
     private Panel listPanel;
     private Label listCaptionLabel;
     private PictureBox footerIcon;
@@ -81,7 +81,7 @@ public sealed partial class MainForm3 : Form
         accentButtonTwo = new Button();
         accentButtonThree = new Button();
         entryListPanel = new FlowLayoutPanel();
-        listContainer = new Panel();
+        scrollBarPanel = new Panel();
         footerIcon = new PictureBox();
         versionLabel = new Label();
         bodyPanel = new Panel();
@@ -133,15 +133,15 @@ public sealed partial class MainForm3 : Form
         entryListPanel.AutoScroll = true;
         entryListPanel.BackColor = Color.Transparent;
         entryListPanel.Scroll += OnPanelScroll;
-        entryListPanel.MouseWheel += OnPanelMouseMove;
+        entryListPanel.MouseWheel += OnPanelMouseWheel;
 
         // The custom scroll bar drawn over the list's native one.
-        listContainer.Width = 8;
-        listContainer.Visible = false;
-        listContainer.Paint += PaintScrollbar;
-        listContainer.MouseDown += OnScrollThumbMouseDown;
-        listContainer.MouseMove += OnScrollThumbMouseMove;
-        listContainer.MouseUp += OnScrollThumbMouseUp;
+        scrollBarPanel.Width = 8;
+        scrollBarPanel.Visible = false;
+        scrollBarPanel.Paint += PaintScrollbar;
+        scrollBarPanel.MouseDown += OnScrollThumbMouseDown;
+        scrollBarPanel.MouseMove += OnScrollThumbMouseMove;
+        scrollBarPanel.MouseUp += OnScrollThumbMouseUp;
 
         footerIcon.Size = new Size(32, 32);
         footerIcon.SizeMode = PictureBoxSizeMode.Zoom;
@@ -154,7 +154,7 @@ public sealed partial class MainForm3 : Form
 
         sidebarPanel.Dock = DockStyle.Right;
         sidebarPanel.Width = 270;
-        sidebarPanel.Controls.Add(listContainer);
+        sidebarPanel.Controls.Add(scrollBarPanel);
         sidebarPanel.Controls.Add(headerFlowPanel);
         sidebarPanel.Controls.Add(accentButtonTwo);
         sidebarPanel.Controls.Add(entryListPanel);

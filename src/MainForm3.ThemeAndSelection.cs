@@ -233,7 +233,7 @@ public sealed partial class MainForm3 : Form
 		BeginInvoke(new System.Action(UpdateScrollThumb));
 	}
 
-	private void OnPanelMouseMove(object sender, System.Windows.Forms.MouseEventArgs e)
+	private void OnPanelMouseWheel(object sender, System.Windows.Forms.MouseEventArgs e)
 	{
 		// Queued like the scroll handler so that mouse-wheel or drag movement updates the thumb
 		// only once the panel's position has settled.

@@ -204,7 +204,7 @@ public sealed partial class MainForm3 : Form
 		int y = accentButtonTwo.Bottom + 40;
 		entryListPanel.Location = new Point(0, y);
 		// The panel is widened by the system scrollbar width, which pushes its native vertical bar
-		// past the sidebar's visible edge. The custom bar in listContainer is drawn in its place.
+		// past the sidebar's visible edge. The custom bar in scrollBarPanel is drawn in its place.
 		entryListPanel.Width = sidebarPanel.Width + SystemInformation.VerticalScrollBarWidth;
 		int reserved = 40;
 		if (accentButtonThree != null)
@@ -227,14 +227,14 @@ public sealed partial class MainForm3 : Form
 		{
 			entryListPanel.Height = 0;
 		}
-		if (listContainer != null)
+		if (scrollBarPanel != null)
 		{
 			// Places the custom bar 9 px in from the sidebar's right edge, inset 8 px from the
 			// list's top and bottom.
-			listContainer.Location = new Point(sidebarPanel.Width - 9, y + 8);
-			listContainer.Height = Math.Max(0, entryListPanel.Height - 16);
+			scrollBarPanel.Location = new Point(sidebarPanel.Width - 9, y + 8);
+			scrollBarPanel.Height = Math.Max(0, entryListPanel.Height - 16);
 			// Keeps the custom bar above the list panel it overlaps.
-			listContainer.BringToFront();
+			scrollBarPanel.BringToFront();
 			UpdateScrollThumb();
 		}
 	}
@@ -267,7 +267,7 @@ public sealed partial class MainForm3 : Form
 
 	private void UpdateScrollThumb()
 	{
-		if (entryListPanel == null || listContainer == null)
+		if (entryListPanel == null || scrollBarPanel == null)
 		{
 			return;
 		}
@@ -276,17 +276,17 @@ public sealed partial class MainForm3 : Form
 		// The 5 px slack keeps the custom bar hidden when content overflows the client area by
 		// only a few pixels.
 		bool visible = contentHeight > clientHeight + 5;
-		listContainer.Visible = visible;
+		scrollBarPanel.Visible = visible;
 		if (visible)
 		{
-			listContainer.BringToFront();
-			listContainer.Invalidate();
+			scrollBarPanel.BringToFront();
+			scrollBarPanel.Invalidate();
 		}
 	}
 
 	private void PaintScrollbar(object sender, PaintEventArgs e)
 	{
-		if (entryListPanel == null || listContainer == null)
+		if (entryListPanel == null || scrollBarPanel == null)
 		{
 			return;
 		}
@@ -297,7 +297,7 @@ public sealed partial class MainForm3 : Form
 		{
 			return;
 		}
-		Rectangle trackRect = new Rectangle(3, 0, 3, listContainer.Height);
+		Rectangle trackRect = new Rectangle(3, 0, 3, scrollBarPanel.Height);
 		using (SolidBrush trackBrush = new SolidBrush(Color.FromArgb(218, 222, 238)))
 		{
 			using (GraphicsPath trackPath = CreateRoundedPath(trackRect, 2))
@@ -308,7 +308,7 @@ public sealed partial class MainForm3 : Form
 		// Thumb length is the visible fraction of the content applied to the track, floored at 54
 		// px. For example, a 300 px client over 900 px of content on a 300 px track gives 100 px,
 		// and 300 over 3000 gives 30, which is raised to 54.
-		int thumbHeight = Math.Max(54, (int)((float)clientHeight / (float)contentHeight * listContainer.Height));
+		int thumbHeight = Math.Max(54, (int)((float)clientHeight / (float)contentHeight * scrollBarPanel.Height));
 		int scrollRange = GetScrollRange();
 		int scrollOffset = -entryListPanel.AutoScrollPosition.Y;
 		int thumbTop = 0;
@@ -316,7 +316,7 @@ public sealed partial class MainForm3 : Form
 		{
 			// Maps the scroll offset onto the free track length. For example, offset 300 of range
 			// 600 on a 300 px track with a 100 px thumb puts the thumb top at 100.
-			thumbTop = (int)((float)scrollOffset / (float)scrollRange * (listContainer.Height - thumbHeight));
+			thumbTop = (int)((float)scrollOffset / (float)scrollRange * (scrollBarPanel.Height - thumbHeight));
 		}
 		Rectangle thumbRect = new Rectangle(1, thumbTop, 6, thumbHeight);
 		using (SolidBrush thumbBrush = new SolidBrush(Color.FromArgb(88, 48, 190)))
@@ -330,7 +330,7 @@ public sealed partial class MainForm3 : Form
 
 	private void OnScrollThumbMouseDown(object sender, MouseEventArgs e)
 	{
-		if (entryListPanel == null || listContainer == null)
+		if (entryListPanel == null || scrollBarPanel == null)
 		{
 			return;
 		}
@@ -342,13 +342,13 @@ public sealed partial class MainForm3 : Form
 		}
 		// This must stay identical to the thumb geometry in PaintScrollbar, or the drag anchor
 		// will not match the drawn thumb.
-		int thumbHeight = Math.Max(54, (int)((float)clientHeight / (float)contentHeight * listContainer.Height));
+		int thumbHeight = Math.Max(54, (int)((float)clientHeight / (float)contentHeight * scrollBarPanel.Height));
 		int scrollRange = GetScrollRange();
 		int scrollOffset = -entryListPanel.AutoScrollPosition.Y;
 		int thumbTop = 0;
 		if (scrollRange > 0)
 		{
-			thumbTop = (int)((float)scrollOffset / (float)scrollRange * (listContainer.Height - thumbHeight));
+			thumbTop = (int)((float)scrollOffset / (float)scrollRange * (scrollBarPanel.Height - thumbHeight));
 		}
 		isDragging = true;
 		// Remembers where inside the thumb the press landed, so the thumb does not jump to put its
@@ -358,7 +358,7 @@ public sealed partial class MainForm3 : Form
 
 	private void OnScrollThumbMouseMove(object sender, MouseEventArgs e)
 	{
-		if (!isDragging || entryListPanel == null || listContainer == null)
+		if (!isDragging || entryListPanel == null || scrollBarPanel == null)
 		{
 			return;
 		}
@@ -371,8 +371,8 @@ public sealed partial class MainForm3 : Form
 		{
 			return;
 		}
-		int thumbHeight = Math.Max(54, (int)((float)clientHeight / (float)contentHeight * listContainer.Height));
-		int trackRange = listContainer.Height - thumbHeight;
+		int thumbHeight = Math.Max(54, (int)((float)clientHeight / (float)contentHeight * scrollBarPanel.Height));
+		int trackRange = scrollBarPanel.Height - thumbHeight;
 		// When the track is no longer than the floored thumb, there is no room to slide and the
 		// division would be by zero or a negative number.
 		if (trackRange <= 0)
@@ -388,8 +388,8 @@ public sealed partial class MainForm3 : Form
 		// AutoScrollPosition is set with a positive offset but read back as a negative one, which
 		// is why the readers negate Y.
 		entryListPanel.AutoScrollPosition = new Point(0, scrollY);
-		listContainer.Visible = true;
-		listContainer.Invalidate();
+		scrollBarPanel.Visible = true;
+		scrollBarPanel.Invalidate();
 	}
 
 	private void OnScrollThumbMouseUp(object sender, MouseEventArgs e)
