@@ -208,7 +208,7 @@ public sealed partial class MainForm3 : Form
         captionLabel.Text = string.Empty;
         progressPercent = 0;
         CenterOverlay();
-        footerPanel.Invalidate();
+        ringPanel.Invalidate();
     }
 
     /// <summary>Makes the course's folder in the store, where its lessons are downloaded.</summary>
@@ -277,7 +277,7 @@ public sealed partial class MainForm3 : Form
             captionLabel.Text = (local / 1048576) + " / " + (total / 1048576);
             progressPercent = total > 0 ? (int)Math.Min(100, local * 100 / total) : 0;
             CenterOverlay();
-            footerPanel.Invalidate();
+            ringPanel.Invalidate();
         }
         catch
         {

@@ -36,7 +36,7 @@ public sealed partial class MainForm3 : Form
     private Label firstValueLabel;
     private Label fileCountLabel;
     private Label hintLabel;
-    private Panel footerPanel;
+    private Panel ringPanel;
     private Label captionLabel;
     private Panel backdropPanel;
 
@@ -96,7 +96,7 @@ public sealed partial class MainForm3 : Form
         firstValueLabel = new Label();
         fileCountLabel = new Label();
         hintLabel = new Label();
-        footerPanel = new Panel();
+        ringPanel = new Panel();
         captionLabel = new Label();
         backdropPanel = new Panel();
         SuspendLayout();
@@ -175,16 +175,16 @@ public sealed partial class MainForm3 : Form
         statsPanel.Controls.Add(bit);
         statsPanel.Controls.Add(contentHostPanel);
         statsPanel.Controls.Add(galleryPanel);
-        footerPanel.Paint += PaintProgressRing;
+        ringPanel.Paint += PaintProgressRing;
         captionLabel.AutoSize = true;
 
         bodyPanel.Dock = DockStyle.Right;
         bodyPanel.Width = 300;
         bodyPanel.Controls.Add(logoPicture);
         bodyPanel.Controls.Add(statsPanel);
-        bodyPanel.Controls.Add(footerPanel);
+        bodyPanel.Controls.Add(ringPanel);
         bodyPanel.Controls.Add(captionLabel);
-        bodyPanel.Resize += OnRefreshRequested;
+        bodyPanel.Resize += OnBodyPanelResize;
 
         backdropPanel.Dock = DockStyle.Fill;
 

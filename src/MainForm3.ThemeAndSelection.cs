@@ -104,9 +104,9 @@ public sealed partial class MainForm3 : Form
 			{
 				statsPanel.BackColor = System.Drawing.Color.Transparent;
 			}
-			if (footerPanel != null)
+			if (ringPanel != null)
 			{
-				footerPanel.BackColor = System.Drawing.Color.Transparent;
+				ringPanel.BackColor = System.Drawing.Color.Transparent;
 			}
 			return;
 		}
@@ -163,9 +163,9 @@ public sealed partial class MainForm3 : Form
 		{
 			statsPanel.BackColor = System.Drawing.Color.Transparent;
 		}
-		if (footerPanel != null)
+		if (ringPanel != null)
 		{
-			footerPanel.BackColor = System.Drawing.Color.Transparent;
+			ringPanel.BackColor = System.Drawing.Color.Transparent;
 		}
 		if (logoPicture != null)
 		{
@@ -487,7 +487,7 @@ public sealed partial class MainForm3 : Form
 		}
 	}
 
-	private void OnRefreshRequested(object sender, EventArgs e)
+	private void OnBodyPanelResize(object sender, EventArgs e)
 	{
 		CenterOverlay();
 	}

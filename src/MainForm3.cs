@@ -176,19 +176,19 @@ public sealed partial class MainForm3 : Form
 		// The stats panel height is derived from the layout values LayoutRow leaves behind for the
 		// three rows.
 		statsPanel.Height = layout.Left + 3 * layout.Top + 12;
-		if (footerPanel != null)
+		if (ringPanel != null)
 		{
 			int ringSize = 170;
-			footerPanel.Size = new Size(ringSize, ringSize);
-			int ringX = (bodyPanel.Width - footerPanel.Width) / 2;
+			ringPanel.Size = new Size(ringSize, ringSize);
+			int ringX = (bodyPanel.Width - ringPanel.Width) / 2;
 			int ringY = statsPanel.Bottom + 20;
-			footerPanel.Location = new Point(ringX, ringY);
+			ringPanel.Location = new Point(ringX, ringY);
 		}
 		if (captionLabel != null)
 		{
-			// This reads footerPanel, so the caption position depends on the ring having been
+			// This reads ringPanel, so the caption position depends on the ring having been
 			// placed first.
-			int captionY = footerPanel.Bottom + 10;
+			int captionY = ringPanel.Bottom + 10;
 			Size size = TextRenderer.MeasureText(captionLabel.Text, captionLabel.Font);
 			int captionX = (bodyPanel.Width - size.Width) / 2;
 			captionLabel.Location = new Point(captionX, captionY);
@@ -553,7 +553,7 @@ public sealed partial class MainForm3 : Form
 		graphics.SmoothingMode = SmoothingMode.AntiAlias;
 		graphics.PixelOffsetMode = PixelOffsetMode.HighQuality;
 		graphics.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
-		Size clientSize = footerPanel.ClientSize;
+		Size clientSize = ringPanel.ClientSize;
 		int size = Math.Min(clientSize.Width, clientSize.Height);
 		int thickness = 16;
 		// The inset is half the 16 px stroke plus 2 px, so the thick arc stays inside the client
