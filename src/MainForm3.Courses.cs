@@ -72,7 +72,7 @@ public sealed partial class MainForm3 : Form
     /// </summary>
     private async Task<bool> EnsureSessionAsync()
     {
-        CourseSession session = (mainPanel?.Tag as BannerRecord)?.Page;
+        CourseSession session = (selectedCard?.Tag as BannerRecord)?.Page;
         if (session == null)
         {
             return false;
@@ -111,13 +111,13 @@ public sealed partial class MainForm3 : Form
     /// </summary>
     private void PrepareLaunch(List<BannerRecord> entries)
     {
-        mainPanel = null;
-        if (ownerForm != null && !ownerForm.IsDisposed)
+        selectedCard = null;
+        if (openLessonForm != null && !openLessonForm.IsDisposed)
         {
-            ownerForm.Close();
-            ownerForm.Dispose();
+            openLessonForm.Close();
+            openLessonForm.Dispose();
         }
-        ownerForm = null;
+        openLessonForm = null;
         backdropPanel.Controls.Clear();
         SelectItem(null);
     }
@@ -267,7 +267,7 @@ public sealed partial class MainForm3 : Form
                 .Select(lesson => new FileInfo(Path.Combine(folder, Path.GetFileName(new Uri(lesson.VideoUrl).LocalPath))))
                 .Where(file => file.Exists).Sum(file => file.Length);
             // The user may have selected another course meanwhile.
-            if (mainPanel?.Tag != entry)
+            if (selectedCard?.Tag != entry)
             {
                 return;
             }

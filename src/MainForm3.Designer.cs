@@ -41,9 +41,9 @@ public sealed partial class MainForm3 : Form
     private Panel backdropPanel;
 
     /// <summary>The card of the selected course, or null.</summary>
-    private Panel mainPanel;
+    private Panel selectedCard;
     /// <summary>The course's LessonForm shown in backdropPanel.</summary>
-    private Form ownerForm;
+    private Form openLessonForm;
     private int progressPercent;
     private List<CourseSession> activeDownloads = new List<CourseSession>();
     private string cacheRoot;

@@ -206,9 +206,9 @@ public sealed partial class MainForm3 : Form
 		{
 			accentButtonOne.ForeColor = System.Drawing.Color.White;
 		}
-		if (mainPanel != null)
+		if (selectedCard != null)
 		{
-			foreach (Control item in mainPanel.Controls)
+			foreach (Control item in selectedCard.Controls)
 			{
 				menuControl = item;
 				if (menuControl.Tag as string == StringTable.czn(-1881728820))
@@ -281,10 +281,10 @@ public sealed partial class MainForm3 : Form
 		}
 		// The previous panel's entries are reset to normal colour and weight, and its tagged
 		// extras are hidden, before the new panel takes over.
-		if (mainPanel != null)
+		if (selectedCard != null)
 		{
-			mainPanel.Invalidate();
-			foreach (Control control in mainPanel.Controls)
+			selectedCard.Invalidate();
+			foreach (Control control in selectedCard.Controls)
 			{
 				Control item = control;
 				string tag = item.Tag as string;
@@ -306,11 +306,11 @@ public sealed partial class MainForm3 : Form
 				}
 			}
 		}
-		// The new panel becomes the current one before its tag is read, so mainPanel always refers
+		// The new panel becomes the current one before its tag is read, so selectedCard always refers
 		// to the highlighted entry.
-		mainPanel = panel;
-		mainPanel.Invalidate();
-		foreach (Control control2 in mainPanel.Controls)
+		selectedCard = panel;
+		selectedCard.Invalidate();
+		foreach (Control control2 in selectedCard.Controls)
 		{
 			Control selected = control2;
 			string selectedTag = selected.Tag as string;
@@ -328,7 +328,7 @@ public sealed partial class MainForm3 : Form
 				selected.Visible = true;
 			}
 		}
-		BannerRecord entry = mainPanel.Tag as BannerRecord;
+		BannerRecord entry = selectedCard.Tag as BannerRecord;
 		SelectItem(entry);
 		// A missing entry or media type becomes an empty string and goes through the same check.
 		string mediaType = entry?.MediaType?.Trim().ToLowerInvariant() ?? string.Empty;
@@ -336,18 +336,18 @@ public sealed partial class MainForm3 : Form
 		{
 			// Close and Dispose are guarded separately, so a failure in one still lets the other
 			// run and still lets the new content replace the old.
-			if (ownerForm != null && !ownerForm.IsDisposed)
+			if (openLessonForm != null && !openLessonForm.IsDisposed)
 			{
 				try
 				{
-					ownerForm.Close();
+					openLessonForm.Close();
 				}
 				catch
 				{
 				}
 				try
 				{
-					ownerForm.Dispose();
+					openLessonForm.Dispose();
 				}
 				catch
 				{
@@ -355,7 +355,7 @@ public sealed partial class MainForm3 : Form
 			}
 			// The reference is cleared even if disposal failed, so the dead form is not closed
 			// again next time.
-			ownerForm = null;
+			openLessonForm = null;
 			ClearAndDispose(backdropPanel);
 			Panel noticePanel = new Panel
 			{
@@ -400,24 +400,24 @@ public sealed partial class MainForm3 : Form
 			{
 				try
 				{
-					if (ownerForm != null && !ownerForm.IsDisposed)
+					if (openLessonForm != null && !openLessonForm.IsDisposed)
 					{
 						try
 						{
-							ownerForm.Close();
+							openLessonForm.Close();
 						}
 						catch
 						{
 						}
 						try
 						{
-							ownerForm.Dispose();
+							openLessonForm.Dispose();
 						}
 						catch
 						{
 						}
 					}
-					ownerForm = null;
+					openLessonForm = null;
 					ClearAndDispose(backdropPanel);
 					// TopLevel must be false before the form is added to a panel's Controls.
 					// WinForms rejects adding a top-level form as a child control.
@@ -431,7 +431,7 @@ public sealed partial class MainForm3 : Form
 					backdropPanel.Controls.Add(lessonForm);
 					// This is stored so the next selection can close and dispose this embedded
 					// form.
-					ownerForm = lessonForm;
+					openLessonForm = lessonForm;
 					lessonForm.Show();
 				}
 				catch (System.Exception ex)

@@ -455,9 +455,9 @@ public sealed partial class MainForm3 : Form
 		{
 			return;
 		}
-		// Only the entry that is currently mainPanel gets the highlight. All other cards stay
+		// Only the entry that is currently selectedCard gets the highlight. All other cards stay
 		// transparent.
-		if (panel != mainPanel)
+		if (panel != selectedCard)
 		{
 			return;
 		}
