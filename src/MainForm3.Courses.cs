@@ -204,7 +204,7 @@ public sealed partial class MainForm3 : Form
         authorLabel.Text = entry?.Author ?? string.Empty;
         firstValueLabel.Text = entry == null ? string.Empty : entry.Count.ToString();
         fileCountLabel.Text = entry == null ? string.Empty : entry.Size.ToString();
-        hintLabel.Text = string.Empty;
+        minutesLabel.Text = string.Empty;
         captionLabel.Text = string.Empty;
         progressPercent = 0;
         CenterOverlay();
@@ -273,7 +273,7 @@ public sealed partial class MainForm3 : Form
             }
             double seconds = lessons.Sum(DelegateCache.Instance.GetDurationSeconds);
             firstValueLabel.Text = lessons.Count.ToString();
-            hintLabel.Text = ((int)(seconds / 60)).ToString();
+            minutesLabel.Text = ((int)(seconds / 60)).ToString();
             captionLabel.Text = (local / 1048576) + " / " + (total / 1048576);
             progressPercent = total > 0 ? (int)Math.Min(100, local * 100 / total) : 0;
             CenterOverlay();

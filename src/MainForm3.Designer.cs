@@ -27,15 +27,15 @@ public sealed partial class MainForm3 : Form
     private Panel bodyPanel;
     private PictureBox logoPicture;
     private Panel statsPanel;
-    private Panel bit;
-    private Panel contentHostPanel;
-    private Panel galleryPanel;
+    private Panel titleRowPanel;
+    private Panel descriptionRowPanel;
+    private Panel authorRowPanel;
     private Label titleLabel;
     private Label descriptionLabel;
     private Label authorLabel;
     private Label firstValueLabel;
     private Label fileCountLabel;
-    private Label hintLabel;
+    private Label minutesLabel;
     private Panel ringPanel;
     private Label captionLabel;
     private Panel backdropPanel;
@@ -87,15 +87,15 @@ public sealed partial class MainForm3 : Form
         bodyPanel = new Panel();
         logoPicture = new PictureBox();
         statsPanel = new Panel();
-        bit = new Panel();
-        contentHostPanel = new Panel();
-        galleryPanel = new Panel();
+        titleRowPanel = new Panel();
+        descriptionRowPanel = new Panel();
+        authorRowPanel = new Panel();
         titleLabel = new Label();
         descriptionLabel = new Label();
         authorLabel = new Label();
         firstValueLabel = new Label();
         fileCountLabel = new Label();
-        hintLabel = new Label();
+        minutesLabel = new Label();
         ringPanel = new Panel();
         captionLabel = new Label();
         backdropPanel = new Panel();
@@ -165,16 +165,16 @@ public sealed partial class MainForm3 : Form
 
         logoPicture.Size = new Size(200, 100);
         logoPicture.SizeMode = PictureBoxSizeMode.Zoom;
-        foreach (Label label in new[] { titleLabel, descriptionLabel, authorLabel, firstValueLabel, fileCountLabel, hintLabel })
+        foreach (Label label in new[] { titleLabel, descriptionLabel, authorLabel, firstValueLabel, fileCountLabel, minutesLabel })
         {
             label.AutoSize = true;
         }
         firstValueLabel.AutoSize = false;
         fileCountLabel.AutoSize = false;
-        hintLabel.AutoSize = false;
-        statsPanel.Controls.Add(bit);
-        statsPanel.Controls.Add(contentHostPanel);
-        statsPanel.Controls.Add(galleryPanel);
+        minutesLabel.AutoSize = false;
+        statsPanel.Controls.Add(titleRowPanel);
+        statsPanel.Controls.Add(descriptionRowPanel);
+        statsPanel.Controls.Add(authorRowPanel);
         ringPanel.Paint += PaintProgressRing;
         captionLabel.AutoSize = true;
 

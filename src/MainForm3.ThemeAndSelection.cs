@@ -56,9 +56,9 @@ public sealed partial class MainForm3 : Form
 			{
 				fileCountLabel.ForeColor = System.Drawing.Color.White;
 			}
-			if (hintLabel != null)
+			if (minutesLabel != null)
 			{
-				hintLabel.ForeColor = System.Drawing.Color.White;
+				minutesLabel.ForeColor = System.Drawing.Color.White;
 			}
 			if (captionLabel != null)
 			{
@@ -151,9 +151,9 @@ public sealed partial class MainForm3 : Form
 		{
 			fileCountLabel.ForeColor = System.Drawing.Color.FromArgb(248, 250, 252);
 		}
-		if (hintLabel != null)
+		if (minutesLabel != null)
 		{
-			hintLabel.ForeColor = System.Drawing.Color.FromArgb(248, 250, 252);
+			minutesLabel.ForeColor = System.Drawing.Color.FromArgb(248, 250, 252);
 		}
 		if (captionLabel != null)
 		{

@@ -170,9 +170,9 @@ public sealed partial class MainForm3 : Form
 		layout.IsActive = dpi >= 192f;
 		layout.Height = 60;
 		layout.Width = 10;
-		LayoutRow(bit, titleLabel, firstValueLabel, 0, ref layout);
-		LayoutRow(contentHostPanel, descriptionLabel, fileCountLabel, 1, ref layout);
-		LayoutRow(galleryPanel, authorLabel, hintLabel, 2, ref layout);
+		LayoutRow(titleRowPanel, titleLabel, firstValueLabel, 0, ref layout);
+		LayoutRow(descriptionRowPanel, descriptionLabel, fileCountLabel, 1, ref layout);
+		LayoutRow(authorRowPanel, authorLabel, minutesLabel, 2, ref layout);
 		// The stats panel height is derived from the layout values LayoutRow leaves behind for the
 		// three rows.
 		statsPanel.Height = layout.Left + 3 * layout.Top + 12;
