@@ -453,12 +453,12 @@ public sealed partial class MainForm3 : Form
 	{
 		if (rowPanel != null && nameLabel != null && valueLabel != null)
 		{
-			int num = (layout.IsActive ? 24 : 0);
-			// Rows are stacked at a fixed pitch: y = Left + index * Top. For example, Left 10, Top
-			// 30 and index 2 give y = 70.
-			int y = layout.Left + index * layout.Top;
+			int highDpiShift = (layout.IsHighDpi ? 24 : 0);
+			// Rows are stacked at a fixed pitch: y = RowsTop + index * RowHeight. For example,
+			// RowsTop 10, RowHeight 30 and index 2 give y = 70.
+			int y = layout.RowsTop + index * layout.RowHeight;
 			rowPanel.Location = new System.Drawing.Point(0, y);
-			rowPanel.Size = new System.Drawing.Size(statsPanel.Width, layout.Top);
+			rowPanel.Size = new System.Drawing.Size(statsPanel.Width, layout.RowHeight);
 			rowPanel.Invalidate();
 			// Labels are re-parented only when needed, so calling this again on every layout pass
 			// does not add duplicates.
@@ -473,15 +473,15 @@ public sealed partial class MainForm3 : Form
 			nameLabel.BackColor = System.Drawing.Color.Transparent;
 			valueLabel.BackColor = System.Drawing.Color.Transparent;
 			// The name is right-aligned against a 23px margin (5 + 18). With a row 300px wide and
-			// text 80px wide, x = 197, or 221 when layout.IsActive adds 24.
-			int num2 = rowPanel.Width - 5 - 18;
+			// text 80px wide, x = 197, or 221 when layout.IsHighDpi adds 24.
+			int nameRight = rowPanel.Width - 5 - 18;
 			int width = System.Windows.Forms.TextRenderer.MeasureText(nameLabel.Text, nameLabel.Font).Width;
-			int x = num2 - width + num;
-			nameLabel.Location = new System.Drawing.Point(x, (layout.Top - nameLabel.Height) / 2);
-			int num3 = layout.Width + 8;
-			valueLabel.Width = layout.Height;
+			int x = nameRight - width + highDpiShift;
+			nameLabel.Location = new System.Drawing.Point(x, (layout.RowHeight - nameLabel.Height) / 2);
+			int valueLeft = layout.ValueLeft + 8;
+			valueLabel.Width = layout.ValueWidth;
 			valueLabel.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
-			valueLabel.Location = new System.Drawing.Point(num3, (layout.Top - valueLabel.Height) / 2);
+			valueLabel.Location = new System.Drawing.Point(valueLeft, (layout.RowHeight - valueLabel.Height) / 2);
 			nameLabel.BringToFront();
 			valueLabel.BringToFront();
 		}

@@ -353,12 +353,12 @@ public sealed partial class MainForm3 : Form
 
     private struct LayoutContext
     {
-        public bool IsActive;
-        public int Left;
-        public int Top;
+        public bool IsHighDpi;
+        public int RowsTop;
+        public int RowHeight;
         public MainForm3 Owner;
-        public int Width;
-        public int Height;
+        public int ValueLeft;
+        public int ValueWidth;
     }
 
     private sealed class ConfigSnapshot

@@ -163,19 +163,19 @@ public sealed partial class MainForm3 : Form
 		statsPanel.Width = statsWidth;
 		statsPanel.Left = (bodyPanel.Width - statsPanel.Width) / 2;
 		statsPanel.Top = logoPicture.Bottom + 32;
-		layout.Top = 46;
-		layout.Left = 0;
+		layout.RowHeight = 46;
+		layout.RowsTop = 0;
 		float dpi = DpiHelper.GetDeviceDpi(this);
 		// Marks the layout as high-DPI from 192 dpi upward, which is 200% scaling.
-		layout.IsActive = dpi >= 192f;
-		layout.Height = 60;
-		layout.Width = 10;
+		layout.IsHighDpi = dpi >= 192f;
+		layout.ValueWidth = 60;
+		layout.ValueLeft = 10;
 		LayoutRow(titleRowPanel, titleLabel, firstValueLabel, 0, ref layout);
 		LayoutRow(descriptionRowPanel, descriptionLabel, fileCountLabel, 1, ref layout);
 		LayoutRow(authorRowPanel, authorLabel, minutesLabel, 2, ref layout);
 		// The stats panel height is derived from the layout values LayoutRow leaves behind for the
 		// three rows.
-		statsPanel.Height = layout.Left + 3 * layout.Top + 12;
+		statsPanel.Height = layout.RowsTop + 3 * layout.RowHeight + 12;
 		if (ringPanel != null)
 		{
 			int ringSize = 170;
