@@ -38,7 +38,7 @@ public sealed partial class MainForm3 : Form
     /// The course entries for the stored licences: each licence's course as the server describes
     /// it. A course the server does not answer for keeps the licence's own slug.
     /// </summary>
-    private async Task<List<BannerRecord>> FetchItemsAsync(string sourceKey, List<CourseSession> sessions)
+    private async Task<List<BannerRecord>> FetchItemsAsync(string storeRoot, List<CourseSession> sessions)
     {
         List<BannerRecord> entries = new List<BannerRecord>();
         foreach (CourseSession session in sessions)
@@ -154,7 +154,7 @@ public sealed partial class MainForm3 : Form
     }
 
     /// <summary>Writes what was loaded, one snapshot per course, into the store's root.</summary>
-    private void WriteSummaryFile(List<BannerRecord> entries, string sourceKey)
+    private void WriteSummaryFile(List<BannerRecord> entries, string storeRoot)
     {
         try
         {
@@ -167,8 +167,8 @@ public sealed partial class MainForm3 : Form
                 Endpoint = entry.Url,
                 Detail = entry.Description
             }).ToList();
-            Directory.CreateDirectory(sourceKey);
-            File.WriteAllText(Path.Combine(sourceKey, "summary.json"), JsonSerializer.Serialize(snapshots, new JsonSerializerOptions { IncludeFields = true }));
+            Directory.CreateDirectory(storeRoot);
+            File.WriteAllText(Path.Combine(storeRoot, "summary.json"), JsonSerializer.Serialize(snapshots, new JsonSerializerOptions { IncludeFields = true }));
         }
         catch
         {

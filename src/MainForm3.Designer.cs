@@ -45,7 +45,7 @@ public sealed partial class MainForm3 : Form
     /// <summary>The course's LessonForm shown in backdropPanel.</summary>
     private Form openLessonForm;
     private int progressPercent;
-    private List<CourseSession> activeDownloads = new List<CourseSession>();
+    private List<CourseSession> licenses = new List<CourseSession>();
     private string cacheRoot;
     private bool isDragging;
     private int dragOffset;

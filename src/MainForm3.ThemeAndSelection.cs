@@ -496,17 +496,17 @@ public sealed partial class MainForm3 : Form
 	{
 		try
 		{
-			string sourceKey = CourseTokenStore.dsw();
-			cacheRoot = sourceKey;
+			string storeRoot = CourseTokenStore.dsw();
+			cacheRoot = storeRoot;
 			List<CourseSession> list = CourseTokenStore.EnumerateLicenses()?.ToList() ?? new List<CourseSession>();
 			// Licences are grouped by item number, only the newest is kept from each group, and
 			// the result is ordered by name ignoring case.
-			activeDownloads = list.GroupBy(DelegateCache.Instance.GetItemNumber).Select(DelegateCache.Instance.SelectNewest).OrderBy(DelegateCache.Instance.GetName2, global::System.StringComparer.OrdinalIgnoreCase)
+			licenses = list.GroupBy(DelegateCache.Instance.GetCourseId).Select(DelegateCache.Instance.SelectNewest).OrderBy(DelegateCache.Instance.GetSlug, global::System.StringComparer.OrdinalIgnoreCase)
 				.ToList();
-			List<BannerRecord> entries = await FetchItemsAsync(sourceKey, activeDownloads);
+			List<BannerRecord> entries = await FetchItemsAsync(storeRoot, licenses);
 			// The summary and the save run before group entries are removed, so both still contain
 			// those entries.
-			WriteSummaryFile(entries, sourceKey);
+			WriteSummaryFile(entries, storeRoot);
 			await SaveItemsAsync(entries);
 			// ToList copies the matches, so entries can be changed inside the loop without
 			// breaking enumeration.

@@ -19,7 +19,7 @@ public sealed partial class MainForm3 : Form
             return value;
         }
 
-        internal int GetItemNumber(CourseSession session)
+        internal int GetCourseId(CourseSession session)
         {
             return session.CourseId;
         }
@@ -40,7 +40,7 @@ public sealed partial class MainForm3 : Form
             return session.ActivatedUtc;
         }
 
-        internal string GetName2(CourseSession session)
+        internal string GetSlug(CourseSession session)
         {
             return session.CourseSlug;
         }
