@@ -257,9 +257,9 @@ public sealed partial class MainForm3 : Form
                     }
                 }
             }
-            LoadContext context = new LoadContext { Gate = new SemaphoreSlim(4), Source = new PageSource { Location = token } };
+            LoadContext context = new LoadContext { Gate = new SemaphoreSlim(4), Source = new PageSource { Token = token } };
             long[] sizes = await Task.WhenAll(lessons.Where(lesson => !string.IsNullOrWhiteSpace(lesson.VideoUrl))
-                .Select(lesson => new ExportJob { Query = lesson.VideoUrl, Context = context }.RunCountAsync()));
+                .Select(lesson => new ExportJob { Url = lesson.VideoUrl, Context = context }.GetSizeAsync()));
             long total = sizes.Sum();
             // A downloaded lesson is kept in the course's folder under the name its address ends with.
             string folder = Path.Combine(cacheRoot ?? CourseTokenStore.dsw(), entry.Title);

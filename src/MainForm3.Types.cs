@@ -249,15 +249,15 @@ public sealed partial class MainForm3 : Form
 
     private sealed class ExportJob
     {
-        public string Query;
+        public string Url;
         public LoadContext Context;
 
-        internal async Task<long> RunCountAsync()
+        internal async Task<long> GetSizeAsync()
         {
             await Context.Gate.WaitAsync().ConfigureAwait(false);
             try
             {
-                long? size = await FileDownloader.GetRemoteFileSizeAsync(Query, Context.Source.Location, CancellationToken.None).ConfigureAwait(false);
+                long? size = await FileDownloader.GetRemoteFileSizeAsync(Url, Context.Source.Token, CancellationToken.None).ConfigureAwait(false);
                 if (size.HasValue && size.Value > 0L)
                 {
                     return size.Value;
@@ -378,6 +378,6 @@ public sealed partial class MainForm3 : Form
 
     private sealed class PageSource
     {
-        public string Location;
+        public string Token;
     }
 }
