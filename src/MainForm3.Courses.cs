@@ -31,7 +31,7 @@ public sealed partial class MainForm3 : Form
     /// <summary>Reloads the course list from the store and the server.</summary>
     internal async Task RefreshAsync()
     {
-        await LoadPagesAsync();
+        await LoadCoursesAsync();
     }
 
     /// <summary>
@@ -82,7 +82,7 @@ public sealed partial class MainForm3 : Form
     }
 
     /// <summary>Fills the sidebar with one card per course.</summary>
-    private void PopulateGroups(List<BannerRecord> entries)
+    private void PopulateEntryList(List<BannerRecord> entries)
     {
         entryListPanel.SuspendLayout();
         ClearAndDispose(entryListPanel);
@@ -119,14 +119,14 @@ public sealed partial class MainForm3 : Form
         }
         openLessonForm = null;
         backdropPanel.Controls.Clear();
-        SelectItem(null);
+        ShowDetails(null);
     }
 
     /// <summary>
     /// Starts, in the background, a first decryption of a stored lesson file of each course with
     /// its key, so the first lesson played does not wait on the cipher's start-up.
     /// </summary>
-    private void TryStartSync(List<BannerRecord> entries)
+    private void WarmUpDecryption(List<BannerRecord> entries)
     {
         foreach (BannerRecord entry in entries)
         {
@@ -197,7 +197,7 @@ public sealed partial class MainForm3 : Form
     }
 
     /// <summary>Shows the entry's details in the body panel; null clears them.</summary>
-    private void SelectItem(BannerRecord entry)
+    private void ShowDetails(BannerRecord entry)
     {
         titleLabel.Text = entry?.Title ?? string.Empty;
         descriptionLabel.Text = entry?.Description ?? string.Empty;
@@ -212,7 +212,7 @@ public sealed partial class MainForm3 : Form
     }
 
     /// <summary>Makes the course's folder in the store, where its lessons are downloaded.</summary>
-    private async Task ApplySelectionAsync(string courseSlug)
+    private async Task CreateCourseFolderAsync(string courseSlug)
     {
         string root = cacheRoot ?? CourseTokenStore.dsw();
         await Task.Run(() => Directory.CreateDirectory(Path.Combine(root, courseSlug)));

@@ -329,7 +329,7 @@ public sealed partial class MainForm3 : Form
 			}
 		}
 		BannerRecord entry = selectedCard.Tag as BannerRecord;
-		SelectItem(entry);
+		ShowDetails(entry);
 		// A missing entry or media type becomes an empty string and goes through the same check.
 		string mediaType = entry?.MediaType?.Trim().ToLowerInvariant() ?? string.Empty;
 		if (DynamicCalls.InvokeFlag(mediaType))
@@ -388,7 +388,7 @@ public sealed partial class MainForm3 : Form
 				try
 				{
 					// A failure here is ignored, so the lesson still opens.
-					await ApplySelectionAsync(entry.Title);
+					await CreateCourseFolderAsync(entry.Title);
 				}
 				catch
 				{
@@ -492,7 +492,7 @@ public sealed partial class MainForm3 : Form
 		CenterOverlay();
 	}
 
-	private async Task LoadPagesAsync()
+	private async Task LoadCoursesAsync()
 	{
 		try
 		{
@@ -515,13 +515,13 @@ public sealed partial class MainForm3 : Form
 				CourseTokenStore.RemoveLicenseById(group.Width);
 				entries.Remove(group);
 			}
-			PopulateGroups(entries);
+			PopulateEntryList(entries);
 			PrepareLaunch(entries);
-			// Sync starts only when AccessPolicy.baw() is false, the same condition that decides
-			// the session check in SelectPanel.
+			// The warm-up starts only when AccessPolicy.baw() is false, the same condition that
+			// decides the session check in SelectPanel.
 			if (!AccessPolicy.baw())
 			{
-				TryStartSync(entries);
+				WarmUpDecryption(entries);
 			}
 		}
 		catch (System.Exception ex)

@@ -301,9 +301,9 @@ public sealed partial class MainForm3 : Form
         }
     }
 
-    private static async Task<(string?, int, int, string?)> ResolveVideoAsync(string packageName)
+    private static async Task<(string?, int, int, string?)> ResolveVideoAsync(string courseSlug)
     {
-        string url = string.Concat((AppConfig.primaryText ?? StringTable.czn(-1881696355)).TrimEnd('/'), StringTable.czn(-1881727057), Uri.EscapeDataString(packageName));
+        string url = string.Concat((AppConfig.primaryText ?? StringTable.czn(-1881696355)).TrimEnd('/'), StringTable.czn(-1881727057), Uri.EscapeDataString(courseSlug));
         using HttpClient httpClient = HttpClientFactory.CreateClient(TimeSpan.FromSeconds(8d));
         using HttpRequestMessage httpRequest = new HttpRequestMessage(HttpMethod.Get, url);
         HttpResponseMessage response = await httpClient.SendAsync(httpRequest).ConfigureAwait(false);

@@ -613,10 +613,10 @@ public sealed partial class MainForm3 : Form
 		{
 			return;
 		}
-		SelectEntryAsync(panel);
+		SelectEntry(panel);
 	}
 
-	private void SelectEntryAsync(Panel panel)
+	private void SelectEntry(Panel panel)
 	{
 		SelectPanel(panel);
 	}
