@@ -14,7 +14,6 @@ public sealed partial class MainForm3 : Form
 
 	public void ApplyTheme(ThemeMode mode)
 	{
-		Control menuControl;
 		theme = mode;
 		// The light branch returns early, so the brand label, logo and menu entries keep whatever
 		// colours they had before.
@@ -208,9 +207,8 @@ public sealed partial class MainForm3 : Form
 		}
 		if (selectedCard != null)
 		{
-			foreach (Control item in selectedCard.Controls)
+			foreach (Control menuControl in selectedCard.Controls)
 			{
-				menuControl = item;
 				if (menuControl.Tag as string == StringTable.czn(-1881728820))
 				{
 					// This loop runs only outside Light mode. Any mode other than Dark falls back
@@ -284,9 +282,8 @@ public sealed partial class MainForm3 : Form
 		if (selectedCard != null)
 		{
 			selectedCard.Invalidate();
-			foreach (Control control in selectedCard.Controls)
+			foreach (Control item in selectedCard.Controls)
 			{
-				Control item = control;
 				string tag = item.Tag as string;
 				if (tag == StringTable.czn(-1881728820))
 				{
@@ -310,9 +307,8 @@ public sealed partial class MainForm3 : Form
 		// to the highlighted entry.
 		selectedCard = panel;
 		selectedCard.Invalidate();
-		foreach (Control control2 in selectedCard.Controls)
+		foreach (Control selected in selectedCard.Controls)
 		{
-			Control selected = control2;
 			string selectedTag = selected.Tag as string;
 			if (selectedTag == StringTable.czn(-1881728820))
 			{
