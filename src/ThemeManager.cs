@@ -73,7 +73,7 @@ public static class ThemeManager
             PririRel.Properties.Settings.Default.UserTheme = theme == ThemeMode.Dark
                 ? StringTable.Get(-1881717053)
                 : StringTable.Get(-1881717033);
-            ((SettingsBase)PririRel.Properties.Settings.Default).Save();
+            PririRel.Properties.Settings.Default.Save();
         }
         catch
         {
