@@ -31,14 +31,14 @@ public sealed partial class MainForm3 : Form
     /// <summary>Reloads the course list from the store and the server.</summary>
     internal async Task RefreshAsync()
     {
-        await LoadPagesAsync();
+        await LoadCoursesAsync();
     }
 
     /// <summary>
     /// The course entries for the stored licences: each licence's course as the server describes
     /// it. A course the server does not answer for keeps the licence's own slug.
     /// </summary>
-    private async Task<List<BannerRecord>> FetchItemsAsync(string sourceKey, List<CourseSession> sessions)
+    private async Task<List<BannerRecord>> FetchItemsAsync(string storeRoot, List<CourseSession> sessions)
     {
         List<BannerRecord> entries = new List<BannerRecord>();
         foreach (CourseSession session in sessions)
@@ -72,7 +72,7 @@ public sealed partial class MainForm3 : Form
     /// </summary>
     private async Task<bool> EnsureSessionAsync()
     {
-        CourseSession session = (mainPanel?.Tag as BannerRecord)?.Page;
+        CourseSession session = (selectedCard?.Tag as BannerRecord)?.Page;
         if (session == null)
         {
             return false;
@@ -82,7 +82,7 @@ public sealed partial class MainForm3 : Form
     }
 
     /// <summary>Fills the sidebar with one card per course.</summary>
-    private void PopulateGroups(List<BannerRecord> entries)
+    private void PopulateEntryList(List<BannerRecord> entries)
     {
         entryListPanel.SuspendLayout();
         ClearAndDispose(entryListPanel);
@@ -111,22 +111,22 @@ public sealed partial class MainForm3 : Form
     /// </summary>
     private void PrepareLaunch(List<BannerRecord> entries)
     {
-        mainPanel = null;
-        if (ownerForm != null && !ownerForm.IsDisposed)
+        selectedCard = null;
+        if (openLessonForm != null && !openLessonForm.IsDisposed)
         {
-            ownerForm.Close();
-            ownerForm.Dispose();
+            openLessonForm.Close();
+            openLessonForm.Dispose();
         }
-        ownerForm = null;
+        openLessonForm = null;
         backdropPanel.Controls.Clear();
-        SelectItem(null);
+        ShowDetails(null);
     }
 
     /// <summary>
     /// Starts, in the background, a first decryption of a stored lesson file of each course with
     /// its key, so the first lesson played does not wait on the cipher's start-up.
     /// </summary>
-    private void TryStartSync(List<BannerRecord> entries)
+    private void WarmUpDecryption(List<BannerRecord> entries)
     {
         foreach (BannerRecord entry in entries)
         {
@@ -154,7 +154,7 @@ public sealed partial class MainForm3 : Form
     }
 
     /// <summary>Writes what was loaded, one snapshot per course, into the store's root.</summary>
-    private void WriteSummaryFile(List<BannerRecord> entries, string sourceKey)
+    private void WriteSummaryFile(List<BannerRecord> entries, string storeRoot)
     {
         try
         {
@@ -167,8 +167,8 @@ public sealed partial class MainForm3 : Form
                 Endpoint = entry.Url,
                 Detail = entry.Description
             }).ToList();
-            Directory.CreateDirectory(sourceKey);
-            File.WriteAllText(Path.Combine(sourceKey, "summary.json"), JsonSerializer.Serialize(snapshots, new JsonSerializerOptions { IncludeFields = true }));
+            Directory.CreateDirectory(storeRoot);
+            File.WriteAllText(Path.Combine(storeRoot, "summary.json"), JsonSerializer.Serialize(snapshots, new JsonSerializerOptions { IncludeFields = true }));
         }
         catch
         {
@@ -197,22 +197,22 @@ public sealed partial class MainForm3 : Form
     }
 
     /// <summary>Shows the entry's details in the body panel; null clears them.</summary>
-    private void SelectItem(BannerRecord entry)
+    private void ShowDetails(BannerRecord entry)
     {
         titleLabel.Text = entry?.Title ?? string.Empty;
         descriptionLabel.Text = entry?.Description ?? string.Empty;
         authorLabel.Text = entry?.Author ?? string.Empty;
         firstValueLabel.Text = entry == null ? string.Empty : entry.Count.ToString();
         fileCountLabel.Text = entry == null ? string.Empty : entry.Size.ToString();
-        hintLabel.Text = string.Empty;
+        minutesLabel.Text = string.Empty;
         captionLabel.Text = string.Empty;
         progressPercent = 0;
         CenterOverlay();
-        footerPanel.Invalidate();
+        ringPanel.Invalidate();
     }
 
     /// <summary>Makes the course's folder in the store, where its lessons are downloaded.</summary>
-    private async Task ApplySelectionAsync(string courseSlug)
+    private async Task CreateCourseFolderAsync(string courseSlug)
     {
         string root = cacheRoot ?? CourseTokenStore.dsw();
         await Task.Run(() => Directory.CreateDirectory(Path.Combine(root, courseSlug)));
@@ -257,9 +257,9 @@ public sealed partial class MainForm3 : Form
                     }
                 }
             }
-            LoadContext context = new LoadContext { Gate = new SemaphoreSlim(4), Source = new PageSource { Location = token } };
+            LoadContext context = new LoadContext { Gate = new SemaphoreSlim(4), Source = new PageSource { Token = token } };
             long[] sizes = await Task.WhenAll(lessons.Where(lesson => !string.IsNullOrWhiteSpace(lesson.VideoUrl))
-                .Select(lesson => new ExportJob { Query = lesson.VideoUrl, Context = context }.RunCountAsync()));
+                .Select(lesson => new ExportJob { Url = lesson.VideoUrl, Context = context }.GetSizeAsync()));
             long total = sizes.Sum();
             // A downloaded lesson is kept in the course's folder under the name its address ends with.
             string folder = Path.Combine(cacheRoot ?? CourseTokenStore.dsw(), entry.Title);
@@ -267,17 +267,17 @@ public sealed partial class MainForm3 : Form
                 .Select(lesson => new FileInfo(Path.Combine(folder, Path.GetFileName(new Uri(lesson.VideoUrl).LocalPath))))
                 .Where(file => file.Exists).Sum(file => file.Length);
             // The user may have selected another course meanwhile.
-            if (mainPanel?.Tag != entry)
+            if (selectedCard?.Tag != entry)
             {
                 return;
             }
             double seconds = lessons.Sum(DelegateCache.Instance.GetDurationSeconds);
             firstValueLabel.Text = lessons.Count.ToString();
-            hintLabel.Text = ((int)(seconds / 60)).ToString();
+            minutesLabel.Text = ((int)(seconds / 60)).ToString();
             captionLabel.Text = (local / 1048576) + " / " + (total / 1048576);
             progressPercent = total > 0 ? (int)Math.Min(100, local * 100 / total) : 0;
             CenterOverlay();
-            footerPanel.Invalidate();
+            ringPanel.Invalidate();
         }
         catch
         {

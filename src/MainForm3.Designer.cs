@@ -18,7 +18,7 @@ public sealed partial class MainForm3 : Form
     private Button accentButtonTwo;
     private Button accentButtonThree;
     private FlowLayoutPanel entryListPanel;
-    private Panel listContainer;
+    private Panel scrollBarPanel;
     private Panel listPanel;
     private Label listCaptionLabel;
     private PictureBox footerIcon;
@@ -27,25 +27,25 @@ public sealed partial class MainForm3 : Form
     private Panel bodyPanel;
     private PictureBox logoPicture;
     private Panel statsPanel;
-    private Panel bit;
-    private Panel contentHostPanel;
-    private Panel galleryPanel;
+    private Panel titleRowPanel;
+    private Panel descriptionRowPanel;
+    private Panel authorRowPanel;
     private Label titleLabel;
     private Label descriptionLabel;
     private Label authorLabel;
     private Label firstValueLabel;
     private Label fileCountLabel;
-    private Label hintLabel;
-    private Panel footerPanel;
+    private Label minutesLabel;
+    private Panel ringPanel;
     private Label captionLabel;
     private Panel backdropPanel;
 
     /// <summary>The card of the selected course, or null.</summary>
-    private Panel mainPanel;
+    private Panel selectedCard;
     /// <summary>The course's LessonForm shown in backdropPanel.</summary>
-    private Form ownerForm;
+    private Form openLessonForm;
     private int progressPercent;
-    private List<CourseSession> activeDownloads = new List<CourseSession>();
+    private List<CourseSession> licenses = new List<CourseSession>();
     private string cacheRoot;
     private bool isDragging;
     private int dragOffset;
@@ -81,22 +81,22 @@ public sealed partial class MainForm3 : Form
         accentButtonTwo = new Button();
         accentButtonThree = new Button();
         entryListPanel = new FlowLayoutPanel();
-        listContainer = new Panel();
+        scrollBarPanel = new Panel();
         footerIcon = new PictureBox();
         versionLabel = new Label();
         bodyPanel = new Panel();
         logoPicture = new PictureBox();
         statsPanel = new Panel();
-        bit = new Panel();
-        contentHostPanel = new Panel();
-        galleryPanel = new Panel();
+        titleRowPanel = new Panel();
+        descriptionRowPanel = new Panel();
+        authorRowPanel = new Panel();
         titleLabel = new Label();
         descriptionLabel = new Label();
         authorLabel = new Label();
         firstValueLabel = new Label();
         fileCountLabel = new Label();
-        hintLabel = new Label();
-        footerPanel = new Panel();
+        minutesLabel = new Label();
+        ringPanel = new Panel();
         captionLabel = new Label();
         backdropPanel = new Panel();
         SuspendLayout();
@@ -133,15 +133,15 @@ public sealed partial class MainForm3 : Form
         entryListPanel.AutoScroll = true;
         entryListPanel.BackColor = Color.Transparent;
         entryListPanel.Scroll += OnPanelScroll;
-        entryListPanel.MouseWheel += OnPanelMouseMove;
+        entryListPanel.MouseWheel += OnPanelMouseWheel;
 
         // The custom scroll bar drawn over the list's native one.
-        listContainer.Width = 8;
-        listContainer.Visible = false;
-        listContainer.Paint += PaintScrollbar;
-        listContainer.MouseDown += OnScrollThumbMouseDown;
-        listContainer.MouseMove += OnScrollThumbMouseMove;
-        listContainer.MouseUp += OnScrollThumbMouseUp;
+        scrollBarPanel.Width = 8;
+        scrollBarPanel.Visible = false;
+        scrollBarPanel.Paint += PaintScrollbar;
+        scrollBarPanel.MouseDown += OnScrollThumbMouseDown;
+        scrollBarPanel.MouseMove += OnScrollThumbMouseMove;
+        scrollBarPanel.MouseUp += OnScrollThumbMouseUp;
 
         footerIcon.Size = new Size(32, 32);
         footerIcon.SizeMode = PictureBoxSizeMode.Zoom;
@@ -154,7 +154,7 @@ public sealed partial class MainForm3 : Form
 
         sidebarPanel.Dock = DockStyle.Right;
         sidebarPanel.Width = 270;
-        sidebarPanel.Controls.Add(listContainer);
+        sidebarPanel.Controls.Add(scrollBarPanel);
         sidebarPanel.Controls.Add(headerFlowPanel);
         sidebarPanel.Controls.Add(accentButtonTwo);
         sidebarPanel.Controls.Add(entryListPanel);
@@ -165,26 +165,26 @@ public sealed partial class MainForm3 : Form
 
         logoPicture.Size = new Size(200, 100);
         logoPicture.SizeMode = PictureBoxSizeMode.Zoom;
-        foreach (Label label in new[] { titleLabel, descriptionLabel, authorLabel, firstValueLabel, fileCountLabel, hintLabel })
+        foreach (Label label in new[] { titleLabel, descriptionLabel, authorLabel, firstValueLabel, fileCountLabel, minutesLabel })
         {
             label.AutoSize = true;
         }
         firstValueLabel.AutoSize = false;
         fileCountLabel.AutoSize = false;
-        hintLabel.AutoSize = false;
-        statsPanel.Controls.Add(bit);
-        statsPanel.Controls.Add(contentHostPanel);
-        statsPanel.Controls.Add(galleryPanel);
-        footerPanel.Paint += PaintProgressRing;
+        minutesLabel.AutoSize = false;
+        statsPanel.Controls.Add(titleRowPanel);
+        statsPanel.Controls.Add(descriptionRowPanel);
+        statsPanel.Controls.Add(authorRowPanel);
+        ringPanel.Paint += PaintProgressRing;
         captionLabel.AutoSize = true;
 
         bodyPanel.Dock = DockStyle.Right;
         bodyPanel.Width = 300;
         bodyPanel.Controls.Add(logoPicture);
         bodyPanel.Controls.Add(statsPanel);
-        bodyPanel.Controls.Add(footerPanel);
+        bodyPanel.Controls.Add(ringPanel);
         bodyPanel.Controls.Add(captionLabel);
-        bodyPanel.Resize += OnRefreshRequested;
+        bodyPanel.Resize += OnBodyPanelResize;
 
         backdropPanel.Dock = DockStyle.Fill;
 

@@ -163,32 +163,32 @@ public sealed partial class MainForm3 : Form
 		statsPanel.Width = statsWidth;
 		statsPanel.Left = (bodyPanel.Width - statsPanel.Width) / 2;
 		statsPanel.Top = logoPicture.Bottom + 32;
-		layout.Top = 46;
-		layout.Left = 0;
+		layout.RowHeight = 46;
+		layout.RowsTop = 0;
 		float dpi = DpiHelper.GetDeviceDpi(this);
 		// Marks the layout as high-DPI from 192 dpi upward, which is 200% scaling.
-		layout.IsActive = dpi >= 192f;
-		layout.Height = 60;
-		layout.Width = 10;
-		LayoutRow(bit, titleLabel, firstValueLabel, 0, ref layout);
-		LayoutRow(contentHostPanel, descriptionLabel, fileCountLabel, 1, ref layout);
-		LayoutRow(galleryPanel, authorLabel, hintLabel, 2, ref layout);
+		layout.IsHighDpi = dpi >= 192f;
+		layout.ValueWidth = 60;
+		layout.ValueLeft = 10;
+		LayoutRow(titleRowPanel, titleLabel, firstValueLabel, 0, ref layout);
+		LayoutRow(descriptionRowPanel, descriptionLabel, fileCountLabel, 1, ref layout);
+		LayoutRow(authorRowPanel, authorLabel, minutesLabel, 2, ref layout);
 		// The stats panel height is derived from the layout values LayoutRow leaves behind for the
 		// three rows.
-		statsPanel.Height = layout.Left + 3 * layout.Top + 12;
-		if (footerPanel != null)
+		statsPanel.Height = layout.RowsTop + 3 * layout.RowHeight + 12;
+		if (ringPanel != null)
 		{
 			int ringSize = 170;
-			footerPanel.Size = new Size(ringSize, ringSize);
-			int ringX = (bodyPanel.Width - footerPanel.Width) / 2;
+			ringPanel.Size = new Size(ringSize, ringSize);
+			int ringX = (bodyPanel.Width - ringPanel.Width) / 2;
 			int ringY = statsPanel.Bottom + 20;
-			footerPanel.Location = new Point(ringX, ringY);
+			ringPanel.Location = new Point(ringX, ringY);
 		}
 		if (captionLabel != null)
 		{
-			// This reads footerPanel, so the caption position depends on the ring having been
+			// This reads ringPanel, so the caption position depends on the ring having been
 			// placed first.
-			int captionY = footerPanel.Bottom + 10;
+			int captionY = ringPanel.Bottom + 10;
 			Size size = TextRenderer.MeasureText(captionLabel.Text, captionLabel.Font);
 			int captionX = (bodyPanel.Width - size.Width) / 2;
 			captionLabel.Location = new Point(captionX, captionY);
@@ -204,7 +204,7 @@ public sealed partial class MainForm3 : Form
 		int y = accentButtonTwo.Bottom + 40;
 		entryListPanel.Location = new Point(0, y);
 		// The panel is widened by the system scrollbar width, which pushes its native vertical bar
-		// past the sidebar's visible edge. The custom bar in listContainer is drawn in its place.
+		// past the sidebar's visible edge. The custom bar in scrollBarPanel is drawn in its place.
 		entryListPanel.Width = sidebarPanel.Width + SystemInformation.VerticalScrollBarWidth;
 		int reserved = 40;
 		if (accentButtonThree != null)
@@ -227,19 +227,19 @@ public sealed partial class MainForm3 : Form
 		{
 			entryListPanel.Height = 0;
 		}
-		if (listContainer != null)
+		if (scrollBarPanel != null)
 		{
 			// Places the custom bar 9 px in from the sidebar's right edge, inset 8 px from the
 			// list's top and bottom.
-			listContainer.Location = new Point(sidebarPanel.Width - 9, y + 8);
-			listContainer.Height = Math.Max(0, entryListPanel.Height - 16);
+			scrollBarPanel.Location = new Point(sidebarPanel.Width - 9, y + 8);
+			scrollBarPanel.Height = Math.Max(0, entryListPanel.Height - 16);
 			// Keeps the custom bar above the list panel it overlaps.
-			listContainer.BringToFront();
+			scrollBarPanel.BringToFront();
 			UpdateScrollThumb();
 		}
 	}
 
-	private int GetContentHeight()
+	private int GetScrollRange()
 	{
 		if (entryListPanel == null)
 		{
@@ -252,7 +252,7 @@ public sealed partial class MainForm3 : Form
 		return Math.Max(0, displayRectangle.Height - clientSize.Height);
 	}
 
-	private int GetViewportHeight()
+	private int GetContentHeight()
 	{
 		if (entryListPanel == null)
 		{
@@ -267,37 +267,37 @@ public sealed partial class MainForm3 : Form
 
 	private void UpdateScrollThumb()
 	{
-		if (entryListPanel == null || listContainer == null)
+		if (entryListPanel == null || scrollBarPanel == null)
 		{
 			return;
 		}
-		int contentHeight = GetViewportHeight();
+		int contentHeight = GetContentHeight();
 		int clientHeight = entryListPanel.ClientSize.Height;
 		// The 5 px slack keeps the custom bar hidden when content overflows the client area by
 		// only a few pixels.
 		bool visible = contentHeight > clientHeight + 5;
-		listContainer.Visible = visible;
+		scrollBarPanel.Visible = visible;
 		if (visible)
 		{
-			listContainer.BringToFront();
-			listContainer.Invalidate();
+			scrollBarPanel.BringToFront();
+			scrollBarPanel.Invalidate();
 		}
 	}
 
 	private void PaintScrollbar(object sender, PaintEventArgs e)
 	{
-		if (entryListPanel == null || listContainer == null)
+		if (entryListPanel == null || scrollBarPanel == null)
 		{
 			return;
 		}
 		e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-		int contentHeight = GetViewportHeight();
+		int contentHeight = GetContentHeight();
 		int clientHeight = entryListPanel.ClientSize.Height;
 		if (contentHeight <= clientHeight)
 		{
 			return;
 		}
-		Rectangle trackRect = new Rectangle(3, 0, 3, listContainer.Height);
+		Rectangle trackRect = new Rectangle(3, 0, 3, scrollBarPanel.Height);
 		using (SolidBrush trackBrush = new SolidBrush(Color.FromArgb(218, 222, 238)))
 		{
 			using (GraphicsPath trackPath = CreateRoundedPath(trackRect, 2))
@@ -308,15 +308,15 @@ public sealed partial class MainForm3 : Form
 		// Thumb length is the visible fraction of the content applied to the track, floored at 54
 		// px. For example, a 300 px client over 900 px of content on a 300 px track gives 100 px,
 		// and 300 over 3000 gives 30, which is raised to 54.
-		int thumbHeight = Math.Max(54, (int)((float)clientHeight / (float)contentHeight * listContainer.Height));
-		int scrollRange = GetContentHeight();
+		int thumbHeight = Math.Max(54, (int)((float)clientHeight / (float)contentHeight * scrollBarPanel.Height));
+		int scrollRange = GetScrollRange();
 		int scrollOffset = -entryListPanel.AutoScrollPosition.Y;
 		int thumbTop = 0;
 		if (scrollRange > 0)
 		{
 			// Maps the scroll offset onto the free track length. For example, offset 300 of range
 			// 600 on a 300 px track with a 100 px thumb puts the thumb top at 100.
-			thumbTop = (int)((float)scrollOffset / (float)scrollRange * (listContainer.Height - thumbHeight));
+			thumbTop = (int)((float)scrollOffset / (float)scrollRange * (scrollBarPanel.Height - thumbHeight));
 		}
 		Rectangle thumbRect = new Rectangle(1, thumbTop, 6, thumbHeight);
 		using (SolidBrush thumbBrush = new SolidBrush(Color.FromArgb(88, 48, 190)))
@@ -330,11 +330,11 @@ public sealed partial class MainForm3 : Form
 
 	private void OnScrollThumbMouseDown(object sender, MouseEventArgs e)
 	{
-		if (entryListPanel == null || listContainer == null)
+		if (entryListPanel == null || scrollBarPanel == null)
 		{
 			return;
 		}
-		int contentHeight = GetViewportHeight();
+		int contentHeight = GetContentHeight();
 		int clientHeight = entryListPanel.ClientSize.Height;
 		if (contentHeight <= clientHeight)
 		{
@@ -342,13 +342,13 @@ public sealed partial class MainForm3 : Form
 		}
 		// This must stay identical to the thumb geometry in PaintScrollbar, or the drag anchor
 		// will not match the drawn thumb.
-		int thumbHeight = Math.Max(54, (int)((float)clientHeight / (float)contentHeight * listContainer.Height));
-		int scrollRange = GetContentHeight();
+		int thumbHeight = Math.Max(54, (int)((float)clientHeight / (float)contentHeight * scrollBarPanel.Height));
+		int scrollRange = GetScrollRange();
 		int scrollOffset = -entryListPanel.AutoScrollPosition.Y;
 		int thumbTop = 0;
 		if (scrollRange > 0)
 		{
-			thumbTop = (int)((float)scrollOffset / (float)scrollRange * (listContainer.Height - thumbHeight));
+			thumbTop = (int)((float)scrollOffset / (float)scrollRange * (scrollBarPanel.Height - thumbHeight));
 		}
 		isDragging = true;
 		// Remembers where inside the thumb the press landed, so the thumb does not jump to put its
@@ -358,21 +358,21 @@ public sealed partial class MainForm3 : Form
 
 	private void OnScrollThumbMouseMove(object sender, MouseEventArgs e)
 	{
-		if (!isDragging || entryListPanel == null || listContainer == null)
+		if (!isDragging || entryListPanel == null || scrollBarPanel == null)
 		{
 			return;
 		}
-		int contentHeight = GetViewportHeight();
+		int contentHeight = GetContentHeight();
 		int clientHeight = entryListPanel.ClientSize.Height;
-		int scrollRange = GetContentHeight();
+		int scrollRange = GetScrollRange();
 		// Without a scroll range there is nothing to move. This also keeps the division below from
 		// using a zero range.
 		if (scrollRange <= 0)
 		{
 			return;
 		}
-		int thumbHeight = Math.Max(54, (int)((float)clientHeight / (float)contentHeight * listContainer.Height));
-		int trackRange = listContainer.Height - thumbHeight;
+		int thumbHeight = Math.Max(54, (int)((float)clientHeight / (float)contentHeight * scrollBarPanel.Height));
+		int trackRange = scrollBarPanel.Height - thumbHeight;
 		// When the track is no longer than the floored thumb, there is no room to slide and the
 		// division would be by zero or a negative number.
 		if (trackRange <= 0)
@@ -388,8 +388,8 @@ public sealed partial class MainForm3 : Form
 		// AutoScrollPosition is set with a positive offset but read back as a negative one, which
 		// is why the readers negate Y.
 		entryListPanel.AutoScrollPosition = new Point(0, scrollY);
-		listContainer.Visible = true;
-		listContainer.Invalidate();
+		scrollBarPanel.Visible = true;
+		scrollBarPanel.Invalidate();
 	}
 
 	private void OnScrollThumbMouseUp(object sender, MouseEventArgs e)
@@ -455,9 +455,9 @@ public sealed partial class MainForm3 : Form
 		{
 			return;
 		}
-		// Only the entry that is currently mainPanel gets the highlight. All other cards stay
+		// Only the entry that is currently selectedCard gets the highlight. All other cards stay
 		// transparent.
-		if (panel != mainPanel)
+		if (panel != selectedCard)
 		{
 			return;
 		}
@@ -553,7 +553,7 @@ public sealed partial class MainForm3 : Form
 		graphics.SmoothingMode = SmoothingMode.AntiAlias;
 		graphics.PixelOffsetMode = PixelOffsetMode.HighQuality;
 		graphics.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
-		Size clientSize = footerPanel.ClientSize;
+		Size clientSize = ringPanel.ClientSize;
 		int size = Math.Min(clientSize.Width, clientSize.Height);
 		int thickness = 16;
 		// The inset is half the 16 px stroke plus 2 px, so the thick arc stays inside the client
@@ -613,10 +613,10 @@ public sealed partial class MainForm3 : Form
 		{
 			return;
 		}
-		SelectEntryAsync(panel);
+		SelectEntry(panel);
 	}
 
-	private void SelectEntryAsync(Panel panel)
+	private void SelectEntry(Panel panel)
 	{
 		SelectPanel(panel);
 	}

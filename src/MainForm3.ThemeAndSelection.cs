@@ -14,7 +14,6 @@ public sealed partial class MainForm3 : Form
 
 	public void ApplyTheme(ThemeMode mode)
 	{
-		Control menuControl;
 		theme = mode;
 		// The light branch returns early, so the brand label, logo and menu entries keep whatever
 		// colours they had before.
@@ -56,9 +55,9 @@ public sealed partial class MainForm3 : Form
 			{
 				fileCountLabel.ForeColor = System.Drawing.Color.White;
 			}
-			if (hintLabel != null)
+			if (minutesLabel != null)
 			{
-				hintLabel.ForeColor = System.Drawing.Color.White;
+				minutesLabel.ForeColor = System.Drawing.Color.White;
 			}
 			if (captionLabel != null)
 			{
@@ -104,9 +103,9 @@ public sealed partial class MainForm3 : Form
 			{
 				statsPanel.BackColor = System.Drawing.Color.Transparent;
 			}
-			if (footerPanel != null)
+			if (ringPanel != null)
 			{
-				footerPanel.BackColor = System.Drawing.Color.Transparent;
+				ringPanel.BackColor = System.Drawing.Color.Transparent;
 			}
 			return;
 		}
@@ -151,9 +150,9 @@ public sealed partial class MainForm3 : Form
 		{
 			fileCountLabel.ForeColor = System.Drawing.Color.FromArgb(248, 250, 252);
 		}
-		if (hintLabel != null)
+		if (minutesLabel != null)
 		{
-			hintLabel.ForeColor = System.Drawing.Color.FromArgb(248, 250, 252);
+			minutesLabel.ForeColor = System.Drawing.Color.FromArgb(248, 250, 252);
 		}
 		if (captionLabel != null)
 		{
@@ -163,9 +162,9 @@ public sealed partial class MainForm3 : Form
 		{
 			statsPanel.BackColor = System.Drawing.Color.Transparent;
 		}
-		if (footerPanel != null)
+		if (ringPanel != null)
 		{
-			footerPanel.BackColor = System.Drawing.Color.Transparent;
+			ringPanel.BackColor = System.Drawing.Color.Transparent;
 		}
 		if (logoPicture != null)
 		{
@@ -206,11 +205,10 @@ public sealed partial class MainForm3 : Form
 		{
 			accentButtonOne.ForeColor = System.Drawing.Color.White;
 		}
-		if (mainPanel != null)
+		if (selectedCard != null)
 		{
-			foreach (Control item in mainPanel.Controls)
+			foreach (Control menuControl in selectedCard.Controls)
 			{
-				menuControl = item;
 				if (menuControl.Tag as string == StringTable.czn(-1881728820))
 				{
 					// This loop runs only outside Light mode. Any mode other than Dark falls back
@@ -233,7 +231,7 @@ public sealed partial class MainForm3 : Form
 		BeginInvoke(new System.Action(UpdateScrollThumb));
 	}
 
-	private void OnPanelMouseMove(object sender, System.Windows.Forms.MouseEventArgs e)
+	private void OnPanelMouseWheel(object sender, System.Windows.Forms.MouseEventArgs e)
 	{
 		// Queued like the scroll handler so that mouse-wheel or drag movement updates the thumb
 		// only once the panel's position has settled.
@@ -281,12 +279,11 @@ public sealed partial class MainForm3 : Form
 		}
 		// The previous panel's entries are reset to normal colour and weight, and its tagged
 		// extras are hidden, before the new panel takes over.
-		if (mainPanel != null)
+		if (selectedCard != null)
 		{
-			mainPanel.Invalidate();
-			foreach (Control control in mainPanel.Controls)
+			selectedCard.Invalidate();
+			foreach (Control item in selectedCard.Controls)
 			{
-				Control item = control;
 				string tag = item.Tag as string;
 				if (tag == StringTable.czn(-1881728820))
 				{
@@ -306,13 +303,12 @@ public sealed partial class MainForm3 : Form
 				}
 			}
 		}
-		// The new panel becomes the current one before its tag is read, so mainPanel always refers
+		// The new panel becomes the current one before its tag is read, so selectedCard always refers
 		// to the highlighted entry.
-		mainPanel = panel;
-		mainPanel.Invalidate();
-		foreach (Control control2 in mainPanel.Controls)
+		selectedCard = panel;
+		selectedCard.Invalidate();
+		foreach (Control selected in selectedCard.Controls)
 		{
-			Control selected = control2;
 			string selectedTag = selected.Tag as string;
 			if (selectedTag == StringTable.czn(-1881728820))
 			{
@@ -328,26 +324,26 @@ public sealed partial class MainForm3 : Form
 				selected.Visible = true;
 			}
 		}
-		BannerRecord entry = mainPanel.Tag as BannerRecord;
-		SelectItem(entry);
+		BannerRecord entry = selectedCard.Tag as BannerRecord;
+		ShowDetails(entry);
 		// A missing entry or media type becomes an empty string and goes through the same check.
 		string mediaType = entry?.MediaType?.Trim().ToLowerInvariant() ?? string.Empty;
 		if (DynamicCalls.InvokeFlag(mediaType))
 		{
 			// Close and Dispose are guarded separately, so a failure in one still lets the other
 			// run and still lets the new content replace the old.
-			if (ownerForm != null && !ownerForm.IsDisposed)
+			if (openLessonForm != null && !openLessonForm.IsDisposed)
 			{
 				try
 				{
-					ownerForm.Close();
+					openLessonForm.Close();
 				}
 				catch
 				{
 				}
 				try
 				{
-					ownerForm.Dispose();
+					openLessonForm.Dispose();
 				}
 				catch
 				{
@@ -355,7 +351,7 @@ public sealed partial class MainForm3 : Form
 			}
 			// The reference is cleared even if disposal failed, so the dead form is not closed
 			// again next time.
-			ownerForm = null;
+			openLessonForm = null;
 			ClearAndDispose(backdropPanel);
 			Panel noticePanel = new Panel
 			{
@@ -388,7 +384,7 @@ public sealed partial class MainForm3 : Form
 				try
 				{
 					// A failure here is ignored, so the lesson still opens.
-					await ApplySelectionAsync(entry.Title);
+					await CreateCourseFolderAsync(entry.Title);
 				}
 				catch
 				{
@@ -400,24 +396,24 @@ public sealed partial class MainForm3 : Form
 			{
 				try
 				{
-					if (ownerForm != null && !ownerForm.IsDisposed)
+					if (openLessonForm != null && !openLessonForm.IsDisposed)
 					{
 						try
 						{
-							ownerForm.Close();
+							openLessonForm.Close();
 						}
 						catch
 						{
 						}
 						try
 						{
-							ownerForm.Dispose();
+							openLessonForm.Dispose();
 						}
 						catch
 						{
 						}
 					}
-					ownerForm = null;
+					openLessonForm = null;
 					ClearAndDispose(backdropPanel);
 					// TopLevel must be false before the form is added to a panel's Controls.
 					// WinForms rejects adding a top-level form as a child control.
@@ -431,7 +427,7 @@ public sealed partial class MainForm3 : Form
 					backdropPanel.Controls.Add(lessonForm);
 					// This is stored so the next selection can close and dispose this embedded
 					// form.
-					ownerForm = lessonForm;
+					openLessonForm = lessonForm;
 					lessonForm.Show();
 				}
 				catch (System.Exception ex)
@@ -453,12 +449,12 @@ public sealed partial class MainForm3 : Form
 	{
 		if (rowPanel != null && nameLabel != null && valueLabel != null)
 		{
-			int num = (layout.IsActive ? 24 : 0);
-			// Rows are stacked at a fixed pitch: y = Left + index * Top. For example, Left 10, Top
-			// 30 and index 2 give y = 70.
-			int y = layout.Left + index * layout.Top;
+			int highDpiShift = (layout.IsHighDpi ? 24 : 0);
+			// Rows are stacked at a fixed pitch: y = RowsTop + index * RowHeight. For example,
+			// RowsTop 10, RowHeight 30 and index 2 give y = 70.
+			int y = layout.RowsTop + index * layout.RowHeight;
 			rowPanel.Location = new System.Drawing.Point(0, y);
-			rowPanel.Size = new System.Drawing.Size(statsPanel.Width, layout.Top);
+			rowPanel.Size = new System.Drawing.Size(statsPanel.Width, layout.RowHeight);
 			rowPanel.Invalidate();
 			// Labels are re-parented only when needed, so calling this again on every layout pass
 			// does not add duplicates.
@@ -473,40 +469,40 @@ public sealed partial class MainForm3 : Form
 			nameLabel.BackColor = System.Drawing.Color.Transparent;
 			valueLabel.BackColor = System.Drawing.Color.Transparent;
 			// The name is right-aligned against a 23px margin (5 + 18). With a row 300px wide and
-			// text 80px wide, x = 197, or 221 when layout.IsActive adds 24.
-			int num2 = rowPanel.Width - 5 - 18;
+			// text 80px wide, x = 197, or 221 when layout.IsHighDpi adds 24.
+			int nameRight = rowPanel.Width - 5 - 18;
 			int width = System.Windows.Forms.TextRenderer.MeasureText(nameLabel.Text, nameLabel.Font).Width;
-			int x = num2 - width + num;
-			nameLabel.Location = new System.Drawing.Point(x, (layout.Top - nameLabel.Height) / 2);
-			int num3 = layout.Width + 8;
-			valueLabel.Width = layout.Height;
+			int x = nameRight - width + highDpiShift;
+			nameLabel.Location = new System.Drawing.Point(x, (layout.RowHeight - nameLabel.Height) / 2);
+			int valueLeft = layout.ValueLeft + 8;
+			valueLabel.Width = layout.ValueWidth;
 			valueLabel.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
-			valueLabel.Location = new System.Drawing.Point(num3, (layout.Top - valueLabel.Height) / 2);
+			valueLabel.Location = new System.Drawing.Point(valueLeft, (layout.RowHeight - valueLabel.Height) / 2);
 			nameLabel.BringToFront();
 			valueLabel.BringToFront();
 		}
 	}
 
-	private void OnRefreshRequested(object sender, EventArgs e)
+	private void OnBodyPanelResize(object sender, EventArgs e)
 	{
 		CenterOverlay();
 	}
 
-	private async Task LoadPagesAsync()
+	private async Task LoadCoursesAsync()
 	{
 		try
 		{
-			string sourceKey = CourseTokenStore.dsw();
-			cacheRoot = sourceKey;
+			string storeRoot = CourseTokenStore.dsw();
+			cacheRoot = storeRoot;
 			List<CourseSession> list = CourseTokenStore.EnumerateLicenses()?.ToList() ?? new List<CourseSession>();
 			// Licences are grouped by item number, only the newest is kept from each group, and
 			// the result is ordered by name ignoring case.
-			activeDownloads = list.GroupBy(DelegateCache.Instance.GetItemNumber).Select(DelegateCache.Instance.SelectNewest).OrderBy(DelegateCache.Instance.GetName2, global::System.StringComparer.OrdinalIgnoreCase)
+			licenses = list.GroupBy(DelegateCache.Instance.GetCourseId).Select(DelegateCache.Instance.SelectNewest).OrderBy(DelegateCache.Instance.GetSlug, global::System.StringComparer.OrdinalIgnoreCase)
 				.ToList();
-			List<BannerRecord> entries = await FetchItemsAsync(sourceKey, activeDownloads);
+			List<BannerRecord> entries = await FetchItemsAsync(storeRoot, licenses);
 			// The summary and the save run before group entries are removed, so both still contain
 			// those entries.
-			WriteSummaryFile(entries, sourceKey);
+			WriteSummaryFile(entries, storeRoot);
 			await SaveItemsAsync(entries);
 			// ToList copies the matches, so entries can be changed inside the loop without
 			// breaking enumeration.
@@ -515,13 +511,13 @@ public sealed partial class MainForm3 : Form
 				CourseTokenStore.RemoveLicenseById(group.Width);
 				entries.Remove(group);
 			}
-			PopulateGroups(entries);
+			PopulateEntryList(entries);
 			PrepareLaunch(entries);
-			// Sync starts only when AccessPolicy.baw() is false, the same condition that decides
-			// the session check in SelectPanel.
+			// The warm-up starts only when AccessPolicy.baw() is false, the same condition that
+			// decides the session check in SelectPanel.
 			if (!AccessPolicy.baw())
 			{
-				TryStartSync(entries);
+				WarmUpDecryption(entries);
 			}
 		}
 		catch (System.Exception ex)

@@ -19,7 +19,7 @@ public sealed partial class MainForm3 : Form
             return value;
         }
 
-        internal int GetItemNumber(CourseSession session)
+        internal int GetCourseId(CourseSession session)
         {
             return session.CourseId;
         }
@@ -40,7 +40,7 @@ public sealed partial class MainForm3 : Form
             return session.ActivatedUtc;
         }
 
-        internal string GetName2(CourseSession session)
+        internal string GetSlug(CourseSession session)
         {
             return session.CourseSlug;
         }
@@ -249,15 +249,15 @@ public sealed partial class MainForm3 : Form
 
     private sealed class ExportJob
     {
-        public string Query;
+        public string Url;
         public LoadContext Context;
 
-        internal async Task<long> RunCountAsync()
+        internal async Task<long> GetSizeAsync()
         {
             await Context.Gate.WaitAsync().ConfigureAwait(false);
             try
             {
-                long? size = await FileDownloader.GetRemoteFileSizeAsync(Query, Context.Source.Location, CancellationToken.None).ConfigureAwait(false);
+                long? size = await FileDownloader.GetRemoteFileSizeAsync(Url, Context.Source.Token, CancellationToken.None).ConfigureAwait(false);
                 if (size.HasValue && size.Value > 0L)
                 {
                     return size.Value;
@@ -301,9 +301,9 @@ public sealed partial class MainForm3 : Form
         }
     }
 
-    private static async Task<(string?, int, int, string?)> ResolveVideoAsync(string packageName)
+    private static async Task<(string?, int, int, string?)> ResolveVideoAsync(string courseSlug)
     {
-        string url = string.Concat((AppConfig.primaryText ?? StringTable.czn(-1881696355)).TrimEnd('/'), StringTable.czn(-1881727057), Uri.EscapeDataString(packageName));
+        string url = string.Concat((AppConfig.primaryText ?? StringTable.czn(-1881696355)).TrimEnd('/'), StringTable.czn(-1881727057), Uri.EscapeDataString(courseSlug));
         using HttpClient httpClient = HttpClientFactory.CreateClient(TimeSpan.FromSeconds(8d));
         using HttpRequestMessage httpRequest = new HttpRequestMessage(HttpMethod.Get, url);
         HttpResponseMessage response = await httpClient.SendAsync(httpRequest).ConfigureAwait(false);
@@ -353,12 +353,12 @@ public sealed partial class MainForm3 : Form
 
     private struct LayoutContext
     {
-        public bool IsActive;
-        public int Left;
-        public int Top;
+        public bool IsHighDpi;
+        public int RowsTop;
+        public int RowHeight;
         public MainForm3 Owner;
-        public int Width;
-        public int Height;
+        public int ValueLeft;
+        public int ValueWidth;
     }
 
     private sealed class ConfigSnapshot
@@ -378,6 +378,6 @@ public sealed partial class MainForm3 : Form
 
     private sealed class PageSource
     {
-        public string Location;
+        public string Token;
     }
 }
