@@ -19,8 +19,8 @@ public sealed class MaskedTextBoxCell : DataGridViewTextBoxCell
 		}
 		if (editor != null)
 		{
-			editor.Mask = column.GetCaption();
-			editor.PromptChar = column.GetSeparator();
+			editor.Mask = column.GetMask();
+			editor.PromptChar = column.GetPromptChar();
 			((Control)editor).Text = base.Value?.ToString();
 		}
 	}

@@ -282,8 +282,8 @@ public sealed class PlanForm : Form {
             DataPropertyName = nameof(PlanRow.DateShamsi),
             Width = 120
         };
-        dateColumn.SetCaption("HH:mm");
-        dateColumn.SetSeparator('-');
+        dateColumn.SetMask("HH:mm");
+        dateColumn.SetPromptChar('-');
         dateColumn.DefaultCellStyle.NullValue = "-";
         dateColumn.DefaultCellStyle.DataSourceNullValue = string.Empty;
         dateColumn.DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;

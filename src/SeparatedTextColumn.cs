@@ -1,36 +1,36 @@
 using System.Windows.Forms;
 
 /// <summary>
-/// Grid column whose cells are masked text boxes, with a caption and a separator character that
+/// Grid column whose cells are masked text boxes, with a mask and a prompt character that
 /// default to '-'.
 /// </summary>
 public sealed class SeparatedTextColumn : DataGridViewColumn
 {
-    private string caption = StringTable.czn(-1881725998);
+    private string mask = StringTable.czn(-1881725998);
 
-    private char separator = '-';
+    private char promptChar = '-';
 
     public SeparatedTextColumn()
         : base(new MaskedTextBoxCell()) { }
 
-    public string GetCaption()
+    public string GetMask()
     {
-        return caption;
+        return mask;
     }
 
-    public void SetCaption(string value)
+    public void SetMask(string value)
     {
-        caption = value;
+        mask = value;
     }
 
-    public char GetSeparator()
+    public char GetPromptChar()
     {
-        return separator;
+        return promptChar;
     }
 
-    public void SetSeparator(char value)
+    public void SetPromptChar(char value)
     {
-        separator = value;
+        promptChar = value;
     }
 
     public override DataGridViewCell? CellTemplate
