@@ -11,8 +11,8 @@ public sealed class MaskedTextBoxCell : DataGridViewTextBoxCell
 		base.InitializeEditingControl(rowIndex, initialFormattedValue, dataGridViewCellStyle);
 		// Both casts yield null instead of throwing when the editor or column is of another type.
 		// Either one being null leaves the base editor setup unchanged.
-		MaskedCellEditor editor = (object)base.DataGridView.EditingControl as MaskedCellEditor;
-		SeparatedTextColumn column = (object)base.OwningColumn as SeparatedTextColumn;
+		MaskedCellEditor editor = base.DataGridView.EditingControl as MaskedCellEditor;
+		SeparatedTextColumn column = base.OwningColumn as SeparatedTextColumn;
 		if (column == null)
 		{
 			return;
@@ -21,7 +21,7 @@ public sealed class MaskedTextBoxCell : DataGridViewTextBoxCell
 		{
 			editor.Mask = column.GetMask();
 			editor.PromptChar = column.GetPromptChar();
-			((Control)editor).Text = base.Value?.ToString();
+			editor.Text = base.Value?.ToString();
 		}
 	}
 
