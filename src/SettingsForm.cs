@@ -467,50 +467,50 @@ public sealed class SettingsForm : Form
         // Hover state is read from Tag, which the mouse enter handler sets to a marker string and
         // the mouse leave handler clears. Any other use of Tag on these buttons would break hover
         // drawing.
-        bool flag = (sender as Button).Tag as string == StringTable.Get(-1881690343);
-        Button obj = (Button)sender;
+        bool hovered = (sender as Button).Tag as string == StringTable.Get(-1881690343);
+        Button button = (Button)sender;
         e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-        Color color = obj.Parent?.BackColor ?? BackColor;
-        e.Graphics.Clear(color);
-        Rectangle rect = new Rectangle(0, 0, obj.Width - 1, obj.Height - 1);
+        Color parentColor = button.Parent?.BackColor ?? BackColor;
+        e.Graphics.Clear(parentColor);
+        Rectangle rect = new Rectangle(0, 0, button.Width - 1, button.Height - 1);
         GraphicsPath path = CreateRoundedPath(rect, 12);
         try
         {
             // The previous Region is disposed before it is replaced, because this runs on every
             // paint and would otherwise leave one Region per repaint undisposed.
-            obj.Region?.Dispose();
-            obj.Region = new Region(path);
+            button.Region?.Dispose();
+            button.Region = new Region(path);
             // Primary buttons get the gradient only while enabled. A disabled primary button falls
             // through to the flat branch and takes the disabled fill.
-            if (obj.Enabled && !IsSecondaryButton(obj))
+            if (button.Enabled && !IsSecondaryButton(button))
             {
-                Color color2 = (flag ? Color.FromArgb(145, 105, 248) : Color.FromArgb(128, 87, 241));
-                Color color3 = ((!flag) ? Color.FromArgb(88, 48, 190) : Color.FromArgb(104, 64, 206));
-                using LinearGradientBrush brush = new LinearGradientBrush(rect, color2, color3, LinearGradientMode.Vertical);
+                Color topColor = (hovered ? Color.FromArgb(145, 105, 248) : Color.FromArgb(128, 87, 241));
+                Color bottomColor = ((!hovered) ? Color.FromArgb(88, 48, 190) : Color.FromArgb(104, 64, 206));
+                using LinearGradientBrush brush = new LinearGradientBrush(rect, topColor, bottomColor, LinearGradientMode.Vertical);
                 e.Graphics.FillPath(brush, path);
                 using Pen pen = new Pen(Color.FromArgb(45, Color.White));
                 // This thin light line sits 12 pixels in from each side, matching the 12 pixel
                 // corner radius, so it stays inside the rounded top edge.
-                e.Graphics.DrawLine(pen, 12, 1, obj.Width - 12, 1);
-                using Pen pen2 = new Pen(Color.FromArgb(38, Color.White));
-                e.Graphics.DrawPath(pen2, path);
+                e.Graphics.DrawLine(pen, 12, 1, button.Width - 12, 1);
+                using Pen borderPen = new Pen(Color.FromArgb(38, Color.White));
+                e.Graphics.DrawPath(borderPen, path);
             }
             else
             {
                 // Flat fill for secondary or disabled buttons. Hover picks the lighter hover shade
                 // of the current theme, and a disabled button overrides both.
-                Color color4 = (flag ? ((currentTheme == ThemeMode.Dark) ? Color.FromArgb(37, 42, 70) : Color.FromArgb(245, 248, 255)) : ((currentTheme == ThemeMode.Dark) ? Color.FromArgb(30, 34, 59) : Color.White));
-                Color color5 = ((currentTheme == ThemeMode.Light) ? Color.FromArgb(225, 225, 244) : Color.FromArgb(49, 52, 77));
-                if (!obj.Enabled)
+                Color fillColor = (hovered ? ((currentTheme == ThemeMode.Dark) ? Color.FromArgb(37, 42, 70) : Color.FromArgb(245, 248, 255)) : ((currentTheme == ThemeMode.Dark) ? Color.FromArgb(30, 34, 59) : Color.White));
+                Color borderColor = ((currentTheme == ThemeMode.Light) ? Color.FromArgb(225, 225, 244) : Color.FromArgb(49, 52, 77));
+                if (!button.Enabled)
                 {
-                    color4 = ((currentTheme == ThemeMode.Dark) ? Color.FromArgb(49, 52, 77) : Color.FromArgb(180, 185, 200));
+                    fillColor = ((currentTheme == ThemeMode.Dark) ? Color.FromArgb(49, 52, 77) : Color.FromArgb(180, 185, 200));
                 }
-                using SolidBrush brush2 = new SolidBrush(color4);
-                using Pen pen3 = new Pen(color5);
-                e.Graphics.FillPath(brush2, path);
-                e.Graphics.DrawPath(pen3, path);
+                using SolidBrush brush = new SolidBrush(fillColor);
+                using Pen borderPen = new Pen(borderColor);
+                e.Graphics.FillPath(brush, path);
+                e.Graphics.DrawPath(borderPen, path);
             }
-            TextRenderer.DrawText(e.Graphics, obj.Text, obj.Font, rect, obj.ForeColor, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+            TextRenderer.DrawText(e.Graphics, button.Text, button.Font, rect, button.ForeColor, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         }
         finally
         {
@@ -573,11 +573,11 @@ public sealed class SettingsForm : Form
         // parented when it paints.
         e.Graphics.Clear(panel.Parent.BackColor);
         Rectangle rect = new Rectangle(0, 0, panel.Width - 1, panel.Height - 1);
-        Color color = ((currentTheme == ThemeMode.Light) ? Color.White : Color.FromArgb(22, 27, 46));
-        Color color2 = ((currentTheme == ThemeMode.Light) ? Color.FromArgb(225, 225, 244) : Color.FromArgb(49, 52, 77));
+        Color fillColor = ((currentTheme == ThemeMode.Light) ? Color.White : Color.FromArgb(22, 27, 46));
+        Color borderColor = ((currentTheme == ThemeMode.Light) ? Color.FromArgb(225, 225, 244) : Color.FromArgb(49, 52, 77));
         using GraphicsPath path = CreateRoundedPath(rect, 18);
-        using SolidBrush brush = new SolidBrush(color);
-        using Pen pen = new Pen(color2);
+        using SolidBrush brush = new SolidBrush(fillColor);
+        using Pen pen = new Pen(borderColor);
         e.Graphics.FillPath(brush, path);
         e.Graphics.DrawPath(pen, path);
     }
@@ -596,11 +596,11 @@ public sealed class SettingsForm : Form
         e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
         e.Graphics.Clear(panel.Parent.BackColor);
         Rectangle rect = new Rectangle(0, 0, panel.Width - 1, panel.Height - 1);
-        Color color = ((currentTheme == ThemeMode.Dark) ? Color.FromArgb(30, 34, 59) : Color.FromArgb(245, 248, 255));
-        Color color2 = ((currentTheme == ThemeMode.Light) ? Color.FromArgb(225, 225, 244) : Color.FromArgb(49, 52, 77));
+        Color fillColor = ((currentTheme == ThemeMode.Dark) ? Color.FromArgb(30, 34, 59) : Color.FromArgb(245, 248, 255));
+        Color borderColor = ((currentTheme == ThemeMode.Light) ? Color.FromArgb(225, 225, 244) : Color.FromArgb(49, 52, 77));
         using GraphicsPath path = CreateRoundedPath(rect, 10);
-        using SolidBrush brush = new SolidBrush(color);
-        using Pen pen = new Pen(color2);
+        using SolidBrush brush = new SolidBrush(fillColor);
+        using Pen pen = new Pen(borderColor);
         e.Graphics.FillPath(brush, path);
         e.Graphics.DrawPath(pen, path);
     }
@@ -615,12 +615,12 @@ public sealed class SettingsForm : Form
     {
         // The arc box is twice the radius. With radius 12, each corner arc is drawn in a 24 × 24
         // box, so a rectangle narrower or shorter than 24 would make the arcs overlap.
-        int num = radius * 2;
+        int diameter = radius * 2;
         GraphicsPath graphicsPath = new GraphicsPath();
-        graphicsPath.AddArc(bounds.X, bounds.Y, num, num, 180f, 90f);
-        graphicsPath.AddArc(bounds.Right - num, bounds.Y, num, num, 270f, 90f);
-        graphicsPath.AddArc(bounds.Right - num, bounds.Bottom - num, num, num, 0f, 90f);
-        graphicsPath.AddArc(bounds.X, bounds.Bottom - num, num, num, 90f, 90f);
+        graphicsPath.AddArc(bounds.X, bounds.Y, diameter, diameter, 180f, 90f);
+        graphicsPath.AddArc(bounds.Right - diameter, bounds.Y, diameter, diameter, 270f, 90f);
+        graphicsPath.AddArc(bounds.Right - diameter, bounds.Bottom - diameter, diameter, diameter, 0f, 90f);
+        graphicsPath.AddArc(bounds.X, bounds.Bottom - diameter, diameter, diameter, 90f, 90f);
         graphicsPath.CloseFigure();
         return graphicsPath;
     }
@@ -640,11 +640,11 @@ public sealed class SettingsForm : Form
         // The form's color is the fallback when the panel has no parent yet.
         e.Graphics.Clear(panel.Parent?.BackColor ?? BackColor);
         Rectangle rect = new Rectangle(0, 0, panel.Width - 1, panel.Height - 1);
-        Color color = ((currentTheme == ThemeMode.Light) ? Color.White : Color.FromArgb(30, 34, 59));
-        Color color2 = ((currentTheme == ThemeMode.Light) ? Color.FromArgb(225, 225, 244) : Color.FromArgb(49, 52, 77));
+        Color fillColor = ((currentTheme == ThemeMode.Light) ? Color.White : Color.FromArgb(30, 34, 59));
+        Color borderColor = ((currentTheme == ThemeMode.Light) ? Color.FromArgb(225, 225, 244) : Color.FromArgb(49, 52, 77));
         using GraphicsPath path = CreateRoundedPath(rect, 12);
-        using SolidBrush brush = new SolidBrush(color);
-        using Pen pen = new Pen(color2);
+        using SolidBrush brush = new SolidBrush(fillColor);
+        using Pen pen = new Pen(borderColor);
         e.Graphics.FillPath(brush, path);
         e.Graphics.DrawPath(pen, path);
     }
@@ -757,10 +757,10 @@ public sealed class SettingsForm : Form
     /// <param name="e">آرگومان رویداد</param>
     private void OpenFolderButton_Click(object sender, EventArgs e)
     {
-        string text = pathTextBox.Text.Trim();
+        string folder = pathTextBox.Text.Trim();
         // A missing folder shows a message instead of launching the shell. Failures while opening
         // an existing folder are swallowed.
-        if (!Directory.Exists(text))
+        if (!Directory.Exists(folder))
         {
             MessageBox.Show(StringTable.Get(-1881720803), StringTable.Get(-1881720726), MessageBoxButtons.OK, MessageBoxIcon.Information);
             return;
@@ -769,7 +769,7 @@ public sealed class SettingsForm : Form
         {
             Process.Start(new ProcessStartInfo
             {
-                FileName = text,
+                FileName = folder,
                 UseShellExecute = true
             });
         }
@@ -808,21 +808,21 @@ public sealed class SettingsForm : Form
     /// <returns>درست اگر تنظیمات با موفقیت ذخیره شوند</returns>
     private bool SaveSettings()
     {
-        string text = pathTextBox.Text.Trim();
+        string storePath = pathTextBox.Text.Trim();
         // restartRequired is not reset here: a change that an earlier, failed save already made
         // (a moved store root) still needs the relaunch.
-        if (string.IsNullOrWhiteSpace(text))
+        if (string.IsNullOrWhiteSpace(storePath))
         {
             MessageBox.Show(StringTable.Get(-1881720741), StringTable.Get(-1881726850), MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
             return false;
         }
         // Paths that differ only in letter case count as unchanged, so no store move or restart
         // happens for them.
-        if (!string.Equals(text, currentStorePath, StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(storePath, currentStorePath, StringComparison.OrdinalIgnoreCase))
         {
             try
             {
-                CourseTokenStore.SetStoreRoot(text);
+                CourseTokenStore.SetStoreRoot(storePath);
                 // A logging failure after the store root has changed does not undo the change or
                 // fail the save.
                 try
@@ -835,7 +835,7 @@ public sealed class SettingsForm : Form
                 }
                 // currentStorePath is updated only after SetStoreRoot succeeds. A later retry then
                 // compares against the path that was actually stored.
-                currentStorePath = text;
+                currentStorePath = storePath;
                 restartRequired = true;
             }
             catch (Exception ex)
@@ -846,21 +846,21 @@ public sealed class SettingsForm : Form
         }
         // This section runs only if the path step did not return false. If the path step fails,
         // the startup change is not attempted.
-        bool @checked = startupToggle.Checked;
-        if (@checked != startupEnabled)
+        bool startupChecked = startupToggle.Checked;
+        if (startupChecked != startupEnabled)
         {
             try
             {
-                AppPathRegistry.SetEnabled(@checked);
-                Logger.LogInfo(StringTable.Get(-1881720366), new PreferenceEntry<string, string>(@checked ? StringTable.Get(-1881720546) : StringTable.Get(-1881720536), Path.GetFileName(Application.ExecutablePath)), null);
+                AppPathRegistry.SetEnabled(startupChecked);
+                Logger.LogInfo(StringTable.Get(-1881720366), new PreferenceEntry<string, string>(startupChecked ? StringTable.Get(-1881720546) : StringTable.Get(-1881720536), Path.GetFileName(Application.ExecutablePath)), null);
                 // startupEnabled follows the registry only after SetEnabled succeeds, so a failed
                 // attempt can be retried.
-                startupEnabled = @checked;
+                startupEnabled = startupChecked;
                 restartRequired = true;
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                MessageBox.Show(StringTable.Get(-1881720574) + ex2.Message, StringTable.Get(-1881720129), MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                MessageBox.Show(StringTable.Get(-1881720574) + ex.Message, StringTable.Get(-1881720129), MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 return false;
             }
         }
