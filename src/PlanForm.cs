@@ -102,7 +102,7 @@ public sealed class PlanForm : Form {
         panelHeader.Paint += PanelHeader_Paint;
         panelFooter.Paint += PanelFooter_Paint;
         panelHeader.Resize += PanelHeader_Resize;
-        pictureBox1.BackColor = Color.Transparent;
+        logoPictureBox.BackColor = Color.Transparent;
         try {
             Icon = ImageResources.ResourceIcon();
         }
@@ -166,38 +166,38 @@ public sealed class PlanForm : Form {
         BackColor = formBack;
         panelHeader.BackColor = headerBack;
         panelFooter.BackColor = dark ? DarkSurfaceColor : Color.White;
-        pictureBox1.BackColor = Color.Transparent;
+        logoPictureBox.BackColor = Color.Transparent;
         if (progressIndicator != null) {
             progressIndicator.BackColor = Color.Transparent;
             ApplyHeroGradient();
         }
         ApplyLogo();
-        dataGridView1.BackgroundColor = gridBack;
-        dataGridView1.GridColor = gridLineColor;
-        dataGridView1.DefaultCellStyle.BackColor = gridBack;
-        dataGridView1.DefaultCellStyle.ForeColor = textColor;
-        dataGridView1.DefaultCellStyle.SelectionBackColor = AccentColor;
-        dataGridView1.DefaultCellStyle.SelectionForeColor = Color.White;
-        dataGridView1.DefaultCellStyle.Font = dataGridView1.Font;
-        dataGridView1.AlternatingRowsDefaultCellStyle.BackColor = altRowBack;
-        dataGridView1.AlternatingRowsDefaultCellStyle.ForeColor = textColor;
-        dataGridView1.AlternatingRowsDefaultCellStyle.SelectionBackColor = AccentColor;
-        dataGridView1.AlternatingRowsDefaultCellStyle.SelectionForeColor = Color.White;
-        dataGridView1.ColumnHeadersDefaultCellStyle.BackColor = columnHeaderBack;
-        dataGridView1.ColumnHeadersDefaultCellStyle.ForeColor = (dark ? Color.FromArgb(226, 232, 240) : Color.FromArgb(58, 62, 92));
-        dataGridView1.ColumnHeadersDefaultCellStyle.SelectionBackColor = columnHeaderBack;
-        dataGridView1.ColumnHeadersDefaultCellStyle.SelectionForeColor = dataGridView1.ColumnHeadersDefaultCellStyle.ForeColor;
-        dataGridView1.RowHeadersDefaultCellStyle.BackColor = gridBack;
-        dataGridView1.RowHeadersDefaultCellStyle.ForeColor = textColor;
-        dataGridView1.RowHeadersDefaultCellStyle.SelectionBackColor = AccentColor;
-        dataGridView1.RowHeadersDefaultCellStyle.SelectionForeColor = Color.White;
-        dataGridView1.AdvancedCellBorderStyle.Left = DataGridViewAdvancedCellBorderStyle.Single;
-        dataGridView1.AdvancedCellBorderStyle.Right = DataGridViewAdvancedCellBorderStyle.Single;
+        grid.BackgroundColor = gridBack;
+        grid.GridColor = gridLineColor;
+        grid.DefaultCellStyle.BackColor = gridBack;
+        grid.DefaultCellStyle.ForeColor = textColor;
+        grid.DefaultCellStyle.SelectionBackColor = AccentColor;
+        grid.DefaultCellStyle.SelectionForeColor = Color.White;
+        grid.DefaultCellStyle.Font = grid.Font;
+        grid.AlternatingRowsDefaultCellStyle.BackColor = altRowBack;
+        grid.AlternatingRowsDefaultCellStyle.ForeColor = textColor;
+        grid.AlternatingRowsDefaultCellStyle.SelectionBackColor = AccentColor;
+        grid.AlternatingRowsDefaultCellStyle.SelectionForeColor = Color.White;
+        grid.ColumnHeadersDefaultCellStyle.BackColor = columnHeaderBack;
+        grid.ColumnHeadersDefaultCellStyle.ForeColor = (dark ? Color.FromArgb(226, 232, 240) : Color.FromArgb(58, 62, 92));
+        grid.ColumnHeadersDefaultCellStyle.SelectionBackColor = columnHeaderBack;
+        grid.ColumnHeadersDefaultCellStyle.SelectionForeColor = grid.ColumnHeadersDefaultCellStyle.ForeColor;
+        grid.RowHeadersDefaultCellStyle.BackColor = gridBack;
+        grid.RowHeadersDefaultCellStyle.ForeColor = textColor;
+        grid.RowHeadersDefaultCellStyle.SelectionBackColor = AccentColor;
+        grid.RowHeadersDefaultCellStyle.SelectionForeColor = Color.White;
+        grid.AdvancedCellBorderStyle.Left = DataGridViewAdvancedCellBorderStyle.Single;
+        grid.AdvancedCellBorderStyle.Right = DataGridViewAdvancedCellBorderStyle.Single;
         labelStatus.ForeColor = statusColor;
         labelTotalMin.ForeColor = textColor;
         labelStatus.BackColor = Color.Transparent;
         labelTotalMin.BackColor = Color.Transparent;
-        foreach (Button button in new[] { button1, button2, button3 }) {
+        foreach (Button button in new[] { refreshButton, exportButton, printButton }) {
             button.BackColor = AccentColor;
             button.ForeColor = Color.White;
             button.FlatAppearance.BorderSize = 0;
@@ -207,51 +207,51 @@ public sealed class PlanForm : Form {
         }
         panelHeader.Invalidate();
         progressIndicator?.Invalidate();
-        pictureBox1?.Invalidate();
+        logoPictureBox?.Invalidate();
         panelFooter.Invalidate();
-        dataGridView1.Refresh();
+        grid.Refresh();
     }
     private void SetupGrid() {
-        dataGridView1.AutoGenerateColumns = false;
-        dataGridView1.AllowUserToAddRows = false;
-        dataGridView1.AllowUserToDeleteRows = false;
-        dataGridView1.MultiSelect = false;
-        dataGridView1.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
-        dataGridView1.RowHeadersVisible = false;
-        dataGridView1.RightToLeft = RightToLeft.Yes;
-        dataGridView1.EnableHeadersVisualStyles = false;
-        dataGridView1.EditMode = DataGridViewEditMode.EditOnEnter;
+        grid.AutoGenerateColumns = false;
+        grid.AllowUserToAddRows = false;
+        grid.AllowUserToDeleteRows = false;
+        grid.MultiSelect = false;
+        grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
+        grid.RowHeadersVisible = false;
+        grid.RightToLeft = RightToLeft.Yes;
+        grid.EnableHeadersVisualStyles = false;
+        grid.EditMode = DataGridViewEditMode.EditOnEnter;
         try {
             Font gridFont = new("Segoe UI", 9f);
             Font = gridFont;
-            dataGridView1.Font = gridFont;
-            dataGridView1.ColumnHeadersDefaultCellStyle.Font = new("Segoe UI", 9f, FontStyle.Bold);
+            grid.Font = gridFont;
+            grid.ColumnHeadersDefaultCellStyle.Font = new("Segoe UI", 9f, FontStyle.Bold);
         }
         catch {
         }
         try {
             // DoubleBuffered is protected on DataGridView, so it is set by reflection to reduce
             // flicker while scrolling.
-            typeof(DataGridView).InvokeMember("DoubleBuffered", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.SetProperty, null, dataGridView1, new object[] { true });
+            typeof(DataGridView).InvokeMember("DoubleBuffered", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.SetProperty, null, grid, new object[] { true });
         }
         catch {
         }
-        dataGridView1.BorderStyle = BorderStyle.None;
-        dataGridView1.CellBorderStyle = DataGridViewCellBorderStyle.SingleHorizontal;
-        dataGridView1.ColumnHeadersBorderStyle = DataGridViewHeaderBorderStyle.None;
-        dataGridView1.RowTemplate.Height = 38;
-        dataGridView1.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.None;
-        dataGridView1.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.None;
-        dataGridView1.DefaultCellStyle.Padding = new(8, 4, 8, 4);
-        dataGridView1.DefaultCellStyle.WrapMode = DataGridViewTriState.False;
-        dataGridView1.AlternatingRowsDefaultCellStyle.WrapMode = DataGridViewTriState.False;
-        dataGridView1.ColumnHeadersDefaultCellStyle.Padding = new(8, 8, 8, 8);
-        dataGridView1.ColumnHeadersDefaultCellStyle.WrapMode = DataGridViewTriState.False;
-        dataGridView1.ColumnHeadersDefaultCellStyle.SelectionBackColor = dataGridView1.ColumnHeadersDefaultCellStyle.BackColor;
-        dataGridView1.ColumnHeadersDefaultCellStyle.SelectionForeColor = dataGridView1.ColumnHeadersDefaultCellStyle.ForeColor;
-        dataGridView1.ColumnHeadersHeight = 44;
-        dataGridView1.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing;
-        dataGridView1.Columns.Clear();
+        grid.BorderStyle = BorderStyle.None;
+        grid.CellBorderStyle = DataGridViewCellBorderStyle.SingleHorizontal;
+        grid.ColumnHeadersBorderStyle = DataGridViewHeaderBorderStyle.None;
+        grid.RowTemplate.Height = 38;
+        grid.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.None;
+        grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.None;
+        grid.DefaultCellStyle.Padding = new(8, 4, 8, 4);
+        grid.DefaultCellStyle.WrapMode = DataGridViewTriState.False;
+        grid.AlternatingRowsDefaultCellStyle.WrapMode = DataGridViewTriState.False;
+        grid.ColumnHeadersDefaultCellStyle.Padding = new(8, 8, 8, 8);
+        grid.ColumnHeadersDefaultCellStyle.WrapMode = DataGridViewTriState.False;
+        grid.ColumnHeadersDefaultCellStyle.SelectionBackColor = grid.ColumnHeadersDefaultCellStyle.BackColor;
+        grid.ColumnHeadersDefaultCellStyle.SelectionForeColor = grid.ColumnHeadersDefaultCellStyle.ForeColor;
+        grid.ColumnHeadersHeight = 44;
+        grid.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing;
+        grid.Columns.Clear();
         DataGridViewCheckBoxColumn doneColumn = new DataGridViewCheckBoxColumn() {
             Name = "isatispace_done",
             HeaderText = "انجام",
@@ -348,15 +348,15 @@ public sealed class PlanForm : Form {
             Resizable = DataGridViewTriState.False,
             FlatStyle = FlatStyle.Popup
         };
-        dataGridView1.Columns.AddRange(new DataGridViewColumn[] { doneColumn, sessionColumn, dayColumn, dateColumn, learnColumn, notesColumn, practiceColumn, totalColumn, teacherNoteColumn, userNoteColumn, noteActionColumn });
+        grid.Columns.AddRange(new DataGridViewColumn[] { doneColumn, sessionColumn, dayColumn, dateColumn, learnColumn, notesColumn, practiceColumn, totalColumn, teacherNoteColumn, userNoteColumn, noteActionColumn });
         bindingSource.DataSource = rows;
-        dataGridView1.DataSource = bindingSource;
-        dataGridView1.CurrentCellDirtyStateChanged += Grid_CurrentCellDirtyStateChanged;
-        dataGridView1.CellValueChanged += Grid_CellValueChanged;
-        dataGridView1.EditingControlShowing += Grid_EditingControlShowing;
-        dataGridView1.CellBeginEdit += Grid_CellBeginEdit;
-        dataGridView1.HandleCreated += Grid_HandleCreated;
-        dataGridView1.CellContentClick += Grid_CellContentClick;
+        grid.DataSource = bindingSource;
+        grid.CurrentCellDirtyStateChanged += Grid_CurrentCellDirtyStateChanged;
+        grid.CellValueChanged += Grid_CellValueChanged;
+        grid.EditingControlShowing += Grid_EditingControlShowing;
+        grid.CellBeginEdit += Grid_CellBeginEdit;
+        grid.HandleCreated += Grid_HandleCreated;
+        grid.CellContentClick += Grid_CellContentClick;
     }
     private void Grid_CellBeginEdit(object? sender, DataGridViewCellCancelEventArgs e) {
         if (e.RowIndex < 0 || e.ColumnIndex < 0) {
@@ -364,8 +364,8 @@ public sealed class PlanForm : Form {
         }
         // An empty date cell gets the "-" placeholder before editing begins, matching the value
         // LoadPlanAsync gives to rows without a saved date.
-        if (dataGridView1.Columns[e.ColumnIndex].Name == "isatispace_date") {
-            DataGridViewCell cell = dataGridView1.Rows[e.RowIndex].Cells[e.ColumnIndex];
+        if (grid.Columns[e.ColumnIndex].Name == "isatispace_date") {
+            DataGridViewCell cell = grid.Rows[e.RowIndex].Cells[e.ColumnIndex];
             if (string.IsNullOrWhiteSpace(Convert.ToString(cell.Value))) {
                 cell.Value = "-";
             }
@@ -378,7 +378,7 @@ public sealed class PlanForm : Form {
             editingTextBox.Enter -= EditingTextBox_Enter;
             editingTextBox = null;
         }
-        DataGridViewColumn? column = dataGridView1.CurrentCell?.OwningColumn;
+        DataGridViewColumn? column = grid.CurrentCell?.OwningColumn;
         if (column == null) {
             return;
         }
@@ -424,8 +424,8 @@ public sealed class PlanForm : Form {
     }
     private void AdjustColumnWidths() {
         try {
-            Font headerFont = dataGridView1.ColumnHeadersDefaultCellStyle.Font ?? dataGridView1.Font;
-            foreach (DataGridViewColumn column in dataGridView1.Columns) {
+            Font headerFont = grid.ColumnHeadersDefaultCellStyle.Font ?? grid.Font;
+            foreach (DataGridViewColumn column in grid.Columns) {
                 string headerText = column.HeaderText ?? string.Empty;
                 // The width is the header text width plus 28 for cell padding, raised to a
                 // per-column minimum. The note button column is fixed at 50 pixels.
@@ -452,11 +452,11 @@ public sealed class PlanForm : Form {
     private void AdjustFormWidth() {
         try {
             int columnsWidth = 0;
-            foreach (DataGridViewColumn column in dataGridView1.Columns) {
+            foreach (DataGridViewColumn column in grid.Columns) {
                 columnsWidth += column.Width;
             }
             int extraWidth = 40;
-            VScrollBar? scrollBar = dataGridView1.Controls.OfType<VScrollBar>().FirstOrDefault();
+            VScrollBar? scrollBar = grid.Controls.OfType<VScrollBar>().FirstOrDefault();
             if (scrollBar?.Visible == true) {
                 extraWidth += SystemInformation.VerticalScrollBarWidth;
             }
@@ -481,7 +481,7 @@ public sealed class PlanForm : Form {
             // being rebuilt, so a half-loaded grid is never saved over the progress file.
             isLoading = true;
             labelStatus.Text = "در حال دریافت برنامه...";
-            button1.Enabled = false;
+            refreshButton.Enabled = false;
             Dictionary<string, ProgressRow> progress = LoadProgress();
             PlanPayload? cachedPlan = LoadCachedPlan();
             PlanPayload? remotePlan = null;
@@ -559,7 +559,7 @@ public sealed class PlanForm : Form {
             }
             rows.RaiseListChangedEvents = true;
             bindingSource.ResetBindings(false);
-            dataGridView1.Refresh();
+            grid.Refresh();
             labelStatus.Text = $"نسخه برنامه: {plan.Version} - {plan.UpdatedUtc}";
             UpdateTotal();
             UpdateProgress();
@@ -570,7 +570,7 @@ public sealed class PlanForm : Form {
             labelStatus.Text = "خطا: " + ex.Message;
         }
         finally {
-            button1.Enabled = true;
+            refreshButton.Enabled = true;
             isLoading = false;
         }
     }
@@ -605,8 +605,8 @@ public sealed class PlanForm : Form {
     }
     private void ButtonRefresh_Click(object? sender, EventArgs e) {
         try {
-            dataGridView1.EndEdit();
-            dataGridView1.CommitEdit(DataGridViewDataErrorContexts.Commit);
+            grid.EndEdit();
+            grid.CommitEdit(DataGridViewDataErrorContexts.Commit);
             SaveProgress();
         }
         catch {
@@ -615,8 +615,8 @@ public sealed class PlanForm : Form {
     }
     private void ButtonExport_Click(object? sender, EventArgs e) {
         try {
-            dataGridView1.EndEdit();
-            dataGridView1.CommitEdit(DataGridViewDataErrorContexts.Commit);
+            grid.EndEdit();
+            grid.CommitEdit(DataGridViewDataErrorContexts.Commit);
             SaveProgress();
         }
         catch {
@@ -633,7 +633,7 @@ public sealed class PlanForm : Form {
                 using StreamWriter writer = new(stream, new UTF8Encoding(true));
                 // The export columns follow the on-screen display order and leave out the
                 // note-edit button column, the same way printing does.
-                List<DataGridViewColumn> columns = dataGridView1.Columns.Cast<DataGridViewColumn>().Where((DataGridViewColumn c) => c.Visible && c.Name != "isatispace_note_action").OrderBy((DataGridViewColumn c) => c.DisplayIndex).ToList();
+                List<DataGridViewColumn> columns = grid.Columns.Cast<DataGridViewColumn>().Where((DataGridViewColumn c) => c.Visible && c.Name != "isatispace_note_action").OrderBy((DataGridViewColumn c) => c.DisplayIndex).ToList();
                 writer.WriteLine(string.Join(",", columns.Select((DataGridViewColumn c) => EscapeCsv(c.HeaderText))));
                 foreach (PlanRow row in rows) {
                     List<string> values = new(columns.Count);
@@ -651,8 +651,8 @@ public sealed class PlanForm : Form {
     }
     private void ButtonPrint_Click(object? sender, EventArgs e) {
         try {
-            dataGridView1.EndEdit();
-            dataGridView1.CommitEdit(DataGridViewDataErrorContexts.Commit);
+            grid.EndEdit();
+            grid.CommitEdit(DataGridViewDataErrorContexts.Commit);
             SaveProgress();
         }
         catch {
@@ -714,7 +714,7 @@ public sealed class PlanForm : Form {
         // y starts at 0 and, after the title, is measured in the translated and scaled space. The
         // title itself is drawn before the transform is applied, so it is not scaled.
         y += (int)(titleFont.GetHeight(graphics) + 10f);
-        List<DataGridViewColumn> columns = dataGridView1.Columns.Cast<DataGridViewColumn>().Where((DataGridViewColumn c) => c.Visible && c.Name != "isatispace_note_action").OrderBy((DataGridViewColumn c) => c.DisplayIndex).ToList();
+        List<DataGridViewColumn> columns = grid.Columns.Cast<DataGridViewColumn>().Where((DataGridViewColumn c) => c.Visible && c.Name != "isatispace_note_action").OrderBy((DataGridViewColumn c) => c.DisplayIndex).ToList();
         // Each column counts as at least 60 units wide on paper. The same minimum is applied to
         // the widths list below, so the header and body cells stay aligned.
         int totalWidth = columns.Sum((DataGridViewColumn c) => Math.Max(60, c.Width));
@@ -984,14 +984,14 @@ public sealed class PlanForm : Form {
         return options;
     }
     private void LayoutHero() {
-        if (progressIndicator == null || panelHeader == null || pictureBox1 == null) {
+        if (progressIndicator == null || panelHeader == null || logoPictureBox == null) {
             return;
         }
         int reservedWidth;
-        if (!pictureBox1.Visible) {
+        if (!logoPictureBox.Visible) {
             reservedWidth = 24;
         } else {
-            reservedWidth = pictureBox1.Width + panelHeader.Padding.Right + 28;
+            reservedWidth = logoPictureBox.Width + panelHeader.Padding.Right + 28;
         }
         // The hero keeps at least 420 pixels of width, and its height is at least 110, even when
         // the header is narrow and the logo would be overlapped.
@@ -1015,15 +1015,15 @@ public sealed class PlanForm : Form {
         progressIndicator.SetGradient(start, middle, end, progressIndicator.Left, panelHeader.ClientSize.Width);
     }
     private void ApplyLogo() {
-        if (pictureBox1 == null || pictureBox1.IsDisposed) {
+        if (logoPictureBox == null || logoPictureBox.IsDisposed) {
             return;
         }
         try {
             if (logoImage == null) {
                 logoImage = MakeWhiteTransparent(ImageResources.ResourceBitmap32());
             }
-            if (pictureBox1.Image != logoImage) {
-                pictureBox1.Image = logoImage;
+            if (logoPictureBox.Image != logoImage) {
+                logoPictureBox.Image = logoImage;
             }
         }
         catch {
@@ -1156,107 +1156,107 @@ public sealed class PlanForm : Form {
     private ProgressIndicator? progressIndicator;
 
     private IContainer components = null!;
-    private DataGridView dataGridView1 = null!;
+    private DataGridView grid = null!;
     private Panel panelHeader = null!;
     private Panel panelFooter = null!;
-    private PictureBox pictureBox1 = null!;
-    private Button button1 = null!;
-    private Button button2 = null!;
-    private Button button3 = null!;
+    private PictureBox logoPictureBox = null!;
+    private Button refreshButton = null!;
+    private Button exportButton = null!;
+    private Button printButton = null!;
     private Label labelStatus = null!;
     private Label labelTotalMin = null!;
 
     private void InitializeComponent() {
-        dataGridView1 = new DataGridView();
+        grid = new DataGridView();
         panelHeader = new Panel();
-        pictureBox1 = new PictureBox();
-        button1 = new Button();
-        button2 = new Button();
-        button3 = new Button();
+        logoPictureBox = new PictureBox();
+        refreshButton = new Button();
+        exportButton = new Button();
+        printButton = new Button();
         panelFooter = new Panel();
         labelStatus = new Label();
         labelTotalMin = new Label();
-        ((System.ComponentModel.ISupportInitialize)dataGridView1).BeginInit();
+        ((System.ComponentModel.ISupportInitialize)grid).BeginInit();
         panelHeader.SuspendLayout();
-        ((System.ComponentModel.ISupportInitialize)pictureBox1).BeginInit();
+        ((System.ComponentModel.ISupportInitialize)logoPictureBox).BeginInit();
         panelFooter.SuspendLayout();
         SuspendLayout();
-        dataGridView1.BackgroundColor = Color.White;
-        dataGridView1.BorderStyle = BorderStyle.None;
-        dataGridView1.CellBorderStyle = DataGridViewCellBorderStyle.SingleHorizontal;
-        dataGridView1.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.AutoSize;
-        dataGridView1.Dock = DockStyle.Fill;
-        dataGridView1.EnableHeadersVisualStyles = false;
-        dataGridView1.GridColor = Color.FromArgb(232, 238, 248);
-        dataGridView1.Location = new Point(0, 146);
-        dataGridView1.Name = "dataGridView1";
-        dataGridView1.Size = new Size(980, 431);
-        dataGridView1.TabIndex = 0;
-        panelHeader.Controls.Add(pictureBox1);
+        grid.BackgroundColor = Color.White;
+        grid.BorderStyle = BorderStyle.None;
+        grid.CellBorderStyle = DataGridViewCellBorderStyle.SingleHorizontal;
+        grid.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.AutoSize;
+        grid.Dock = DockStyle.Fill;
+        grid.EnableHeadersVisualStyles = false;
+        grid.GridColor = Color.FromArgb(232, 238, 248);
+        grid.Location = new Point(0, 146);
+        grid.Name = "dataGridView1";
+        grid.Size = new Size(980, 431);
+        grid.TabIndex = 0;
+        panelHeader.Controls.Add(logoPictureBox);
         panelHeader.Dock = DockStyle.Top;
         panelHeader.Location = new Point(0, 0);
         panelHeader.Name = "panelHeader";
         panelHeader.Padding = new Padding(15);
         panelHeader.Size = new Size(980, 146);
         panelHeader.TabIndex = 2;
-        pictureBox1.Dock = DockStyle.Right;
-        pictureBox1.Image = ImageResources.ResourceBitmap32();
-        pictureBox1.Location = new Point(661, 15);
-        pictureBox1.Name = "pictureBox1";
-        pictureBox1.Size = new Size(304, 116);
-        pictureBox1.SizeMode = PictureBoxSizeMode.Zoom;
-        pictureBox1.TabIndex = 0;
-        pictureBox1.TabStop = false;
-        button1.BackColor = Color.FromArgb(97, 130, 246);
-        button1.Cursor = Cursors.Hand;
-        button1.FlatAppearance.BorderSize = 0;
-        button1.FlatStyle = FlatStyle.Flat;
-        button1.ForeColor = Color.White;
-        button1.Location = new Point(12, 12);
-        button1.Name = "button1";
-        button1.Size = new Size(110, 36);
-        button1.TabIndex = 1;
-        button1.Text = "بروزرسانی";
-        button1.UseVisualStyleBackColor = false;
-        button1.Click += ButtonRefresh_Click;
-        button1.Paint += Button_Paint;
-        button1.MouseEnter += Button_MouseEnter;
-        button1.MouseLeave += Button_MouseLeave;
-        button2.BackColor = Color.FromArgb(97, 130, 246);
-        button2.Cursor = Cursors.Hand;
-        button2.FlatAppearance.BorderSize = 0;
-        button2.FlatStyle = FlatStyle.Flat;
-        button2.ForeColor = Color.White;
-        button2.Location = new Point(128, 12);
-        button2.Name = "button2";
-        button2.Size = new Size(110, 36);
-        button2.TabIndex = 2;
-        button2.Text = "خروجی CSV";
-        button2.UseVisualStyleBackColor = false;
-        button2.Click += ButtonExport_Click;
-        button2.Paint += Button_Paint;
-        button2.MouseEnter += Button_MouseEnter;
-        button2.MouseLeave += Button_MouseLeave;
-        button3.BackColor = Color.FromArgb(97, 130, 246);
-        button3.Cursor = Cursors.Hand;
-        button3.FlatAppearance.BorderSize = 0;
-        button3.FlatStyle = FlatStyle.Flat;
-        button3.ForeColor = Color.White;
-        button3.Location = new Point(244, 12);
-        button3.Name = "button3";
-        button3.Size = new Size(110, 36);
-        button3.TabIndex = 3;
-        button3.Text = "پرینت";
-        button3.UseVisualStyleBackColor = false;
-        button3.Click += ButtonPrint_Click;
-        button3.Paint += Button_Paint;
-        button3.MouseEnter += Button_MouseEnter;
-        button3.MouseLeave += Button_MouseLeave;
+        logoPictureBox.Dock = DockStyle.Right;
+        logoPictureBox.Image = ImageResources.ResourceBitmap32();
+        logoPictureBox.Location = new Point(661, 15);
+        logoPictureBox.Name = "pictureBox1";
+        logoPictureBox.Size = new Size(304, 116);
+        logoPictureBox.SizeMode = PictureBoxSizeMode.Zoom;
+        logoPictureBox.TabIndex = 0;
+        logoPictureBox.TabStop = false;
+        refreshButton.BackColor = Color.FromArgb(97, 130, 246);
+        refreshButton.Cursor = Cursors.Hand;
+        refreshButton.FlatAppearance.BorderSize = 0;
+        refreshButton.FlatStyle = FlatStyle.Flat;
+        refreshButton.ForeColor = Color.White;
+        refreshButton.Location = new Point(12, 12);
+        refreshButton.Name = "button1";
+        refreshButton.Size = new Size(110, 36);
+        refreshButton.TabIndex = 1;
+        refreshButton.Text = "بروزرسانی";
+        refreshButton.UseVisualStyleBackColor = false;
+        refreshButton.Click += ButtonRefresh_Click;
+        refreshButton.Paint += Button_Paint;
+        refreshButton.MouseEnter += Button_MouseEnter;
+        refreshButton.MouseLeave += Button_MouseLeave;
+        exportButton.BackColor = Color.FromArgb(97, 130, 246);
+        exportButton.Cursor = Cursors.Hand;
+        exportButton.FlatAppearance.BorderSize = 0;
+        exportButton.FlatStyle = FlatStyle.Flat;
+        exportButton.ForeColor = Color.White;
+        exportButton.Location = new Point(128, 12);
+        exportButton.Name = "button2";
+        exportButton.Size = new Size(110, 36);
+        exportButton.TabIndex = 2;
+        exportButton.Text = "خروجی CSV";
+        exportButton.UseVisualStyleBackColor = false;
+        exportButton.Click += ButtonExport_Click;
+        exportButton.Paint += Button_Paint;
+        exportButton.MouseEnter += Button_MouseEnter;
+        exportButton.MouseLeave += Button_MouseLeave;
+        printButton.BackColor = Color.FromArgb(97, 130, 246);
+        printButton.Cursor = Cursors.Hand;
+        printButton.FlatAppearance.BorderSize = 0;
+        printButton.FlatStyle = FlatStyle.Flat;
+        printButton.ForeColor = Color.White;
+        printButton.Location = new Point(244, 12);
+        printButton.Name = "button3";
+        printButton.Size = new Size(110, 36);
+        printButton.TabIndex = 3;
+        printButton.Text = "پرینت";
+        printButton.UseVisualStyleBackColor = false;
+        printButton.Click += ButtonPrint_Click;
+        printButton.Paint += Button_Paint;
+        printButton.MouseEnter += Button_MouseEnter;
+        printButton.MouseLeave += Button_MouseLeave;
         panelFooter.BackColor = Color.FromArgb(240, 246, 255);
-        panelFooter.Controls.Add(button1);
-        panelFooter.Controls.Add(button2);
+        panelFooter.Controls.Add(refreshButton);
+        panelFooter.Controls.Add(exportButton);
         panelFooter.Controls.Add(labelStatus);
-        panelFooter.Controls.Add(button3);
+        panelFooter.Controls.Add(printButton);
         panelFooter.Controls.Add(labelTotalMin);
         panelFooter.Dock = DockStyle.Bottom;
         panelFooter.Location = new Point(0, 577);
@@ -1283,7 +1283,7 @@ public sealed class PlanForm : Form {
         AutoScaleMode = AutoScaleMode.Font;
         BackColor = Color.FromArgb(244, 248, 255);
         ClientSize = new Size(980, 636);
-        Controls.Add(dataGridView1);
+        Controls.Add(grid);
         Controls.Add(panelHeader);
         Controls.Add(panelFooter);
         Font = new Font("Segoe UI", 9f);
@@ -1292,9 +1292,9 @@ public sealed class PlanForm : Form {
         RightToLeft = RightToLeft.No;
         StartPosition = FormStartPosition.CenterParent;
         Text = "برنامه روزانه باشگاه بصیرت";
-        ((System.ComponentModel.ISupportInitialize)dataGridView1).EndInit();
+        ((System.ComponentModel.ISupportInitialize)grid).EndInit();
         panelHeader.ResumeLayout(false);
-        ((System.ComponentModel.ISupportInitialize)pictureBox1).EndInit();
+        ((System.ComponentModel.ISupportInitialize)logoPictureBox).EndInit();
         panelFooter.ResumeLayout(false);
         ResumeLayout(false);
     }
@@ -1307,8 +1307,8 @@ public sealed class PlanForm : Form {
     private void Grid_CurrentCellDirtyStateChanged(object? sender, EventArgs e) {
         // A checkbox change stays pending until the cell loses focus, so it is committed right
         // away to fire CellValueChanged and update progress on each tick.
-        if (dataGridView1.IsCurrentCellDirty && dataGridView1.CurrentCell is DataGridViewCheckBoxCell) {
-            dataGridView1.CommitEdit(DataGridViewDataErrorContexts.Commit);
+        if (grid.IsCurrentCellDirty && grid.CurrentCell is DataGridViewCheckBoxCell) {
+            grid.CommitEdit(DataGridViewDataErrorContexts.Commit);
         }
     }
     private void Grid_CellValueChanged(object? sender, DataGridViewCellEventArgs e) {
@@ -1330,14 +1330,14 @@ public sealed class PlanForm : Form {
     private void Grid_CellContentClick(object? sender, DataGridViewCellEventArgs e) {
         // The column index is checked against the column by name, not by position, so reordering
         // columns keeps the note button working.
-        if (e.RowIndex >= 0 && dataGridView1.Columns[e.ColumnIndex].Name == "isatispace_note_action") {
+        if (e.RowIndex >= 0 && grid.Columns[e.ColumnIndex].Name == "isatispace_note_action") {
             PlanRow row = rows[e.RowIndex];
             using (MessageDialog dialog = new(row.UserNote, $"جلسه {row.Session}", currentTheme)) {
                 if (dialog.ShowDialog(this) == DialogResult.OK) {
                     // The note is written straight to the bound row; InvalidateRow redraws it
                     // because PlanRow raises no change notifications.
                     row.UserNote = dialog.GetInputText();
-                    dataGridView1.InvalidateRow(e.RowIndex);
+                    grid.InvalidateRow(e.RowIndex);
                     SaveProgress();
                 }
             }
