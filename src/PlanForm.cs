@@ -1041,7 +1041,7 @@ public sealed class PlanForm : Form {
                 // Near-white pixels (all channels at least 245) are made fully transparent so the
                 // logo blends with the header gradient; their RGB values are kept.
                 if (pixel.A > 0 && pixel.R >= 245 && pixel.G >= 245 && pixel.B >= 245) {
-                    bitmap.SetPixel(x, y, Color.FromArgb(0, (int)pixel.R, (int)pixel.G, (int)pixel.B));
+                    bitmap.SetPixel(x, y, Color.FromArgb(0, pixel.R, pixel.G, pixel.B));
                 }
             }
         }
