@@ -36,8 +36,8 @@ public sealed class PlaceholderTextBox : UserControl
             BackColor = BackColor,
             ForeColor = ForeColor
         };
-        _input.TextChanged += In_TextChanged;
-        _input.Enter += In_EnterOrLeave;
+        _input.TextChanged += Input_TextChanged;
+        _input.Enter += Input_Enter;
         _input.Leave += (_, _) => UpdatePlaceholderState(true);
         Controls.Add(_input);
 
@@ -205,13 +205,13 @@ public sealed class PlaceholderTextBox : UserControl
         Invalidate();
     }
 
-    private void In_TextChanged(object? sender, EventArgs e)
+    private void Input_TextChanged(object? sender, EventArgs e)
     {
         UpdatePlaceholderState();
         _textChangedHandler?.Invoke(this, e);
     }
 
-    private void In_EnterOrLeave(object? sender, EventArgs e)
+    private void Input_Enter(object? sender, EventArgs e)
     {
         UpdatePlaceholderState();
     }
