@@ -11,17 +11,17 @@ public sealed class MaskedTextBoxCell : DataGridViewTextBoxCell
 		base.InitializeEditingControl(rowIndex, initialFormattedValue, dataGridViewCellStyle);
 		// Both casts yield null instead of throwing when the editor or column is of another type.
 		// Either one being null leaves the base editor setup unchanged.
-		MaskedCellEditor editor = (object)base.DataGridView.EditingControl as MaskedCellEditor;
-		SeparatedTextColumn column = (object)base.OwningColumn as SeparatedTextColumn;
+		MaskedCellEditor editor = base.DataGridView.EditingControl as MaskedCellEditor;
+		SeparatedTextColumn column = base.OwningColumn as SeparatedTextColumn;
 		if (column == null)
 		{
 			return;
 		}
 		if (editor != null)
 		{
-			editor.Mask = column.GetCaption();
-			editor.PromptChar = column.GetSeparator();
-			((Control)editor).Text = base.Value?.ToString();
+			editor.Mask = column.GetMask();
+			editor.PromptChar = column.GetPromptChar();
+			editor.Text = base.Value?.ToString();
 		}
 	}
 
