@@ -85,10 +85,10 @@ public sealed class TaskRunnerForm : Form
         {
             return;
         }
-        progressBar.Value = Math.Max(0, Math.Min(100, entry.GetSize()));
-        string total = entry.GetParentId().HasValue ? " / " + entry.GetParentId().Value : string.Empty;
-        string speed = entry.GetWeight().HasValue ? "  " + entry.GetWeight().Value.ToString("0.0") + " Mbps" : string.Empty;
-        statusLabel.Text = entry.GetId() + total + "  " + entry.GetSize() + "%" + speed;
+        progressBar.Value = Math.Max(0, Math.Min(100, entry.GetPercent()));
+        string total = entry.GetTotalBytes().HasValue ? " / " + entry.GetTotalBytes().Value : string.Empty;
+        string speed = entry.GetSpeedMbps().HasValue ? "  " + entry.GetSpeedMbps().Value.ToString("0.0") + " Mbps" : string.Empty;
+        statusLabel.Text = entry.GetReceivedBytes() + total + "  " + entry.GetPercent() + "%" + speed;
     }
 
     private void OnCancelClick(object sender, EventArgs e)

@@ -244,44 +244,44 @@ public sealed class UpdateSource
 
 public sealed class CachedEntry : IEquatable<CachedEntry>
 {
-    private long id;
-    private long? parentId;
-    private int size;
-    private double? weight;
+    private long receivedBytes;
+    private long? totalBytes;
+    private int percent;
+    private double? speedMbps;
 
-    public CachedEntry(long id, long? parentId, int size, double? weight)
+    public CachedEntry(long receivedBytes, long? totalBytes, int percent, double? speedMbps)
     {
-        this.id = id;
-        this.parentId = parentId;
-        this.size = size;
-        this.weight = weight;
+        this.receivedBytes = receivedBytes;
+        this.totalBytes = totalBytes;
+        this.percent = percent;
+        this.speedMbps = speedMbps;
     }
 
     private CachedEntry(CachedEntry other)
     {
-        id = other.id;
-        parentId = other.parentId;
-        size = other.size;
-        weight = other.weight;
+        receivedBytes = other.receivedBytes;
+        totalBytes = other.totalBytes;
+        percent = other.percent;
+        speedMbps = other.speedMbps;
     }
 
     private Type GetEqualityContract() => typeof(CachedEntry);
 
-    public long GetId() => id;
+    public long GetReceivedBytes() => receivedBytes;
 
-    public void SetId(long value) => id = value;
+    public void SetReceivedBytes(long value) => receivedBytes = value;
 
-    public long? GetParentId() => parentId;
+    public long? GetTotalBytes() => totalBytes;
 
-    public void SetParentId(long? value) => parentId = value;
+    public void SetTotalBytes(long? value) => totalBytes = value;
 
-    public int GetSize() => size;
+    public int GetPercent() => percent;
 
-    public void SetSize(int value) => size = value;
+    public void SetPercent(int value) => percent = value;
 
-    public double? GetWeight() => weight;
+    public double? GetSpeedMbps() => speedMbps;
 
-    public void SetWeight(double? value) => weight = value;
+    public void SetSpeedMbps(double? value) => speedMbps = value;
 
     public override string ToString()
     {
@@ -299,13 +299,13 @@ public sealed class CachedEntry : IEquatable<CachedEntry>
     {
         RuntimeHelpers.EnsureSufficientExecutionStack();
         builder.Append(StringTable.czn(-1881676605));
-        builder.Append(GetId().ToString());
+        builder.Append(GetReceivedBytes().ToString());
         builder.Append(StringTable.czn(-1881676745));
-        builder.Append(GetParentId().ToString());
+        builder.Append(GetTotalBytes().ToString());
         builder.Append(StringTable.czn(-1881676762));
-        builder.Append(GetSize().ToString());
+        builder.Append(GetPercent().ToString());
         builder.Append(StringTable.czn(-1881676789));
-        builder.Append(GetWeight().ToString());
+        builder.Append(GetSpeedMbps().ToString());
         return true;
     }
 
@@ -327,10 +327,10 @@ public sealed class CachedEntry : IEquatable<CachedEntry>
     public override int GetHashCode()
     {
         return (((EqualityComparer<Type>.Default.GetHashCode(GetEqualityContract()) * -1521134295
-            + EqualityComparer<long>.Default.GetHashCode(id)) * -1521134295
-            + EqualityComparer<long?>.Default.GetHashCode(parentId)) * -1521134295
-            + EqualityComparer<int>.Default.GetHashCode(size)) * -1521134295
-            + EqualityComparer<double?>.Default.GetHashCode(weight);
+            + EqualityComparer<long>.Default.GetHashCode(receivedBytes)) * -1521134295
+            + EqualityComparer<long?>.Default.GetHashCode(totalBytes)) * -1521134295
+            + EqualityComparer<int>.Default.GetHashCode(percent)) * -1521134295
+            + EqualityComparer<double?>.Default.GetHashCode(speedMbps);
     }
 
     public override bool Equals(object obj) => Equals(obj as CachedEntry);
@@ -346,19 +346,19 @@ public sealed class CachedEntry : IEquatable<CachedEntry>
             return false;
         }
         return GetEqualityContract() == other.GetEqualityContract()
-            && EqualityComparer<long>.Default.Equals(id, other.id)
-            && EqualityComparer<long?>.Default.Equals(parentId, other.parentId)
-            && EqualityComparer<int>.Default.Equals(size, other.size)
-            && EqualityComparer<double?>.Default.Equals(weight, other.weight);
+            && EqualityComparer<long>.Default.Equals(receivedBytes, other.receivedBytes)
+            && EqualityComparer<long?>.Default.Equals(totalBytes, other.totalBytes)
+            && EqualityComparer<int>.Default.Equals(percent, other.percent)
+            && EqualityComparer<double?>.Default.Equals(speedMbps, other.speedMbps);
     }
 
     public CachedEntry Clone() => new CachedEntry(this);
 
-    public void Deconstruct(out long id, out long? parentId, out int size, out double? weight)
+    public void Deconstruct(out long receivedBytes, out long? totalBytes, out int percent, out double? speedMbps)
     {
-        id = GetId();
-        parentId = GetParentId();
-        size = GetSize();
-        weight = GetWeight();
+        receivedBytes = GetReceivedBytes();
+        totalBytes = GetTotalBytes();
+        percent = GetPercent();
+        speedMbps = GetSpeedMbps();
     }
 }
