@@ -221,7 +221,7 @@ public static class Logger
     public static void LogCritical(string eventName, Exception exception, string message, object data)
     {
         Write(StringTable.czn(-1881686207), eventName, message, exception, data);
-        Flush2();
+        Flush();
     }
 
     public static void LogEvent(string eventName, object data)
@@ -239,7 +239,7 @@ public static class Logger
         return new LogScope(name, state);
     }
 
-    public static void Flush2()
+    public static void Flush()
     {
         object lockObject = sync;
         bool lockTaken = false;
@@ -305,11 +305,10 @@ public static class Logger
         {
             // Append keeps earlier entries from the same day, and FileShare.ReadWrite lets other
             // processes read or write the file while it is open.
-            StreamWriter streamWriter = new StreamWriter(new FileStream(Path.Combine(logDirectory, currentDate + StringTable.czn(-1881687906)), FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
+            writer = new StreamWriter(new FileStream(Path.Combine(logDirectory, currentDate + StringTable.czn(-1881687906)), FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
             {
                 AutoFlush = true
             };
-            writer = streamWriter;
         }
         catch
         {
