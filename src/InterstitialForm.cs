@@ -23,8 +23,7 @@ public sealed class InterstitialForm : Form
         ad = cfg;
         // A null ad falls back to 6 seconds, and the floor of 2 keeps the countdown from closing
         // the form on its first tick.
-        int seconds = Math.Max(2, cfg?.Seconds ?? 6);
-        remaining = seconds;
+        remaining = Math.Max(2, cfg?.Seconds ?? 6);
         StartPosition = FormStartPosition.Manual;
         FormBorderStyle = FormBorderStyle.None;
         MaximizeBox = false;
@@ -40,22 +39,22 @@ public sealed class InterstitialForm : Form
         // most 80% of that, 960x640.
         int maxWidth = (int)((workingArea.HasValue ? workingArea.GetValueOrDefault().Width : 1200) * 0.8);
         int maxHeight = (int)((workingArea.HasValue ? workingArea.GetValueOrDefault().Height : 800) * 0.8);
-        int num = img?.Width ?? 960;
-        int num2 = img?.Height ?? 540;
+        int width = img?.Width ?? 960;
+        int height = img?.Height ?? 540;
         // Width is fitted first, then height, keeping the aspect ratio: 2000x1000 on a 1920x1080
         // area becomes 1536x768, which is under the 864 height cap.
-        if (num > maxWidth)
+        if (width > maxWidth)
         {
-            num2 = (int)((double)num2 * ((double)maxWidth / (double)num));
-            num = maxWidth;
+            height = (int)(height * ((double)maxWidth / width));
+            width = maxWidth;
         }
-        if (num2 > maxHeight)
+        if (height > maxHeight)
         {
-            num = (int)((double)num * ((double)maxHeight / (double)num2));
-            num2 = maxHeight;
+            width = (int)(width * ((double)maxHeight / height));
+            height = maxHeight;
         }
         // The 40 extra pixels cover the panel's 20-pixel padding on each side.
-        ClientSize = new Size(num + 40, num2 + 40);
+        ClientSize = new Size(width + 40, height + 40);
         Panel panel = new Panel
         {
             Dock = DockStyle.Fill,
@@ -112,17 +111,17 @@ public sealed class InterstitialForm : Form
         countdownTimer.Tick += OnTimerTick;
     }
 
-    protected override void OnShown(EventArgs a)
+    protected override void OnShown(EventArgs e)
 	{
-        base.OnShown(a);
+        base.OnShown(e);
         try
         {
             // Centres on the screen holding the cursor rather than the primary screen used for
             // sizing; if that lookup throws, the window keeps its manual start position.
             Rectangle workingArea = Screen.FromPoint(Cursor.Position).WorkingArea;
-            int num = workingArea.Left + (workingArea.Width - Width) / 2;
-            int num2 = workingArea.Top + (workingArea.Height - Height) / 2;
-            Location = new Point(num, num2);
+            int x = workingArea.Left + (workingArea.Width - Width) / 2;
+            int y = workingArea.Top + (workingArea.Height - Height) / 2;
+            Location = new Point(x, y);
         }
         catch
         {
