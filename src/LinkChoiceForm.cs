@@ -11,9 +11,9 @@ public sealed class LinkChoiceForm : Form
 
 	private IContainer components;
 
-	private Panel panel1;
+	private Panel contentPanel;
 
-	private Button button1;
+	private Button closeButton;
 
 	private Label messageLabel;
 
@@ -30,7 +30,7 @@ public sealed class LinkChoiceForm : Form
 		// This handler fires even when a child button has focus, because InitializeComponent sets
 		// KeyPreview to true.
 		KeyDown += HandleKeyDown;
-		button1.Click += delegate
+		closeButton.Click += delegate
 		{
 			base.DialogResult = DialogResult.Cancel;
 			Close();
@@ -79,13 +79,13 @@ public sealed class LinkChoiceForm : Form
 		// This grows the form and panel by 56 px (203→259, 179→235). The close button moves from
 		// y=123 to y=179 so the link row at y=121 fits above it.
 		ClientSize = new Size(437, 259);
-		panel1.Size = new Size(413, 235);
+		contentPanel.Size = new Size(413, 235);
 		messageLabel.Size = new Size(362, 52);
-		button1.Location = new Point(86, 179);
+		closeButton.Location = new Point(86, 179);
 		if (list.Count == 1)
 		{
 			Button singleButton = CreateLinkButton(list[0], new Point(86, 121), new Size(240, 40));
-			panel1.Controls.Add(singleButton);
+			contentPanel.Controls.Add(singleButton);
 			singleButton.BringToFront();
 		}
 		else
@@ -94,12 +94,12 @@ public sealed class LinkChoiceForm : Form
 			// gap.
 			Button firstButton = CreateLinkButton(list[0], new Point(212, 121), new Size(174, 40));
 			Button secondButton = CreateLinkButton(list[1], new Point(24, 121), new Size(174, 40));
-			panel1.Controls.Add(firstButton);
-			panel1.Controls.Add(secondButton);
+			contentPanel.Controls.Add(firstButton);
+			contentPanel.Controls.Add(secondButton);
 			firstButton.BringToFront();
 			secondButton.BringToFront();
 		}
-		button1.BringToFront();
+		closeButton.BringToFront();
 	}
 
 	private Button CreateLinkButton((string label, string url) link, Point location, Size size)
@@ -169,9 +169,9 @@ public sealed class LinkChoiceForm : Form
 		BackColor = Color.FromArgb(250, 249, 254);
 		titleLabel.ForeColor = Color.FromArgb(30, 41, 59);
 		messageLabel.ForeColor = Color.FromArgb(71, 85, 105);
-		button1.BackColor = Color.FromArgb(97, 130, 246);
-		button1.ForeColor = Color.White;
-		button1.FlatAppearance.BorderSize = 0;
+		closeButton.BackColor = Color.FromArgb(97, 130, 246);
+		closeButton.ForeColor = Color.White;
+		closeButton.FlatAppearance.BorderSize = 0;
 	}
 
 	protected override void Dispose(bool disposing)
@@ -185,29 +185,29 @@ public sealed class LinkChoiceForm : Form
 
 	private void InitializeComponent()
 	{
-		panel1 = new Panel();
-		button1 = new Button();
+		contentPanel = new Panel();
+		closeButton = new Button();
 		messageLabel = new Label();
 		titleLabel = new Label();
-		panel1.SuspendLayout();
+		contentPanel.SuspendLayout();
 		SuspendLayout();
-		panel1.BackColor = Color.White;
-		panel1.Controls.Add(button1);
-		panel1.Controls.Add(messageLabel);
-		panel1.Controls.Add(titleLabel);
-		panel1.Location = new Point(12, 12);
-		panel1.Name = StringTable.czn(-1881673399);
-		panel1.Size = new Size(413, 179);
-		panel1.TabIndex = 0;
-		button1.Cursor = Cursors.Hand;
-		button1.FlatStyle = FlatStyle.Flat;
-		button1.Font = new Font(StringTable.czn(-1881688559), 9f);
-		button1.Location = new Point(86, 123);
-		button1.Name = StringTable.czn(-1881673401);
-		button1.Size = new Size(240, 40);
-		button1.TabIndex = 2;
-		button1.Text = StringTable.czn(-1881680834);
-		button1.UseVisualStyleBackColor = false;
+		contentPanel.BackColor = Color.White;
+		contentPanel.Controls.Add(closeButton);
+		contentPanel.Controls.Add(messageLabel);
+		contentPanel.Controls.Add(titleLabel);
+		contentPanel.Location = new Point(12, 12);
+		contentPanel.Name = StringTable.czn(-1881673399);
+		contentPanel.Size = new Size(413, 179);
+		contentPanel.TabIndex = 0;
+		closeButton.Cursor = Cursors.Hand;
+		closeButton.FlatStyle = FlatStyle.Flat;
+		closeButton.Font = new Font(StringTable.czn(-1881688559), 9f);
+		closeButton.Location = new Point(86, 123);
+		closeButton.Name = StringTable.czn(-1881673401);
+		closeButton.Size = new Size(240, 40);
+		closeButton.TabIndex = 2;
+		closeButton.Text = StringTable.czn(-1881680834);
+		closeButton.UseVisualStyleBackColor = false;
 		messageLabel.Font = new Font(StringTable.czn(-1881688559), 9f);
 		messageLabel.Location = new Point(24, 57);
 		messageLabel.Name = StringTable.czn(-1881689871);
@@ -226,7 +226,7 @@ public sealed class LinkChoiceForm : Form
 		base.AutoScaleMode = AutoScaleMode.Font;
 		BackColor = Color.FromArgb(250, 249, 254);
 		base.ClientSize = new Size(437, 203);
-		base.Controls.Add(panel1);
+		base.Controls.Add(contentPanel);
 		Font = new Font(StringTable.czn(-1881688559), 8.25f);
 		base.FormBorderStyle = FormBorderStyle.FixedDialog;
 		KeyPreview = true;
@@ -237,7 +237,7 @@ public sealed class LinkChoiceForm : Form
 		RightToLeftLayout = true;
 		base.StartPosition = FormStartPosition.CenterParent;
 		Text = StringTable.czn(-1881673055);
-		panel1.ResumeLayout(false);
+		contentPanel.ResumeLayout(false);
 		ResumeLayout(false);
 	}
 
