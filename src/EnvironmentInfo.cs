@@ -126,7 +126,7 @@ internal sealed class EnvironmentInfo<T0, T1, T2, T3, T4, T5, T6, T7, T8>
 		EnvironmentInfo<T0, T1, T2, T3, T4, T5, T6, T7, T8> other = obj as EnvironmentInfo<T0, T1, T2, T3, T4, T5, T6, T7, T8>;
 		// Same reference, including the same instance compared with itself, returns true before
 		// any field is compared.
-		if ((object)this == (object)other)
+		if (this == other)
 		{
 			return true;
 		}

@@ -42,7 +42,7 @@ internal sealed class HostProxy<T0, T1>
 		HostProxy<T0, T1> other = obj as HostProxy<T0, T1>;
 		// Same reference short-circuits to true; null or a different type fails the cast and
 		// returns false.
-		if ((object)this == (object)other)
+		if (this == other)
 		{
 			return true;
 		}

@@ -54,7 +54,7 @@ internal sealed class IssueWrapper<T0, T1, T2>
 		IssueWrapper<T0, T1, T2> other = obj as IssueWrapper<T0, T1, T2>;
 		// Identity returns true immediately; null or another type returns false through the failed
 		// cast.
-		if ((object)this == (object)other)
+		if (this == other)
 		{
 			return true;
 		}
