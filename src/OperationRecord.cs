@@ -1,34 +1,34 @@
 /// <summary>What an activation hands to the repository: the licence as the server gave it.</summary>
 public sealed class OperationRecord
 {
-    private int statusCode;
-    private string primaryLabel;
-    private int attemptCount;
-    private string secondaryLabel;
+    private int courseId;
+    private string courseSlug;
+    private int licenseId;
+    private string token;
     private DateTime timestamp;
 
     /// <summary>The course key, DPAPI-protected and Base64; null when none was obtained.</summary>
-    public string Description { get; set; }
+    public string ProtectedKey { get; set; }
 
     /// <summary>The course id.</summary>
-    public int GetStatusCode() => statusCode;
+    public int GetCourseId() => courseId;
 
-    public void SetStatusCode(int value) => statusCode = value;
+    public void SetCourseId(int value) => courseId = value;
 
     /// <summary>The course slug.</summary>
-    public string GetPrimaryLabel() => primaryLabel;
+    public string GetCourseSlug() => courseSlug;
 
-    public void SetPrimaryLabel(string value) => primaryLabel = value;
+    public void SetCourseSlug(string value) => courseSlug = value;
 
     /// <summary>The licence id.</summary>
-    public int GetAttemptCount() => attemptCount;
+    public int GetLicenseId() => licenseId;
 
-    public void SetAttemptCount(int value) => attemptCount = value;
+    public void SetLicenseId(int value) => licenseId = value;
 
     /// <summary>The licence token bound to this device.</summary>
-    public string GetSecondaryLabel() => secondaryLabel;
+    public string GetToken() => token;
 
-    public void SetSecondaryLabel(string value) => secondaryLabel = value;
+    public void SetToken(string value) => token = value;
 
     public DateTime GetTimestamp() => timestamp;
 
