@@ -243,20 +243,20 @@ public sealed class CloudRecordSubmitter
         }
 
         // A missing key is logged at info level and does not fail the operation; the record is
-        // still saved with a null ProtectedKey.
+        // still saved with a null Description.
         if (protectedKey == null || protectedKey.Length == 0)
         {
             _logger.LogInfo(StringTable.czn(-1881686659));
         }
 
         var record = new OperationRecord();
-        record.SetCourseId(parsed.CourseId);
-        record.SetCourseSlug(parsed.CourseSlug);
-        record.SetLicenseId(parsed.LicenseId);
-        record.SetToken(KeyChecks.BuildDeviceTag(parsed.Token, apiKey));
+        record.SetStatusCode(parsed.CourseId);
+        record.SetPrimaryLabel(parsed.CourseSlug);
+        record.SetAttemptCount(parsed.LicenseId);
+        record.SetSecondaryLabel(KeyChecks.BuildDeviceTag(parsed.Token, apiKey));
         // The protected bytes are kept as Base64 text so they fit the string field; null means no
         // key was obtained.
-        record.ProtectedKey = protectedKey != null ? Convert.ToBase64String(protectedKey) : null;
+        record.Description = protectedKey != null ? Convert.ToBase64String(protectedKey) : null;
         record.SetTimestamp(DateTime.UtcNow);
 
         // Storage errors become a failure result; on success the saved record is returned as the

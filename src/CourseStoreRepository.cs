@@ -22,11 +22,11 @@ public sealed class CourseStoreRepository : IRepository
     {
         return new CourseSession
         {
-            CourseId = record.GetCourseId(),
-            CourseSlug = record.GetCourseSlug(),
-            LicenseId = record.GetLicenseId(),
-            Token = record.GetToken(),
-            ProtectedKey = record.ProtectedKey,
+            CourseId = record.GetStatusCode(),
+            CourseSlug = record.GetPrimaryLabel(),
+            LicenseId = record.GetAttemptCount(),
+            Token = record.GetSecondaryLabel(),
+            ProtectedKey = record.Description,
             ActivatedUtc = record.GetTimestamp()
         };
     }
@@ -34,11 +34,11 @@ public sealed class CourseStoreRepository : IRepository
     private static OperationRecord ToRecord(CourseSession session)
     {
         var record = new OperationRecord();
-        record.SetCourseId(session.CourseId);
-        record.SetCourseSlug(session.CourseSlug);
-        record.SetLicenseId(session.LicenseId);
-        record.SetToken(session.Token);
-        record.ProtectedKey = session.ProtectedKey;
+        record.SetStatusCode(session.CourseId);
+        record.SetPrimaryLabel(session.CourseSlug);
+        record.SetAttemptCount(session.LicenseId);
+        record.SetSecondaryLabel(session.Token);
+        record.Description = session.ProtectedKey;
         record.SetTimestamp(session.ActivatedUtc);
         return record;
     }

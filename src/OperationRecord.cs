@@ -1,34 +1,34 @@
 /// <summary>What an activation hands to the repository: the licence as the server gave it.</summary>
 public sealed class OperationRecord
 {
-    private int courseId;
-    private string courseSlug;
-    private int licenseId;
-    private string token;
+    private int statusCode;
+    private string primaryLabel;
+    private int attemptCount;
+    private string secondaryLabel;
     private DateTime timestamp;
 
     /// <summary>The course key, DPAPI-protected and Base64; null when none was obtained.</summary>
-    public string ProtectedKey { get; set; }
+    public string Description { get; set; }
 
     /// <summary>The course id.</summary>
-    public int GetCourseId() => courseId;
+    public int GetStatusCode() => statusCode;
 
-    public void SetCourseId(int value) => courseId = value;
+    public void SetStatusCode(int value) => statusCode = value;
 
     /// <summary>The course slug.</summary>
-    public string GetCourseSlug() => courseSlug;
+    public string GetPrimaryLabel() => primaryLabel;
 
-    public void SetCourseSlug(string value) => courseSlug = value;
+    public void SetPrimaryLabel(string value) => primaryLabel = value;
 
     /// <summary>The licence id.</summary>
-    public int GetLicenseId() => licenseId;
+    public int GetAttemptCount() => attemptCount;
 
-    public void SetLicenseId(int value) => licenseId = value;
+    public void SetAttemptCount(int value) => attemptCount = value;
 
     /// <summary>The licence token bound to this device.</summary>
-    public string GetToken() => token;
+    public string GetSecondaryLabel() => secondaryLabel;
 
-    public void SetToken(string value) => token = value;
+    public void SetSecondaryLabel(string value) => secondaryLabel = value;
 
     public DateTime GetTimestamp() => timestamp;
 
