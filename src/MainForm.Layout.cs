@@ -334,7 +334,7 @@ public sealed partial class MainForm : Form
             try { volumeTrackBar.Value = Math.Max(volumeTrackBar.Minimum, Math.Min(volumeTrackBar.Maximum, volume)); } catch { }
 
             // Icon 5-state را نیز هماهنگ کن
-            volumeButton.SetTheme((volume == 0) ? IconButton.ButtonIcon.Muted : IconButton.ButtonIcon.Volume);
+            volumeButton.SetIcon((volume == 0) ? IconButton.ButtonIcon.Muted : IconButton.ButtonIcon.Volume);
             volumeButton.Invalidate();
         }
         catch { }

@@ -541,7 +541,7 @@ public sealed partial class MainForm
         catch
         {
         }
-        volumeButton.SetTheme(volume == 0 ? IconButton.ButtonIcon.Muted : IconButton.ButtonIcon.Volume);
+        volumeButton.SetIcon(volume == 0 ? IconButton.ButtonIcon.Muted : IconButton.ButtonIcon.Volume);
         volumeHideTimer.Stop();
         volumeHideTimer.Start();
     }

@@ -216,11 +216,11 @@ public sealed partial class MainForm : Form
     // Oynat/Duraklat düğmesi durumunu ayarla
     private void SetPlayingState(bool playing)
     {
-        playPauseButton.SetTheme(playing ? IconButton.ButtonIcon.Pause : IconButton.ButtonIcon.Play);
+        playPauseButton.SetIcon(playing ? IconButton.ButtonIcon.Pause : IconButton.ButtonIcon.Play);
         playPauseButton.Invalidate();
         if (fullscreenPlayPauseButton != null)
         {
-            fullscreenPlayPauseButton.SetTheme(playPauseButton.GetTheme());
+            fullscreenPlayPauseButton.SetIcon(playPauseButton.GetIcon());
             fullscreenPlayPauseButton.Invalidate();
         }
     }

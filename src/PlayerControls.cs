@@ -4,7 +4,7 @@ using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 
 /// <summary>
-/// Flat button of the player's bars that draws one icon; SetTheme switches the icon (play/pause,
+/// Flat button of the player's bars that draws one icon; SetIcon switches the icon (play/pause,
 /// volume/muted).
 /// </summary>
 internal sealed class IconButton : Control
@@ -42,12 +42,12 @@ internal sealed class IconButton : Control
         MouseLeave += (s, e) => { isHovered = false; Invalidate(); };
     }
 
-    public ButtonIcon GetTheme()
+    public ButtonIcon GetIcon()
     {
         return icon;
     }
 
-    public void SetTheme(ButtonIcon value)
+    public void SetIcon(ButtonIcon value)
     {
         icon = value;
         Invalidate();

@@ -225,7 +225,7 @@ public sealed partial class VideoPlayerForm
         volumeBar.Scroll += (s, e) =>
         {
             try { mediaPlayer.Volume = volumeBar.Value; } catch { }
-            volumeButton.SetTheme(volumeBar.Value == 0 ? IconButton.ButtonIcon.Muted : IconButton.ButtonIcon.Volume);
+            volumeButton.SetIcon(volumeBar.Value == 0 ? IconButton.ButtonIcon.Muted : IconButton.ButtonIcon.Volume);
             volumePopupTimer.Stop();
             volumePopupTimer.Start();
         };

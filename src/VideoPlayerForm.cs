@@ -243,12 +243,12 @@ public sealed partial class VideoPlayerForm : Form
     }
     private void UpdatePlayPauseButtons(bool isPlaying)
     {
-        playButton.SetTheme(isPlaying ? IconButton.ButtonIcon.Pause : IconButton.ButtonIcon.Play);
+        playButton.SetIcon(isPlaying ? IconButton.ButtonIcon.Pause : IconButton.ButtonIcon.Play);
         playButton.Invalidate();
 
         if (secondPlayButton != null)
         {
-            secondPlayButton.SetTheme(playButton.GetTheme());
+            secondPlayButton.SetIcon(playButton.GetIcon());
             secondPlayButton.Invalidate();
         }
     }

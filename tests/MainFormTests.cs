@@ -121,7 +121,7 @@ public class MainFormTests : IDisposable
         }
     }
 
-    private static IconButton.ButtonIcon PlayIcon(MainForm form) => Get<IconButton>(form, "playPauseButton").GetTheme();
+    private static IconButton.ButtonIcon PlayIcon(MainForm form) => Get<IconButton>(form, "playPauseButton").GetIcon();
 
     [Fact]
     public void StoreKeyAsync_PlaysTheFirstLessonInItsWindowWithTheWatermark()
@@ -199,13 +199,13 @@ public class MainFormTests : IDisposable
         Assert.True(popup.Visible);
         slider.Value = 0;
         typeof(MainForm).GetMethod("OnVolumeChanged", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { slider, EventArgs.Empty });
-        Assert.Equal(IconButton.ButtonIcon.Muted, icon.GetTheme());
+        Assert.Equal(IconButton.ButtonIcon.Muted, icon.GetIcon());
         Assert.True(PumpUntil(() => !popup.Visible, 4000));
 
         // The test video has no sound, so LibVLC reports no volume (-1) and the keys move from there.
         Press(form, Keys.Up);
         Assert.True(slider.Value > 0);
-        Assert.Equal(IconButton.ButtonIcon.Volume, icon.GetTheme());
+        Assert.Equal(IconButton.ButtonIcon.Volume, icon.GetIcon());
         Press(form, Keys.Down);
         Assert.Equal(0, slider.Value);
     }

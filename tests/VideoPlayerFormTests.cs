@@ -53,25 +53,25 @@ public class VideoPlayerFormTests : IDisposable
             Assert.True((bool)started);
             MediaPlayer player = MainFormTests.Get<MediaPlayer>(form, "mediaPlayer");
             var playButton = MainFormTests.Get<IconButton>(form, "playButton");
-            Assert.True(MainFormTests.PumpUntil(() => player.IsPlaying && player.Length > 0 && playButton.GetTheme() == IconButton.ButtonIcon.Pause));
+            Assert.True(MainFormTests.PumpUntil(() => player.IsPlaying && player.Length > 0 && playButton.GetIcon() == IconButton.ButtonIcon.Pause));
             Assert.InRange(player.Length, 19500L, 20500L);
 
             Raise(playButton, "OnClick", EventArgs.Empty);
-            Assert.True(MainFormTests.PumpUntil(() => player.State == VLCState.Paused && playButton.GetTheme() == IconButton.ButtonIcon.Play));
+            Assert.True(MainFormTests.PumpUntil(() => player.State == VLCState.Paused && playButton.GetIcon() == IconButton.ButtonIcon.Play));
             Raise(playButton, "OnClick", EventArgs.Empty);
-            Assert.True(MainFormTests.PumpUntil(() => player.IsPlaying && playButton.GetTheme() == IconButton.ButtonIcon.Pause));
+            Assert.True(MainFormTests.PumpUntil(() => player.IsPlaying && playButton.GetIcon() == IconButton.ButtonIcon.Pause));
 
             var slider = MainFormTests.Get<TrackBar>(form, "progressSlider");
             int x = 8 + (int)(0.8 * (slider.ClientSize.Width - 16));
             Raise(slider, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, x, 5, 0));
             Raise(slider, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, x, 5, 0));
             Assert.True(MainFormTests.PumpUntil(() => player.Time >= 14500));
-            Assert.True(MainFormTests.PumpUntil(() => !player.IsPlaying && playButton.GetTheme() == IconButton.ButtonIcon.Play, 15000));
+            Assert.True(MainFormTests.PumpUntil(() => !player.IsPlaying && playButton.GetIcon() == IconButton.ButtonIcon.Play, 15000));
             Raise(playButton, "OnClick", EventArgs.Empty);
             Assert.True(MainFormTests.PumpUntil(() => player.IsPlaying && player.Time > 0 && player.Time < 3000, 15000));
             long restartedAt = player.Time;
             Assert.True(MainFormTests.PumpUntil(() => player.Time >= restartedAt + 1000, 15000));
-            Assert.Equal(IconButton.ButtonIcon.Pause, playButton.GetTheme());
+            Assert.Equal(IconButton.ButtonIcon.Pause, playButton.GetIcon());
 
             var volumeButton = MainFormTests.Get<IconButton>(form, "volumeButton");
             var popup = MainFormTests.Get<Control>(form, "popupPanel");
@@ -80,7 +80,7 @@ public class VideoPlayerFormTests : IDisposable
             Assert.True(popup.Visible);
             volume.Value = 0;
             typeof(TrackBar).GetMethod("OnScroll", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(volume, new object[] { EventArgs.Empty });
-            Assert.Equal(IconButton.ButtonIcon.Muted, volumeButton.GetTheme());
+            Assert.Equal(IconButton.ButtonIcon.Muted, volumeButton.GetIcon());
             Assert.True(MainFormTests.PumpUntil(() => !popup.Visible, 4000));
 
             IconButton close = MainFormTests.Get<Control>(form, "topBar").Controls.OfType<IconButton>().Single();
