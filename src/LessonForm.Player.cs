@@ -237,8 +237,8 @@ public sealed partial class LessonForm : Form
         {
             JsonCache cache = Context.Owner.noteStates;
             var state = new NoteState();
-            state.Seen = Button.GetAutoAdvance();
-            state.Note = Button.GetTitleText();
+            state.Seen = Button.GetSeen();
+            state.Note = Button.GetNote();
             cache.Set(Row.Index, state);
             Context.Owner.noteStates.Save();
             Context.Owner.RefreshSections(false);

@@ -39,8 +39,8 @@ public sealed partial class LessonForm : Form
                         if (playback.Tag is Lesson lesson)
                             noteStates.Set(lesson.Index, new NoteState
                             {
-                                Seen = playback.GetAutoAdvance(),
-                                Note = playback.GetTitleText()
+                                Seen = playback.GetSeen(),
+                                Note = playback.GetNote()
                             });
                     }
                 }
@@ -140,7 +140,7 @@ public sealed partial class LessonForm : Form
             // LessonCount counts playback controls, SeenCount counts those with auto-advance set,
             // TotalSeconds sums known durations.
             metrics.LessonCount++;
-            if (playback.GetAutoAdvance())
+            if (playback.GetSeen())
                 metrics.SeenCount++;
             if (playback.GetDuration().HasValue)
                 metrics.TotalSeconds += playback.GetDuration().Value;
@@ -169,7 +169,7 @@ public sealed partial class LessonForm : Form
                                 metrics.WatchedSeconds += Math.Min(position, duration);
                                 // Progress ratio is clamped to 0..1, e.g. 150 s of 600 s gives
                                 // 0.25.
-                                playback.ApplyVolume(Math.Max(0d, Math.Min(1d, position / duration)));
+                                playback.SetWatched(Math.Max(0d, Math.Min(1d, position / duration)));
                             }
                         }
                     }

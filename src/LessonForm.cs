@@ -325,8 +325,8 @@ public sealed partial class LessonForm : Form
             NoteState state = noteStates.Get(lesson.Index);
             if (state != null)
             {
-                playback.SetAutoAdvance(state.Seen);
-                playback.SetTitleText(state.Note);
+                playback.SetSeen(state.Seen);
+                playback.SetNote(state.Note);
             }
             playback.SetDownloaded(File.Exists(GetLocalVideoPath(lesson)));
             playback.SetAttachmentState(lesson.Attachments.Count > 0, GetAttachmentPath(lesson) != null);

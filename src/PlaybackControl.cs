@@ -66,23 +66,23 @@ public sealed class PlaybackControl : UserControl
     public event EventHandler NoteChanged;
 
     /// <summary>The seen mark.</summary>
-    public bool GetAutoAdvance()
+    public bool GetSeen()
     {
         return seenBox.Checked;
     }
 
-    public void SetAutoAdvance(bool value)
+    public void SetSeen(bool value)
     {
         seenBox.Checked = value;
     }
 
     /// <summary>The note.</summary>
-    public string GetTitleText()
+    public string GetNote()
     {
         return note;
     }
 
-    public void SetTitleText(string value)
+    public void SetNote(string value)
     {
         note = value;
         noteButton.ForeColor = string.IsNullOrEmpty(note) ? playButton.ForeColor : Color.FromArgb(88, 48, 190);
@@ -99,7 +99,7 @@ public sealed class PlaybackControl : UserControl
     }
 
     /// <summary>The watched share of the lesson, 0..1.</summary>
-    public void ApplyVolume(double ratio)
+    public void SetWatched(double ratio)
     {
         watched = Math.Max(0d, Math.Min(1d, ratio));
         ShowWatched();
@@ -144,7 +144,7 @@ public sealed class PlaybackControl : UserControl
         {
             if (dialog.ShowDialog(FindForm()?.TopLevelControl as Form ?? FindForm()) == DialogResult.OK)
             {
-                SetTitleText(dialog.GetInputText());
+                SetNote(dialog.GetInputText());
                 NoteChanged?.Invoke(this, EventArgs.Empty);
             }
         }

@@ -107,7 +107,7 @@ public class LessonFormTests : IDisposable
             Assert.Equal("notes.txt", first.Items[0].Attachments.Single().Name);
 
             PlaybackControl row = Rows(form).Single(r => ((Lesson)r.Tag).Index == 2);
-            row.SetAutoAdvance(true);
+            row.SetSeen(true);
             Assert.Equal("1/2", first.CountLabel.Text);
             form.Close();
         }
@@ -115,7 +115,7 @@ public class LessonFormTests : IDisposable
         using (LessonForm form = OpenList(server.BaseUrl + Slug))
         {
             PumpUntil(() => Get<List<DayGroup>>(form, "dayGroups").Count > 0, 15000);
-            Assert.True(Rows(form).Single(r => ((Lesson)r.Tag).Index == 2).GetAutoAdvance());
+            Assert.True(Rows(form).Single(r => ((Lesson)r.Tag).Index == 2).GetSeen());
             DayGroup first = Get<List<DayGroup>>(form, "dayGroups").Single(g => g.Heading == "1 Day one");
             Application.DoEvents();
             Assert.InRange(first.SelectionPanel.ClientSize.Width, 100, 2000);
