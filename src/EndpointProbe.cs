@@ -23,22 +23,22 @@ public static class EndpointProbe
     public static ProgressRecord ProbeEndpoint()
     {
         ProgressRecord record = new ProgressRecord();
-        record.SetFlag(false);
+        record.SetResponded(false);
         record.SetState(ConnectionStatus.Unknown);
         record.SetTitle(StringTable.Get(-1881688016));
 
         try
         {
             Uri endpoint = ResolveEndpoint();
-            record.SetNote(endpoint.Host);
-            record.SetPath(GetSystemProxy(endpoint));
+            record.SetHost(endpoint.Host);
+            record.SetProxy(GetSystemProxy(endpoint));
             // A non-empty system proxy makes later connect and request failures report
             // ProxyEnabled instead of a firewall or timeout cause.
-            bool proxyInUse = !string.IsNullOrWhiteSpace(record.GetPath());
+            bool proxyInUse = !string.IsNullOrWhiteSpace(record.GetProxy());
 
             Logger.LogInfo(
                 StringTable.Get(-1881687667),
-                new { Host = record.GetNote(), Proxy = DescribeProxy(record) },
+                new { Host = record.GetHost(), Proxy = DescribeProxy(record) },
                 null);
 
             try
@@ -50,7 +50,7 @@ public static class EndpointProbe
                 if (addresses == null || addresses.Length == 0)
                 {
                     record.SetState(ConnectionStatus.DnsFailure);
-                    record.SetLabel(StringTable.Get(-1881687571));
+                    record.SetDetail(StringTable.Get(-1881687571));
                     record.SetTitle(StringTable.Get(-1881687614));
                     LogResult(record);
                     return record;
@@ -59,7 +59,7 @@ public static class EndpointProbe
             catch (Exception exception)
             {
                 record.SetState(ConnectionStatus.DnsFailure);
-                record.SetLabel(exception.GetType().Name + StringTable.Get(-1881687391) + exception.Message);
+                record.SetDetail(exception.GetType().Name + StringTable.Get(-1881687391) + exception.Message);
                 record.SetTitle(StringTable.Get(-1881687614));
                 Logger.LogWarning(
                     StringTable.Get(-1881687400),
@@ -83,7 +83,7 @@ public static class EndpointProbe
                     if (!tcpClient.ConnectAsync(endpoint.Host, port).Wait(ConnectTimeoutMilliseconds) || !tcpClient.Connected)
                     {
                         record.SetState(proxyInUse ? ConnectionStatus.ProxyEnabled : ConnectionStatus.FirewallOrAntivirusBlocked);
-                        record.SetLabel(StringTable.Get(-1881687422));
+                        record.SetDetail(StringTable.Get(-1881687422));
                         record.SetTitle(proxyInUse ? StringTable.Get(-1881687125) : StringTable.Get(-1881687330));
                         LogResult(record);
                         return record;
@@ -93,12 +93,12 @@ public static class EndpointProbe
             catch (Exception exception)
             {
                 record.SetState(proxyInUse ? ConnectionStatus.ProxyEnabled : ConnectionStatus.FirewallOrAntivirusBlocked);
-                record.SetLabel(exception.GetType().Name + StringTable.Get(-1881687391) + exception.Message);
+                record.SetDetail(exception.GetType().Name + StringTable.Get(-1881687391) + exception.Message);
                 record.SetTitle(proxyInUse ? StringTable.Get(-1881687125) : StringTable.Get(-1881687330));
                 Logger.LogWarning(
                     StringTable.Get(-1881687190),
                     exception.Message,
-                    new { Host = endpoint.Host, Port = port, Proxy = record.GetPath() },
+                    new { Host = endpoint.Host, Port = port, Proxy = record.GetProxy() },
                     exception);
                 LogResult(record);
                 return record;
@@ -127,9 +127,9 @@ public static class EndpointProbe
                     .GetAwaiter()
                     .GetResult();
 
-                record.SetFlag(true);
+                record.SetResponded(true);
                 record.SetState(ConnectionStatus.None);
-                record.SetLabel(StringTable.Get(-1881687220) + ((int)response.StatusCode).ToString());
+                record.SetDetail(StringTable.Get(-1881687220) + ((int)response.StatusCode).ToString());
                 Logger.LogInfo(
                     StringTable.Get(-1881684816),
                     new { Host = endpoint.Host, StatusCode = (int)response.StatusCode, Proxy = DescribeProxy(record) },
@@ -139,12 +139,12 @@ public static class EndpointProbe
             catch (TaskCanceledException exception)
             {
                 record.SetState(proxyInUse ? ConnectionStatus.ProxyEnabled : ConnectionStatus.Timeout);
-                record.SetLabel(StringTable.Get(-1881684830) + exception.Message);
+                record.SetDetail(StringTable.Get(-1881684830) + exception.Message);
                 record.SetTitle(proxyInUse ? StringTable.Get(-1881684566) : StringTable.Get(-1881684855));
                 Logger.LogWarning(
                     StringTable.Get(-1881684635),
                     exception.Message,
-                    new { Proxy = record.GetPath() },
+                    new { Proxy = record.GetProxy() },
                     exception);
                 LogResult(record);
                 return record;
@@ -171,7 +171,7 @@ public static class EndpointProbe
                     record.SetTitle(StringTable.Get(-1881687330));
                 }
 
-                record.SetLabel(innermostException.GetType().Name + StringTable.Get(-1881687391) + innermostException.Message);
+                record.SetDetail(innermostException.GetType().Name + StringTable.Get(-1881687391) + innermostException.Message);
                 Logger.LogWarning(
                     StringTable.Get(-1881684372),
                     exception.Message,
@@ -179,7 +179,7 @@ public static class EndpointProbe
                     {
                         Status = record.GetState().ToString(),
                         ExceptionType = innermostException.GetType().Name,
-                        Proxy = record.GetPath(),
+                        Proxy = record.GetProxy(),
                     },
                     exception);
                 LogResult(record);
@@ -189,7 +189,7 @@ public static class EndpointProbe
         catch (Exception exception)
         {
             record.SetState(ConnectionStatus.Unknown);
-            record.SetLabel(exception.GetType().Name + StringTable.Get(-1881687391) + exception.Message);
+            record.SetDetail(exception.GetType().Name + StringTable.Get(-1881687391) + exception.Message);
             Logger.LogError(StringTable.Get(-1881684407), exception, null, null);
             LogResult(record);
             return record;
@@ -280,7 +280,7 @@ public static class EndpointProbe
 
     private static string DescribeProxy(ProgressRecord record)
     {
-        return string.IsNullOrWhiteSpace(record.GetPath()) ? StringTable.Get(-1881687568) : record.GetPath();
+        return string.IsNullOrWhiteSpace(record.GetProxy()) ? StringTable.Get(-1881687568) : record.GetProxy();
     }
 
     private static void LogResult(ProgressRecord record)
@@ -290,11 +290,11 @@ public static class EndpointProbe
             record.GetTitle(),
             new
             {
-                Success = record.GetFlag(),
+                Success = record.GetResponded(),
                 Status = record.GetState().ToString(),
-                Host = record.GetNote(),
+                Host = record.GetHost(),
                 Proxy = DescribeProxy(record),
-                Detail = record.GetLabel(),
+                Detail = record.GetDetail(),
             },
             null);
     }

@@ -1,6 +1,6 @@
 /// <summary>
 /// The outcome of one connection probe: whether a response came, the failing stage's state, a
-/// title and a detail label for the user, the host probed (note) and the system proxy (path).
+/// title and a detail label for the user, the host probed and the system proxy.
 /// </summary>
 public sealed class ProgressRecord
 {
@@ -11,9 +11,9 @@ public sealed class ProgressRecord
     private string proxy;
     private string detail;
 
-    public bool GetFlag() => responded;
+    public bool GetResponded() => responded;
 
-    public void SetFlag(bool value) => responded = value;
+    public void SetResponded(bool value) => responded = value;
 
     public ConnectionStatus GetState() => state;
 
@@ -23,15 +23,15 @@ public sealed class ProgressRecord
 
     public void SetTitle(string value) => title = value;
 
-    public string GetNote() => host;
+    public string GetHost() => host;
 
-    public void SetNote(string value) => host = value;
+    public void SetHost(string value) => host = value;
 
-    public string GetPath() => proxy;
+    public string GetProxy() => proxy;
 
-    public void SetPath(string value) => proxy = value;
+    public void SetProxy(string value) => proxy = value;
 
-    public string GetLabel() => detail;
+    public string GetDetail() => detail;
 
-    public void SetLabel(string value) => detail = value;
+    public void SetDetail(string value) => detail = value;
 }

@@ -16,9 +16,9 @@ public class EndpointProbeTests
         {
             ProgressRecord record = EndpointProbe.ProbeEndpoint();
 
-            Assert.False(record.GetFlag());
-            Assert.Equal("127.0.0.1", record.GetNote());
-            Assert.Equal(string.IsNullOrEmpty(record.GetPath()) ? ConnectionStatus.FirewallOrAntivirusBlocked : ConnectionStatus.ProxyEnabled, record.GetState());
+            Assert.False(record.GetResponded());
+            Assert.Equal("127.0.0.1", record.GetHost());
+            Assert.Equal(string.IsNullOrEmpty(record.GetProxy()) ? ConnectionStatus.FirewallOrAntivirusBlocked : ConnectionStatus.ProxyEnabled, record.GetState());
         }
         finally
         {
