@@ -8,11 +8,11 @@ public sealed class DayGroup
     public List<Lesson> Items;
     public bool IsExpanded;
     public Panel CardPanel;
-    public Panel ThumbnailPanel;
+    public Panel HeaderPanel;
     public Label TitleLabel;
-    public Label BadgeLabel;
+    public Label DurationLabel;
     public Label CountLabel;
-    public Panel ImagePanel;
-    public Panel SelectionPanel;
-    public Panel BorderPanel;
+    public Panel RowsPanel;
+    public Panel ProgressTrack;
+    public Panel ProgressFill;
 }

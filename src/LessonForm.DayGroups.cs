@@ -194,7 +194,7 @@ public sealed partial class LessonForm : Form
             };
             builder.HeaderPanel.Resize += builder.ApplyRoundedRegion;
             builder.HeaderPanel.Paint += builder.PaintBorder;
-            builder.Model.ThumbnailPanel = builder.HeaderPanel;
+            builder.Model.HeaderPanel = builder.HeaderPanel;
             builder.HeaderPanel.Tag = Color.FromArgb(243, 244, 252);
             Panel toggleHost = new Panel
             {
@@ -248,7 +248,7 @@ public sealed partial class LessonForm : Form
                 ForeColor = this.durationColor,
                 Font = new Font("微软雅黑", this.captionFontSize * scale, FontStyle.Regular)
             };
-            builder.Model.BadgeLabel = durationLabel;
+            builder.Model.DurationLabel = durationLabel;
             Label countLabel = new Label
             {
                 AutoSize = false,
@@ -286,7 +286,7 @@ public sealed partial class LessonForm : Form
                 Height = 0,
                 Visible = false
             };
-            builder.Model.ImagePanel = builder.ContentPanel;
+            builder.Model.RowsPanel = builder.ContentPanel;
             EnableDoubleBuffering(builder.ContentPanel);
             builder.IsExpanded = false;
             builder.Changed = new Action(builder.UpdateLayout);
@@ -328,8 +328,8 @@ public sealed partial class LessonForm : Form
             };
             progressTrack.Controls.Add(progressFill);
             progressTrack.Resize += (s, e) => progressFill.Width = (int)(progressTrack.ClientSize.Width * (progressFill.Tag as double? ?? 0d));
-            builder.Model.SelectionPanel = progressTrack;
-            builder.Model.BorderPanel = progressFill;
+            builder.Model.ProgressTrack = progressTrack;
+            builder.Model.ProgressFill = progressFill;
             builder.ContainerPanel.Controls.Add(progressTrack);
             builder.ContainerPanel.Controls.Add(builder.HeaderPanel);
             // The card starts collapsed: header plus progress strip only, with the content panel

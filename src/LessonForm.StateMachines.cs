@@ -26,9 +26,9 @@ public sealed partial class LessonForm : Form
             foreach (DayGroup current in dayGroups)
             {
                 group = current;
-                if (group?.ImagePanel != null)
+                if (group?.RowsPanel != null)
                 {
-                    foreach (Control child in group.ImagePanel.Controls)
+                    foreach (Control child in group.RowsPanel.Controls)
                     {
                         // Only panels whose first child is a PlaybackControl tagged with a Lesson
                         // are saved, keyed by the lesson's Index.

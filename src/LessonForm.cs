@@ -273,25 +273,25 @@ public sealed partial class LessonForm : Form
         };
         foreach (DayGroup group in dayGroups)
         {
-            if (group.ImagePanel == null)
+            if (group.RowsPanel == null)
             {
                 continue;
             }
-            if (rebuild || group.ImagePanel.Controls.Count == 0)
+            if (rebuild || group.RowsPanel.Controls.Count == 0)
             {
                 BuildRows(group);
             }
             var metrics = new LayoutMetrics();
-            AccumulateProgress(group.ImagePanel, ref owner, ref metrics);
+            AccumulateProgress(group.RowsPanel, ref owner, ref metrics);
             group.CountLabel.Text = metrics.SeenCount + "/" + metrics.LessonCount;
-            group.BadgeLabel.Text = FormatDuration(metrics.TotalSeconds);
+            group.DurationLabel.Text = FormatDuration(metrics.TotalSeconds);
             double ratio = metrics.LessonCount > 0 ? (double)metrics.SeenCount / metrics.LessonCount : 0d;
             if (metrics.TotalSeconds > 0)
             {
                 ratio = Math.Max(ratio, metrics.WatchedSeconds / metrics.TotalSeconds);
             }
-            group.BorderPanel.Tag = Math.Min(1d, ratio);
-            group.BorderPanel.Width = (int)(group.SelectionPanel.ClientSize.Width * Math.Min(1d, ratio));
+            group.ProgressFill.Tag = Math.Min(1d, ratio);
+            group.ProgressFill.Width = (int)(group.ProgressTrack.ClientSize.Width * Math.Min(1d, ratio));
         }
     }
 
@@ -301,11 +301,11 @@ public sealed partial class LessonForm : Form
         {
             Owner = this,
             Model = group,
-            ContentPanel = group.ImagePanel,
+            ContentPanel = group.RowsPanel,
             ContainerPanel = group.CardPanel,
-            HeaderPanel = group.ThumbnailPanel
+            HeaderPanel = group.HeaderPanel
         };
-        Panel rows = group.ImagePanel;
+        Panel rows = group.RowsPanel;
         rows.SuspendLayout();
         foreach (Control old in rows.Controls.Cast<Control>().ToList())
         {
@@ -610,12 +610,12 @@ public sealed partial class LessonForm : Form
         foreach (DayGroup group in dayGroups)
         {
             Color header = dark ? Color.FromArgb(31, 32, 66) : Color.FromArgb(243, 244, 252);
-            group.ThumbnailPanel.BackColor = header;
-            group.ThumbnailPanel.Tag = header;
+            group.HeaderPanel.BackColor = header;
+            group.HeaderPanel.Tag = header;
             group.TitleLabel.ForeColor = ForeColor;
             group.CountLabel.ForeColor = ForeColor;
-            group.ThumbnailPanel.Invalidate();
-            foreach (Control row in group.ImagePanel.Controls)
+            group.HeaderPanel.Invalidate();
+            foreach (Control row in group.RowsPanel.Controls)
             {
                 if (row.Controls.Count > 0 && row.Controls[0] is PlaybackControl playback)
                 {

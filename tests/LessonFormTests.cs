@@ -72,7 +72,7 @@ public class LessonFormTests : IDisposable
 
     private static List<PlaybackControl> Rows(LessonForm form)
     {
-        return Get<List<DayGroup>>(form, "dayGroups").SelectMany(g => g.ImagePanel.Controls.Cast<Control>()).Select(r => (PlaybackControl)r.Controls[0]).ToList();
+        return Get<List<DayGroup>>(form, "dayGroups").SelectMany(g => g.RowsPanel.Controls.Cast<Control>()).Select(r => (PlaybackControl)r.Controls[0]).ToList();
     }
 
     /// <summary>Opens every day group as a click on its header does.</summary>
@@ -81,7 +81,7 @@ public class LessonFormTests : IDisposable
         MethodInfo onClick = typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance);
         foreach (DayGroup group in Get<List<DayGroup>>(form, "dayGroups"))
         {
-            onClick.Invoke(group.ThumbnailPanel, new object[] { EventArgs.Empty });
+            onClick.Invoke(group.HeaderPanel, new object[] { EventArgs.Empty });
         }
         Application.DoEvents();
     }
@@ -103,7 +103,7 @@ public class LessonFormTests : IDisposable
             DayGroup first = groups.Single(g => g.Heading == "1 Day one");
             Assert.Equal(new[] { "Lesson one", "Lesson two" }, first.Items.Select(l => l.Title));
             Assert.Equal("0/2", first.CountLabel.Text);
-            Assert.Equal("00:00:04", first.BadgeLabel.Text);
+            Assert.Equal("00:00:04", first.DurationLabel.Text);
             Assert.Equal("notes.txt", first.Items[0].Attachments.Single().Name);
 
             PlaybackControl row = Rows(form).Single(r => ((Lesson)r.Tag).Index == 2);
@@ -118,8 +118,8 @@ public class LessonFormTests : IDisposable
             Assert.True(Rows(form).Single(r => ((Lesson)r.Tag).Index == 2).GetSeen());
             DayGroup first = Get<List<DayGroup>>(form, "dayGroups").Single(g => g.Heading == "1 Day one");
             Application.DoEvents();
-            Assert.InRange(first.SelectionPanel.ClientSize.Width, 100, 2000);
-            Assert.Equal(first.SelectionPanel.ClientSize.Width / 2, first.BorderPanel.Width);
+            Assert.InRange(first.ProgressTrack.ClientSize.Width, 100, 2000);
+            Assert.Equal(first.ProgressTrack.ClientSize.Width / 2, first.ProgressFill.Width);
             form.Close();
         }
     }
