@@ -282,7 +282,7 @@ public sealed partial class MainForm : Form
         }
     }
 
-    internal sealed class ItemRecord
+    internal sealed class PlaybackTrace
     {
         public int Index;
         public long StartTimestamp;

@@ -124,7 +124,7 @@ public sealed partial class LessonForm : Form
                 context.CurrentWindow.SetTitleText(title);
                 context.CurrentWindow.SetSubtitleText(token);
                 context.CurrentWindow.SetChannelCode(activeSearch?.Token);
-                context.CurrentWindow.SetFullscreenPending(true);
+                context.CurrentWindow.SetImaxPending(true);
                 context.CurrentWindow.StartPosition = FormStartPosition.CenterScreen;
                 context.CurrentWindow.ShowInTaskbar = true;
                 context.CurrentWindow.Show();

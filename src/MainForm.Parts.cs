@@ -354,9 +354,9 @@ public sealed partial class MainForm
         {
         }
         InitializeView();
-        if (IsFullscreenPending())
+        if (IsImaxPending())
         {
-            SetFullscreenPending(false);
+            SetImaxPending(false);
             ToggleImaxMode();
         }
         ReloadLayout();

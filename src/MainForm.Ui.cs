@@ -660,9 +660,9 @@ public sealed partial class MainForm : Form
     /// The trace itself, on the slot and counter of the player that keeps them (VideoPlayerForm
     /// traces through it too).
     /// </summary>
-    internal static void BeginPlaybackTrace(ref ItemRecord trace, ref int traceCount, string kind, string path)
+    internal static void BeginPlaybackTrace(ref PlaybackTrace trace, ref int traceCount, string kind, string path)
     {
-        var info = new ItemRecord
+        var info = new PlaybackTrace
         {
             Index = System.Threading.Interlocked.Increment(ref traceCount),
             StartTimestamp = Stopwatch.GetTimestamp(),
@@ -695,7 +695,7 @@ public sealed partial class MainForm : Form
         EndPlaybackTrace(ref currentTrace, reason);
     }
 
-    internal static void EndPlaybackTrace(ref ItemRecord trace, string reason)
+    internal static void EndPlaybackTrace(ref PlaybackTrace trace, string reason)
     {
         var info = System.Threading.Volatile.Read(ref trace);
         if (info == null)

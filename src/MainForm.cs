@@ -24,7 +24,7 @@ public sealed partial class MainForm : Form
 
 	private DateTime lastSampleTime = DateTime.MinValue;
 
-	private bool isFullscreenPending = false;
+	private bool isImaxPending = false;
 
 	private DateTime lastSeekTime = DateTime.MinValue;
 
@@ -223,7 +223,7 @@ public sealed partial class MainForm : Form
 
 	private int traceCount;
 
-	private ItemRecord currentTrace;
+	private PlaybackTrace currentTrace;
 
 	private double? resumeSeconds;
 
@@ -383,14 +383,14 @@ public sealed partial class MainForm : Form
 		subtitleText = value;
 	}
 
-	internal bool IsFullscreenPending()
+	internal bool IsImaxPending()
 	{
-		return isFullscreenPending;
+		return isImaxPending;
 	}
 
-	internal void SetFullscreenPending(bool value)
+	internal void SetImaxPending(bool value)
 	{
-		isFullscreenPending = value;
+		isImaxPending = value;
 	}
 
 	public bool IsMuted()

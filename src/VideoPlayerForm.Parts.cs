@@ -144,7 +144,7 @@ public sealed partial class VideoPlayerForm
 
     private int hideDelayMs = 2500;
 
-    private MainForm.ItemRecord playbackTrace;
+    private MainForm.PlaybackTrace playbackTrace;
 
     private int playbackTraceCount;
 

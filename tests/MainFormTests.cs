@@ -70,7 +70,7 @@ public class MainFormTests : IDisposable
         var form = new MainForm(playlist, 0);
         forms.Add(form);
         form.SetChannelCode("ab-12 cd");
-        form.SetFullscreenPending(true);
+        form.SetImaxPending(true);
         form.Show();
         form.StoreKeyAsync(playlist[0].GetPath(), lessonKey ?? (byte[])key.Clone(), "ab-12 cd").GetAwaiter().GetResult();
         return form;
