@@ -11,12 +11,6 @@ public static class CourseTokenStore
     private const string LicenseFolderName = "licenses";
     private static readonly object sync = new object();
 
-    /// <summary>The store root.</summary>
-    public static string dsw()
-    {
-        return GetStoreRoot();
-    }
-
     public static string GetStoreRoot()
     {
         string root = PririRel.Properties.Settings.Default.StoreRoot;

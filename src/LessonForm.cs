@@ -53,7 +53,7 @@ public sealed partial class LessonForm : Form
     {
         courseSlug = title ?? string.Empty;
         listUrl = url;
-        mediaFolder = Path.Combine(CourseTokenStore.dsw(), SanitizeFileName(courseSlug));
+        mediaFolder = Path.Combine(CourseTokenStore.GetStoreRoot(), SanitizeFileName(courseSlug));
         activeSearch = CourseTokenStore.FindLicenseBySlug(courseSlug);
         httpClient = HttpClientFactory.CreateClient(null);
         noteStates = new JsonCache(Path.Combine(mediaFolder, nameof(NoteState) + ".json"));

@@ -272,14 +272,14 @@ public static class Logger
     }
 
     /// <summary>
-    /// Fallback order is the dsw root plus a subfolder, then the lock folder, then Documents. A
+    /// Fallback order is the store root plus a subfolder, then the lock folder, then Documents. A
     /// blank root goes straight to the second option.
     /// </summary>
     private static string ResolveLogDirectory()
     {
         try
         {
-            string root = CourseTokenStore.dsw();
+            string root = CourseTokenStore.GetStoreRoot();
             if (!string.IsNullOrWhiteSpace(root))
             {
                 return Path.Combine(root, StringTable.czn(-1881687899));

@@ -137,7 +137,7 @@ public sealed partial class MainForm3 : Form
                 {
                     continue;
                 }
-                string folder = Path.Combine(cacheRoot ?? CourseTokenStore.dsw(), session.CourseSlug);
+                string folder = Path.Combine(cacheRoot ?? CourseTokenStore.GetStoreRoot(), session.CourseSlug);
                 // The folder also holds the program's own JSON files (course.json, the notes).
                 string file = Directory.Exists(folder) ? Directory.GetFiles(folder).FirstOrDefault(f => !string.Equals(Path.GetExtension(f), ".json", StringComparison.OrdinalIgnoreCase)) : null;
                 if (file == null)
@@ -214,7 +214,7 @@ public sealed partial class MainForm3 : Form
     /// <summary>Makes the course's folder in the store, where its lessons are downloaded.</summary>
     private async Task CreateCourseFolderAsync(string courseSlug)
     {
-        string root = cacheRoot ?? CourseTokenStore.dsw();
+        string root = cacheRoot ?? CourseTokenStore.GetStoreRoot();
         await Task.Run(() => Directory.CreateDirectory(Path.Combine(root, courseSlug)));
     }
 
@@ -262,7 +262,7 @@ public sealed partial class MainForm3 : Form
                 .Select(lesson => new ExportJob { Url = lesson.VideoUrl, Context = context }.GetSizeAsync()));
             long total = sizes.Sum();
             // A downloaded lesson is kept in the course's folder under the name its address ends with.
-            string folder = Path.Combine(cacheRoot ?? CourseTokenStore.dsw(), entry.Title);
+            string folder = Path.Combine(cacheRoot ?? CourseTokenStore.GetStoreRoot(), entry.Title);
             long local = lessons.Where(lesson => !string.IsNullOrWhiteSpace(lesson.VideoUrl))
                 .Select(lesson => new FileInfo(Path.Combine(folder, Path.GetFileName(new Uri(lesson.VideoUrl).LocalPath))))
                 .Where(file => file.Exists).Sum(file => file.Length);

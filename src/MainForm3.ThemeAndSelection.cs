@@ -492,7 +492,7 @@ public sealed partial class MainForm3 : Form
 	{
 		try
 		{
-			string storeRoot = CourseTokenStore.dsw();
+			string storeRoot = CourseTokenStore.GetStoreRoot();
 			cacheRoot = storeRoot;
 			List<CourseSession> list = CourseTokenStore.EnumerateLicenses()?.ToList() ?? new List<CourseSession>();
 			// Licences are grouped by item number, only the newest is kept from each group, and

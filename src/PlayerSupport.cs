@@ -13,7 +13,7 @@ internal static class UsageHistory
 
     private static string GetFilePath()
     {
-        string root = CourseTokenStore.dsw();
+        string root = CourseTokenStore.GetStoreRoot();
         return string.IsNullOrWhiteSpace(root) ? null : Path.Combine(root, "usage-history.json");
     }
 

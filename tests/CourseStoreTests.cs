@@ -50,7 +50,7 @@ public class CourseStoreTests : IDisposable
         string moved = Path.Combine(root, "moved");
         CourseTokenStore.SetStoreRoot(moved);
 
-        Assert.Equal(moved, CourseTokenStore.dsw());
+        Assert.Equal(moved, CourseTokenStore.GetStoreRoot());
         Assert.Equal(4, CourseTokenStore.FindLicenseBySlug("delta").LicenseId);
     }
 
