@@ -418,9 +418,9 @@ public sealed partial class MainForm : Form
         tooltip.SetToolTip(speedButton, StringTable.Get(-1881716140));
         rightButtonFlow.Controls.Add(speedButton);
         // The chosen speed is stored even if SetRate throws or no player exists yet.
-        speedButton.AddSpeedChangedHandler(new Action<double>(a =>
+        speedButton.AddSpeedChangedHandler(new Action<double>(speed =>
         {
-            playbackSpeed = a;
+            playbackSpeed = speed;
 
             try
             {

@@ -7,9 +7,9 @@ using System.Windows.Forms;
 
 public sealed partial class MainForm3 : Form
 {
-	protected override void OnLoad(EventArgs a)
+	protected override void OnLoad(EventArgs e)
 	{
-		base.OnLoad(a);
+		base.OnLoad(e);
 	}
 
 	public void ApplyTheme(ThemeMode mode)
