@@ -1,5 +1,4 @@
 using System;
-using System.Configuration;
 
 /// <summary>
 /// Keeps the current theme in memory and persists it to user settings; the mode stays at the enum
