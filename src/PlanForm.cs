@@ -172,27 +172,27 @@ public sealed class PlanForm : Form {
             ApplyHeroGradient();
         }
         ApplyLogo();
-        grid.BackgroundColor = gridBack;
-        grid.GridColor = gridLineColor;
-        grid.DefaultCellStyle.BackColor = gridBack;
-        grid.DefaultCellStyle.ForeColor = textColor;
-        grid.DefaultCellStyle.SelectionBackColor = AccentColor;
-        grid.DefaultCellStyle.SelectionForeColor = Color.White;
-        grid.DefaultCellStyle.Font = grid.Font;
-        grid.AlternatingRowsDefaultCellStyle.BackColor = altRowBack;
-        grid.AlternatingRowsDefaultCellStyle.ForeColor = textColor;
-        grid.AlternatingRowsDefaultCellStyle.SelectionBackColor = AccentColor;
-        grid.AlternatingRowsDefaultCellStyle.SelectionForeColor = Color.White;
-        grid.ColumnHeadersDefaultCellStyle.BackColor = columnHeaderBack;
-        grid.ColumnHeadersDefaultCellStyle.ForeColor = (dark ? Color.FromArgb(226, 232, 240) : Color.FromArgb(58, 62, 92));
-        grid.ColumnHeadersDefaultCellStyle.SelectionBackColor = columnHeaderBack;
-        grid.ColumnHeadersDefaultCellStyle.SelectionForeColor = grid.ColumnHeadersDefaultCellStyle.ForeColor;
-        grid.RowHeadersDefaultCellStyle.BackColor = gridBack;
-        grid.RowHeadersDefaultCellStyle.ForeColor = textColor;
-        grid.RowHeadersDefaultCellStyle.SelectionBackColor = AccentColor;
-        grid.RowHeadersDefaultCellStyle.SelectionForeColor = Color.White;
-        grid.AdvancedCellBorderStyle.Left = DataGridViewAdvancedCellBorderStyle.Single;
-        grid.AdvancedCellBorderStyle.Right = DataGridViewAdvancedCellBorderStyle.Single;
+        dataGridView1.BackgroundColor = gridBack;
+        dataGridView1.GridColor = gridLineColor;
+        dataGridView1.DefaultCellStyle.BackColor = gridBack;
+        dataGridView1.DefaultCellStyle.ForeColor = textColor;
+        dataGridView1.DefaultCellStyle.SelectionBackColor = AccentColor;
+        dataGridView1.DefaultCellStyle.SelectionForeColor = Color.White;
+        dataGridView1.DefaultCellStyle.Font = dataGridView1.Font;
+        dataGridView1.AlternatingRowsDefaultCellStyle.BackColor = altRowBack;
+        dataGridView1.AlternatingRowsDefaultCellStyle.ForeColor = textColor;
+        dataGridView1.AlternatingRowsDefaultCellStyle.SelectionBackColor = AccentColor;
+        dataGridView1.AlternatingRowsDefaultCellStyle.SelectionForeColor = Color.White;
+        dataGridView1.ColumnHeadersDefaultCellStyle.BackColor = columnHeaderBack;
+        dataGridView1.ColumnHeadersDefaultCellStyle.ForeColor = (dark ? Color.FromArgb(226, 232, 240) : Color.FromArgb(58, 62, 92));
+        dataGridView1.ColumnHeadersDefaultCellStyle.SelectionBackColor = columnHeaderBack;
+        dataGridView1.ColumnHeadersDefaultCellStyle.SelectionForeColor = dataGridView1.ColumnHeadersDefaultCellStyle.ForeColor;
+        dataGridView1.RowHeadersDefaultCellStyle.BackColor = gridBack;
+        dataGridView1.RowHeadersDefaultCellStyle.ForeColor = textColor;
+        dataGridView1.RowHeadersDefaultCellStyle.SelectionBackColor = AccentColor;
+        dataGridView1.RowHeadersDefaultCellStyle.SelectionForeColor = Color.White;
+        dataGridView1.AdvancedCellBorderStyle.Left = DataGridViewAdvancedCellBorderStyle.Single;
+        dataGridView1.AdvancedCellBorderStyle.Right = DataGridViewAdvancedCellBorderStyle.Single;
         labelStatus.ForeColor = statusColor;
         labelTotalMin.ForeColor = textColor;
         labelStatus.BackColor = Color.Transparent;
@@ -209,49 +209,49 @@ public sealed class PlanForm : Form {
         progressIndicator?.Invalidate();
         logoPictureBox?.Invalidate();
         panelFooter.Invalidate();
-        grid.Refresh();
+        dataGridView1.Refresh();
     }
     private void SetupGrid() {
-        grid.AutoGenerateColumns = false;
-        grid.AllowUserToAddRows = false;
-        grid.AllowUserToDeleteRows = false;
-        grid.MultiSelect = false;
-        grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
-        grid.RowHeadersVisible = false;
-        grid.RightToLeft = RightToLeft.Yes;
-        grid.EnableHeadersVisualStyles = false;
-        grid.EditMode = DataGridViewEditMode.EditOnEnter;
+        dataGridView1.AutoGenerateColumns = false;
+        dataGridView1.AllowUserToAddRows = false;
+        dataGridView1.AllowUserToDeleteRows = false;
+        dataGridView1.MultiSelect = false;
+        dataGridView1.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
+        dataGridView1.RowHeadersVisible = false;
+        dataGridView1.RightToLeft = RightToLeft.Yes;
+        dataGridView1.EnableHeadersVisualStyles = false;
+        dataGridView1.EditMode = DataGridViewEditMode.EditOnEnter;
         try {
             Font gridFont = new("Segoe UI", 9f);
             Font = gridFont;
-            grid.Font = gridFont;
-            grid.ColumnHeadersDefaultCellStyle.Font = new("Segoe UI", 9f, FontStyle.Bold);
+            dataGridView1.Font = gridFont;
+            dataGridView1.ColumnHeadersDefaultCellStyle.Font = new("Segoe UI", 9f, FontStyle.Bold);
         }
         catch {
         }
         try {
             // DoubleBuffered is protected on DataGridView, so it is set by reflection to reduce
             // flicker while scrolling.
-            typeof(DataGridView).InvokeMember("DoubleBuffered", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.SetProperty, null, grid, new object[] { true });
+            typeof(DataGridView).InvokeMember("DoubleBuffered", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.SetProperty, null, dataGridView1, new object[] { true });
         }
         catch {
         }
-        grid.BorderStyle = BorderStyle.None;
-        grid.CellBorderStyle = DataGridViewCellBorderStyle.SingleHorizontal;
-        grid.ColumnHeadersBorderStyle = DataGridViewHeaderBorderStyle.None;
-        grid.RowTemplate.Height = 38;
-        grid.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.None;
-        grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.None;
-        grid.DefaultCellStyle.Padding = new(8, 4, 8, 4);
-        grid.DefaultCellStyle.WrapMode = DataGridViewTriState.False;
-        grid.AlternatingRowsDefaultCellStyle.WrapMode = DataGridViewTriState.False;
-        grid.ColumnHeadersDefaultCellStyle.Padding = new(8, 8, 8, 8);
-        grid.ColumnHeadersDefaultCellStyle.WrapMode = DataGridViewTriState.False;
-        grid.ColumnHeadersDefaultCellStyle.SelectionBackColor = grid.ColumnHeadersDefaultCellStyle.BackColor;
-        grid.ColumnHeadersDefaultCellStyle.SelectionForeColor = grid.ColumnHeadersDefaultCellStyle.ForeColor;
-        grid.ColumnHeadersHeight = 44;
-        grid.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing;
-        grid.Columns.Clear();
+        dataGridView1.BorderStyle = BorderStyle.None;
+        dataGridView1.CellBorderStyle = DataGridViewCellBorderStyle.SingleHorizontal;
+        dataGridView1.ColumnHeadersBorderStyle = DataGridViewHeaderBorderStyle.None;
+        dataGridView1.RowTemplate.Height = 38;
+        dataGridView1.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.None;
+        dataGridView1.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.None;
+        dataGridView1.DefaultCellStyle.Padding = new(8, 4, 8, 4);
+        dataGridView1.DefaultCellStyle.WrapMode = DataGridViewTriState.False;
+        dataGridView1.AlternatingRowsDefaultCellStyle.WrapMode = DataGridViewTriState.False;
+        dataGridView1.ColumnHeadersDefaultCellStyle.Padding = new(8, 8, 8, 8);
+        dataGridView1.ColumnHeadersDefaultCellStyle.WrapMode = DataGridViewTriState.False;
+        dataGridView1.ColumnHeadersDefaultCellStyle.SelectionBackColor = dataGridView1.ColumnHeadersDefaultCellStyle.BackColor;
+        dataGridView1.ColumnHeadersDefaultCellStyle.SelectionForeColor = dataGridView1.ColumnHeadersDefaultCellStyle.ForeColor;
+        dataGridView1.ColumnHeadersHeight = 44;
+        dataGridView1.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing;
+        dataGridView1.Columns.Clear();
         DataGridViewCheckBoxColumn doneColumn = new DataGridViewCheckBoxColumn() {
             Name = "isatispace_done",
             HeaderText = "انجام",
@@ -348,15 +348,15 @@ public sealed class PlanForm : Form {
             Resizable = DataGridViewTriState.False,
             FlatStyle = FlatStyle.Popup
         };
-        grid.Columns.AddRange(new DataGridViewColumn[] { doneColumn, sessionColumn, dayColumn, dateColumn, learnColumn, notesColumn, practiceColumn, totalColumn, teacherNoteColumn, userNoteColumn, noteActionColumn });
+        dataGridView1.Columns.AddRange(new DataGridViewColumn[] { doneColumn, sessionColumn, dayColumn, dateColumn, learnColumn, notesColumn, practiceColumn, totalColumn, teacherNoteColumn, userNoteColumn, noteActionColumn });
         bindingSource.DataSource = rows;
-        grid.DataSource = bindingSource;
-        grid.CurrentCellDirtyStateChanged += Grid_CurrentCellDirtyStateChanged;
-        grid.CellValueChanged += Grid_CellValueChanged;
-        grid.EditingControlShowing += Grid_EditingControlShowing;
-        grid.CellBeginEdit += Grid_CellBeginEdit;
-        grid.HandleCreated += Grid_HandleCreated;
-        grid.CellContentClick += Grid_CellContentClick;
+        dataGridView1.DataSource = bindingSource;
+        dataGridView1.CurrentCellDirtyStateChanged += Grid_CurrentCellDirtyStateChanged;
+        dataGridView1.CellValueChanged += Grid_CellValueChanged;
+        dataGridView1.EditingControlShowing += Grid_EditingControlShowing;
+        dataGridView1.CellBeginEdit += Grid_CellBeginEdit;
+        dataGridView1.HandleCreated += Grid_HandleCreated;
+        dataGridView1.CellContentClick += Grid_CellContentClick;
     }
     private void Grid_CellBeginEdit(object? sender, DataGridViewCellCancelEventArgs e) {
         if (e.RowIndex < 0 || e.ColumnIndex < 0) {
@@ -364,8 +364,8 @@ public sealed class PlanForm : Form {
         }
         // An empty date cell gets the "-" placeholder before editing begins, matching the value
         // LoadPlanAsync gives to rows without a saved date.
-        if (grid.Columns[e.ColumnIndex].Name == "isatispace_date") {
-            DataGridViewCell cell = grid.Rows[e.RowIndex].Cells[e.ColumnIndex];
+        if (dataGridView1.Columns[e.ColumnIndex].Name == "isatispace_date") {
+            DataGridViewCell cell = dataGridView1.Rows[e.RowIndex].Cells[e.ColumnIndex];
             if (string.IsNullOrWhiteSpace(Convert.ToString(cell.Value))) {
                 cell.Value = "-";
             }
@@ -378,7 +378,7 @@ public sealed class PlanForm : Form {
             editingTextBox.Enter -= EditingTextBox_Enter;
             editingTextBox = null;
         }
-        DataGridViewColumn? column = grid.CurrentCell?.OwningColumn;
+        DataGridViewColumn? column = dataGridView1.CurrentCell?.OwningColumn;
         if (column == null) {
             return;
         }
@@ -424,8 +424,8 @@ public sealed class PlanForm : Form {
     }
     private void AdjustColumnWidths() {
         try {
-            Font headerFont = grid.ColumnHeadersDefaultCellStyle.Font ?? grid.Font;
-            foreach (DataGridViewColumn column in grid.Columns) {
+            Font headerFont = dataGridView1.ColumnHeadersDefaultCellStyle.Font ?? dataGridView1.Font;
+            foreach (DataGridViewColumn column in dataGridView1.Columns) {
                 string headerText = column.HeaderText ?? string.Empty;
                 // The width is the header text width plus 28 for cell padding, raised to a
                 // per-column minimum. The note button column is fixed at 50 pixels.
@@ -452,11 +452,11 @@ public sealed class PlanForm : Form {
     private void AdjustFormWidth() {
         try {
             int columnsWidth = 0;
-            foreach (DataGridViewColumn column in grid.Columns) {
+            foreach (DataGridViewColumn column in dataGridView1.Columns) {
                 columnsWidth += column.Width;
             }
             int extraWidth = 40;
-            VScrollBar? scrollBar = grid.Controls.OfType<VScrollBar>().FirstOrDefault();
+            VScrollBar? scrollBar = dataGridView1.Controls.OfType<VScrollBar>().FirstOrDefault();
             if (scrollBar?.Visible == true) {
                 extraWidth += SystemInformation.VerticalScrollBarWidth;
             }
@@ -559,7 +559,7 @@ public sealed class PlanForm : Form {
             }
             rows.RaiseListChangedEvents = true;
             bindingSource.ResetBindings(false);
-            grid.Refresh();
+            dataGridView1.Refresh();
             labelStatus.Text = $"نسخه برنامه: {plan.Version} - {plan.UpdatedUtc}";
             UpdateTotal();
             UpdateProgress();
@@ -605,8 +605,8 @@ public sealed class PlanForm : Form {
     }
     private void ButtonRefresh_Click(object? sender, EventArgs e) {
         try {
-            grid.EndEdit();
-            grid.CommitEdit(DataGridViewDataErrorContexts.Commit);
+            dataGridView1.EndEdit();
+            dataGridView1.CommitEdit(DataGridViewDataErrorContexts.Commit);
             SaveProgress();
         }
         catch {
@@ -615,8 +615,8 @@ public sealed class PlanForm : Form {
     }
     private void ButtonExport_Click(object? sender, EventArgs e) {
         try {
-            grid.EndEdit();
-            grid.CommitEdit(DataGridViewDataErrorContexts.Commit);
+            dataGridView1.EndEdit();
+            dataGridView1.CommitEdit(DataGridViewDataErrorContexts.Commit);
             SaveProgress();
         }
         catch {
@@ -633,7 +633,7 @@ public sealed class PlanForm : Form {
                 using StreamWriter writer = new(stream, new UTF8Encoding(true));
                 // The export columns follow the on-screen display order and leave out the
                 // note-edit button column, the same way printing does.
-                List<DataGridViewColumn> columns = grid.Columns.Cast<DataGridViewColumn>().Where((DataGridViewColumn c) => c.Visible && c.Name != "isatispace_note_action").OrderBy((DataGridViewColumn c) => c.DisplayIndex).ToList();
+                List<DataGridViewColumn> columns = dataGridView1.Columns.Cast<DataGridViewColumn>().Where((DataGridViewColumn c) => c.Visible && c.Name != "isatispace_note_action").OrderBy((DataGridViewColumn c) => c.DisplayIndex).ToList();
                 writer.WriteLine(string.Join(",", columns.Select((DataGridViewColumn c) => EscapeCsv(c.HeaderText))));
                 foreach (PlanRow row in rows) {
                     List<string> values = new(columns.Count);
@@ -651,8 +651,8 @@ public sealed class PlanForm : Form {
     }
     private void ButtonPrint_Click(object? sender, EventArgs e) {
         try {
-            grid.EndEdit();
-            grid.CommitEdit(DataGridViewDataErrorContexts.Commit);
+            dataGridView1.EndEdit();
+            dataGridView1.CommitEdit(DataGridViewDataErrorContexts.Commit);
             SaveProgress();
         }
         catch {
@@ -714,7 +714,7 @@ public sealed class PlanForm : Form {
         // y starts at 0 and, after the title, is measured in the translated and scaled space. The
         // title itself is drawn before the transform is applied, so it is not scaled.
         y += (int)(titleFont.GetHeight(graphics) + 10f);
-        List<DataGridViewColumn> columns = grid.Columns.Cast<DataGridViewColumn>().Where((DataGridViewColumn c) => c.Visible && c.Name != "isatispace_note_action").OrderBy((DataGridViewColumn c) => c.DisplayIndex).ToList();
+        List<DataGridViewColumn> columns = dataGridView1.Columns.Cast<DataGridViewColumn>().Where((DataGridViewColumn c) => c.Visible && c.Name != "isatispace_note_action").OrderBy((DataGridViewColumn c) => c.DisplayIndex).ToList();
         // Each column counts as at least 60 units wide on paper. The same minimum is applied to
         // the widths list below, so the header and body cells stay aligned.
         int totalWidth = columns.Sum((DataGridViewColumn c) => Math.Max(60, c.Width));
@@ -1156,7 +1156,7 @@ public sealed class PlanForm : Form {
     private ProgressIndicator? progressIndicator;
 
     private IContainer components = null!;
-    private DataGridView grid = null!;
+    private DataGridView dataGridView1 = null!;
     private Panel panelHeader = null!;
     private Panel panelFooter = null!;
     private PictureBox logoPictureBox = null!;
@@ -1167,7 +1167,7 @@ public sealed class PlanForm : Form {
     private Label labelTotalMin = null!;
 
     private void InitializeComponent() {
-        grid = new DataGridView();
+        dataGridView1 = new DataGridView();
         panelHeader = new Panel();
         logoPictureBox = new PictureBox();
         refreshButton = new Button();
@@ -1176,22 +1176,22 @@ public sealed class PlanForm : Form {
         panelFooter = new Panel();
         labelStatus = new Label();
         labelTotalMin = new Label();
-        ((System.ComponentModel.ISupportInitialize)grid).BeginInit();
+        ((System.ComponentModel.ISupportInitialize)dataGridView1).BeginInit();
         panelHeader.SuspendLayout();
         ((System.ComponentModel.ISupportInitialize)logoPictureBox).BeginInit();
         panelFooter.SuspendLayout();
         SuspendLayout();
-        grid.BackgroundColor = Color.White;
-        grid.BorderStyle = BorderStyle.None;
-        grid.CellBorderStyle = DataGridViewCellBorderStyle.SingleHorizontal;
-        grid.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.AutoSize;
-        grid.Dock = DockStyle.Fill;
-        grid.EnableHeadersVisualStyles = false;
-        grid.GridColor = Color.FromArgb(232, 238, 248);
-        grid.Location = new Point(0, 146);
-        grid.Name = "dataGridView1";
-        grid.Size = new Size(980, 431);
-        grid.TabIndex = 0;
+        dataGridView1.BackgroundColor = Color.White;
+        dataGridView1.BorderStyle = BorderStyle.None;
+        dataGridView1.CellBorderStyle = DataGridViewCellBorderStyle.SingleHorizontal;
+        dataGridView1.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.AutoSize;
+        dataGridView1.Dock = DockStyle.Fill;
+        dataGridView1.EnableHeadersVisualStyles = false;
+        dataGridView1.GridColor = Color.FromArgb(232, 238, 248);
+        dataGridView1.Location = new Point(0, 146);
+        dataGridView1.Name = "dataGridView1";
+        dataGridView1.Size = new Size(980, 431);
+        dataGridView1.TabIndex = 0;
         panelHeader.Controls.Add(logoPictureBox);
         panelHeader.Dock = DockStyle.Top;
         panelHeader.Location = new Point(0, 0);
@@ -1283,7 +1283,7 @@ public sealed class PlanForm : Form {
         AutoScaleMode = AutoScaleMode.Font;
         BackColor = Color.FromArgb(244, 248, 255);
         ClientSize = new Size(980, 636);
-        Controls.Add(grid);
+        Controls.Add(dataGridView1);
         Controls.Add(panelHeader);
         Controls.Add(panelFooter);
         Font = new Font("Segoe UI", 9f);
@@ -1292,7 +1292,7 @@ public sealed class PlanForm : Form {
         RightToLeft = RightToLeft.No;
         StartPosition = FormStartPosition.CenterParent;
         Text = "برنامه روزانه باشگاه بصیرت";
-        ((System.ComponentModel.ISupportInitialize)grid).EndInit();
+        ((System.ComponentModel.ISupportInitialize)dataGridView1).EndInit();
         panelHeader.ResumeLayout(false);
         ((System.ComponentModel.ISupportInitialize)logoPictureBox).EndInit();
         panelFooter.ResumeLayout(false);
@@ -1307,8 +1307,8 @@ public sealed class PlanForm : Form {
     private void Grid_CurrentCellDirtyStateChanged(object? sender, EventArgs e) {
         // A checkbox change stays pending until the cell loses focus, so it is committed right
         // away to fire CellValueChanged and update progress on each tick.
-        if (grid.IsCurrentCellDirty && grid.CurrentCell is DataGridViewCheckBoxCell) {
-            grid.CommitEdit(DataGridViewDataErrorContexts.Commit);
+        if (dataGridView1.IsCurrentCellDirty && dataGridView1.CurrentCell is DataGridViewCheckBoxCell) {
+            dataGridView1.CommitEdit(DataGridViewDataErrorContexts.Commit);
         }
     }
     private void Grid_CellValueChanged(object? sender, DataGridViewCellEventArgs e) {
@@ -1330,14 +1330,14 @@ public sealed class PlanForm : Form {
     private void Grid_CellContentClick(object? sender, DataGridViewCellEventArgs e) {
         // The column index is checked against the column by name, not by position, so reordering
         // columns keeps the note button working.
-        if (e.RowIndex >= 0 && grid.Columns[e.ColumnIndex].Name == "isatispace_note_action") {
+        if (e.RowIndex >= 0 && dataGridView1.Columns[e.ColumnIndex].Name == "isatispace_note_action") {
             PlanRow row = rows[e.RowIndex];
             using (MessageDialog dialog = new(row.UserNote, $"جلسه {row.Session}", currentTheme)) {
                 if (dialog.ShowDialog(this) == DialogResult.OK) {
                     // The note is written straight to the bound row; InvalidateRow redraws it
                     // because PlanRow raises no change notifications.
                     row.UserNote = dialog.GetInputText();
-                    grid.InvalidateRow(e.RowIndex);
+                    dataGridView1.InvalidateRow(e.RowIndex);
                     SaveProgress();
                 }
             }

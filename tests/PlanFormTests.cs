@@ -34,7 +34,7 @@ public class PlanFormTests : IDisposable
         PlanForm form = new PlanForm(1, "t", url, folder);
         form.Show();
         Stopwatch clock = Stopwatch.StartNew();
-        while ((Get<DataGridView>(form, "grid").Rows.Count == 0 || Get<bool>(form, "isLoading")) && clock.ElapsedMilliseconds < 10000)
+        while ((Get<DataGridView>(form, "dataGridView1").Rows.Count == 0 || Get<bool>(form, "isLoading")) && clock.ElapsedMilliseconds < 10000)
         {
             Application.DoEvents();
             Thread.Sleep(20);
@@ -44,7 +44,7 @@ public class PlanFormTests : IDisposable
 
     private static string[] Sessions(PlanForm form)
     {
-        return Get<DataGridView>(form, "grid").Rows.Cast<DataGridViewRow>().Select(r => ((PlanForm.PlanRow)r.DataBoundItem).Session).ToArray();
+        return Get<DataGridView>(form, "dataGridView1").Rows.Cast<DataGridViewRow>().Select(r => ((PlanForm.PlanRow)r.DataBoundItem).Session).ToArray();
     }
 
     private PlanForm OpenCached()
@@ -103,7 +103,7 @@ public class PlanFormTests : IDisposable
     {
         using (PlanForm form = OpenCached())
         {
-            DataGridView grid = Get<DataGridView>(form, "grid");
+            DataGridView grid = Get<DataGridView>(form, "dataGridView1");
             grid.Rows[1].Cells["isatispace_done"].Value = true;
             Assert.Contains("\"done\": true", File.ReadAllText(Path.Combine(folder, "isatispace_progress.json")));
         }
@@ -120,7 +120,7 @@ public class PlanFormTests : IDisposable
         File.Move(cache + ".off", cache);
 
         using PlanForm again = Open(string.Empty, folder);
-        Assert.Equal(new[] { false, true, false }, Get<DataGridView>(again, "grid").Rows.Cast<DataGridViewRow>().Select(r => ((PlanForm.PlanRow)r.DataBoundItem).Done));
+        Assert.Equal(new[] { false, true, false }, Get<DataGridView>(again, "dataGridView1").Rows.Cast<DataGridViewRow>().Select(r => ((PlanForm.PlanRow)r.DataBoundItem).Done));
     }
 
     [Fact]
@@ -128,7 +128,7 @@ public class PlanFormTests : IDisposable
     {
         using (PlanForm form = OpenCached())
         {
-            DataGridView grid = Get<DataGridView>(form, "grid");
+            DataGridView grid = Get<DataGridView>(form, "dataGridView1");
             System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += (s, e) =>
             {
@@ -148,14 +148,14 @@ public class PlanFormTests : IDisposable
         }
 
         using PlanForm again = Open(string.Empty, folder);
-        Assert.Equal("my note", ((PlanForm.PlanRow)Get<DataGridView>(again, "grid").Rows[0].DataBoundItem).UserNote);
+        Assert.Equal("my note", ((PlanForm.PlanRow)Get<DataGridView>(again, "dataGridView1").Rows[0].DataBoundItem).UserNote);
     }
 
     [Fact]
     public void PrintingEndsWhenANoteIsTallerThanAPage()
     {
         using PlanForm form = OpenCached();
-        ((PlanForm.PlanRow)Get<DataGridView>(form, "grid").Rows[0].DataBoundItem).UserNote = string.Join(" ", Enumerable.Repeat("note", 3000));
+        ((PlanForm.PlanRow)Get<DataGridView>(form, "dataGridView1").Rows[0].DataBoundItem).UserNote = string.Join(" ", Enumerable.Repeat("note", 3000));
         MethodInfo printPage = typeof(PlanForm).GetMethod("PrintDocument_PrintPage", BindingFlags.Instance | BindingFlags.NonPublic);
         using Bitmap paper = new Bitmap(850, 1100);
         using Graphics graphics = Graphics.FromImage(paper);
@@ -176,7 +176,7 @@ public class PlanFormTests : IDisposable
     {
         string csv = Path.Combine(folder, "out.csv");
         using PlanForm form = OpenCached();
-        Get<DataGridView>(form, "grid").Rows[1].Cells["isatispace_done"].Value = true;
+        Get<DataGridView>(form, "dataGridView1").Rows[1].Cells["isatispace_done"].Value = true;
         System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
         timer.Tick += (s, e) =>
         {
